@@ -1,0 +1,28 @@
+using System.Collections.Generic;
+
+namespace CortexZero.Core
+{
+    public sealed class CampaignState
+    {
+        /// <summary>
+        /// Version defaults to 5 for new saves. A deserializer can overwrite it with the stored
+        /// value.
+        /// </summary>
+        public int Version { get; set; } = 5;
+        public string CampaignName { get; set; } = "CORTEX//ZERO";
+        public string SavedAtUtc { get; set; } = "";
+        public int Credits { get; set; }
+        public List<string> CompletedMissions { get; set; } = new();
+        public List<string> UnlockedMissions { get; set; } = new();
+
+        public List<string> OwnedWeapons { get; set; } = new();
+        /// <summary>
+        /// Loadouts and Cyberware are keyed by a string with a list of string entries each, and
+        /// start empty.
+        /// </summary>
+        public Dictionary<string, List<string>> Loadouts { get; set; } = new();
+        public Dictionary<string, List<string>> Cyberware { get; set; } = new();
+        public List<string> IntelLog { get; set; } = new();
+        public List<string> SeenTips { get; set; } = new();
+    }
+}
