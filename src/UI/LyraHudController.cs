@@ -533,8 +533,7 @@ public partial class LyraHudController : CanvasLayer
 		{
 			// Ignoring time scale keeps the chime on a 1.6 s real-time delay even if slow-mo is
 			// active when the mission ends.
-			var chimeTimer = GetTree().CreateTimer(1.6);
-			chimeTimer.IgnoreTimeScale = true;
+			var chimeTimer = GetTree().CreateTimer(1.6, ignoreTimeScale: true);
 			chimeTimer.Timeout += () => AudioManager.Instance.Play("credits_ding", -4f, 0.03f, 0.05f);
 		}
 		if (_mission?.Mission is { } completedMission)

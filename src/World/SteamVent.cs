@@ -109,7 +109,7 @@ public partial class SteamVent : Node3D
             ShadingMode = BaseMaterial3D.ShadingModeEnum.Unshaded,
             Transparency = BaseMaterial3D.TransparencyEnum.Alpha,
             VertexColorUseAsAlbedo = true,
-            BillboardMode = BaseMaterial3D.BillboardModeEnum.ParticlesAnim3dOrBillboard,
+            BillboardMode = BaseMaterial3D.BillboardModeEnum.Particles,
             AlbedoColor = new Color(0.8f, 0.85f, 0.9f),
             AlbedoTexture = SoftPuff,
         };
