@@ -47,7 +47,7 @@ public partial class HealthAndArmor : Node
         Shield = MaxShield;
     }
 
-    public void ApplyDamage(float damage, float armorPenetration, bool nonLethal, Node3D source)
+    public void ApplyDamage(float damage, float armorPenetration = 0f, bool nonLethal = false, Node3D source = null)
     {
         if (!IsAlive || damage <= 0 || (nonLethal && ImmuneToNonLethal)) return;
         float armor = EffectiveArmor * (1f - Mathf.Clamp(armorPenetration, 0f, 1f));

@@ -70,7 +70,7 @@ public partial class WeaponController : Node3D
     }
 
     /// <summary>True when the ray from origin to destination reaches 'to' without being interrupted by a non-target object.</summary>
-    public bool HasLineOfSight(Vector3 from, Vector3 to, bool canBreachWalls, ITargetable intendedTarget = null)
+    public bool HasLineOfSight(Vector3 from, Vector3 to, bool canBreachWalls = false, ITargetable intendedTarget = null)
     {
         if (!HasClearOrigin(from)) return false;
         var hit = RaycastWorld(from, to);
@@ -104,7 +104,7 @@ public partial class WeaponController : Node3D
     /// <summary>Focus II: shave the trigger's remaining cooldown by this fraction (0..1) — sustained fire picks its moments.</summary>
     public void QuickenCooldown(float fraction) => _cooldown *= 1f - Mathf.Clamp(fraction, 0f, 1f);
 
-    public bool TryFire(ITargetable target, bool requireLineOfSight = true, bool focused = false, float bonusDamage = 0f)
+    public bool TryFire(ITargetable target, bool requireLineOfSight = true, bool focused = false, float bonusDamage = 0f, bool allowNoise = true)
     {
         if (Weapon == null || Weapon.IsPersuadertron) return false;
         if (_owner == null || !IsReady) return false;
@@ -198,7 +198,7 @@ public partial class WeaponController : Node3D
 
         // Lethal weapons always raise an alarm; non-lethal ones emit noise only when they have a
         // radius, and then flagged as non-lethal.
-        if (!Weapon.IsNonLethal || Weapon.NoiseRadius > 0)
+        if (allowNoise && (!Weapon.IsNonLethal || Weapon.NoiseRadius > 0))
             EventBus.EmitNoise(from, Weapon.NoiseRadius, _owner.Faction, !Weapon.IsNonLethal);
         AudioManager.Instance?.PlayAt(Weapon.FireSfx, from, Weapon.DestroysWalls ? 2f : -2f, 0.06f, Weapon.FireSfxInterval);
 

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Text.Json.Serialization;
 
 namespace CortexZero.Core
 {
@@ -24,5 +25,7 @@ namespace CortexZero.Core
         public Dictionary<string, List<string>> Cyberware { get; set; } = new();
         public List<string> IntelLog { get; set; } = new();
         public List<string> SeenTips { get; set; } = new();
+        // Where the session is now, not campaign progress, so it stays out of the save.
+        [JsonIgnore] public CampaignScreen CurrentScreen { get; set; }
     }
 }

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using CortexZero.Combat;
 using CortexZero.Camera;
-using CortexZero.Progression;
 using CortexZero.Squad;
 using CortexZero.World;
 using CortexZero.UI;

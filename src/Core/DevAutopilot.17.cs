@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using CortexZero.AI;
 using CortexZero.Squad;
 using CortexZero.Combat;
-using CortexZero.Investigation;
 using CortexZero.Persuadertron;
 using CortexZero.World;
 using CortexZero.Data;

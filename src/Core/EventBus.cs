@@ -1,5 +1,4 @@
 using Godot;
-using CortexZero.Presentation;
 using CortexZero.World;
 
 namespace CortexZero.Core;
@@ -54,7 +53,7 @@ public partial class EventBus : Node
     public static void EmitNoise(Vector3 position, float radius, Faction faction, bool isGunfire) =>
         Instance?.EmitSignal(SignalName.NoiseEmitted, position, radius, (int)faction, isGunfire);
 
-    public static void RaiseAlarm(Vector3 position, Node3D suspect) =>
+    public static void RaiseAlarm(Vector3 position, Node3D suspect = null) =>
         Instance?.EmitSignal(SignalName.AlarmRaised, position, suspect);
 
     public static void Lyra(string text, string speaker = "LYRA", string recipient = "") =>

@@ -398,6 +398,7 @@ public partial class GameManager : Node
         // Time scale and pause are reset first so the next scene does not start slowed or frozen.
         TimeScaleController.Instance.ResetTime();
         GetTree().Paused = false;
+        State.CurrentScreen = path == HubScene ? CampaignScreen.Hub : CampaignScreen.Other;
         // The change is deferred so the current scene is not freed while it is still running this
         // call.
         GetTree().CallDeferred(SceneTree.MethodName.ChangeSceneToFile, path);

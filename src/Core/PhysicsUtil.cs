@@ -5,7 +5,7 @@ namespace CortexZero.Core
 {
     public static class PhysicsUtil
     {
-        public static Godot.Collections.Dictionary Ray(PhysicsDirectSpaceState3D space, Vector3 from, Vector3 to, uint mask,
+        public static Godot.Collections.Dictionary Ray(PhysicsDirectSpaceState3D space, Vector3 from, Vector3 to, uint mask = 1u,
             Godot.Collections.Array<Rid>? exclude = null, bool collideWithAreas = false, bool hitFromInside = false)
         {
             // The query holds a native object, so it is released after the cast.
@@ -24,7 +24,7 @@ namespace CortexZero.Core
             return hit.Count == 0;
         }
 
-        public static IEnumerable<T> Descendants<T>(Node root) where T : class
+        public static IEnumerable<T> Descendants<T>(this Node root) where T : class
         {
             foreach (Node child in root.GetChildren())
             {

@@ -110,7 +110,7 @@ public partial class SanctuaryController : Node3D
         // Dossier art is shown only when the showcase is playable; a chapter teaser shows the
         // locked placeholder.
         var artwork = HubUi.Image(showcase != null && gm.IsMissionPlayable(showcase) ? CortexZero.UI.ArtLibrary.Dossier(showcase) : CortexZero.UI.ArtLibrary.Art("dossier_locked"),
-            new Vector2(192, 120), shrink: true);
+            new Vector2(192, 120), cover: false);
         artwork.Name = "ObjectiveArt";
         artwork.SizeFlagsVertical = Control.SizeFlags.ShrinkCenter;
         row.AddChild(artwork);
@@ -264,7 +264,7 @@ public partial class SanctuaryController : Node3D
         if (next != null)
         {
             _content.AddChild(HubUi.Header("◆ NEXT IN THE STORY", new Color("#FF9E00")));
-            var featureArt = HubUi.Image(CortexZero.UI.ArtLibrary.Dossier(next), new Vector2(0, 200), shrink: true);
+            var featureArt = HubUi.Image(CortexZero.UI.ArtLibrary.Dossier(next), new Vector2(0, 200), cover: false);
             featureArt.SizeFlagsHorizontal = Control.SizeFlags.ExpandFill;
             _content.AddChild(featureArt);
             _content.AddChild(HubUi.Header($"{next.Code} · {next.Title.ToUpperInvariant()}", new Color("#00F0FF")));
@@ -300,7 +300,7 @@ public partial class SanctuaryController : Node3D
     {
         var row = new HBoxContainer();
         row.AddThemeConstantOverride("separation", 16);
-        var thumb = HubUi.Image(CortexZero.UI.ArtLibrary.Dossier(m), new Vector2(160, 90), shrink: true);
+        var thumb = HubUi.Image(CortexZero.UI.ArtLibrary.Dossier(m), new Vector2(160, 90), cover: false);
         // Thumbnails are tinted darker and bluish so these rows sit visually below the featured
         // mission.
         thumb.Modulate = new Color(0.55f, 0.6f, 0.7f);

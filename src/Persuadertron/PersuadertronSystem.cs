@@ -119,9 +119,9 @@ public partial class PersuadertronSystem : Node3D
         if (target.IsHarmonizerInquisitor)
         {
             target.ApplyMemoryFlashStun(MemoryFlashSeconds);
-            AudioManager.Instance?.PlayAt("memory_flash", target.GlobalPosition, volumeDb: 2f, pitchJitter: 0.06f, startOffsetSeconds: 0.04f);
+            AudioManager.Instance?.PlayAt("memory_flash", target.GlobalPosition, volumeDb: 2f, pitchJitter: 0.06f, minInterval: 0.04f);
             // a second layer under the flash
-            AudioManager.Instance?.PlayAt("glitch_heavy", target.GlobalPosition, volumeDb: -2f, pitchJitter: 0.05f, startOffsetSeconds: 0f);
+            AudioManager.Instance?.PlayAt("glitch_heavy", target.GlobalPosition, volumeDb: -2f, pitchJitter: 0.05f, minInterval: 0f);
             VfxFactory.NeuralPulse(scene, target.GlobalPosition + Vector3.Up * 1.2f, new Color("#E8F1F5"), 3.5f, 0.8f);
             EmitSignal(SignalName.TargetMemoryFlashed, target.Body);
             EventBus.TeachOnce("memory_flash", "Memory Flash! He's drowning in everything they made him forget. Five seconds - armour's down.");

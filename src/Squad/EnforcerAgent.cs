@@ -221,7 +221,7 @@ namespace CortexZero.Squad
       {
         // A mission override replaces the saved loadout. Without a GameManager, no weapons
         // resolve, so the loadout stays empty.
-        foreach (var id in missionOverride ?? (GameManager.Instance != null ? GameManager.Instance.GetLoadout(Callsign) : DefaultLoadoutIds))
+        foreach (var id in missionOverride ?? (GameManager.Instance != null ? GameManager.Instance.GetLoadout(Callsign).ToArray() : DefaultLoadoutIds))
         {
           var weapon = GameManager.Instance?.GetWeapon(id);
           if (weapon != null) Loadout.Add(weapon);
@@ -943,7 +943,7 @@ namespace CortexZero.Squad
       if (Weapons.InRange(t) && Weapons.HasLineOfSight(t))
       {
         Face(t.Body.GlobalPosition);
-        Weapons.TryFire(t, allowAutoDraw: true, allowNoise: true, focusBonus: FocusStacks * FocusPerStack);
+        Weapons.TryFire(t, bonusDamage: FocusStacks * FocusPerStack);
       }
       else if (Weapons.InRange(t) && Weapons.CanPinBehindCover(t)) Face(t.Body.GlobalPosition);
       else HoldInstead();
@@ -1029,7 +1029,7 @@ namespace CortexZero.Squad
       if (_autoTarget == null || !GodotObject.IsInstanceValid(_autoTarget.Body) || !_autoTarget.IsAlive) return;
 
       if (!IsMoving) Face(_autoTarget.Body.GlobalPosition);
-      Weapons.TryFire(_autoTarget, allowAutoDraw: true, allowNoise: false);
+      Weapons.TryFire(_autoTarget, allowNoise: false);
     }
 
     /// <summary>

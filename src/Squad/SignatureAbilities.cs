@@ -89,10 +89,10 @@ public static class SignatureAbilities
             if (!guard.IsAlive || guard.Faction != Faction.Concordance || guard.GlobalPosition.DistanceTo(at) > BreachStunRadius) continue;
             // The thrower may have been freed during the fuse. In that case the damage is applied
             // with no attacker.
-            guard.Health.ApplyDamage(12f, 0.5f, attacker: GodotObject.IsInstanceValid(kovacs) ? kovacs : null);
+            guard.Health.ApplyDamage(12f, 0.5f, source: GodotObject.IsInstanceValid(kovacs) ? kovacs : null);
             guard.ApplyStun(BreachStunSeconds);
         }
-        EventBus.EmitNoise(at, TriageCooldown, Faction.Player, important: true);  // a loud bang that draws nearby patrols in
+        EventBus.EmitNoise(at, TriageCooldown, Faction.Player, isGunfire: true);  // a loud bang that draws nearby patrols in
     }
 
     /// <summary>Cipher's E: revives downed allies and heals and re-shields living allies within range.</summary>

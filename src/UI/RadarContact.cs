@@ -1,5 +1,4 @@
 using CortexZero.Core;
-using CortexZero.Player;
 using Godot;
 
 namespace CortexZero.UI;

@@ -13,7 +13,7 @@ public static class EnemyDeployment
 {
     /// <summary>Gate a reinforcement arrival. Checks all three conditions:
     /// total capacity, the DESIGNED ~18-active assault wave, and DROP SPACE.</summary>
-    public static bool CanArrive(MissionController mc, Vector3 entry, int active, int size, int cap)
+    public static bool CanArrive(MissionController mc, Vector3 entry, int active, int size, int cap = int.MaxValue)
     {
         // Total cap first: a group of size 3 with 10 active under cap 12 is refused before any
         // scene scan.

@@ -80,7 +80,7 @@ public partial class ExtractionZone : Area3D, IMoveOrderTarget
         AddChild(clickArea);
 
         // The cue plays only on entry while armed, and re-entry after leaving plays it again.
-        BodyEntered += b => { if (b is EnforcerAgent a) { _inside.Add(a);                 if (IsArmed) AudioManager.Instance?.PlayAt("interact_ack", GlobalPosition, gain_db: -2f, pitch_var: 0.06f, level_var_db: 0.04f); } };
+        BodyEntered += b => { if (b is EnforcerAgent a) { _inside.Add(a);                 if (IsArmed) AudioManager.Instance?.PlayAt("interact_ack", GlobalPosition, volumeDb: -2f, pitchJitter: 0.06f, minInterval: 0.04f); } };
         BodyExited += b => { if (b is EnforcerAgent a) _inside.Remove(a); };
 
         _mat = new StandardMaterial3D

@@ -66,10 +66,10 @@ namespace CortexZero.World
                 foreach (var any in GetTree().GetNodesInGroup("guards").OfType<GuardBrain>().ToList())
                     if (any.IsAlive && any.Faction == Faction.Concordance
                         && any.GlobalPosition.DistanceTo(pos) <= SplashRadius)
-                        any.Health.ApplyDamage(99999f, 1f, byPlayer: false);
+                        any.Health.ApplyDamage(99999f, 1f, source: null);
             }
 
-            EventBus.EmitNoise(GlobalPosition, 60f, Faction.Player, audible: true);
+            EventBus.EmitNoise(GlobalPosition, 60f, Faction.Player, isGunfire: true);
         }
     }
 }

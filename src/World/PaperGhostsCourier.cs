@@ -49,7 +49,7 @@ public partial class PaperGhostsCourier : CharacterBody3D, IInteractable
 	// Colour and suspicion parameters assume Suspicion runs 0 to 100; at 50 the colour is halfway
 	// from amber to red.
 	var arrays=new Godot.Collections.Array();arrays.Resize((int)Mesh.ArrayType.Max);arrays[(int)Mesh.ArrayType.Vertex]=verts.ToArray();arrays[(int)Mesh.ArrayType.TexUV]=uvs.ToArray();_cone.ClearSurfaces();_cone.AddSurfaceFromArrays(Mesh.PrimitiveType.Triangles,arrays);_coneMaterial.SetShaderParameter("cone_color",new Color("#FF9E00").Lerp(new Color("#FF1E42"),Director.Suspicion/100f));_coneMaterial.SetShaderParameter("suspicion",Director.Suspicion/100f);}
-	public bool CanInteract(EnforcerAgent agent)=>!Director.CaseSecured&&agent.IsAlive&&agent.CurrentStance==Stance.Standing&&(!Director.Identified||Director.CanSwap||(!Director.SignatureRead&&!Director.Fleeing));
+	public bool CanInteract(EnforcerAgent agent)=>!Director.CaseSecured&&agent.IsAlive&&agent.CurrentStance==AgentStance.LowProfileConcealed&&(!Director.Identified||Director.CanSwap||(!Director.SignatureRead&&!Director.Fleeing));
 	/// <summary>
 	/// Two rates: observing fills in 1.5 s, the swap in 3.5 s. Switching agents restarts progress,
 	/// and losing the behind position mid-swap resets it to zero.

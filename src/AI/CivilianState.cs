@@ -1,0 +1,11 @@
+namespace CortexZero.AI;
+
+public enum CivilianState
+{
+    Idle,
+    Wander,
+    Panic,
+    Held,
+    Converted,
+    Down,
+}

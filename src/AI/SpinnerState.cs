@@ -1,0 +1,9 @@
+namespace CortexZero.AI;
+
+public enum SpinnerState
+{
+    Patrol,
+    Hunt,
+    Crashing,
+    Destroyed,
+}

@@ -1,0 +1,11 @@
+namespace CortexZero.UI;
+
+public enum RadarKind
+{
+    PointOfInterest,
+    Squad,
+    Hostile,
+    Vip,
+    Extraction,
+    Incoming,
+}
