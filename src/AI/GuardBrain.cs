@@ -906,7 +906,7 @@ public partial class GuardBrain : CharacterBody3D, ICombatant, ITargetable, IRel
             {
                 _aimPulse = 0.35f;
                 Vfx.VfxFactory.Beam(GetTree().CurrentScene, Weapons.MuzzlePosition, _target!.AimPoint,
-                    new Color("#FF1E42"), radius: 0.025f, seconds: 0.35f);
+                    new Color("#FF1E42"), width: 0.025f, duration: 0.35f);
             }
             if (_aimTime >= AimedShotSeconds && _volleyRemaining == 0)
                 _volleyRemaining = Mathf.Max(1, VolleyRounds);

@@ -199,7 +199,7 @@ public partial class SpinnerPatrolAi : Node3D, ITargetable
         // under the beam point.
         Vector3 rayEnd = BeamGroundPoint with { Y = GlobalPosition.Y - 1f };
         using var ray = PhysicsUtil.Ray(space, rayEnd, rayEnd + Vector3.Down * 40f,
-            1u, exclude: null, includeAreas: false, includeCharacters: false);
+            1u, exclude: null, collideWithAreas: false);
         // If nothing is hit, ground level is taken as Y = 0.
         Vector3 floor = ray.Count > 0 ? ray["position"].AsVector3() : BeamGroundPoint with { Y = 0f };
         // Live aim every frame at the floor under the beam.
@@ -255,7 +255,7 @@ public partial class SpinnerPatrolAi : Node3D, ITargetable
             {
                 EventBus.Notify("spinner", $"Searchlight locked on {_candidate.Callsign}! Break line of sight!", EventBus.IncidentAt(_route[0]),
                     "hunt", LyraPriority.Tactical, 20f, "");
-                AudioManager.Instance?.Play("spotted", -2f, 0.03f, cooldown: 0.05f);
+                AudioManager.Instance?.Play("spotted", -2f, 0.03f, minInterval: 0.05f);
                 // OnAlarm switches to Hunt directly; the alarm raised next also reaches this
                 // spinner through OnDistrictAlarm and simply refreshes the hunt.
                 OnAlarm(_candidate.GlobalPosition, _candidate);

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using System.Text.Json.Serialization;
 
 namespace CortexZero.Core
@@ -12,11 +13,14 @@ namespace CortexZero.Core
         public int Version { get; set; } = 5;
         public string CampaignName { get; set; } = "CORTEX//ZERO";
         public string SavedAtUtc { get; set; } = "";
-        public int Credits { get; set; }
+        // A new campaign opens with 2000 credits (the surgery economy counts from that start).
+        public int Credits { get; set; } = 2000;
         public List<string> CompletedMissions { get; set; } = new();
         public List<string> UnlockedMissions { get; set; } = new();
 
-        public List<string> OwnedWeapons { get; set; } = new();
+        // A new campaign owns the squad's default arsenal, so the armory has something to equip.
+        public List<string> OwnedWeapons { get; set; } =
+            Data.EnforcerProfiles.All.SelectMany(p => p.DefaultLoadout).Distinct().ToList();
         /// <summary>
         /// Loadouts and Cyberware are keyed by a string with a list of string entries each, and
         /// start empty.

@@ -13,8 +13,6 @@ namespace CortexZero.Core
 {
 	public partial class DevAutopilot : Node
 	{
-		private SceneTree Tree => GetTree();
-		private static SquadManager Squad => SquadManager.Instance;
 		// In-engine UI check: drives the real input map, waits for the simulation
 		// to act, and fails loudly if the outcome is not observed.
 		private async Task RunInput()

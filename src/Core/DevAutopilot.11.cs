@@ -187,9 +187,9 @@ public partial class DevAutopilot : Node
         vance.GlobalPosition = NavigationServer3D.MapGetClosestPoint(map, new Vector3(38.0f, 12, 13));
         kovacs.GlobalPosition = NavigationServer3D.MapGetClosestPoint(map, new Vector3(30.9f, 12, 19));
         await Wait(0.5);
-        // Lethal-size damage with zero stun and armour bypassed drives Vesper straight to the
-        // subdued state with her stretcher.
-        vesper.Health.ApplyDamage(99999f, 0f, bypassArmour: true, vance);
+        // Stun damage far above her health drives Vesper straight to the subdued state with her
+        // stretcher.
+        vesper.Health.ApplyDamage(99999f, 0f, nonLethal: true, vance);
         await Wait(0.3);
         Log($"stretcher at {vesper.Stretcher.GlobalPosition:0.0}");
         vance.IssueInteractOrder(vesper);
@@ -251,7 +251,7 @@ public partial class DevAutopilot : Node
         var vesper = Find<VesperBossAi>("Vesper");
         var rig = (TacticalCameraRig)Tree.GetFirstNodeInGroup("camera_rig");
         vance.GlobalPosition = vesper.GlobalPosition + new Vector3(2.5f, 0.0f, 1.5f);
-        vesper.Health.ApplyDamage(99999f, 0f, bypassArmour: true, vance);
+        vesper.Health.ApplyDamage(99999f, 0f, nonLethal: true, vance);
         await Wait(1.0);
         rig.SnapTo(vance.GlobalPosition);
         await Wait(2.0); // settle onto the disc

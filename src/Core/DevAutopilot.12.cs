@@ -17,6 +17,8 @@ namespace CortexZero.Core
         private async Task RunMenu()
         {
             var gm = GameManager.Instance;
+            // The menu's buttons (and those of its dialogs) by node name.
+            Button ud(string name) => (Button)Tree.CurrentScene.FindChild(name, true, false);
             gm.NewCampaign();
             // Start from no slot files at all, so the first menu check sees the no-save state
             // regardless of earlier runs.

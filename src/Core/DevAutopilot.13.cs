@@ -166,7 +166,7 @@ public partial class DevAutopilot : Node
         Log($"ok: all {ordered.Count} missions have briefings, recaps and interludes");
         if (missingArt.Count > 0) Log($"missing interlude art ({missingArt.Count}): {string.Join(", ", missingArt)}");
 
-        gm.BeginStoryReview();
+        gm.BeginStoryReview("");
         var visited = new List<string>();
         // The walk gets 900 seconds of engine time before it stops and is judged on what it
         // visited.
@@ -254,7 +254,7 @@ public partial class DevAutopilot : Node
         var heard = new List<string>();
         // A named local function so the same delegate can be removed in the finally block even
         // when a wait times out.
-        void OnHeard(string speaker, string text) => heard.Add(speaker);
+        void OnHeard(string speaker, string text, string recipient) => heard.Add(speaker);
         EventBus.Instance.LyraTransmission += OnHeard;
         try
         {

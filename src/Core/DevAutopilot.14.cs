@@ -312,7 +312,7 @@ public partial class DevAutopilot : Node
             // Taking damage from Vance sets each sentry's target at him while its own sensor stays
             // off.
             sentry.Health.ApplyDamage(1f, 0f, false, vance); // Combat is the only state that fires
-            sentry.Weapons.Fired += (_, _) => ++shots;
+            sentry.Weapons.Fired += _ => ++shots;
         }
         await Wait(2f);
         // Needs at least one shot, and no sentry more than 0.8 m from its post after 2 s of

@@ -75,7 +75,7 @@ public partial class DevAutopilot : Node
         int addressed = 0;
         // The handler is kept in a local so the same delegate can be removed in the finally block.
         // An inline lambda could not be detached.
-        EventBus.LyraTransmissionEventHandler countTransmission = _ => addressed++;
+        EventBus.LyraTransmissionEventHandler countTransmission = (_, _, _) => addressed++;
         EventBus.Instance.LyraTransmission += countTransmission;
         try
         {
@@ -316,6 +316,9 @@ public partial class DevAutopilot : Node
             q.Shape = probe; q.Transform = new Transform3D(Basis.Identity, p + Vector3.Up * .9f);
             return state.IntersectShape(q, 1).Count > 0;
         }
+        // The bridge, stairs included, spans x 30..50 across z = 0: its stair foot is at x 34 and
+        // its exterior wall near x 46.
+        static bool onBridge(Vector3 p) => p.X > 30f && p.X < 50f && Mathf.Abs(p.Z) < 8f;
         try
         {
             // This is a control check. If the known overlapping point is not flagged, the probe

@@ -16,7 +16,8 @@ namespace CortexZero.Core;
 
 public partial class DevAutopilot : Node
 {
-    SceneTree Tree => GetTree();
+    /// <summary>The scenario named by --autotest=; GameManager sets it before adding the node.</summary>
+    public string Scenario { get; set; }
 
     public override void _Ready()
     {

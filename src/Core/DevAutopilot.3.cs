@@ -137,6 +137,15 @@ public partial class DevAutopilot : Godot.Node
 			return;
 		}
 
+		// A mission this build cannot load would only time out on the navmesh, so say why and stop.
+		var mission = GameManager.Instance.GetMission(missionId);
+		if (mission == null || !GameManager.Instance.IsMissionPlayable(mission))
+		{
+			Log($"AUTOTEST FAIL: {Scenario} needs mission {missionId}, " +
+				(mission == null ? "which is not in the catalogue" : $"whose scene {mission.ScenePath} is not in this build"));
+			AudioManager.Instance.QuitGracefully();
+			return;
+		}
 		// The mission starts before the try, so a failure to start escapes Begin uncaught, and
 		// QuitGracefully at the end is skipped.
 		GameManager.Instance.StartMissionById(missionId);
@@ -330,6 +339,8 @@ public partial class DevAutopilot : Godot.Node
 	/// Wait uses a SceneTreeTimer, so it follows game time and stops while the tree is paused.
 	/// </summary>
 	private async Task Wait(double seconds) => await ToSignal(Tree.CreateTimer(seconds), Godot.SceneTreeTimer.SignalName.Timeout);
+	// The grenade loops' poll delay, in game time like Wait.
+	private Task WaitSeconds(double seconds) => Wait(seconds);
 
 	/// <summary>
 	/// Polls once per physics frame until the condition holds. It throws TimeoutException once more
@@ -363,7 +374,7 @@ public partial class DevAutopilot : Godot.Node
 	/// A null objective means success is the terminal's IsUsed flag. Use this for terminals that
 	/// complete no objective.
 	/// </summary>
-	private async Task Interact(EnforcerAgent agent, string terminal, string objective, double timeout = 60)
+	private async Task Interact(EnforcerAgent agent, string terminal, string objective = null, double timeout = 60)
 	{
 		var t = Find<HackableTerminal>(terminal);
 		agent.IssueInteractOrder(t);
@@ -424,9 +435,9 @@ public partial class DevAutopilot : Godot.Node
 		int completions = 0;
 		// Counts locker cues so that completing it again, or completing an unknown id, can be
 		// shown to add no extra cue.
-		void ObjectiveChanged(MissionObjective objective)
+		void ObjectiveChanged(string id, string text)
 		{
-			if (objective.Id == "locker") completions++;
+			if (id == "locker") completions++;
 		}
 		EventBus.Instance.ObjectiveCompleted += ObjectiveChanged;
 		try

@@ -40,7 +40,7 @@ namespace CortexZero.Core
             int transmissions = 0;
             // Local function so the same delegate instance can be unsubscribed in the finally
             // block; a lambda written twice would not detach.
-            void counter(LyraLine l) => transmissions++;
+            void counter(string speaker, string text, string recipient) => transmissions++;
             EventBus.Instance.LyraTransmission += counter;
             try
             {

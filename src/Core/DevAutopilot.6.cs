@@ -375,7 +375,7 @@ public partial class DevAutopilot : Node
 		await WaitFor(() => director.AlliesArmed && director.Holding, 3.0, "The Unbound arm and the hold begins");
 
 		var allies = Tree.GetNodesInGroup("guards").OfType<GuardBrain>()
-			.Where(g => g.Faction == EnforcerFaction.Player && g.Name.ToString().StartsWith("Unbound")).ToList();
+			.Where(g => g.Faction == Faction.Player && g.Name.ToString().StartsWith("Unbound")).ToList();
 		if (allies.Count != director.AllyCount) throw new Exception($"expected {director.AllyCount} Unbound allies, got {allies.Count}");
 		Log($"ok: {allies.Count} armed Unbound fight beside the squad");
 
@@ -437,5 +437,20 @@ public partial class DevAutopilot : Node
 	{
 		var agent = Agent("Vance");
 		return NavigationServer3D.MapGetClosestPoint(agent.GetWorld3D().NavigationMap, p);
+	}
+
+	// The navmesh point for a spot off the squad's side of the map (the M14 boarding bridge).
+	private Vector3 NavOut(Vector3 p) => NavNear(p);
+
+	/// <summary>Calms each named resident in turn and waits until it follows the agent.</summary>
+	private async Task InteractResidents(EnforcerAgent agent, params string[] residents)
+	{
+		foreach (var name in residents)
+		{
+			var resident = Find<Resident>(name);
+			agent.IssueInteractOrder(resident);
+			await WaitFor(() => resident.State == ResidentState.Following && resident.Escort == agent,
+				120.0, $"{agent.Callsign} calms {name}");
+		}
 	}
 }

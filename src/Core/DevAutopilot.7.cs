@@ -190,7 +190,7 @@ public partial class DevAutopilot : Node
         int cadetShots = 0;
         // A single delegate instance is kept so the same handler can be unsubscribed in the
         // finally block.
-        WeaponController.FiredEventHandler onShot = (_, _) => cadetShots++;
+        WeaponController.FiredEventHandler onShot = _ => cadetShots++;
         foreach (var c in cadets) c.Weapons.Fired += onShot;
         try
         {

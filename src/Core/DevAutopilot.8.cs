@@ -443,6 +443,13 @@ public partial class DevAutopilot : Node
         Push(up);
     }
 
+    // One half of a left click, so a test can hold the button between press and release.
+    private void Mouse(bool pressed, Vector2 at) =>
+        Push(new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = pressed, Position = at, GlobalPosition = at });
+
+    private void Touch(int index, bool pressed, Vector2 at) =>
+        Push(new InputEventScreenTouch { Index = index, Pressed = pressed, Position = at });
+
     private async Task Engage(EnforcerAgent[] agents, ITargetable target, Func<bool> done, double timeout, string what, bool force = false)
     {
         // All agents are assumed to share one world, so the first agent's navigation map serves

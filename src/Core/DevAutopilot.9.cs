@@ -12,9 +12,6 @@ namespace CortexZero.Core;
 
 public partial class DevAutopilot : Node
 {
-	SceneTree Tree => GetTree();
-	static SquadManager Squad => SquadManager.Instance;
-
 	async Task RunRelease()
 	{
 		// Ghost mode is turned on before any input is sent.
@@ -40,7 +37,7 @@ public partial class DevAutopilot : Node
 
 		// A short click still issues the normal order; holding releases only a full circle.
 		int clicks = 0;
-		router.EntityTargeted += (_, _) => clicks++;
+		router.EntityTargeted += _ => clicks++;
 		Mouse(true, at);
 		await Wait(0.15);
 		if (router.ReleaseHoldProgress <= 0f) throw new Exception("hold should report progress");

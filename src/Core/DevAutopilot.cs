@@ -18,7 +18,6 @@ public partial class DevAutopilot : Node
     private int _loudTick;
 
     private SceneTree Tree => GetTree();
-    private static SquadManager Squad => GameManager.Instance.Squad;
 
     private async Task RunAutofire()
     {
@@ -194,7 +193,7 @@ public partial class DevAutopilot : Node
         int shots = 0;
         // This is a named local function so the same delegate can be unsubscribed in the finally
         // block.
-        void Shot(Node _suppressed) => shots++;
+        void Shot(bool _) => shots++;
         cadet.Weapons.Fired += Shot;
         try
         {

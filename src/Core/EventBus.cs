@@ -50,7 +50,7 @@ public partial class EventBus : Node
     /// <summary>
     /// Static helpers do nothing when no EventBus has entered the tree.
     /// </summary>
-    public static void EmitNoise(Vector3 position, float radius, Faction faction, bool isGunfire) =>
+    public static void EmitNoise(Vector3 position, float radius, Faction faction, bool isGunfire = false) =>
         Instance?.EmitSignal(SignalName.NoiseEmitted, position, radius, (int)faction, isGunfire);
 
     public static void RaiseAlarm(Vector3 position, Node3D suspect = null) =>

@@ -45,7 +45,7 @@ public partial class PersuadertronSystem : Node3D
         // the reduced bandwidth.
         _controlledTargets.Remove(target);
         EmitSignal(SignalName.BandwidthChanged);
-        AudioManager.Instance?.Play("tech_notify", -4f, 0.03f, pitchJitter: 0.05f);
+        AudioManager.Instance?.Play("tech_notify", -4f, 0.03f, minInterval: 0.05f);
         return true;
     }
 
@@ -153,7 +153,7 @@ public partial class PersuadertronSystem : Node3D
         _controlledTargets.Add(target);
         target.ConvertToPlayerFaction(operatorAgent);
         TotalOverrides++;
-        AudioManager.Instance?.Play("tech_notify", -4f, 0.03f, pitchJitter: 0.05f);
+        AudioManager.Instance?.Play("tech_notify", -4f, 0.03f, minInterval: 0.05f);
         VfxFactory.NeuralPulse(scene, target.GlobalPosition + Vector3.Up * 1.0f, new Color("#00F0FF"), 2.2f, 0.6f);
         EmitSignal(SignalName.TargetOverridden, target.Body, target.BandwidthCost);
         EmitSignal(SignalName.BandwidthChanged);

@@ -1129,7 +1129,7 @@ namespace CortexZero.Squad
         AudioManager.Instance?.Play("ui_warning", -2f, 0.03f, 0.05f);
         EventBus.Notify("agent_state",
           Callsign + "'s vitals are crashing - get them into cover!",
-          Callsign, voiceKey: "health", priority: LyraPriority.Critical);
+          Callsign, state: "health", priority: LyraPriority.Critical);
       }
       if (!IsAlive || source is not ITargetable { Faction: Faction.Concordance }) return;
 
@@ -1238,7 +1238,7 @@ namespace CortexZero.Squad
       AudioManager.Instance?.PlayAt("success_chime", GlobalPosition, -6f, 0.06f, 0.04f);
       VfxFactory.NeuralPulse(GetTree().CurrentScene, GlobalPosition + Vector3.Up * 0.1f, new Color("#3DDC97"), 1.6f, 0.5f);
       EventBus.Notify("agent_state", Callsign + " is back on their feet.", Callsign,
-        priority: LyraPriority.Tactical, voiceKey: "revived");
+        priority: LyraPriority.Tactical, state: "revived");
       EmitSignal(SignalName.Revived);
     }
 

@@ -3,7 +3,7 @@ using Godot;
 
 namespace CortexZero.UI;
 
-public sealed record RadarContact(Node3D Source, string Label, string Objective, RadarKind Kind, bool Active)
+public sealed record RadarContact(Node3D Source, string Label, string Objective, RadarKind Kind, bool Active = false)
 {
     /// <summary>
     /// A freed or queue-freed source must not be read; check before using Position.

@@ -79,7 +79,7 @@ public partial class MissionController : Node3D
     private NavigationRegion3D _region;
     private EncounterZone[] _zones;
     private bool _baking, _rebake;
-    private readonly List<Vector3> _posts = new();
+    private readonly List<(Vector3 Post, EncounterZone Zone)> _posts = new();
     private readonly Dictionary<string, float> _incidents = new();
     private int _kills, _subdued, _civiliansLost, _overrides;
     private float _alarmHold, _successDelay = SuccessDelay;
@@ -170,8 +170,8 @@ public partial class MissionController : Node3D
         objective.Completed = true;
         // Stolen dispatch codes hold back the lockdown's first wave.
         if (id == "dispatch") FirstWaveDelay += 30f;
-        EventBus.Instance?.EmitSignal(EventBus.SignalName.ObjectiveCompleted, id, objective.Text);
-        EventBus.Instance?.EmitSignal(EventBus.SignalName.ObjectivesChanged);
+        EventBus.Instance.EmitSignal(EventBus.SignalName.ObjectiveCompleted, id, objective.Text);
+        EventBus.Instance.EmitSignal(EventBus.SignalName.ObjectivesChanged);
     }
 
     /// <summary>Credits one named part of a multi-part objective; a part counts once, all parts complete it.</summary>
@@ -183,7 +183,7 @@ public partial class MissionController : Node3D
         if (!done.Add(part)) return;
         objective.Progress = $"{done.Count}/{parts}";
         if (done.Count >= parts) CompleteObjective(id);
-        else EventBus.Instance?.EmitSignal(EventBus.SignalName.ObjectivesChanged);
+        else EventBus.Instance.EmitSignal(EventBus.SignalName.ObjectivesChanged);
     }
 
     public int ObjectivePartsDone(string id) => _parts.TryGetValue(id, out var done) ? done.Count : 0;
@@ -234,7 +234,7 @@ public partial class MissionController : Node3D
             _civiliansLost, _overrides, AlarmsRaised, credits);
         GameManager.Instance?.CompleteMission(Result);
         GetTree().Paused = true;
-        EventBus.Instance?.EmitSignal(EventBus.SignalName.MissionEnded, success, reason);
+        EventBus.Instance.EmitSignal(EventBus.SignalName.MissionEnded, success, reason);
         EmitSignal(SignalName.MissionFinished, success);
     }
 
@@ -284,7 +284,7 @@ public partial class MissionController : Node3D
     {
         if (level == AlarmLevel) return;
         AlarmLevel = level;
-        EventBus.Instance?.EmitSignal(EventBus.SignalName.AlarmLevelChanged, level);
+        EventBus.Instance.EmitSignal(EventBus.SignalName.AlarmLevelChanged, level);
     }
 
     public bool IsIncidentActive(Vector3 position) =>
@@ -294,15 +294,19 @@ public partial class MissionController : Node3D
 
     public EncounterZone EncounterAt(Vector3 position) => Zones.FirstOrDefault(z => z.Contains(position));
 
-    public void RegisterAlertPost(Vector3 post) => _posts.Add(post);
+    /// <summary>Guards report their spawn posts; a post inside an encounter claims its surroundings for that compound.</summary>
+    public void RegisterAlertPost(Vector3 post)
+    {
+        if (EncounterAt(post) is { } zone) _posts.Add((post, zone));
+    }
 
     /// <summary>
-    /// The encounter a point belongs to: the zone holding it, else the zone of the nearest guard post
-    /// (the authored watershed). Null when neither is zoned: such points answer every alarm.
+    /// The encounter a point belongs to: the zone holding it, else the zone of the nearest zoned guard post
+    /// (the authored watershed). Null in a level without zoned posts: there every alarm reaches everyone.
     /// </summary>
     private EncounterZone SectorAt(Vector3 position) =>
         EncounterAt(position) ?? (_posts.Count == 0 ? null
-            : EncounterAt(_posts.MinBy(p => new Vector2(p.X - position.X, p.Z - position.Z).LengthSquared())));
+            : _posts.MinBy(p => new Vector2(p.Post.X - position.X, p.Post.Z - position.Z).LengthSquared()).Zone);
 
     // Home is where the guard was authored, not where the fight has taken him.
     private string HomeOf(GuardBrain guard) =>
