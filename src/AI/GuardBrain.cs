@@ -91,6 +91,11 @@ public partial class GuardBrain : CharacterBody3D, ICombatant, ITargetable, IRel
     public CoverPoint? CurrentCover { get; private set; }
 
     public float StunRemaining => _stateTimer;
+    /// <summary>Steam and flashes blind a guard by stunning it (sensor off).</summary>
+    public bool IsBlinded => State == GuardState.Stunned;
+    public bool IsSubdued => Health.IsSubdued;
+    /// <summary>Stun seconds left, e.g. from a breach charge; 0 when not stunned.</summary>
+    public float BreachStun => State == GuardState.Stunned ? StunRemaining : 0f;
     public bool IsOverridden => State == GuardState.Converted;
     public bool TakedownIgnoresStance => State == GuardState.Stunned;
     public bool IsAlive => Health.IsAlive;

@@ -397,6 +397,16 @@ public partial class AudioManager : Node
 
     // ---------------------------------------------------------------- api
 
+    /// <summary>
+    /// Stops the UI players and forgets when each sound last played, so the next UI sound plays at
+    /// once and is the only one sounding.
+    /// </summary>
+    public void ClearUiSoundCache()
+    {
+        foreach (var p in _uiPool) p.Stop();
+        _lastPlayed.Clear();
+    }
+
     /// <summary>Denied-command buzz for refused UI actions.</summary>
     public void PlayCommandError()
         => Play("ui_error", -4.0f, 0f, minInterval: 0.3f);

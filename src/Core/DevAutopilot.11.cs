@@ -448,6 +448,8 @@ public partial class DevAutopilot : Node
     {
         var harmonizer = Find<GuardBrain>("AvenueHarmonizer2");
         var vance = Agent("Vance");
+        // Keeps the agent walking just ahead of the Harmonizer's scanner (jl.PressFireFor).
+        Task Shadow(EnforcerAgent agent, double seconds) => new jl { harmonizer = harmonizer, bzl = this }.PressFireFor(seconds, agent);
 
         // Unchipped Vance must go unflagged by the scanner for the whole 25 s; any raised alarm
         // counts as a detection.
@@ -480,6 +482,9 @@ public partial class DevAutopilot : Node
     async Task CheckUiAudio()
     {
         var audio = AudioManager.Instance;
+        var check = new UiSoundCheck { audio = audio, owner = this };
+        Task<string> Sound(Action trigger, params string[] expected) => check.HearLine(trigger, expected);
+        string[] HeardSounds() => check.PlayingUiSounds();
         // The container ignores the mouse so that only the signals emitted here produce sounds.
         var fixture = new Control { MouseFilter = Control.MouseFilterEnum.Ignore };
         Tree.CurrentScene.AddChild(fixture);

@@ -133,6 +133,8 @@ public partial class DevAutopilot : Node
         return path.Length > 0 && path[^1].DistanceTo(to) < 1.5f ? total : float.MaxValue;
     }
 
+    private static string Fmt(float metres) => metres == float.MaxValue ? "none" : metres.ToString("0.0");
+
     /// <summary>
     /// Order matters: the stealth track is checked before any shot, and the alarm stages run only
     /// after the Gauss kill sets them off.
@@ -347,6 +349,9 @@ public partial class DevAutopilot : Node
         mc.CameraDispatchDelay = 0.5f;
         mc.CameraDispatchCooldown = 3f;
         GuardBrain[] CameraSquad() => Tree.GetNodesInGroup("guards").OfType<GuardBrain>().Where(g => g.IsAlive).ToArray();
+        // A sighting of Vance by that camera's lens, as its vision cone would report it.
+        void Do(SecurityCamera lens) =>
+            lens.GetNode<VisionConeSensor>("Head/VisionConeSensor").EmitSignal(VisionConeSensor.SignalName.TargetSpotted, Agent("Vance"));
         // A ticket is only consumed once the squad has actually been staged: the full squad
         // walks in from the far gate after the delay.
         Do(camera);

@@ -15,6 +15,78 @@ namespace CortexZero.Core;
 
 public partial class DevAutopilot : Node
 {
+    /// <summary>Red Parade: loose the Memory Flash, win over the riot-police cordon, burn the real
+    /// command car to drop Kael's shield, then wound Kael and tow him to the medevac. The variant
+    /// picks the finishing fire (m12lethal lethal, m12subdue Stun-Tethers, m12mixed both); m12hold
+    /// puts the cordon through every stimulus first, and m12late persuades it only after the car
+    /// burns.</summary>
+    private async Task RunM12()
+    {
+        EnforcerAgent.GhostMode = true;
+        var mc = MissionController.Current;
+        var vance = Agent("Vance");
+        var kovacs = Agent("Kovacs");
+        var cipher = Agent("Cipher");
+        var parade = Find<RedParadeDirector>("RedParadeDirector");
+        var police = Enumerable.Range(0, 3).Select(i => Find<GuardBrain>("RiotPolice" + i)).ToArray();
+        var kael = Find<GuardBrain>("Kael");
+
+        // Any console linked to the parade sets off the Memory Flash, which must wake the crowd.
+        var trigger = mc.Descendants<HackableTerminal>().First(t => t.LinkGroup == parade.LinkGroup);
+        await Interact(kovacs, trigger.Name.ToString(), "flash", 120);
+
+        async Task PersuadeCordon()
+        {
+            if (Scenario == "m12hold")
+            {
+                await CheckM12HoldingPolice(police, vance);
+                return;
+            }
+            foreach (var officer in police)
+            {
+                cipher.IssueAttackOrder(officer);
+                await WaitFor(() => officer.IsOverridden, 90, $"Cipher persuades {officer.Name}");
+            }
+            await WaitFor(() => Done("police"), 3, "the persuaded cordon completes the police objective");
+        }
+        async Task BurnConvoy()
+        {
+            // Read the Room tells the real command car from the decoys; only then can it be shot.
+            if (!vance.ActivateAbility()) throw new Exception("Vance's Read the Room should fire");
+            await WaitFor(() => parade.ConvoyRevealed, 5, "Read the Room marks the real command car");
+            var car = parade.GetNode<CommandCar>(parade.RealCarPath);
+            await Engage(new[] { vance, kovacs }, car, () => Done("convoy"), 120, "the command car burns and Kael's shield drops", true);
+        }
+        if (Scenario == "m12late")
+        {
+            await BurnConvoy();
+            await PersuadeCordon();
+        }
+        else
+        {
+            await PersuadeCordon();
+            await BurnConvoy();
+        }
+
+        var shooters = Scenario switch
+        {
+            "m12subdue" => new[] { cipher },
+            "m12mixed" => new[] { vance, cipher },
+            _ => new[] { vance, kovacs },
+        };
+        foreach (var shooter in shooters)
+        {
+            // Cipher fires Stun-Tethers, the others their lethal weapon.
+            bool stun = shooter == cipher;
+            if (stun && !shooter.Loadout.Any(w => w.Id == "stun_tether"))
+                shooter.GrantWeapon(GameManager.Instance.GetWeapon("stun_tether"));
+            shooter.EquipWeapon(shooter.Loadout.FindIndex(w => stun ? w.Id == "stun_tether" : !w.IsNonLethal && !w.IsPersuadertron));
+            shooter.SetStance(AgentStance.CombatDrawn);
+        }
+        await Engage(shooters, kael, () => !kael.IsAlive, 180, "Kael takes his finishing wound", true);
+        await FinishM12Medevac(kael);
+    }
+
     private async Task CheckM12HoldingPolice(GuardBrain[] police, EnforcerAgent vance)
     {
         var mc = MissionController.Current;

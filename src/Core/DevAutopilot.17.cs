@@ -39,6 +39,7 @@ namespace CortexZero.Core
             }
 
             Node3D model = mech.GetNode<Node3D>("Model/BlenderCharacter");
+            Vector3 BonePosition(string bone) => ((Node3D)model.FindChild(bone, true, false)).GlobalPosition;
             if (!(model.FindChild("Pelvis_Surface", true, false) is MeshInstance3D))
             {
                 throw new System.Exception("mech mesh missing");
@@ -379,6 +380,11 @@ namespace CortexZero.Core
             // Processing is disabled and the tree is paused, so cards cannot expire until the feed
             // is ticked by hand.
             DialogueToaster feed = new DialogueToaster { Name = "NotificationTestFeed", ProcessMode = ProcessModeEnum.Disabled };
+            // Cards still in the test feed (a replaced card is only queued for deletion yet), and
+            // whether one of them reads that text.
+            int CardCount() => feed.GetChildren().Count(c => !c.IsQueuedForDeletion());
+            bool HasText<T>(T text) => feed.GetChildren().Where(c => !c.IsQueuedForDeletion())
+                .Any(c => c.Descendants<Label>().Any(l => l.Text == text.ToString()));
             Tree.CurrentScene.AddChild(feed);
             try
             {
@@ -477,6 +483,16 @@ namespace CortexZero.Core
             }
             Log("ok: incoming response entries/countdowns appear on radar and disappear when dispatch is jammed");
         }
+
+        // The policy as the event bus asks it, with the bus's default 20 s cooldown.
+        private static bool Allow(LyraNotificationPolicy policy, string family, string incident, string state, double now, LyraPriority priority) =>
+            policy.Accept(family, incident, state, priority, now, 20.0);
+
+        private static bool Incoming(RadarContact c) => c.Kind == RadarKind.Incoming;
+
+        // An incoming countdown that still belongs to a pending (not jammed) encounter response.
+        private static bool UnjammedIncoming(RadarContact c) => Incoming(c) &&
+            MissionController.Current.Descendants<EncounterZone>().Any(z => z.Pending && z.ResponseEntry == c.Source);
 
         private async Task Move06(EnforcerAgent agent, Vector3 point, float distance = 1.8f)
         {

@@ -23,6 +23,17 @@ public partial class DevAutopilot : Node
 		EnforcerAgent.GhostMode = true;  var mc = MissionController.Current;
 
 		var overlay = Find<TacticalPingOverlay>("TacticalPingOverlay");
+		// The plate the overlay shows over that person right now, or null.
+		PersonTaskHint Task(Node3D person, TacticalPingOverlay o)
+		{
+			o.RefreshPersonTasks();
+			return o.PersonTasks.FirstOrDefault(h => h.Person == person);
+		}
+		void Expect(Node3D person, PersonTaskKind kind)
+		{
+			var shown = Task(person, overlay)?.Kind;
+			if (shown != kind) throw new System.Exception($"{person.Name} should show a {kind} plate, shows {shown?.ToString() ?? "none"}");
+		}
 		foreach (var md in GameManager.Instance.Missions)
 		{
 			// Objective entries may carry a "::" suffix and a leading '?'. Only the bare id before
@@ -137,7 +148,7 @@ public partial class DevAutopilot : Node
 				specialist.ReleaseNeuralOverride();
 				// After release the specialist must settle back into Patrol as a non-hostile post
 				// holder, not an attacker.
-				await WaitFor(() => specialist.State == GuardState.Patrol, description: "released mission specialist recovers");
+				await WaitFor(() => specialist.State == GuardState.Patrol, 10, "released mission specialist recovers");
 				if (!specialist.IsHoldingPost || specialist.IsHostileToPlayer ||
 					specialist.Sensor.SensorEnabled != specialist.DefendsPost)
 					throw new System.Exception("completing a task and releasing its subject must not turn them into an attacker");

@@ -268,4 +268,16 @@ public partial class DevAutopilot : Node
             throw new Exception($"cover penalties differ: vance {vanceReduction}, guard {guardReduction}");
         Log($"ok: Vance gets the same cover as the guard - exposed only while firing, {vanceReduction:P0} harder to hit");
     }
+
+    // The barrier's first cover slot whose protected side faces the threat.
+    static CoverPoint TakeFirstCoverPoint(Node3D barrier, Vector3 threat) =>
+        barrier.Descendants<CoverPoint>().First(c => c.ProtectDirection.Dot(threat - c.GlobalPosition) > 0f);
+
+    // A unit in low cover aims low (0.8 m) until its weapon is raised to fire, so a clear line to
+    // its aim point is a shot.
+    static bool Hittable(WeaponController shooter, ITargetable target) => shooter.HasLineOfSight(target);
+
+    static string Elevations(EnforcerAgent vance, GuardBrain guard) =>
+        $"Vance muzzle {vance.Weapons.MuzzlePosition.Y:0.00} aim {vance.AimPoint.Y:0.00}, " +
+        $"guard muzzle {guard.Weapons.MuzzlePosition.Y:0.00} aim {guard.AimPoint.Y:0.00}";
 }

@@ -164,10 +164,27 @@ public partial class DevAutopilot : Node
         Bpm("ReadinessFloor", post + Vector3.Down * .5f, new(60, 1, 60));
         var wall = Bpm("ReadinessWall", post + new Vector3(0, 2, 3), new(8, 4, .5f));
         var prefab = GD.Load<PackedScene>("res://scenes/entities/enemies/ConcordanceGuard.tscn");
+        // A solid blockout box of that size centred there: the room's floor and wall.
+        Node3D Bpm(string name, Vector3 centre, Vector3 size)
+        {
+            var box = new BlockoutBox { Name = name, Size = size, Position = wm.ToLocal(centre) };
+            wm.AddChild(box);
+            return box;
+        }
+        // A garrison guard posted there, facing its default -Z, away from Vance.
+        GuardBrain Bpn(string name, Vector3 post)
+        {
+            var posted = prefab.Instantiate<GuardBrain>();
+            posted.Name = name;
+            posted.Duty = GuardDuty.Garrison;
+            posted.Position = wm.ToLocal(post);
+            wm.AddChild(posted);
+            return posted;
+        }
         var guard = Bpn("RoomDefender", post);
         var distant = Bpn("DistantDefender", post + Vector3.Right * 25);
         int shots = 0;
-        void Count(WeaponSpec spec, Vector3 muzzle, Vector3 direction) => shots++;
+        void Count(bool hit) => shots++;
         guard.Weapons.Fired += Count;
         await Wait(1);
         vance.SetStance(AgentStance.CombatDrawn);

@@ -99,7 +99,7 @@ public partial class DevAutopilot : Node
         }
 
         // Task bodies and their operator positions.
-        people = new HashSet<Node3D>(
+        var people = new HashSet<Node3D>(
             (mc.Mission?.PersonTasks ?? System.Array.Empty<string>()).Select(PersonTaskOrder.Parse).Select(PersonPositionSource)
                 .Where(n => n is not null));
         foreach (var u in mc.Descendants<Node3D>().Where(StationarySceneTaskBody)) {
@@ -147,6 +147,73 @@ public partial class DevAutopilot : Node
         if (issues.Count > 0)
             throw new System.Exception($"{mc.Mission.Code}: {issues.Count} task geometry overlaps; see /tmp/cortex-taskspace-{mc.Mission.Number:00}.json");
         Log($"ok: {mc.Mission.Code}: {checkedTasks} task bodies, operator positions and destination slots clear solid geometry");
+
+        // ---- the probes; they share this run's space, operator capsule and report ----
+
+        // One blocked task in the report: its node, what was checked, where, what is in the way
+        // and which of its own instanced art was ignored.
+        void Record(Node3D node, string kind, Vector3 at, string[] blockers, string[] ignoredArt) =>
+            issues.Add(new { node = node.GetPath().ToString(), kind, at = new[] { at.X, at.Y, at.Z }, blockers,
+                ignoredArt = ignoredArt ?? System.Array.Empty<string>() });
+
+        Node3D PersonPositionSource(PersonTaskOrder order) => mc.GetNodeOrNull<Node3D>(order.Path);
+
+        // Bodies that stay where the scene put them: the task people, pods, captives and posted
+        // guards. Agents, civilians and patrols move, so they are left out.
+        bool StationarySceneTaskBody(Node3D n) => n is not (EnforcerAgent or CivilianCrowdAgent) &&
+            (people.Contains(n) || n is CarryablePod or CaptiveVip ||
+             n is GuardBrain g && (g.IsHoldingPost || g.Duty is GuardDuty.Garrison or GuardDuty.Hold));
+
+        // The node's own bodies, left out of every query about it.
+        Godot.Collections.Array<Rid> Exclusions(Node3D n) =>
+            new(n.Descendants<CollisionObject3D>().Prepend(n as CollisionObject3D).Where(c => c != null).Select(c => c.GetRid()));
+
+        IEnumerable<CollisionShape3D> OwnShapes(Node3D n) =>
+            n.Descendants<CollisionShape3D>().Where(c => !c.Disabled && c.Shape != null && c.GetParent() is PhysicsBody3D);
+
+        // Paths of the layer-1 solids a shape placed there overlaps.
+        string[] Hits(Resource shape, Transform3D at, Godot.Collections.Array<Rid> exclude)
+        {
+            using var query = new PhysicsShapeQueryParameters3D { Shape = shape, Transform = at, CollisionMask = 1u, Exclude = exclude };
+            return space.IntersectShape(query).Select(hit => hit["collider"].AsGodotObject() is Node n ? n.GetPath().ToString() : null)
+                .Where(path => path != null).Distinct().ToArray();
+        }
+
+        // Solids overlapping the node's own collision shapes, moved by offset.
+        string[] BlockingRawIssues(Node3D body, Vector3 offset, Godot.Collections.Array<Rid> exclude) =>
+            OwnShapes(body).SelectMany(c => Hits(c.Shape, new Transform3D(c.GlobalBasis, c.GlobalPosition + offset), exclude)).Distinct().ToArray();
+
+        // Solids an operator standing at feet would stand in; the capsule is lifted clear of the floor.
+        string[] OperatorIssues(Vector3 feet, Godot.Collections.Array<Rid> exclude) =>
+            Hits(operatorShape, new Transform3D(Basis.Identity, feet + Vector3.Up * 0.9f), exclude);
+
+        // Instanced art ("Blender…" pieces such as room walls) that has no collision of its own,
+        // so the physics probes cannot see it.
+        IEnumerable<Node3D> Decorations() => mc.Descendants<Node3D>()
+            .Where(d => d.Name.ToString().StartsWith("Blender", System.StringComparison.Ordinal) && !d.Descendants<CollisionObject3D>().Any());
+
+        // Other nodes' instanced art whose mesh bounds hold one of the node's shape centres.
+        string[] InstancedDecorationRawIssues(Node3D n, Vector3 offset)
+        {
+            var probes = OwnShapes(n).Select(c => c.GlobalPosition + offset).DefaultIfEmpty(n.GlobalPosition + offset).ToArray();
+            return Decorations().Where(d => !n.IsAncestorOf(d) &&
+                    d.Descendants<VisualInstance3D>().Prepend(d as VisualInstance3D).Any(v => v != null && probes.Any(p => Inside(v, p))))
+                .Select(d => d.GetPath().ToString()).ToArray();
+        }
+
+        // The node's own instanced art (under it or under one of its excluded bodies), which the
+        // checks ignore; the report names it.
+        string[] InstancedDecorationExclusions(Node3D n, Godot.Collections.Array<Rid> exclude) =>
+            Decorations().Where(d => n.IsAncestorOf(d) ||
+                    exclude.Any(rid => d.GetParent() is CollisionObject3D body && body.GetRid() == rid))
+                .Select(d => d.GetPath().ToString()).ToArray();
+
+        static bool Inside(VisualInstance3D v, Vector3 p)
+        {
+            var box = v.GetAabb();
+            var local = v.GlobalTransform.AffineInverse() * p - box.Position;
+            return local.X >= 0 && local.Y >= 0 && local.Z >= 0 && local.X <= box.Size.X && local.Y <= box.Size.Y && local.Z <= box.Size.Z;
+        }
     }
 
     async Task RunWorldAssets()

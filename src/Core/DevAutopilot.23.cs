@@ -17,6 +17,8 @@ public partial class DevAutopilot : Node
 {
     private sealed partial class jl
     {
+        internal GuardBrain harmonizer;
+        internal DevAutopilot bzl;
         internal async Task PressFireFor(double seconds, EnforcerAgent agent)
         {
             // Deadline in real seconds; dividing by the dev time multiplier shortens the wait when

@@ -237,7 +237,7 @@ public partial class DevAutopilot : Node
         Tree.GetNodesInGroup("guards").OfType<GuardBrain>()
             .First(g => g.IsAlive && g.Faction == Faction.Concordance)
             .GlobalPosition = new Vector3(3f, 0f, 4f);
-        await WaitFor(() => zero.IsContested, 5, "a trooper on the bridge slows Lyra");
+        await WaitFor(() => zero.Contested, 5, "a trooper on the bridge slows Lyra");
         await Wait(1.5);
         if (Find<OmniLight3D>("ShiftLight4").LightColor.R < 0.5f)
             throw new Exception("the chamber's light should swing crimson while ARCHON gains ground");

@@ -34,5 +34,8 @@ namespace CortexZero.Core
                 foreach (T deeper in Descendants<T>(child)) yield return deeper;
             }
         }
+
+        /// <summary>The node as T, or null when it is another type.</summary>
+        public static T As<T>(this Node node) where T : class => node as T;
     }
 }

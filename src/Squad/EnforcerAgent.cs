@@ -111,7 +111,15 @@ namespace CortexZero.Squad
       return p.DistanceTo(a) > AnchorRadius;
     }
 
-    private void RefuseToLeaveAnchor() => HoldInstead();
+    private void RefuseToLeaveAnchor() => HoldInstead(OrderFeedback.CannotMove);
+
+    /// <summary>The latest order this agent refused, and why.</summary>
+    public OrderFeedback Feedback { get; private set; }
+    private void Reject(OrderFeedback why)
+    {
+      Feedback = why;
+      EventBus.CommandRejected();
+    }
 
     public float CarrySpeedMultiplier { get; set; } = 1f;
     public float EnvironmentSpeedMultiplier { get; set; } = 1f;
@@ -265,7 +273,7 @@ namespace CortexZero.Squad
     {
       if (stance == AgentStance.Holstered && EquippedWeapon?.IsHeavy == true)
       {
-        EventBus.CommandRejected();
+        Reject(OrderFeedback.NotAllowedInStance);
         return;
       }
       if (stance == CurrentStance) return;
@@ -626,7 +634,7 @@ namespace CortexZero.Squad
         if (nonLethal < 0)
         {
           StopOrders();
-          EventBus.CommandRejected();
+          Reject(OrderFeedback.InvalidTarget);
           return;
         }
         EquipWeapon(nonLethal);
@@ -648,9 +656,9 @@ namespace CortexZero.Squad
       CurrentOrder = AgentOrder.Attack;
     }
 
-    private void HoldInstead()
+    private void HoldInstead(OrderFeedback why = OrderFeedback.InvalidTarget)
     {
-      EventBus.CommandRejected();
+      Reject(why);
       _attackTarget = null;
       CurrentOrder = AgentOrder.Idle;
     }
@@ -661,7 +669,7 @@ namespace CortexZero.Squad
       if (!IsAlive) return;
       if (!interactable.CanInteract(this))
       {
-        EventBus.CommandRejected();
+        Reject(OrderFeedback.CannotInteract);
         return;
       }
       _waypoints.Clear();
@@ -909,7 +917,7 @@ namespace CortexZero.Squad
 
       if (w == null)
       {
-        EventBus.CommandRejected();
+        Reject(OrderFeedback.InvalidTarget);
         _attackTarget = null; CurrentOrder = AgentOrder.Idle; return;
       }
 
@@ -928,7 +936,7 @@ namespace CortexZero.Squad
       // dropped.
       if (w.IsNonLethal && t.Health.ImmuneToNonLethal)
       {
-        EventBus.CommandRejected();
+        Reject(OrderFeedback.InvalidTarget);
         _attackTarget = null; CurrentOrder = AgentOrder.Idle; return;
       }
 
@@ -959,7 +967,7 @@ namespace CortexZero.Squad
       var key = target.Body.GetNodeOrNull<NeuralOverrideTarget>("NeuralOverrideTarget");
       if (ps == null || key == null || key.IsConverted)
       {
-        EventBus.CommandRejected();
+        Reject(OrderFeedback.InvalidTarget);
         _attackTarget = null; CurrentOrder = AgentOrder.Idle; return;
       }
 
@@ -1268,6 +1276,18 @@ namespace CortexZero.Squad
     }
 
     private Vector3? _lastSupportedPosition;
+    public BridgeTraversalPhase BridgeTraversalPhase => IsOnFloor() ? BridgeTraversalPhase.None : BridgeTraversalPhase.Airborne;
+    /// <summary>Solid footing under the body, as the edge guard and void recovery test it.</summary>
+    public bool OutdoorKinematicSupported => HasFooting(GlobalPosition);
+    /// <summary>The 1 m cell of the last supported position (where void recovery returns to).</summary>
+    public Vector3I LastKnownVoxelPosition
+    {
+      get
+      {
+        var p = _lastSupportedPosition ?? GlobalPosition;
+        return new Vector3I(Mathf.RoundToInt(p.X), Mathf.RoundToInt(p.Y), Mathf.RoundToInt(p.Z));
+      }
+    }
 
     /// <summary>
     /// Footing means a hit from 0.45 above to 0.65 below whose normal is within about 45 degrees of

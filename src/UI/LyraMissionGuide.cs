@@ -17,6 +17,11 @@ namespace CortexZero.UI {
     public partial class LyraMissionGuide : Node {
         public MissionController Mission { get; init; }
         public IReadOnlyList<FieldOrder> CurrentOrders { get; private set; } = Array.Empty<FieldOrder>();
+        /// <summary>The objective the current orders are for ('' when none is open).</summary>
+        public string ActiveObjective => CurrentOrders.FirstOrDefault()?.ObjectiveId ?? "";
+        public int AssignedCount => CurrentOrders.Count;
+        /// <summary>The display that shows this guidance; the radar binds itself here.</summary>
+        public Node SensorTarget { get; set; }
         FieldOrder[] _orders = Array.Empty<FieldOrder>();
         IMissionGuidanceOverride[] _overrides = [];
 

@@ -25,6 +25,8 @@ namespace CortexZero.UI
         private (Node3D Person, PersonTaskOrder Order)[] _personOrders = System.Array.Empty<(Node3D, PersonTaskOrder)>();
         private float _taskRefresh;
         public IReadOnlyList<PersonTaskHint> PersonTasks { get; private set; } = System.Array.Empty<PersonTaskHint>();
+        /// <summary>The objective layer (a TacticalObjectivePingOverlay), a child of this one.</summary>
+        public Control Inner { get; private set; }
         private static readonly Color Cyan = new("#00F0FF"), Amber = new("#FF9E00"), Crimson = new("#FF1E42"), White = new("#E8F1F5");
 
         public override void _Ready()
@@ -33,6 +35,7 @@ namespace CortexZero.UI
             MouseFilter = MouseFilterEnum.Ignore;
             SetAnchorsPreset(LayoutPreset.FullRect);
             _font = GetThemeDefaultFont();
+            AddChild(Inner = new TacticalObjectivePingOverlay { Name = "ObjectivePings" });
         }
 
         public override void _Process(double delta)
@@ -43,8 +46,17 @@ namespace CortexZero.UI
             {
                 _taskRefresh = 0.15f;
                 RefreshPersonTasks();
+                RefreshObjectiveStep();
             }
             QueueRedraw();
+        }
+
+        // The objective layer follows the amber target the radar marks for the current orders.
+        private void RefreshObjectiveStep()
+        {
+            var lead = (GetTree().CurrentScene?.FindChild("TacticalRadar", true, false) as TacticalRadar)?
+                .Contacts.FirstOrDefault(c => c.Active && c.Kind != RadarKind.Squad);
+            ((TacticalObjectivePingOverlay)Inner).ActiveStep = lead == null ? null : new(lead.Objective, lead.Source);
         }
 
         public void RefreshPersonTasks()

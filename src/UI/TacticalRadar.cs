@@ -68,7 +68,7 @@ public partial class TacticalRadar : Control
             _buildings=GetTree().GetNodesInGroup("cutaway_buildings").OfType<CutawayBuilding>().ToArray();
             _courier=_landmarks.OfType<PaperGhostsCourier>().FirstOrDefault()?.Director;
             _parade=_mission.FindChild("RedParadeDirector",true,false) as RedParadeDirector;
-            _guide=_mission.FindChild("LyraMissionGuide",true,false) as LyraMissionGuide;
+            _guide=_mission.FindChild("LyraMissionGuide",true,false) as LyraMissionGuide;if(_guide!=null)_guide.SensorTarget=this;
             var pois=_landmarks.Select(n=>new Vector2(n.GlobalPosition.X,n.GlobalPosition.Z))
                 .Concat((_mission.Squad?.Agents??new List<EnforcerAgent>()).Select(a=>new Vector2(a.GlobalPosition.X,a.GlobalPosition.Z))).ToList();
             foreach(var b in _buildings){var q=b.WorldBoundsXZ;pois.Add(new Vector2(q.X,q.Y));pois.Add(new Vector2(q.Z,q.W));}

@@ -18,6 +18,8 @@ public partial class CoreDefenseZone : Area3D
 
     public float Breach { get; private set; }
     public bool Contested { get; private set; }
+    /// <summary>Boarders are in the chamber or the breach clock has not drained yet.</summary>
+    public bool Defending => Contested || Breach > 0f;
     private float _poll;
     private float _warnCooldown;
 
@@ -31,7 +33,7 @@ public partial class CoreDefenseZone : Area3D
             () => "defend the chamber · eliminate boarders and complete the remaining ship objectives");
     }
 
-    private bool Contains(Vector3 p)
+    public bool Contains(Vector3 p)
     {
         foreach (CollisionShape3D cs in GetChildren(false).OfType<CollisionShape3D>())
             if (cs.Shape is BoxShape3D b)

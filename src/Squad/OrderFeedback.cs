@@ -1,0 +1,11 @@
+namespace CortexZero.Squad;
+
+/// <summary>Why an Enforcer refused its latest order (EnforcerAgent.Feedback).</summary>
+public enum OrderFeedback
+{
+    None,
+    NotAllowedInStance,
+    CannotInteract,
+    CannotMove,
+    InvalidTarget,
+}
