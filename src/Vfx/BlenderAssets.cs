@@ -16,7 +16,8 @@ public static class BlenderAssets
             Scenes[asset] = scene = GD.Load<PackedScene>($"res://assets/models/{asset}.glb");
         }
 
-        var model = scene.Instantiate<Node3D>();
+        // Missing art is a blank placeholder.
+        var model = scene?.Instantiate<Node3D>() ?? new Node3D();
         model.Name = $"Blender_{asset[(asset.LastIndexOf('/') + 1)..]}";
         model.Position = position;
         if (scale.HasValue)
