@@ -951,7 +951,8 @@ namespace CortexZero.Squad
       if (Weapons.InRange(t) && Weapons.HasLineOfSight(t))
       {
         Face(t.Body.GlobalPosition);
-        Weapons.TryFire(t, bonusDamage: FocusStacks * FocusPerStack);
+        // An ordered attack is focus fire; autofire is not.
+        Weapons.TryFire(t, focused: true, bonusDamage: FocusStacks * FocusPerStack);
       }
       else if (Weapons.InRange(t) && Weapons.CanPinBehindCover(t)) Face(t.Body.GlobalPosition);
       else HoldInstead();
@@ -1224,8 +1225,9 @@ namespace CortexZero.Squad
       CollisionLayer = 16;
       Velocity = Vector3.Zero;
       NavAgent.AvoidanceEnabled = false;
-      CurrentOrder = AgentOrder.Idle;
-      _attackTarget = null;
+      // The order in hand ends with its grapple and interaction, so the revived agent takes new ones.
+      StopOrders();
+      _takedownTarget = null;
       Progress = 0f;
       if (WeaponModel != null)
       {

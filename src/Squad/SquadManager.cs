@@ -231,6 +231,9 @@ public partial class SquadManager : Node3D
             return new TargetAction("BRAWL", accent, null, TargetCursor.Takedown);
         if (!attackers.Any(a => a.Weapons.InRange(t) && (a.Weapons.HasLineOfSight(t) || a.Weapons.CanPinBehindCover(t))))
             return new TargetAction("NO SHOT", Refused, "out of range or line of sight", TargetCursor.Pointer);
+        // Heavies and harmonizers shrug off a grab until something stuns them.
+        if (t.Body is GuardBrain { TakedownImmune: true, IsWalker: false, CanBeTakenDown: false })
+            return new TargetAction("ARMOURED", accent, "stun him first for a takedown", TargetCursor.Attack);
         return new TargetAction("ATTACK", accent, "click again to focus fire", TargetCursor.Attack);
     }
 }

@@ -4,7 +4,7 @@ using CortexZero.World;
 
 namespace CortexZero.Stealth
 {
-    public partial class SecurityCamera : Node3D
+    public partial class SecurityCamera : Node3D, ITerminalSignalReceiver
     {
         [Export] public float SweepDegrees { get; set; } = 40.0f;
         [Export] public float SweepPeriod { get; set; } = 7.0f;
@@ -59,6 +59,9 @@ namespace CortexZero.Stealth
             // alarm is raised once more.
             _sensor.ResetSuspicion();
         }
+
+        /// <summary>A hacked terminal of the camera's LinkGroup blinds it.</summary>
+        public void OnTerminalSignal(HackableTerminal terminal) => Disable();
 
         public void Disable()
         {

@@ -10,7 +10,7 @@ namespace CortexZero.World
     /// objective or from a station engineer's biometric profile after Lyra's
     /// breach. Uses true world measurements: 4m x 3m x 0.4m by default.
     /// </summary>
-    public partial class SecurityGate : StaticBody3D
+    public partial class SecurityGate : StaticBody3D, ITerminalSignalReceiver
     {
         public const string GroupName = "security_gates";
         [Export] public Vector3 Size { get; set; } = new Vector3(4f, 3f, 0.4f);
@@ -62,6 +62,9 @@ namespace CortexZero.World
                 });
             }
         }
+
+        /// <summary>A hacked terminal of the gate's LinkGroup opens it.</summary>
+        public void OnTerminalSignal(HackableTerminal terminal) => Open();
 
         public void Open()
         {

@@ -12,7 +12,7 @@ namespace CortexZero.World;
 /// returns the same mission-start gameplay every time). Tunables match the CSV: radius ≈
 /// 4–6 m, blind ≈ 6–8 s.
 /// </summary>
-public partial class SteamVent : Node3D
+public partial class SteamVent : Node3D, ITerminalSignalReceiver
 {
     [Export] public string LinkGroup { get; set; } = "";
     [Export] public float Radius { get; set; } = 5.5f;
@@ -125,6 +125,9 @@ public partial class SteamVent : Node3D
         AddChild(p);
         return p;
     }
+
+    /// <summary>A hacked terminal of the vent's LinkGroup vents it.</summary>
+    public void OnTerminalSignal(HackableTerminal terminal) => Burst();
 
     /// <summary>Manual trigger (also the deterministic per-cycle timer).</summary>
     public void Burst()

@@ -94,8 +94,8 @@ public class WorldEventTests
             padA.AddToGroup("landing", true);
             Put(new Marker3D(), "PadB", new Vector3(-40, 0, 20)).AddToGroup("landing", true);
             wall = Put(new DestructibleWall { LinkGroup = "breaker" }, "HullPanel", new Vector3(10, 0, 10));
-            gate = Put(new SecurityGate { OpensOnObjective = "infiltrate" }, "Bulkhead", new Vector3(-10, 0, 10));
-            vent = Put(new SteamVent { CycleSeconds = 1f }, "Vent", new Vector3(30, 0, 30));
+            gate = Put(new SecurityGate { LinkGroup = "breaker" }, "Bulkhead", new Vector3(-10, 0, 10));
+            vent = Put(new SteamVent { LinkGroup = "breaker" }, "Vent", new Vector3(30, 0, 30));
             steamed = Put(Scenes.Guard("Steamed"), "Steamed", new Vector3(32, 0, 30));
         });
         bool wallDestroyed = false;
