@@ -150,7 +150,7 @@ public partial class SquadManager : Node3D
         var squad = LivingSelected;
         if (!force && entity is IMoveOrderTarget spot)
         {
-            var movers = squad.Where(a => entity is not ExtractionZone || !StaysBehind(a)).ToList();
+            var movers = squad.Where(a => entity is not ExtractionZone || MissionController.Current?.StaysBehind(a) != true).ToList();
             for (int i = 0; i < movers.Count; i++) movers[i].IssueMoveOrder(spot.ArrivalPosition(i, movers.Count));
             return;
         }
@@ -164,9 +164,6 @@ public partial class SquadManager : Node3D
         if (attackers.Count == 0) EventBus.CommandRejected();
         foreach (var a in attackers) a.IssueAttackOrder(target, force);
     }
-
-    private static bool StaysBehind(EnforcerAgent agent) =>
-        (MissionController.Current?.ExtractionExcludes ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).Contains(agent.Callsign);
 
     /// <summary>The nearest able agent not busy with another interaction walks over; an agent already on it stays.</summary>
     private static void Interact(IInteractable it, IEnumerable<EnforcerAgent> candidates)

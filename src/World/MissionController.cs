@@ -214,13 +214,15 @@ public partial class MissionController : Node3D
             return;
         }
         if (Extraction.IsArmed != ready) Extraction.SetArmed(ready);
-        var excluded = ExtractionExcludes.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
-        var team = Squad?.LivingAgents.Where(a => !excluded.Contains(a.Callsign)).ToList();
+        var team = Squad?.LivingAgents.Where(a => !StaysBehind(a)).ToList();
         if (!ready || team is not { Count: > 0 } || !team.All(Extraction.ContainsAgent)) return;
         // Completed first: directors award extraction bonuses from its ObjectiveCompleted.
         CompleteObjective(ExtractionObjectiveId);
         EndMission(true, "The squad extracted.");
     }
+
+    /// <summary>An agent named in ExtractionExcludes: extraction doesn't wait for it.</summary>
+    public bool StaysBehind(EnforcerAgent agent) => Lists(ExtractionExcludes, agent.Callsign);
 
     /// <summary>Ends the mission once: builds the result, banks it and leaves the tree paused on the debrief.</summary>
     public void EndMission(bool success, string reason)
