@@ -170,7 +170,7 @@ public class MissionTests
         {
             m.FirstWaveDelay = 20f;
             m.ReinforcementWaves = 1;
-            var camera = new SecurityCamera { Name = "Camera", Position = new Vector3(0, 3, 6) };
+            var camera = new SecurityCamera { Name = "Camera", Position = new Vector3(0, 3, 6), SweepDegrees = 0f };
             var head = new Node3D { Name = "Head" };
             head.AddChild(new VisionConeSensor { Name = "VisionConeSensor", Kind = SensorKind.BiometricCamera });
             camera.AddChild(head);
