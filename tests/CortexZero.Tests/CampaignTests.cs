@@ -280,8 +280,8 @@ public class CampaignTests
         game.Step(2);
         Assert.IsType<IntroController>(game.Tree.CurrentScene);
         Assert.Equal("We made it out.", game.Tree.Find<Label>("LyraText").Text);
-        PressAccept();
-        PressAccept();
+        SquadTests.Press(Key.Enter);
+        SquadTests.Press(Key.Enter);
         Assert.Equal($"M02 · {m02.Title.ToUpperInvariant()}", game.Tree.Find<Label>("Kicker").Text);
         Assert.Equal(m02.Recap, game.Tree.Find<Label>("Caption").Text);
         game.Tree.Find<Button>("SkipButton").Press();
@@ -344,7 +344,4 @@ public class CampaignTests
         }
         finally { StartTests.EndStoryReview(); }
     }
-
-    private static void PressAccept() =>
-        Godot.Input.ParseInputEvent(new InputEventKey { Keycode = Key.Enter, PhysicalKeycode = Key.Enter, Pressed = true });
 }

@@ -9,9 +9,6 @@ namespace CortexZero.Tests;
 /// <summary>Job 9: the controls reference, credits and privacy policy dialogs.</summary>
 public class MenuTests
 {
-    private static void PressKey(Key key) =>
-        Godot.Input.ParseInputEvent(new InputEventKey { Keycode = key, PhysicalKeycode = key, Pressed = true });
-
     [Fact]
     public void Job09_ControlsCreditsAndPrivacyDialogs()
     {
@@ -24,7 +21,7 @@ public class MenuTests
         game.Tree.Find<Button>("CreditsButton").Press();
         var credits = game.Tree.Find<Control>("CreditsDialog");
         Assert.Contains(credits.FindChildren("*", "Label", true, false), l => ((Label)l).Text == "ENGINE");
-        PressKey(Key.Escape);
+        SquadTests.Press(Key.Escape);
         game.Step();
         Assert.False(GodotObject.IsInstanceValid(credits));
         Assert.True(game.Tree.Find<Button>("ContinueButton").HasFocus());
@@ -38,7 +35,7 @@ public class MenuTests
         Assert.Equal(menu.GetChildCount() - 1, controls.GetIndex());
         game.Seconds(0.3);
         Assert.Equal(1f, controls.Modulate.A, 3);
-        PressKey(Key.Escape);
+        SquadTests.Press(Key.Escape);
         Assert.False(controls.Visible);
         Assert.False(game.Tree.Paused);
         Assert.True(view.HasFocus());
@@ -63,13 +60,13 @@ public class MenuTests
         var settings = game.Add(new SettingsDialog { Name = "SettingsDialog" });
         game.Tree.Paused = true;
         settings.Open();
-        PressKey(Key.F1);
+        SquadTests.Press(Key.F1);
         var controls = (ControlsDialog)settings.FindChild("SettingsControls", true, false);
         Assert.True(controls.Visible);
-        PressKey(Key.Escape);
+        SquadTests.Press(Key.Escape);
         Assert.False(controls.Visible);
         Assert.True(settings.Visible);
-        PressKey(Key.Escape);
+        SquadTests.Press(Key.Escape);
         Assert.False(settings.Visible);
         Assert.True(game.Tree.Paused);
 

@@ -124,17 +124,15 @@ public static class Screens
     });
 
     /// <summary>
-    /// The mission's scene (its ScenePath): a MissionController root, with the story review button the HUD adds
+    /// The mission's scene (its ScenePath), as Scenes.Mission builds it, with the story review button the HUD adds
     /// while GameManager.StoryReview is on. Registering it makes the mission playable.
     /// </summary>
     public static MissionResource RegisterMission(string id)
     {
         var mission = GameManager.Instance.GetMission(id);
-        Host.RegisterScene(mission.ScenePath, () =>
+        Scenes.RegisterMission(mission, root =>
         {
-            var root = new MissionController { Name = "Mission" };
             if (GameManager.StoryReview) Add(Add(root, new Control(), "SafeArea", false), new StoryReviewOverlay(), "StoryReviewOverlay", false);
-            return root;
         });
         return mission;
     }

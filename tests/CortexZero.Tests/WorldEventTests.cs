@@ -76,27 +76,26 @@ public class WorldEventTests
         Marker3D spawn = null, padA = null;
         var mission = Scenes.Play(game, "act4_m16", m =>
         {
-            T Put<T>(T node, string name, Vector3 at) where T : Node3D { node.Name = name; node.Position = at; m.AddChild(node); return node; }
-            breaker = Put(new HackableTerminal { ObjectiveId = "infiltrate", Action = TerminalAction.Signal, LinkGroup = "breaker", HackSeconds = 0.5f }, "Breaker", new Vector3(4, 0, 0));
-            cage = Put(new CageRelease { LinkGroup = "breaker", AgentScene = GD.Load<PackedScene>(string.Format(Scenes.AgentScenePath, "Kovacs")) }, "KovacsCage", new Vector3(-6, 0, 0));
-            barrier = Put(new CryoBarrier { LinkGroup = "breaker" }, "CryoBarrier", new Vector3(0, 0, 30));
-            iced = Put(Scenes.Guard("Iced"), "Iced", new Vector3(2, 0, 30));
-            spawn = Put(new Marker3D(), "EastGate", new Vector3(0, 0, 38));
+            breaker = Put(m, new HackableTerminal { ObjectiveId = "infiltrate", Action = TerminalAction.Signal, LinkGroup = "breaker", HackSeconds = 0.5f }, "Breaker", new Vector3(4, 0, 0));
+            cage = Put(m, new CageRelease { LinkGroup = "breaker", AgentScene = GD.Load<PackedScene>(string.Format(Scenes.AgentScenePath, "Kovacs")) }, "KovacsCage", new Vector3(-6, 0, 0));
+            barrier = Put(m, new CryoBarrier { LinkGroup = "breaker" }, "CryoBarrier", new Vector3(0, 0, 30));
+            iced = Put(m, Scenes.Guard("Iced"), "Iced", new Vector3(2, 0, 30));
+            spawn = Put(m, new Marker3D(), "EastGate", new Vector3(0, 0, 38));
             spawn.AddToGroup("reinforcement_spawn", true);
-            broadside = Put(new FireSupport { LinkGroup = "breaker" }, "Broadside", new Vector3(0, 0, -30));
-            walker = Put(Scenes.Guard("Walker"), "Walker", new Vector3(20, 0, -40));
+            broadside = Put(m, new FireSupport { LinkGroup = "breaker" }, "Broadside", new Vector3(0, 0, -30));
+            walker = Put(m, Scenes.Guard("Walker"), "Walker", new Vector3(20, 0, -40));
             walker.IsWalker = true;
-            escort = Put(Scenes.Guard("Escort"), "Escort", new Vector3(22, 0, -40));
-            gas = Put(new SuppressionGas { VentilationGroup = "breaker" }, "LabGas", new Vector3(0, 0, 0));
+            escort = Put(m, Scenes.Guard("Escort"), "Escort", new Vector3(22, 0, -40));
+            gas = Put(m, new SuppressionGas { VentilationGroup = "breaker" }, "LabGas", new Vector3(0, 0, 0));
             var prep = new TacticalPreparation { Name = "SealPadA", LinkGroup = "breaker", LandingGroup = "landing", LandingPath = "../PadA" };
             m.AddChild(prep);
-            padA = Put(new Marker3D(), "PadA", new Vector3(-40, 0, 0));
+            padA = Put(m, new Marker3D(), "PadA", new Vector3(-40, 0, 0));
             padA.AddToGroup("landing", true);
-            Put(new Marker3D(), "PadB", new Vector3(-40, 0, 20)).AddToGroup("landing", true);
-            wall = Put(new DestructibleWall { LinkGroup = "breaker" }, "HullPanel", new Vector3(10, 0, 10));
-            gate = Put(new SecurityGate { LinkGroup = "breaker" }, "Bulkhead", new Vector3(-10, 0, 10));
-            vent = Put(new SteamVent { LinkGroup = "breaker" }, "Vent", new Vector3(30, 0, 30));
-            steamed = Put(Scenes.Guard("Steamed"), "Steamed", new Vector3(32, 0, 30));
+            Put(m, new Marker3D(), "PadB", new Vector3(-40, 0, 20)).AddToGroup("landing", true);
+            wall = Put(m, new DestructibleWall { LinkGroup = "breaker" }, "HullPanel", new Vector3(10, 0, 10));
+            gate = Put(m, new SecurityGate { LinkGroup = "breaker" }, "Bulkhead", new Vector3(-10, 0, 10));
+            vent = Put(m, new SteamVent { LinkGroup = "breaker" }, "Vent", new Vector3(30, 0, 30));
+            steamed = Put(m, Scenes.Guard("Steamed"), "Steamed", new Vector3(32, 0, 30));
         });
         bool wallDestroyed = false;
         wall.Destroyed += () => wallDestroyed = true;
