@@ -137,15 +137,6 @@ public partial class DevAutopilot : Godot.Node
 			return;
 		}
 
-		// A mission this build cannot load would only time out on the navmesh, so say why and stop.
-		var mission = GameManager.Instance.GetMission(missionId);
-		if (mission == null || !GameManager.Instance.IsMissionPlayable(mission))
-		{
-			Log($"AUTOTEST FAIL: {Scenario} needs mission {missionId}, " +
-				(mission == null ? "which is not in the catalogue" : $"whose scene {mission.ScenePath} is not in this build"));
-			AudioManager.Instance.QuitGracefully();
-			return;
-		}
 		// The mission starts before the try, so a failure to start escapes Begin uncaught, and
 		// QuitGracefully at the end is skipped.
 		GameManager.Instance.StartMissionById(missionId);

@@ -25,7 +25,6 @@ public partial class SquadManager : Node3D
     /// <summary>One agent scene per callsign; {0} is the callsign.</summary>
     [Export] public string AgentScenePath { get; set; } = "res://scenes/entities/squad/{0}.tscn";
 
-    public static SquadManager Instance { get; private set; }
     /// <summary>Roster order, downed and dead agents included; joiners are appended.</summary>
     public List<EnforcerAgent> Agents { get; } = new();
     public IEnumerable<EnforcerAgent> LivingAgents => Agents.Where(a => IsInstanceValid(a) && a.IsAlive);
@@ -41,12 +40,6 @@ public partial class SquadManager : Node3D
     public override void _EnterTree()
     {
         AddToGroup("squad_manager");
-        Instance = this;
-    }
-
-    public override void _ExitTree()
-    {
-        if (Instance == this) Instance = null;
     }
 
     /// <summary>Runs before the MissionController's _Ready, so the squad stands before navigation is ready.</summary>

@@ -16,8 +16,7 @@ public static class BlenderAssets
             Scenes[asset] = scene = GD.Load<PackedScene>($"res://assets/models/{asset}.glb");
         }
 
-        // Missing art is a blank placeholder.
-        var model = scene?.Instantiate<Node3D>() ?? new Node3D();
+        var model = scene.Instantiate<Node3D>();
         model.Name = $"Blender_{asset[(asset.LastIndexOf('/') + 1)..]}";
         model.Position = position;
         if (scale.HasValue)

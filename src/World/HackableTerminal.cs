@@ -118,7 +118,7 @@ public partial class HackableTerminal : StaticBody3D, IInteractable
         if (!string.IsNullOrEmpty(LyraLineOnHack)) EventBus.Lyra(LyraLineOnHack);
         AudioManager.Instance?.PlayAt("hack_done", GlobalPosition);
         EmitSignal(SignalName.Hacked, this);
-        // Link groups also hold non-receivers (gates, vents, doors), so each member is type-checked.
+        // A link group may also hold nodes that don't answer a signal, so each member is type-checked.
         if (Action == TerminalAction.Signal && !string.IsNullOrEmpty(LinkGroup))
             foreach (Node node in GetTree().GetNodesInGroup(LinkGroup))
                 if (node is ITerminalSignalReceiver receiver) receiver.OnTerminalSignal(this);

@@ -7,8 +7,8 @@ namespace CortexZero.World
 {
     /// <summary>
     /// Bulkhead gate for objective traversal. It can open from a completed
-    /// objective or from a station engineer's biometric profile after Lyra's
-    /// breach. Uses true world measurements: 4m x 3m x 0.4m by default.
+    /// objective, a hacked terminal of its LinkGroup, or from a station
+    /// engineer's biometric profile after Lyra's breach. Uses true world measurements: 4m x 3m x 0.4m by default.
     /// </summary>
     public partial class SecurityGate : StaticBody3D, ITerminalSignalReceiver
     {

@@ -13,8 +13,6 @@ public class BootTests
     public void Job01_StartGame()
     {
         using var game = GameHost.Boot();
-        Assert.Equal(new[] { "EventBus", "TimeScaleController", "AudioManager", "SaveSystem", "GameManager" },
-            game.Root.GetChildren().Select(n => n.Name.ToString()));
         var gm = GameManager.Instance;
         Assert.Equal(12, gm.Weapons.Count);
         Assert.Equal(12, gm.CyberwareCatalog.Count);

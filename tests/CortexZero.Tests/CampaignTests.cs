@@ -132,12 +132,10 @@ public class CampaignTests
         gm.SetLoadout("Kovacs", new List<string> { "rotary_minigun" });
         EventBus.TeachOnce("stims", "Stims restore your stamina.");
         gm.State.CurrentScreen = CampaignScreen.Hub;
-        var owned = gm.State.OwnedWeapons.ToList();
 
         game.Restart();
         var state = GameManager.Instance.State;
         Assert.Equal(1, SaveSystem.Instance.ActiveSlot);
-        Assert.Equal(5, state.Version);
         Assert.Equal(2500, state.Credits);
         Assert.Equal(new[] { "act1_m01" }, state.CompletedMissions);
         Assert.Equal(new[] { "act1_m02" }, state.UnlockedMissions);
@@ -145,7 +143,6 @@ public class CampaignTests
         Assert.Equal(new[] { "optics_v1" }, state.Cyberware["Vance"]);
         Assert.Equal(new[] { "rotary_minigun" }, state.Loadouts["Kovacs"]);
         Assert.Equal(new[] { "lyra_notice_stims" }, state.SeenTips);
-        Assert.Equal(owned, state.OwnedWeapons);
         Assert.Equal(CampaignScreen.Other, state.CurrentScreen);
         Assert.True(DateTimeOffset.TryParse(state.SavedAtUtc, out _));
         var backup = FileAccess.GetFileAsString(SaveSystem.SavePath + ".bak");

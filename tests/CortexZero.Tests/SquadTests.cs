@@ -141,11 +141,13 @@ public class SquadTests
 
         Press(Key.R);
         for (int i = 0; i < 300 && hits.Count == 0; i++) game.Step();
+        Assert.NotEmpty(hits);
         Assert.All(hits, h => Assert.Contains(h, new[] { shot, shot * 2 }));
         Click(OnScreen(game, guard.AimPoint));
         Assert.Same(guard, vance.FocusTarget);
         hits.Clear();
         for (int i = 0; i < 300 && hits.Count == 0; i++) game.Step();
+        Assert.NotEmpty(hits);
         Assert.All(hits, h => Assert.Contains(h, new[] { shot * WeaponController.FocusDamage, shot * 2 * WeaponController.FocusDamage }));
         Assert.Empty(game.Errors);
     }

@@ -118,9 +118,12 @@ public class StartTests
             Assert.Equal("m01", pilot.Scenario);
             Assert.True(SaveSystem.IsAutotest);
             game.Step(30);
+            Assert.Contains("WARNING: Mission act1_m01 has no playable scene in this build.", Host.Output);
+            Assert.False(Host.QuitRequested);
 
-            Assert.Contains("[autotest] AUTOTEST FAIL: m01 needs mission act1_m01, whose scene " +
-                "res://scenes/missions/act1_m01.tscn is not in this build", Host.Output);
+            // With no mission scene the navmesh never bakes: the run fails on its 20 s wait and quits.
+            game.Seconds(21);
+            Assert.Contains(Host.Output, l => l.StartsWith("[autotest] AUTOTEST FAIL: System.TimeoutException: timed out waiting for navmesh bake"));
             Assert.True(Host.QuitRequested);
             Assert.Empty(game.Errors);
         }

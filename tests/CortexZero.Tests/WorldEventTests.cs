@@ -373,7 +373,6 @@ public class WorldEventTests
                 Host.RegisterScene("res://scenes/missions/sets/KowloonMarket.tscn", () => new Node3D());
                 Host.RegisterScene("res://scenes/environment/HackableTerminal.tscn", () => new HackableTerminal());
                 Host.RegisterScene("res://scenes/entities/enemies/HarmonizerAgent.tscn", () => Scenes.Guard("Harmonizer"));
-                Host.RegisterScene("res://assets/models/vehicles/police/police_spinner.glb", () => new Node3D());
                 PaperGhostsDirector ghosts = null;
                 var mission = Play("act2_m06", m =>
                 {

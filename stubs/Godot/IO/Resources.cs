@@ -1,5 +1,6 @@
 // Stand-in for the Godot engine, written from the game's callers: ResourceLoader (.tres text resources with
-// [Export] properties), PackedScene (scenes registered in code by the host), Shader and plain files.
+// [Export] properties), PackedScene (scenes registered in code by the host; a missing .glb model is an empty
+// Node3D), Shader and plain files.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -34,7 +35,9 @@ public static class ResourceLoader
     {
         if (Scenes.TryGetValue(path, out var factory)) return new PackedScene { Factory = factory };
         var full = ProjectSettings.GlobalizePath(path);
-        if (!File.Exists(full)) return null;
+        // Missing art is a blank placeholder: an imported model absent from the repository loads as an empty Node3D.
+        if (!File.Exists(full))
+            return path.StartsWith("res://assets/models/") && path.EndsWith(".glb") ? new PackedScene { Factory = () => new Node3D() } : null;
         switch (Path.GetExtension(path))
         {
             case ".tres": return TresLoader.Load(full);
