@@ -147,7 +147,7 @@ public partial class SquadManager : Node3D
             for (int i = 0; i < movers.Count; i++) movers[i].IssueMoveOrder(spot.ArrivalPosition(i, movers.Count));
             return;
         }
-        if (!force && entity is IInteractable it && (squad.Any(it.CanInteract) || entity is not ITargetable))
+        if (!force && entity is IInteractable it && (squad.Any(it.CanInteract) || entity is not ITargetable { IsAlive: true }))
         {
             Interact(it, squad);
             return;

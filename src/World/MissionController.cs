@@ -218,6 +218,8 @@ public partial class MissionController : Node3D
         if (!ready || team is not { Count: > 0 } || !team.All(Extraction.ContainsAgent)) return;
         // Completed first: directors award extraction bonuses from its ObjectiveCompleted.
         CompleteObjective(ExtractionObjectiveId);
+        // Leaving with no alarm earns the quiet bonus; Paper Ghosts keeps its own stricter rule for it.
+        if (AlarmsRaised == 0 && !this.Descendants<PaperGhostsDirector>().Any()) CompleteObjective("quiet");
         EndMission(true, "The squad extracted.");
     }
 

@@ -219,6 +219,25 @@ public class CampaignTests
     }
 
     [Fact]
+    public void Job08_BrokenSettingsAndSlotIndexStartWithDefaults()
+    {
+        using var game = GameHost.Boot();
+        GameManager.Instance.NewCampaign(1);
+        GameManager.Instance.State.Credits = 4321;
+        SaveSystem.Instance.Save(GameManager.Instance.State);
+        File.WriteAllText(Path.Combine(game.UserDir, "settings.cfg"), "[audio\nMusic 40\n");
+        File.WriteAllText(Path.Combine(game.UserDir, "saves", "slots.cfg"), "slots active\n");
+
+        game.Restart();
+        Assert.Equal(24, GameManager.Instance.Missions.Count);
+        Assert.Equal(12, GameManager.Instance.Weapons.Count);
+        Assert.Equal(4321, GameManager.Instance.State.Credits);
+        Assert.Equal(-6f, AudioServer.GetBusVolumeDb(AudioServer.GetBusIndex("Music")), 3);
+        Assert.Equal(DisplayServer.WindowMode.Fullscreen, DisplayServer.WindowGetMode());
+        Assert.Empty(game.Errors);
+    }
+
+    [Fact]
     public void Job10_CompleteMissionBanksRewards()
     {
         using var game = GameHost.Boot();

@@ -112,6 +112,22 @@ public class MissionTests
         Assert.Empty(game.Errors);
     }
 
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void Job18_QuietBonusAtExtractionOnlyWithoutAlarm(bool alarm)
+    {
+        using var game = GameHost.Boot();
+        var mission = Scenes.Play(game, "act3_m11", extractionAt: Vector3.Zero);
+        if (alarm) EventBus.RaiseAlarm(Vector3.Zero, null);
+        foreach (var id in new[] { "curfew", "repeaters", "amplifier" }) mission.CompleteObjective(id);
+        game.Seconds(1);
+
+        Assert.True(mission.Result.Success);
+        Assert.Equal(!alarm, mission.IsObjectiveComplete("quiet"));
+        Assert.Empty(game.Errors);
+    }
+
     public static TheoryData<string> FailureCauses => new() { "wiped", "director", "civilian", "time" };
 
     [Theory]

@@ -233,6 +233,13 @@ public class SquadTests
         Assert.True(pod.IsDelivered);
         Assert.True(mission.IsObjectiveComplete("uplink"));
         Assert.Equal(1f, vance.CarrySpeedMultiplier);
+
+        // No body is towed during an alarm: the click is refused with the buzz.
+        EventBus.RaiseAlarm(Vector3.Zero);
+        game.Step();
+        Router(game).EmitSignal(UnifiedInputRouter.SignalName.EntityTargeted, sentry);
+        Assert.Contains("WARNING: AudioManager: missing res://assets/audio/sfx/ui_error.ogg", Godot.StandIn.Host.Output);
+        Assert.Null(vance.InteractTarget);
         Assert.Empty(game.Errors);
     }
 

@@ -196,8 +196,10 @@ public class WorldEventTests
                 Host.RegisterScene("res://scenes/entities/enemies/AresSiegeMech.tscn", () => Scenes.Guard("Mech"));
                 ProtocolZeroDirector zero = null;
                 HoldOutDirector hold = null;
+                DirectionalLight3D moon = null;
                 var mission = Play("act6_m24", m =>
                 {
+                    moon = Put(m, new DirectionalLight3D(), "Moonlight", Vector3.Zero);
                     Put(m, new Marker3D(), "Jack", new Vector3(4, 0, 0));
                     Put(m, new Marker3D(), "ApexSpawn", new Vector3(0, 0, 60));
                     m.AddChild(hold = new HoldOutDirector { Name = "HoldOut", ArmObjectiveId = "jack", HoldSeconds = 3, AllyCount = 0 });
@@ -207,6 +209,8 @@ public class WorldEventTests
                 game.Seconds(1.5);
                 Assert.True(zero.Anchored);
                 Assert.Equal(new Vector3(4, 0, 0), mission.Squad.Agents[0].AnchorPoint);
+                // A clean hold shifts the light from the half-way tint (R 0.5) towards Lyra's cyan.
+                Assert.InRange(moon.LightColor.R, 0f, 0.45f);
                 game.Seconds(3.5);
                 Assert.True(mission.IsObjectiveComplete("hold"));
                 Assert.Equal("ARCHON Apex Guard", zero.Apex?.DisplayName);

@@ -29,7 +29,8 @@ internal static class IniText
             if (text[i] == ';' || text[i] == '#') { i = LineEnd(text, i); continue; }
             if (text[i] == '[')
             {
-                int end = text.IndexOf(']', i);
+                int end = text.IndexOf(']', i, LineEnd(text, i) - i);
+                if (end < 0) throw new FormatException("A section header without ']'.");
                 var header = text[(i + 1)..end];
                 i = end + 1;
                 var section = new Section();
@@ -39,7 +40,8 @@ internal static class IniText
                 sections.Add(section);
                 continue;
             }
-            int eq = text.IndexOf('=', i);
+            int eq = text.IndexOf('=', i, LineEnd(text, i) - i);
+            if (eq < 0) throw new FormatException("A key without '='.");
             var key = text[i..eq].Trim();
             int pos = eq + 1;
             object value;
@@ -247,7 +249,10 @@ public class ConfigFile : RefCounted
         var full = ProjectSettings.GlobalizePath(path);
         if (!File.Exists(full)) return Error.FileNotFound;
         _data.Clear();
-        foreach (var s in IniText.Read(File.ReadAllText(full)))
+        List<IniText.Section> sections;
+        try { sections = IniText.Read(File.ReadAllText(full)); }
+        catch (FormatException) { return Error.ParseError; }
+        foreach (var s in sections)
             foreach (var (k, v) in s.Values) SetValue(s.Name, k, Variant.CreateFrom(v));
         return Error.Ok;
     }
