@@ -95,6 +95,9 @@ public class HubTests
         Assert.Equal("Complete M12 to unlock.", locked.TooltipText);
         var graft = RowButton(game, "V1 Optics V1");
         Assert.Equal("GRAFT ¢500", graft.Text);
+        var optics = gm.GetCyberware("optics_v1").Description;
+        Assert.NotEmpty(optics);
+        Assert.Contains(Labels(game.Tree.Find<Control>("PanelContent")), l => l.Text == "V1 Optics V1 — " + optics);
         Assert.False(graft.Disabled);
 
         graft.Press();
@@ -149,6 +152,10 @@ public class HubTests
         }
         game.Tree.Find<Button>("ArmoryButton").Press();
         Assert.Equal(new[] { "pkd_blaster", "gauss_cannon" }, gm.GetLoadout("Vance"));
+        var rail = gm.GetWeapon("rail_rifle");
+        Assert.NotEmpty(rail.Description);
+        Assert.Contains(Labels(game.Tree.Find<Control>("PanelContent")),
+            l => l.Text.StartsWith(rail.DisplayName) && l.Text.EndsWith("\n" + rail.Description));
 
         Press("rail_rifle", "EQUIP");
         Assert.Equal(new[] { "pkd_blaster", "gauss_cannon", "rail_rifle" }, gm.GetLoadout("Vance"));
