@@ -228,7 +228,7 @@ public class CampaignTests
         var gm = GameManager.Instance;
         gm.NewCampaign();
         var mission = Screens.RegisterMission("act1_m01");
-        mission.PostMissionIntel = "Cryo block 9 logs decrypted.";
+        Assert.NotEmpty(mission.PostMissionIntel);
         gm.StartMission(mission);
         game.Step(2);
         MissionController.Current.EndMission(true, "Mission objectives complete.");
@@ -237,7 +237,7 @@ public class CampaignTests
         Assert.Equal(2000 + 1000 + 750, state.Credits);
         Assert.Equal(new[] { "act1_m01" }, state.CompletedMissions);
         Assert.Equal(new[] { "act1_m02" }, state.UnlockedMissions);
-        Assert.Equal(new[] { "Cryo block 9 logs decrypted." }, state.IntelLog);
+        Assert.Equal(new[] { mission.PostMissionIntel }, state.IntelLog);
         Assert.Equal(3750, SaveSystem.Instance.Load().Credits);
 
         gm.RestartMission();
@@ -264,24 +264,26 @@ public class CampaignTests
         var m01 = Screens.RegisterMission("act1_m01");
         var m02 = gm.GetMission("act1_m02");
         var m03 = Screens.RegisterMission("act1_m03");
-        m01.StoryOutro = new[] { "L::dossier_m01::UPLINK::We made it out." };
-        m02.Recap = "Kovacs wakes in the depot.";
-        m02.StoryOutro = new[] { "Kovacs::dossier_m02::DEPOT::Who turned the heating off?" };
+        Assert.All(new[] { m02.Title, m02.Recap }, Assert.NotEmpty);
+        Assert.NotEmpty(m01.StoryOutro);
         gm.NewCampaign();
         Assert.Same(m01, gm.NextStoryMission());
 
         gm.CompleteMission(new MissionResult("act1_m01", true, "", 300f, 0, 0, 0, 0, 0, 1000));
         Assert.Same(m03, gm.NextStoryMission());
         Assert.Same(m03, gm.NextStoryChapter());
-        Assert.Equal(new[] { m01.StoryOutro[0], $"N::dossier_m02::M02 · {m02.Title.ToUpperInvariant()}::{m02.Recap}", m02.StoryOutro[0] },
-            gm.OutroScript(m01));
+        var recap = $"N::dossier_m02::M02 · {m02.Title.ToUpperInvariant()}::{m02.Recap}";
+        Assert.Equal(m01.StoryOutro.Append(recap).Concat(m02.StoryOutro), gm.OutroScript(m01));
 
         gm.PlayOutro(m01);
         game.Step(2);
         Assert.IsType<IntroController>(game.Tree.CurrentScene);
-        Assert.Equal("We made it out.", game.Tree.Find<Label>("LyraText").Text);
-        SquadTests.Press(Key.Enter);
-        SquadTests.Press(Key.Enter);
+        Assert.Equal(m01.StoryOutro[0].Split("::")[3], game.Tree.Find<Label>("LyraText").Text);
+        foreach (var _ in m01.StoryOutro)
+        {
+            SquadTests.Press(Key.Enter);
+            SquadTests.Press(Key.Enter);
+        }
         Assert.Equal($"M02 · {m02.Title.ToUpperInvariant()}", game.Tree.Find<Label>("Kicker").Text);
         Assert.Equal(m02.Recap, game.Tree.Find<Label>("Caption").Text);
         game.Tree.Find<Button>("SkipButton").Press();

@@ -183,10 +183,11 @@ public class HubTests
         {
             EventBus.Instance.LyraTransmission += (_, text, _) => lines.Add(text);
             foreach (var id in new[] { "act1_m01", "act1_m02", "act1_m03" }) Screens.RegisterMission(id);
-            gm.GetMission("act1_m01").PostMissionIntel = "Cryo block 9 logs decrypted.";
             gm.CompleteMission(new MissionResult("act1_m01", true, "", 300f, 0, 0, 0, 0, 0, 1000));
         });
         var gm = GameManager.Instance;
+        var m01 = gm.GetMission("act1_m01");
+        Assert.All(new[] { m01.Location, m01.PostMissionIntel }, Assert.NotEmpty);
         Assert.StartsWith("Welcome home. ¢1000 is in the Sanctuary account", lines[0]);
         var holo = game.Tree.Find<IntelMatrixHolo>("IntelMatrixHolo");
         var structures = (MeshInstance3D)holo.FindChild("CityStructures", true, false);
@@ -198,17 +199,17 @@ public class HubTests
         var content = game.Tree.Find<Control>("PanelContent");
         var texts = Labels(content).Select(l => l.Text).ToList();
         Assert.Equal(new[] { "ACT I", "ACT II", "ACT III", "ACT IV", "ACT V", "ACT VI" }, texts.Where(t => t.StartsWith("ACT ")));
-        Assert.Contains("M01  THAW  ·    [✓ COMPLETED]", texts);
+        Assert.Contains($"M01  THAW  ·  {m01.Location}  [✓ COMPLETED]", texts);
         Assert.Contains(texts, t => t.StartsWith("M02 ") && t.EndsWith("[◆ NEXT OBJECTIVE]"));
         Assert.Contains(texts, t => t.StartsWith("M03 ") && t.EndsWith("[LOCKED]"));
         Assert.Contains(texts, t => t.StartsWith("M04 ") && t.EndsWith("[CLASSIFIED]"));
-        Assert.Contains("◈ Cryo block 9 logs decrypted.", texts);
+        Assert.Contains("◈ " + m01.PostMissionIntel, texts);
         var buttons = content.FindChildren("*", "Button", true, false).Cast<Button>().Select(b => b.Text).ToList();
         Assert.Equal(new[] { "REPLAY", "DEPLOY · M02  ▸" }, buttons);
 
         content.FindChildren("*", "Button", true, false).Cast<Button>().First().Press();
         game.Step(2);
-        Assert.Same(gm.GetMission("act1_m01"), gm.ActiveMission);
+        Assert.Same(m01, gm.ActiveMission);
         Assert.IsType<MissionController>(game.Tree.CurrentScene);
         Assert.Empty(game.Errors);
     }
