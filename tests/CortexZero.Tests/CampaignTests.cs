@@ -126,7 +126,6 @@ public class CampaignTests
         using var game = GameHost.Boot();
         var gm = GameManager.Instance;
         gm.NewCampaign(1);
-        gm.GetMission("act1_m01").PostMissionIntel = "The Sump's uplink is ours.";
         gm.CompleteMission(new MissionResult("act1_m01", true, "", 300f, 0, 2, 0, 0, 0, 1000));
         Assert.True(gm.TryInstallCyberware("Vance", gm.GetCyberware("optics_v1"), out _));
         gm.SetLoadout("Kovacs", new List<string> { "rotary_minigun" });
@@ -139,7 +138,7 @@ public class CampaignTests
         Assert.Equal(2500, state.Credits);
         Assert.Equal(new[] { "act1_m01" }, state.CompletedMissions);
         Assert.Equal(new[] { "act1_m02" }, state.UnlockedMissions);
-        Assert.Equal(new[] { "The Sump's uplink is ours." }, state.IntelLog);
+        Assert.Equal(new[] { GameManager.Instance.GetMission("act1_m01").PostMissionIntel }, state.IntelLog);
         Assert.Equal(new[] { "optics_v1" }, state.Cyberware["Vance"]);
         Assert.Equal(new[] { "rotary_minigun" }, state.Loadouts["Kovacs"]);
         Assert.Equal(new[] { "lyra_notice_stims" }, state.SeenTips);
@@ -324,11 +323,9 @@ public class CampaignTests
             Screens.RegisterIntro();
             Screens.RegisterBriefingPreview();
             var gm = GameManager.Instance;
-            var m01 = Screens.RegisterMission("act1_m01");
+            Screens.RegisterMission("act1_m01");
             var m02 = gm.GetMission("act1_m02");
             var m03 = Screens.RegisterMission("act1_m03");
-            m01.StoryOutro = new[] { "L::dossier_m01::UPLINK::We made it out." };
-            m02.StoryOutro = new[] { "L::dossier_m02::DEPOT::Kovacs is with us." };
             gm.NewCampaign();
             var saved = FileAccess.GetFileAsString(SaveSystem.SavePath);
 

@@ -71,14 +71,13 @@ public class StartTests
             game.Restart("--story-review=act1_m03");
             gm = GameManager.Instance;
             var outro = gm.GetMission("act1_m02");
-            outro.StoryOutro = new[] { "L::dossier_m02::DEPOT::Kovacs is awake." };
             Screens.RegisterIntro();
             game.Step(2);
 
             Assert.True(GameManager.StoryReview);
             Assert.Equal(new[] { "act1_m01", "act1_m02" }, gm.State.CompletedMissions);
             Assert.Same(outro, gm.PendingOutro);
-            Assert.Equal("Kovacs is awake.", game.Tree.Find<Label>("LyraText").Text);
+            Assert.Equal(outro.StoryOutro[0].Split("::")[3], game.Tree.Find<Label>("LyraText").Text);
             Assert.False(SaveSystem.Instance.Save(gm.State));
             Assert.Equal(saved, FileAccess.GetFileAsString(SaveSystem.SavePath));
             Assert.Empty(game.Errors);
