@@ -10,12 +10,7 @@ public readonly struct Callable
     private readonly GodotObject _target;
     private readonly StringName _method;
 
-    public Callable(GodotObject target, StringName method) { _target = target; _method = method; _delegate = null; }
     private Callable(Delegate d) { _delegate = d; _target = d.Target as GodotObject; _method = d.Method.Name; }
-
-    public GodotObject Target => _target;
-    public StringName Method => _method;
-    public Delegate Delegate => _delegate;
 
     public Variant Call(params Variant[] args)
     {
@@ -34,11 +29,5 @@ public readonly struct Callable
     }
 
     public static Callable From(Action action) => new(action);
-    public static Callable From<T0>(Action<T0> action) => new(action);
-    public static Callable From<T0, T1>(Action<T0, T1> action) => new(action);
-    public static Callable From<T0, T1, T2>(Action<T0, T1, T2> action) => new(action);
-    public static Callable From<T0, T1, T2, T3>(Action<T0, T1, T2, T3> action) => new(action);
     public static Callable From<TResult>(Func<TResult> func) => new(func);
-    public static Callable From<T0, TResult>(Func<T0, TResult> func) => new(func);
-    public static Callable From<T0, T1, TResult>(Func<T0, T1, TResult> func) => new(func);
 }

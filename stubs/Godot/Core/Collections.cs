@@ -9,7 +9,6 @@ namespace Godot.Collections;
 internal interface IGodotArray
 {
     void AddObject(object item);
-    IEnumerable<object> Objects();
 }
 
 internal interface IGodotDictionary
@@ -24,11 +23,6 @@ public class Array : IList<Variant>, IGodotArray, IDisposable
     private readonly List<Variant> _items = new();
     public Array() { }
     public Array(IEnumerable<Variant> collection) { _items.AddRange(collection); }
-    public Array(Variant[] array) { _items.AddRange(array); }
-    public Array(Span<StringName> array) { foreach (var x in array) _items.Add(x); }
-    public Array(Span<NodePath> array) { foreach (var x in array) _items.Add(x); }
-    public Array(Span<Rid> array) { foreach (var x in array) _items.Add(x); }
-    public Array(ReadOnlySpan<GodotObject> array) { foreach (var x in array) _items.Add(x); }
 
     public Variant this[int index] { get => _items[index]; set => _items[index] = value; }
     public int Count => _items.Count;
@@ -52,7 +46,6 @@ public class Array : IList<Variant>, IGodotArray, IDisposable
     public void Dispose() { }
     void IGodotArray.AddObject(object item) => _items.Add(Variant.CreateFrom(item));
     internal void AddObject(object item) => _items.Add(Variant.CreateFrom(item));
-    IEnumerable<object> IGodotArray.Objects() => _items.Select(v => v.Obj);
 }
 
 public class Array<T> : IList<T>, IReadOnlyList<T>, IGodotArray, IDisposable
@@ -60,8 +53,6 @@ public class Array<T> : IList<T>, IReadOnlyList<T>, IGodotArray, IDisposable
     private readonly List<T> _items = new();
     public Array() { }
     public Array(IEnumerable<T> collection) { _items.AddRange(collection); }
-    public Array(T[] array) { _items.AddRange(array); }
-    public Array(Array array) { foreach (var v in array) _items.Add(v.As<T>()); }
 
     public T this[int index] { get => _items[index]; set => _items[index] = value; }
     public int Count => _items.Count;
@@ -78,11 +69,6 @@ public class Array<T> : IList<T>, IReadOnlyList<T>, IGodotArray, IDisposable
     IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     public void Dispose() { }
     void IGodotArray.AddObject(object item) => _items.Add((T)Variant.ConvertTo(item, typeof(T)));
-    IEnumerable<object> IGodotArray.Objects() => _items.Cast<object>();
-
-    public static explicit operator Array(Array<T> from) => new Array(from.Select(x => Variant.CreateFrom(x)));
-    public static implicit operator Variant(Array<T> from) => Variant.CreateFrom(from);
-    public static explicit operator Array<T>(Variant from) => from.As<Array<T>>();
 }
 
 public class Dictionary : IDictionary<Variant, Variant>, IGodotDictionary, IDisposable
@@ -107,7 +93,6 @@ public class Dictionary : IDictionary<Variant, Variant>, IGodotDictionary, IDisp
     public IEnumerator<KeyValuePair<Variant, Variant>> GetEnumerator() => _map.GetEnumerator();
     IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     public void Dispose() { }
-    public void Dispose(bool disposing) { }
     void IGodotDictionary.SetObject(object key, object value) => _map[Variant.CreateFrom(key)] = Variant.CreateFrom(value);
     IEnumerable<(object, object)> IGodotDictionary.Pairs() => _map.Select(p => (p.Key.Obj, p.Value.Obj));
     Dictionary IGodotDictionary.ToUntyped() => this;

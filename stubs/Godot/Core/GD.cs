@@ -1,6 +1,5 @@
 // Stand-in for the Godot engine, written from the game's callers: GD, Engine, Time, RandomNumberGenerator.
 using System;
-using System.Linq;
 
 namespace Godot;
 
@@ -12,16 +11,10 @@ public static class GD
     internal static Action<string> Out = Console.WriteLine;
     internal static Action<string> Err = Console.Error.WriteLine;
 
-    private static string Join(object[] what) => string.Concat(what.Select(w => w?.ToString() ?? "null"));
-
     public static void Print(string what) => Out(what);
-    public static void Print(params object[] what) => Out(Join(what));
     public static void PrintErr(string what) => Err(what);
-    public static void PrintErr(params object[] what) => Err(Join(what));
     public static void PushError(string message) => Err("ERROR: " + message);
-    public static void PushError(params object[] what) => Err("ERROR: " + Join(what));
     public static void PushWarning(string message) => Err("WARNING: " + message);
-    public static void PushWarning(params object[] what) => Err("WARNING: " + Join(what));
 
     /// <summary>Stand-in: an exception escaping a callback is printed and the frame goes on, as in Godot.</summary>
     internal static void ReportException(Exception e)
@@ -33,10 +26,7 @@ public static class GD
     public static float Randf() => (float)_random.NextDouble();
     public static int RandRange(int from, int to) => _random.Next(Math.Min(from, to), Math.Max(from, to) + 1);
     public static double RandRange(double from, double to) => from + (to - from) * _random.NextDouble();
-    public static void Randomize() => _random = new Random();
-    public static void Seed(ulong seed) => _random = new Random((int)seed);
 
-    public static Resource Load(string path) => ResourceLoader.Load(path);
     public static T Load<T>(string path) where T : class => ResourceLoader.Load<T>(path);
 }
 
@@ -50,7 +40,6 @@ public static class Engine
 
     public static int GetFramesDrawn() => (int)ProcessFrames;
     public static ulong GetProcessFrames() => ProcessFrames;
-    public static ulong GetPhysicsFrames() => PhysicsFrames;
     public static bool IsEditorHint() => false;
 
     internal static void Reset()

@@ -38,7 +38,6 @@ public class GodotObject : IDisposable
         _connections = null;
     }
 
-    public const long NotificationPostinitialize = 0;
     public const long NotificationPredelete = 1;
 
     /// <summary>Stand-in hook: what freeing does beyond marking the object invalid.</summary>
@@ -99,7 +98,6 @@ public class GodotObject : IDisposable
 
     public bool HasMethod(StringName method) => NameResolver.FindMethod(GetType(), method, -1) != null;
     public void Set(StringName property, Variant value) => NameResolver.Set(this, property, value);
-    public Variant Get(StringName property) => NameResolver.Get(this, property);
     public void SetDeferred(StringName property, Variant value) => SceneTree.Defer(() => { if (IsInstanceValid(this)) Set(property, value); });
 
     public override string ToString() => $"<{GetType().Name}#{_instanceId}>";

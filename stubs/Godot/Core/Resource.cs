@@ -13,7 +13,6 @@ public class Resource : RefCounted
 
     public string ResourcePath { get; set; } = "";
     public string ResourceName { get; set; } = "";
-    public void TakeOverPath(string path) => ResourcePath = path;
 
     /// <summary>A new instance with the same [Export] members (game scripts) or public settable properties (engine classes).</summary>
     public Resource Duplicate(bool subresources = false)

@@ -10,12 +10,7 @@ public interface IAwaiter<out TResult> : INotifyCompletion
     TResult GetResult();
 }
 
-public interface IAwaitable<out TResult>
-{
-    IAwaiter<TResult> GetAwaiter();
-}
-
-public class SignalAwaiter : IAwaiter<Variant[]>, IAwaitable<Variant[]>
+public class SignalAwaiter : IAwaiter<Variant[]>
 {
     private bool _completed;
     private Variant[] _result;

@@ -30,9 +30,7 @@ public sealed class NodePath : IEquatable<NodePath>
     public NodePath() { _path = ""; }
     public NodePath(string path) { _path = path ?? ""; }
     public bool IsEmpty => _path.Length == 0;
-    public bool IsAbsolute() => _path.StartsWith("/");
     public static implicit operator NodePath(string from) => from == null ? null : new NodePath(from);
-    public static implicit operator string(NodePath from) => from?._path;
     public override string ToString() => _path;
     public bool Equals(NodePath other) => other is not null && other._path == _path;
     public override bool Equals(object obj) => obj is NodePath p && Equals(p);
@@ -42,7 +40,6 @@ public sealed class NodePath : IEquatable<NodePath>
 
     // "a/b:c:d" -> names ["a","b"], sub-names ["c","d"].
     internal string NamesPart => _path.Contains(':') ? _path[.._path.IndexOf(':')] : _path;
-    internal string[] SubNames => _path.Contains(':') ? _path[(_path.IndexOf(':') + 1)..].Split(':') : Array.Empty<string>();
 }
 
 public readonly struct Rid : IEquatable<Rid>

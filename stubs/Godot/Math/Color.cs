@@ -14,24 +14,11 @@ public struct Color : IEquatable<Color>
 
     public Color(float r, float g, float b, float a = 1) { R = r; G = g; B = b; A = a; }
     public Color(Color c, float a = 1) { R = c.R; G = c.G; B = c.B; A = a; }
-    // 0xRRGGBBAA
-    public Color(uint rgba)
-    {
-        R = ((rgba >> 24) & 0xFF) / 255f; G = ((rgba >> 16) & 0xFF) / 255f;
-        B = ((rgba >> 8) & 0xFF) / 255f; A = (rgba & 0xFF) / 255f;
-    }
-    // 0xRRRRGGGGBBBBAAAA
-    public Color(ulong rgba)
-    {
-        R = ((rgba >> 48) & 0xFFFF) / 65535f; G = ((rgba >> 32) & 0xFFFF) / 65535f;
-        B = ((rgba >> 16) & 0xFFFF) / 65535f; A = (rgba & 0xFFFF) / 65535f;
-    }
     // "#RGB", "#RGBA", "#RRGGBB", "#RRGGBBAA" (the '#' optional) or a named colour.
     public Color(string code)
     {
         this = Colors.TryNamed(code, out var named) ? named : FromHtml(code);
     }
-    public Color(string code, float alpha) : this(code) { A = alpha; }
 
     public static Color FromHtml(string rgba)
     {
@@ -82,9 +69,7 @@ public struct Color : IEquatable<Color>
     }
 
     public static Color operator +(Color a, Color b) => new(a.R + b.R, a.G + b.G, a.B + b.B, a.A + b.A);
-    public static Color operator *(Color a, Color b) => new(a.R * b.R, a.G * b.G, a.B * b.B, a.A * b.A);
     public static Color operator *(Color c, float s) => new(c.R * s, c.G * s, c.B * s, c.A * s);
-    public static Color operator *(float s, Color c) => new(c.R * s, c.G * s, c.B * s, c.A * s);
     public static bool operator ==(Color a, Color b) => a.Equals(b);
     public static bool operator !=(Color a, Color b) => !a.Equals(b);
 

@@ -10,8 +10,6 @@ public struct Rect2 : IEquatable<Rect2>
     public Vector2 End { readonly get => Position + Size; set => Size = value - Position; }
 
     public Rect2(Vector2 position, Vector2 size) { Position = position; Size = size; }
-    public Rect2(Vector2 position, float width, float height) : this(position, new Vector2(width, height)) { }
-    public Rect2(float x, float y, Vector2 size) : this(new Vector2(x, y), size) { }
     public Rect2(float x, float y, float width, float height) : this(new Vector2(x, y), new Vector2(width, height)) { }
 
     public readonly Vector2 GetCenter() => Position + Size * 0.5f;
@@ -34,8 +32,6 @@ public struct Rect2 : IEquatable<Rect2>
         return new Rect2(pos, end - pos);
     }
 
-    public static bool operator ==(Rect2 a, Rect2 b) => a.Equals(b);
-    public static bool operator !=(Rect2 a, Rect2 b) => !a.Equals(b);
     public readonly bool Equals(Rect2 o) => Position == o.Position && Size == o.Size;
     public override readonly bool Equals(object obj) => obj is Rect2 o && Equals(o);
     public override readonly int GetHashCode() => HashCode.Combine(Position, Size);
@@ -51,9 +47,6 @@ public struct Rect2I : IEquatable<Rect2I>
     public Rect2I(Vector2I position, Vector2I size) { Position = position; Size = size; }
     public Rect2I(int x, int y, int width, int height) : this(new Vector2I(x, y), new Vector2I(width, height)) { }
 
-    public static implicit operator Rect2(Rect2I r) => new(r.Position, r.Size);
-    public static bool operator ==(Rect2I a, Rect2I b) => a.Equals(b);
-    public static bool operator !=(Rect2I a, Rect2I b) => !a.Equals(b);
     public readonly bool Equals(Rect2I o) => Position == o.Position && Size == o.Size;
     public override readonly bool Equals(object obj) => obj is Rect2I o && Equals(o);
     public override readonly int GetHashCode() => HashCode.Combine(Position, Size);
@@ -64,21 +57,15 @@ public struct Aabb : IEquatable<Aabb>
 {
     public Vector3 Position { readonly get; set; }
     public Vector3 Size { readonly get; set; }
-    public Vector3 End { readonly get => Position + Size; set => Size = value - Position; }
 
     public Aabb(Vector3 position, Vector3 size) { Position = position; Size = size; }
-    public Aabb(Vector3 position, float width, float height, float depth) : this(position, new Vector3(width, height, depth)) { }
-    public Aabb(float x, float y, float z, Vector3 size) : this(new Vector3(x, y, z), size) { }
     public Aabb(float x, float y, float z, float width, float height, float depth)
         : this(new Vector3(x, y, z), new Vector3(width, height, depth)) { }
 
-    public readonly Vector3 GetCenter() => Position + Size * 0.5f;
     // Corner idx (0..7): bit 2 picks the far x, bit 1 the far y, bit 0 the far z.
     public readonly Vector3 GetEndpoint(int idx) => Position + new Vector3(
         (idx & 4) != 0 ? Size.X : 0, (idx & 2) != 0 ? Size.Y : 0, (idx & 1) != 0 ? Size.Z : 0);
 
-    public static bool operator ==(Aabb a, Aabb b) => a.Equals(b);
-    public static bool operator !=(Aabb a, Aabb b) => !a.Equals(b);
     public readonly bool Equals(Aabb o) => Position == o.Position && Size == o.Size;
     public override readonly bool Equals(object obj) => obj is Aabb o && Equals(o);
     public override readonly int GetHashCode() => HashCode.Combine(Position, Size);

@@ -167,8 +167,6 @@ public struct Quaternion : IEquatable<Quaternion>
     }
 
     public static Quaternion operator *(Quaternion a, float s) => new(a.X * s, a.Y * s, a.Z * s, a.W * s);
-    public static bool operator ==(Quaternion a, Quaternion b) => a.Equals(b);
-    public static bool operator !=(Quaternion a, Quaternion b) => !a.Equals(b);
     public readonly bool Equals(Quaternion o) => X == o.X && Y == o.Y && Z == o.Z && W == o.W;
     public override readonly bool Equals(object obj) => obj is Quaternion o && Equals(o);
     public override readonly int GetHashCode() => HashCode.Combine(X, Y, Z, W);
@@ -181,8 +179,6 @@ public struct Transform3D : IEquatable<Transform3D>
     public Vector3 Origin;
 
     public Transform3D(Basis basis, Vector3 origin) { Basis = basis; Origin = origin; }
-    public Transform3D(Vector3 column0, Vector3 column1, Vector3 column2, Vector3 origin)
-        : this(new Basis(column0, column1, column2), origin) { }
     public Transform3D(float xx, float yx, float zx, float xy, float yy, float zy, float xz, float yz, float zz, float ox, float oy, float oz)
         : this(new Basis(xx, yx, zx, xy, yy, zy, xz, yz, zz), new Vector3(ox, oy, oz)) { }
 
@@ -196,8 +192,6 @@ public struct Transform3D : IEquatable<Transform3D>
 
     public static Transform3D operator *(Transform3D a, Transform3D b) => new(a.Basis * b.Basis, a * b.Origin);
     public static Vector3 operator *(Transform3D t, Vector3 v) => t.Basis * v + t.Origin;
-    public static bool operator ==(Transform3D a, Transform3D b) => a.Equals(b);
-    public static bool operator !=(Transform3D a, Transform3D b) => !a.Equals(b);
     public readonly bool Equals(Transform3D o) => Basis == o.Basis && Origin == o.Origin;
     public override readonly bool Equals(object obj) => obj is Transform3D o && Equals(o);
     public override readonly int GetHashCode() => HashCode.Combine(Basis, Origin);
@@ -212,11 +206,6 @@ public struct Transform2D : IEquatable<Transform2D>
     public Vector2 Origin;
 
     public Transform2D(Vector2 xAxis, Vector2 yAxis, Vector2 originPos) { X = xAxis; Y = yAxis; Origin = originPos; }
-    public Transform2D(float rotation, Vector2 origin)
-    {
-        float s = MathF.Sin(rotation), c = MathF.Cos(rotation);
-        X = new Vector2(c, s); Y = new Vector2(-s, c); Origin = origin;
-    }
     public Transform2D(float rotation, Vector2 scale, float skew, Vector2 origin)
     {
         X = new Vector2(MathF.Cos(rotation), MathF.Sin(rotation)) * scale.X;
@@ -245,8 +234,6 @@ public struct Transform2D : IEquatable<Transform2D>
         var max = new Vector2(MathF.Max(MathF.Max(a.X, b.X), MathF.Max(c.X, d.X)), MathF.Max(MathF.Max(a.Y, b.Y), MathF.Max(c.Y, d.Y)));
         return new Rect2(min, max - min);
     }
-    public static bool operator ==(Transform2D a, Transform2D b) => a.Equals(b);
-    public static bool operator !=(Transform2D a, Transform2D b) => !a.Equals(b);
     public readonly bool Equals(Transform2D o) => X == o.X && Y == o.Y && Origin == o.Origin;
     public override readonly bool Equals(object obj) => obj is Transform2D o && Equals(o);
     public override readonly int GetHashCode() => HashCode.Combine(X, Y, Origin);

@@ -22,13 +22,11 @@ public struct Vector2 : IEquatable<Vector2>
     public readonly float Angle() => MathF.Atan2(Y, X);
     public static Vector2 FromAngle(float angle) => new(MathF.Cos(angle), MathF.Sin(angle));
     public readonly Vector2 Clamp(Vector2 min, Vector2 max) => new(Mathf.Clamp(X, min.X, max.X), Mathf.Clamp(Y, min.Y, max.Y));
-    public readonly Vector2 Clamp(float min, float max) => new(Mathf.Clamp(X, min, max), Mathf.Clamp(Y, min, max));
     public readonly float DistanceSquaredTo(Vector2 to) => (to - this).LengthSquared();
     public readonly float DistanceTo(Vector2 to) => (to - this).Length();
     public readonly float Length() => MathF.Sqrt(X * X + Y * Y);
     public readonly float LengthSquared() => X * X + Y * Y;
     public readonly Vector2 Max(Vector2 with) => new(MathF.Max(X, with.X), MathF.Max(Y, with.Y));
-    public readonly Vector2 Max(float with) => new(MathF.Max(X, with), MathF.Max(Y, with));
     public readonly Vector2 Normalized()
     {
         float l = LengthSquared();
@@ -40,12 +38,10 @@ public struct Vector2 : IEquatable<Vector2>
     public static Vector2 operator -(Vector2 v) => new(-v.X, -v.Y);
     public static Vector2 operator *(Vector2 a, Vector2 b) => new(a.X * b.X, a.Y * b.Y);
     public static Vector2 operator *(Vector2 v, float s) => new(v.X * s, v.Y * s);
-    public static Vector2 operator *(float s, Vector2 v) => new(v.X * s, v.Y * s);
     public static Vector2 operator /(Vector2 a, Vector2 b) => new(a.X / b.X, a.Y / b.Y);
     public static Vector2 operator /(Vector2 v, float s) => new(v.X / s, v.Y / s);
     public static bool operator ==(Vector2 a, Vector2 b) => a.Equals(b);
     public static bool operator !=(Vector2 a, Vector2 b) => !a.Equals(b);
-    public static explicit operator Vector2I(Vector2 v) => new((int)v.X, (int)v.Y);
 
     public readonly bool Equals(Vector2 o) => X == o.X && Y == o.Y;
     public override readonly bool Equals(object obj) => obj is Vector2 o && Equals(o);
@@ -62,13 +58,10 @@ public struct Vector2I : IEquatable<Vector2I>
 
     public Vector2I(int x, int y) { X = x; Y = y; }
 
-    public static Vector2I Zero => new(0, 0);
-
     public static Vector2I operator +(Vector2I a, Vector2I b) => new(a.X + b.X, a.Y + b.Y);
     public static Vector2I operator -(Vector2I a, Vector2I b) => new(a.X - b.X, a.Y - b.Y);
     public static bool operator ==(Vector2I a, Vector2I b) => a.Equals(b);
     public static bool operator !=(Vector2I a, Vector2I b) => !a.Equals(b);
-    public static implicit operator Vector2(Vector2I v) => new(v.X, v.Y);
 
     public readonly bool Equals(Vector2I o) => X == o.X && Y == o.Y;
     public override readonly bool Equals(object obj) => obj is Vector2I o && Equals(o);
@@ -133,14 +126,11 @@ public struct Vector3 : IEquatable<Vector3>
     public static Vector3 operator +(Vector3 a, Vector3 b) => new(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
     public static Vector3 operator -(Vector3 a, Vector3 b) => new(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
     public static Vector3 operator -(Vector3 v) => new(-v.X, -v.Y, -v.Z);
-    public static Vector3 operator *(Vector3 a, Vector3 b) => new(a.X * b.X, a.Y * b.Y, a.Z * b.Z);
     public static Vector3 operator *(Vector3 v, float s) => new(v.X * s, v.Y * s, v.Z * s);
-    public static Vector3 operator *(float s, Vector3 v) => new(v.X * s, v.Y * s, v.Z * s);
     public static Vector3 operator /(Vector3 a, Vector3 b) => new(a.X / b.X, a.Y / b.Y, a.Z / b.Z);
     public static Vector3 operator /(Vector3 v, float s) => new(v.X / s, v.Y / s, v.Z / s);
     public static bool operator ==(Vector3 a, Vector3 b) => a.Equals(b);
     public static bool operator !=(Vector3 a, Vector3 b) => !a.Equals(b);
-    public static explicit operator Vector3I(Vector3 v) => new((int)v.X, (int)v.Y, (int)v.Z);
 
     public readonly bool Equals(Vector3 o) => X == o.X && Y == o.Y && Z == o.Z;
     public override readonly bool Equals(object obj) => obj is Vector3 o && Equals(o);
@@ -158,14 +148,9 @@ public struct Vector3I : IEquatable<Vector3I>
 
     public Vector3I(int x, int y, int z) { X = x; Y = y; Z = z; }
 
-    public static Vector3I Zero => new(0, 0, 0);
-
     public readonly float DistanceTo(Vector3I to) => ((Vector3)(to - this)).Length();
 
-    public static Vector3I operator +(Vector3I a, Vector3I b) => new(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
     public static Vector3I operator -(Vector3I a, Vector3I b) => new(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
-    public static bool operator ==(Vector3I a, Vector3I b) => a.Equals(b);
-    public static bool operator !=(Vector3I a, Vector3I b) => !a.Equals(b);
     public static implicit operator Vector3(Vector3I v) => new(v.X, v.Y, v.Z);
 
     public readonly bool Equals(Vector3I o) => X == o.X && Y == o.Y && Z == o.Z;
