@@ -86,20 +86,12 @@ public static class ProjectSettings
     public static Variant GetSetting(string name, Variant defaultValue = default) =>
         _settings.TryGetValue(name, out var v) ? v : defaultValue;
     public static bool HasSetting(string name) => _settings.ContainsKey(name);
-    internal static void SetSetting(string name, Variant value) => _settings[name] = value;
 
     public static string GlobalizePath(string path)
     {
         if (path.StartsWith("res://")) return Path.Combine(ResRoot, path["res://".Length..]);
         if (path.StartsWith("user://")) return Path.Combine(UserRoot, path["user://".Length..]);
         return path;
-    }
-
-    public static string LocalizePath(string path)
-    {
-        var full = Path.GetFullPath(path);
-        var res = Path.GetFullPath(ResRoot).TrimEnd('/') + "/";
-        return full.StartsWith(res) ? "res://" + full[res.Length..] : path;
     }
 
     /// <summary>Stand-in: loads project.godot into the settings and the [input] section into InputMap.</summary>
@@ -129,9 +121,7 @@ public static class OS
 {
     internal static string[] UserArgs = Array.Empty<string>();
     public static string[] GetCmdlineUserArgs() => UserArgs;
-    public static string[] GetCmdlineArgs() => Array.Empty<string>();
     public static string GetModelName() => "GenericDevice";
-    public static string GetUserDataDir() => ProjectSettings.UserRoot;
     public static bool HasFeature(string tagName) => tagName is "pc" or "linux" or "x86_64" or "64" or "debug";
 }
 
@@ -165,16 +155,8 @@ public class FileAccess : RefCounted
         return File.Exists(full) ? File.ReadAllText(full) : "";
     }
 
-    public string GetAsText(bool skipCr = false)
-    {
-        var text = File.ReadAllText(_path);
-        return skipCr ? text.Replace("\r", "") : text;
-    }
-
     public bool StoreString(string @string) { _pending?.Append(@string); Flush(); return _pending != null; }
-    public bool StoreLine(string line) => StoreString(line + "\n");
     public void Flush() { if (_pending != null) File.WriteAllText(_path, _pending.ToString()); }
-    public void Close() => Flush();
     public override void Dispose(bool disposing) => Flush();
 }
 
@@ -186,15 +168,6 @@ public class DirAccess : RefCounted
         if (!Directory.Exists(full)) { GD.PushError($"Couldn't open directory at path \"{path}\"."); return Array.Empty<string>(); }
         return Directory.GetFiles(full).Select(Path.GetFileName).Where(n => !n.StartsWith(".")).OrderBy(n => n, StringComparer.Ordinal).ToArray();
     }
-
-    public static string[] GetDirectoriesAt(string path)
-    {
-        var full = ProjectSettings.GlobalizePath(path);
-        if (!Directory.Exists(full)) return Array.Empty<string>();
-        return Directory.GetDirectories(full).Select(Path.GetFileName).Where(n => !n.StartsWith(".")).OrderBy(n => n, StringComparer.Ordinal).ToArray();
-    }
-
-    public static bool DirExistsAbsolute(string path) => Directory.Exists(ProjectSettings.GlobalizePath(path));
 
     public static Error MakeDirRecursiveAbsolute(string path)
     {
@@ -232,7 +205,6 @@ public class ConfigFile : RefCounted
         return @default;
     }
 
-    public bool HasSection(string section) => SectionKeys(section, false) != null;
     public bool HasSectionKey(string section, string key) => SectionKeys(section, false)?.Any(k => k.Key == key) == true;
 
     public void SetValue(string section, string key, Variant value)

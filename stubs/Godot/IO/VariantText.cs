@@ -17,13 +17,6 @@ internal sealed class VariantText
     private int _i;
     private VariantText(string s) { _s = s; }
 
-    internal static object Parse(string text)
-    {
-        var p = new VariantText(text);
-        var v = p.Value();
-        return v;
-    }
-
     /// <summary>Parses a value that may span lines; returns where it ended.</summary>
     internal static object Parse(string text, ref int pos)
     {

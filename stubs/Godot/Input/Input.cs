@@ -2,7 +2,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Godot.Collections;
 
 namespace Godot;
 
@@ -15,9 +14,6 @@ public static class Input
 
     public static bool IsActionPressed(StringName action, bool exactMatch = false) =>
         Known(action) && _actions.TryGetValue(action, out var s) && s.Pressed;
-
-    public static bool IsActionJustPressed(StringName action, bool exactMatch = false) =>
-        Known(action) && _actions.TryGetValue(action, out var s) && s.Pressed && s.Frame == Engine.ProcessFrames;
 
     public static float GetActionStrength(StringName action, bool exactMatch = false) =>
         Known(action) && _actions.TryGetValue(action, out var s) && s.Pressed ? s.Strength : 0;
@@ -77,7 +73,6 @@ public static class InputMap
     public static bool HasAction(StringName action) => _map.ContainsKey(action);
     public static void AddAction(StringName action, float deadzone = 0.2f) => _map[action] = new Action { Deadzone = deadzone };
     public static void ActionAddEvent(StringName action, InputEvent @event) => _map[action].Events.Add(@event);
-    public static Array<InputEvent> ActionGetEvents(StringName action) => new(_map.TryGetValue(action, out var a) ? a.Events : new List<InputEvent>());
 
     public static bool EventIsAction(InputEvent @event, StringName action, bool exactMatch = false)
     {
@@ -130,9 +125,6 @@ public enum Key
 
 public enum MouseButton { None = 0, Left = 1, Right = 2, Middle = 3, WheelUp = 4, WheelDown = 5, WheelLeft = 6, WheelRight = 7, Xbutton1 = 8, Xbutton2 = 9 }
 
-[Flags]
-public enum MouseButtonMask { Left = 1, Right = 2, Middle = 4, MbXbutton1 = 128, MbXbutton2 = 256 }
-
 public class InputEventAction : InputEvent
 {
     public StringName Action { get; set; } = "";
@@ -143,15 +135,11 @@ public class InputEventAction : InputEvent
 
 public class InputEventFromWindow : InputEvent
 {
-    public long WindowId { get; set; }
 }
 
 public class InputEventWithModifiers : InputEventFromWindow
 {
     public bool ShiftPressed { get; set; }
-    public bool CtrlPressed { get; set; }
-    public bool AltPressed { get; set; }
-    public bool MetaPressed { get; set; }
 }
 
 public class InputEventKey : InputEventWithModifiers
@@ -171,7 +159,6 @@ public class InputEventMouse : InputEventWithModifiers
 {
     public Vector2 Position { get; set; }
     public Vector2 GlobalPosition { get; set; }
-    public MouseButtonMask ButtonMask { get; set; }
 }
 
 public class InputEventMouseButton : InputEventMouse
@@ -179,7 +166,6 @@ public class InputEventMouseButton : InputEventMouse
     public MouseButton ButtonIndex { get; set; }
     public bool Pressed { get; set; }
     public bool DoubleClick { get; set; }
-    public bool Canceled { get; set; }
     public float Factor { get; set; } = 1;
     public override bool IsPressed() => Pressed;
     internal override bool Matches(InputEvent other) => other is InputEventMouseButton m && m.ButtonIndex == ButtonIndex;
@@ -188,7 +174,6 @@ public class InputEventMouseButton : InputEventMouse
 public class InputEventMouseMotion : InputEventMouse
 {
     public Vector2 Relative { get; set; }
-    public Vector2 Velocity { get; set; }
 }
 
 public class InputEventScreenTouch : InputEventFromWindow
@@ -197,7 +182,6 @@ public class InputEventScreenTouch : InputEventFromWindow
     public Vector2 Position { get; set; }
     public bool Pressed { get; set; }
     public bool Canceled { get; set; }
-    public bool DoubleTap { get; set; }
     public override bool IsPressed() => Pressed;
 }
 
@@ -206,7 +190,6 @@ public class InputEventScreenDrag : InputEventFromWindow
     public int Index { get; set; }
     public Vector2 Position { get; set; }
     public Vector2 Relative { get; set; }
-    public Vector2 Velocity { get; set; }
 }
 
 public class InputEventGesture : InputEventWithModifiers

@@ -11,7 +11,6 @@ public class InputEvent : Resource
     public bool IsAction(StringName action, bool exactMatch = false) => InputMap.EventIsAction(this, action, exactMatch);
     public bool IsActionPressed(StringName action, bool allowEcho = false, bool exactMatch = false) =>
         IsPressed() && (allowEcho || !IsEcho()) && IsAction(action, exactMatch);
-    public bool IsActionReleased(StringName action, bool exactMatch = false) => !IsPressed() && IsAction(action, exactMatch);
     /// <summary>Stand-in: whether this event (from the input map) matches an incoming one.</summary>
     internal virtual bool Matches(InputEvent other) => false;
 }

@@ -73,7 +73,6 @@ public partial class NavigationRegion3D : Node3D
 
     public event System.Action BakeFinished;
 
-    public bool Enabled { get; set; } = true;
     public NavigationMesh NavigationMesh { get; set; }
 
     // Finishes in this frame's deferred pass, so a caller can still await BakeFinished after asking.

@@ -28,8 +28,6 @@ public partial class CharacterBody3D : PhysicsBody3D
     private bool _onFloor;
 
     public Vector3 Velocity { get; set; }
-    public Vector3 UpDirection { get; set; } = Vector3.Up;
-    public float FloorSnapLength { get; set; } = 0.1f;
 
     public bool MoveAndSlide()
     {
@@ -137,7 +135,6 @@ public partial class PhysicsRayQueryParameters3D : RefCounted
     public uint CollisionMask { get; set; } = uint.MaxValue;
     public Array<Rid> Exclude { get; set; } = new();
     public bool CollideWithAreas { get; set; }
-    public bool CollideWithBodies { get; set; } = true;
     public bool HitFromInside { get; set; }
 
     public static PhysicsRayQueryParameters3D Create(Vector3 from, Vector3 to, uint collisionMask = 4294967295, Array<Rid> exclude = null) =>
@@ -146,7 +143,6 @@ public partial class PhysicsRayQueryParameters3D : RefCounted
 
 public partial class PhysicsShapeQueryParameters3D : RefCounted
 {
-    public bool CollideWithAreas { get; set; }
     public uint CollisionMask { get; set; } = uint.MaxValue;
     public Array<Rid> Exclude { get; set; } = new();
     public Resource Shape { get; set; }

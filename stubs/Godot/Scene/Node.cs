@@ -29,14 +29,9 @@ public class Node : GodotObject
     public const long NotificationExitTree = 11;
     public const long NotificationMovedInParent = 12;
     public const long NotificationReady = 13;
-    public const long NotificationPaused = 14;
-    public const long NotificationUnpaused = 15;
-    public const long NotificationPhysicsProcess = 16;
-    public const long NotificationProcess = 17;
     public const long NotificationParented = 18;
     public const long NotificationUnparented = 19;
     public const long NotificationWMCloseRequest = 1006;
-    public const long NotificationApplicationFocusIn = 2016;
     public const long NotificationApplicationFocusOut = 2017;
 
     public event Action Ready;
@@ -51,7 +46,7 @@ public class Node : GodotObject
     private SceneTree _tree;
     private bool _readyNotified, _readyFirstTime = true, _queued, _blocked;
     private readonly List<StringName> _groups = new();
-    private bool? _process, _physicsProcess, _processInput, _processUnhandledInput;
+    private bool? _process, _physicsProcess;
 
     internal IReadOnlyList<Node> Children => _children;
 
@@ -123,12 +118,6 @@ public class Node : GodotObject
         _children.Remove(node);
         node._parent = null;
         node.Notification((int)NotificationUnparented);
-    }
-
-    public void Reparent(Node newParent, bool keepGlobalTransform = true)
-    {
-        _parent?.RemoveChild(this);
-        newParent.AddChild(this);
     }
 
     public void MoveChild(Node childNode, int toIndex)
@@ -349,12 +338,10 @@ public class Node : GodotObject
     // ---- processing ----
     public void SetProcess(bool enable) => _process = enable;
     public void SetPhysicsProcess(bool enable) => _physicsProcess = enable;
-    public void SetProcessInput(bool enable) => _processInput = enable;
-    public void SetProcessUnhandledInput(bool enable) => _processUnhandledInput = enable;
     public bool IsProcessing() => _process ?? Overrides(nameof(_Process), typeof(double));
     public bool IsPhysicsProcessing() => _physicsProcess ?? Overrides(nameof(_PhysicsProcess), typeof(double));
-    internal bool IsProcessingInput() => _processInput ?? Overrides(nameof(_Input), typeof(InputEvent));
-    internal bool IsProcessingUnhandledInput() => _processUnhandledInput ?? Overrides(nameof(_UnhandledInput), typeof(InputEvent));
+    internal bool IsProcessingInput() => Overrides(nameof(_Input), typeof(InputEvent));
+    internal bool IsProcessingUnhandledInput() => Overrides(nameof(_UnhandledInput), typeof(InputEvent));
 
     private static readonly System.Collections.Generic.Dictionary<(Type, string), bool> _overrides = new();
     private bool Overrides(string method, Type arg)
@@ -384,7 +371,6 @@ public class Node : GodotObject
         return mode != ProcessModeEnum.WhenPaused;
     }
 
-    public double GetProcessDeltaTime() => _tree?.ProcessDelta ?? 0;
     public double GetPhysicsProcessDeltaTime() => _tree?.PhysicsDelta ?? 0;
 
     // ---- freeing and calls ----
@@ -418,6 +404,5 @@ public class Node : GodotObject
         return t;
     }
 
-    public string Tr(StringName message, StringName context = null) => TranslationServer.Translate(message, context);
     public string Atr(string message, StringName context = null) => TranslationServer.Translate(message, context);
 }

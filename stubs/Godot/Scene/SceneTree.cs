@@ -10,7 +10,6 @@ public class MainLoop : GodotObject
 {
     public new class SignalName : GodotObject.SignalName { }
     public new class MethodName : GodotObject.MethodName { }
-    public new class PropertyName : GodotObject.PropertyName { }
 }
 
 public class SceneTree : MainLoop
@@ -73,8 +72,6 @@ public class SceneTree : MainLoop
         ExitCode = exitCode;
     }
 
-    public long GetFrame() => _frame;
-
     public SceneTreeTimer CreateTimer(double timeSec, bool processAlways = true, bool processInPhysics = false, bool ignoreTimeScale = false)
     {
         var t = new SceneTreeTimer { TimeLeft = timeSec, ProcessAlways = processAlways, InPhysics = processInPhysics, IgnoreScale = ignoreTimeScale };
@@ -98,12 +95,6 @@ public class SceneTree : MainLoop
 
     public Array<Node> GetNodesInGroup(StringName group) => new(AllNodes().Where(n => n.IsInGroup(group)));
     public Node GetFirstNodeInGroup(StringName group) => AllNodes().FirstOrDefault(n => n.IsInGroup(group));
-
-    public void CallGroup(StringName group, StringName method, params Variant[] args)
-    {
-        foreach (var n in GetNodesInGroup(group))
-            if (n.HasMethod(method)) n.Call(method, args);
-    }
 
     public Error ChangeSceneToFile(string path)
     {

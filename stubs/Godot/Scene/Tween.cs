@@ -50,11 +50,7 @@ public class Tween : RefCounted
     public Tween Chain() { _steps.Add(new List<Tweener>()); _nextParallel = false; return this; }
     public Tween SetLoops(int loops = 0) { _loops = loops; return this; }
     public Tween SetIgnoreTimeScale(bool ignore = true) { _ignoreTimeScale = ignore; return this; }
-    public Tween SetEase(EaseType ease) => this;
-    public Tween SetTrans(TransitionType trans) => this;
     public void Kill() => _killed = true;
-    public bool IsValid() => !_killed && !_finished;
-    public bool IsRunning() => IsValid();
 
     /// <summary>Advances the tween; false once it is finished or dead.</summary>
     internal bool Step(double delta, double unscaled)

@@ -23,7 +23,6 @@ public partial class Viewport : Node
     }
 
     public World3D World3D { get => _world3D ??= new World3D(); set => _world3D = value; }
-    public World3D FindWorld3D() => World3D;
 
     /// <summary>The current camera, else the first camera inside this viewport.</summary>
     public Camera3D GetCamera3D()

@@ -45,12 +45,6 @@ public partial class Node3D : Node
 
     public Basis GlobalBasis { get => GlobalTransform.Basis; set => GlobalTransform = new(value, GlobalPosition); }
 
-    public Vector3 GlobalRotation
-    {
-        get => EulerOf(GlobalBasis);
-        set { var b = GlobalBasis; GlobalBasis = Compose(value, new(b.X.Length(), b.Y.Length(), b.Z.Length())); }
-    }
-
     public Node3D GetParentNode3D() => GetParent() as Node3D;
     private Node3D SpaceParent() => TopLevel ? null : GetParentNode3D();
 
@@ -75,8 +69,6 @@ public partial class Node3D : Node
     public void RotateObjectLocal(Vector3 axis, float angle) => Basis = Basis * new Basis(axis, angle);
 
     public bool Visible { get => _visible; set => _visible = value; }
-    public void Show() => Visible = true;
-    public void Hide() => Visible = false;
     public bool IsVisibleInTree()
     {
         for (Node3D n = this; n != null; n = n.GetParentNode3D())

@@ -75,7 +75,6 @@ public partial class AudioStreamPlayer : Node
 
     public void Play(float fromPosition = 0) { Playing = true; _justStarted = true; }
     public void Stop() => Playing = false;
-    public float GetPlaybackPosition() => 0f;
 
     internal override void EngineNotification(int what)
     {

@@ -12,10 +12,7 @@ public partial class CanvasItem : Node
     {
         public static readonly StringName VisibilityChanged = "visibility_changed";
     }
-    public new class MethodName : Node.MethodName
-    {
-        public static readonly StringName QueueRedraw = "queue_redraw";
-    }
+    public new class MethodName : Node.MethodName { }
 
     public event Action VisibilityChanged;
 
@@ -38,8 +35,6 @@ public partial class CanvasItem : Node
             if (IsInsideTree()) PropagateVisibilityChanged();
         }
     }
-    public void Show() => Visible = true;
-    public void Hide() => Visible = false;
 
     public Color Modulate { get; set; } = Colors.White;
     public Color SelfModulate { get; set; } = Colors.White;
@@ -87,13 +82,10 @@ public partial class CanvasItem : Node
     public virtual void _Draw() { }
 
     public void DrawArc(Vector2 center, float radius, float startAngle, float endAngle, int pointCount, Color color, float width = -1, bool antialiased = false) { }
-    public void DrawCircle(Vector2 position, float radius, Color color, bool filled = true, float width = -1, bool antialiased = false) { }
     public void DrawCircle(Vector2 position, float radius, Color color) { }
     public void DrawColoredPolygon(Vector2[] points, Color color, Vector2[] uvs = null, Texture2D texture = null) { }
-    public void DrawColoredPolygon(ReadOnlySpan<Vector2> points, Color color, ReadOnlySpan<Vector2> uvs, Texture2D texture) { }
     public void DrawLine(Vector2 from, Vector2 to, Color color, float width = -1, bool antialiased = false) { }
     public void DrawPolyline(Vector2[] points, Color color, float width = -1, bool antialiased = false) { }
-    public void DrawPolyline(ReadOnlySpan<Vector2> points, Color color, float width, bool antialiased) { }
     public void DrawRect(Rect2 rect, Color color, bool filled = true, float width = -1, bool antialiased = false) { }
     public void DrawRect(Rect2 rect, Color color, bool filled, float width) { }
     public void DrawString(Font font, Vector2 pos, string text, HorizontalAlignment alignment = HorizontalAlignment.Left, float width = -1, int fontSize = 16,
@@ -143,8 +135,6 @@ public partial class CanvasLayer : Node
                 if (c is CanvasItem ci && ci.Visible) ci.PropagateVisibilityChanged();
         }
     }
-    public void Show() => Visible = true;
-    public void Hide() => Visible = false;
 }
 
 // The GUI part of the viewport: keyboard focus, the hovered control, and input to controls.
@@ -156,7 +146,6 @@ public partial class Viewport
 
     public Control GuiGetFocusOwner() => Live(_guiFocus) ? _guiFocus : null;
     public Control GuiGetHoveredControl() => Live(_guiHovered) ? _guiHovered : null;
-    public void GuiReleaseFocus() => _guiFocus = null;
     internal void GuiSetFocus(Control c) => _guiFocus = c;
 
     partial void GuiInput(InputEvent @event)

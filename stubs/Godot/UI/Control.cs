@@ -153,12 +153,6 @@ public partial class Control : CanvasItem
         set => Position = GetParent() is CanvasItem parent ? parent.GetGlobalTransform().AffineInverse() * value : value;
     }
 
-    public Rect2 GetRect()
-    {
-        var t = LocalTransform;
-        return new Rect2(t.Origin, new Vector2(t.X.Length(), t.Y.Length()) * Size);
-    }
-
     public Rect2 GetGlobalRect()
     {
         var t = GetGlobalTransform();
@@ -307,8 +301,6 @@ public partial class Control : CanvasItem
 
     public Color GetThemeColor(StringName name, StringName themeType = null) =>
         TryThemeItem("colors", name, themeType, out var v) ? (Color)v : new Color(0, 0, 0);
-    public int GetThemeConstant(StringName name, StringName themeType = null) =>
-        TryThemeItem("constants", name, themeType, out var v) ? (int)v : 0;
     public int GetThemeFontSize(StringName name, StringName themeType = null) =>
         TryThemeItem("font_sizes", name, themeType, out var v) ? (int)v : ThemeDB.FallbackFontSize;
     public StyleBox GetThemeStylebox(StringName name, StringName themeType = null) =>

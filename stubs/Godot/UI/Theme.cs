@@ -119,7 +119,4 @@ public partial class Theme : Resource
 
     public StyleBox GetStylebox(StringName name, StringName themeType) =>
         TryGetItem(themeType, "styles", name, out var v) ? v as StyleBox : null;
-    public void SetStylebox(StringName name, StringName themeType, StyleBox texture) => _items[(themeType, "styles", name)] = texture;
-    public Color GetColor(StringName name, StringName themeType) =>
-        TryGetItem(themeType, "colors", name, out var v) && v is Color c ? c : new Color(0, 0, 0);
 }

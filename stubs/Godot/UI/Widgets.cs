@@ -10,7 +10,6 @@ public partial class Label : Control
 {
     private string _text = "";
     private float _visibleRatio = 1;
-    private int _visibleCharacters = -1;
     [ThreadStatic] private static bool _measuring;
 
     public Label()
@@ -22,11 +21,7 @@ public partial class Label : Control
     public string Text
     {
         get => _text;
-        set
-        {
-            _text = value ?? "";
-            if (_visibleRatio < 1) _visibleCharacters = (int)(GetTotalCharacterCount() * _visibleRatio);
-        }
+        set => _text = value ?? "";
     }
 
     public TextServer.AutowrapMode AutowrapMode { get; set; }
@@ -36,28 +31,10 @@ public partial class Label : Control
     public TextServer.OverrunBehavior TextOverrunBehavior { get; set; }
     public TextServer.VisibleCharactersBehavior VisibleCharactersBehavior { get; set; }
 
-    public int GetTotalCharacterCount() => _text.Length;
-
     public float VisibleRatio
     {
         get => _visibleRatio;
-        set
-        {
-            if (value >= 1) { _visibleCharacters = -1; _visibleRatio = 1; }
-            else if (value < 0) { _visibleCharacters = 0; _visibleRatio = 0; }
-            else { _visibleCharacters = (int)(GetTotalCharacterCount() * value); _visibleRatio = value; }
-        }
-    }
-
-    public int VisibleCharacters
-    {
-        get => _visibleCharacters;
-        set
-        {
-            _visibleCharacters = value;
-            int total = GetTotalCharacterCount();
-            _visibleRatio = value < 0 || total == 0 ? 1 : Math.Min(1f, (float)value / total);
-        }
+        set => _visibleRatio = Math.Clamp(value, 0, 1);
     }
 
     private int FontSize => GetThemeFontSize("font_size");
