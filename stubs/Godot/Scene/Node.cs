@@ -34,11 +34,6 @@ public class Node : GodotObject
     public const long NotificationWMCloseRequest = 1006;
     public const long NotificationApplicationFocusOut = 2017;
 
-    public event Action Ready;
-    public event Action TreeEntered;
-    public event Action TreeExiting;
-    public event Action TreeExited;
-
     private static long _serial;
     private StringName _name = "";
     private Node _parent;
@@ -64,16 +59,6 @@ public class Node : GodotObject
     public bool UniqueNameInOwner { get; set; }
     public ProcessModeEnum ProcessMode { get; set; }
     public int ProcessPriority { get; set; }
-
-    protected override bool RaiseGodotSignal(StringName signal, Variant[] args)
-    {
-        if (signal == SignalName.Ready) Ready?.Invoke();
-        else if (signal == SignalName.TreeEntered) TreeEntered?.Invoke();
-        else if (signal == SignalName.TreeExiting) TreeExiting?.Invoke();
-        else if (signal == SignalName.TreeExited) TreeExited?.Invoke();
-        else return base.RaiseGodotSignal(signal, args);
-        return true;
-    }
 
     // ---- virtuals ----
     public virtual void _EnterTree() { }

@@ -26,8 +26,6 @@ public class SceneTree : MainLoop
     }
 
     public delegate void NodeAddedEventHandler(Node node);
-    public event Action ProcessFrame;
-    public event Action PhysicsFrame;
     public event NodeAddedEventHandler NodeAdded;
 
     /// <summary>The tree the host runs (Godot has one main loop).</summary>
@@ -59,10 +57,8 @@ public class SceneTree : MainLoop
 
     protected override bool RaiseGodotSignal(StringName signal, Variant[] args)
     {
-        if (signal == SignalName.ProcessFrame) ProcessFrame?.Invoke();
-        else if (signal == SignalName.PhysicsFrame) PhysicsFrame?.Invoke();
-        else if (signal == SignalName.NodeAdded) NodeAdded?.Invoke(args[0].As<Node>());
-        else return base.RaiseGodotSignal(signal, args);
+        if (signal != SignalName.NodeAdded) return base.RaiseGodotSignal(signal, args);
+        NodeAdded?.Invoke(args[0].As<Node>());
         return true;
     }
 

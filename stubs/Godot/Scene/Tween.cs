@@ -16,19 +16,10 @@ public class Tween : RefCounted
     public enum EaseType { In = 0, Out = 1, InOut = 2, OutIn = 3 }
     public enum TransitionType { Linear = 0, Sine = 1, Quint = 2, Quart = 3, Quad = 4, Expo = 5, Elastic = 6, Cubic = 7, Circ = 8, Bounce = 9, Back = 10, Spring = 11 }
 
-    public event Action Finished;
-
     private readonly List<List<Tweener>> _steps = new();
     private Node _bound;
     private bool _bindToNode, _parallelAll, _nextParallel, _killed, _finished, _ignoreTimeScale, _started;
     private int _loops = 1, _loopsDone, _current;
-
-    protected override bool RaiseGodotSignal(StringName signal, Variant[] args)
-    {
-        if (signal != SignalName.Finished) return base.RaiseGodotSignal(signal, args);
-        Finished?.Invoke();
-        return true;
-    }
 
     internal void BindNode(Node node) { _bound = node; _bindToNode = true; }
 

@@ -110,15 +110,7 @@ public partial class CanvasLayer : Node
     }
     public new class MethodName : Node.MethodName { }
 
-    public event Action VisibilityChanged;
     private bool _visible = true;
-
-    protected override bool RaiseGodotSignal(StringName signal, Variant[] args)
-    {
-        if (signal != SignalName.VisibilityChanged) return base.RaiseGodotSignal(signal, args);
-        VisibilityChanged?.Invoke();
-        return true;
-    }
 
     public int Layer { get; set; } = 1;
 

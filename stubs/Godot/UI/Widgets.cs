@@ -253,9 +253,7 @@ public partial class Slider : Range
         public static readonly StringName DragEnded = "drag_ended";
     }
 
-    public delegate void DragEndedEventHandler(bool valueChanged);
     public event Action DragStarted;
-    public event DragEndedEventHandler DragEnded;
 
     private bool _dragging;
     private double _dragFrom;
@@ -264,9 +262,8 @@ public partial class Slider : Range
 
     protected override bool RaiseGodotSignal(StringName signal, Variant[] args)
     {
-        if (signal == SignalName.DragStarted) DragStarted?.Invoke();
-        else if (signal == SignalName.DragEnded) DragEnded?.Invoke(args[0].As<bool>());
-        else return base.RaiseGodotSignal(signal, args);
+        if (signal != SignalName.DragStarted) return base.RaiseGodotSignal(signal, args);
+        DragStarted?.Invoke();
         return true;
     }
 
