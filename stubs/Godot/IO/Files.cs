@@ -127,7 +127,7 @@ public static class OS
 
 public class FileAccess : RefCounted
 {
-    public enum ModeFlags { Read = 1, Write = 2, ReadWrite = 3, WriteRead = 7 }
+    public enum ModeFlags { Read = 1, Write = 2, ReadWrite = 3 }
 
     private static Error _openError;
     private readonly string _path;

@@ -9,7 +9,7 @@ namespace Godot;
 
 public static class ResourceLoader
 {
-    public enum CacheMode { Ignore = 0, Reuse = 1, Replace = 2, IgnoreDeep = 3, ReplaceDeep = 4 }
+    public enum CacheMode { Ignore = 0, Reuse = 1, IgnoreDeep = 3 }
 
     private static readonly Dictionary<string, Resource> _cache = new();
     internal static readonly Dictionary<string, Func<Node>> Scenes = new();
@@ -137,7 +137,7 @@ internal static class TresLoader
 
 public class PackedScene : Resource
 {
-    public enum GenEditState { Disabled = 0, Instance = 1, Main = 2, MainInherited = 3 }
+    public enum GenEditState { Disabled = 0 }
 
     internal Func<Node> Factory;
 

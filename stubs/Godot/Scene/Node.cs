@@ -23,7 +23,7 @@ public class Node : GodotObject
     public new class PropertyName : GodotObject.PropertyName { }
 
     public enum ProcessModeEnum { Inherit = 0, Pausable = 1, WhenPaused = 2, Always = 3, Disabled = 4 }
-    public enum InternalMode { Disabled = 0, Front = 1, Back = 2 }
+    public enum InternalMode { Disabled = 0 }
 
     public const long NotificationEnterTree = 10;
     public const long NotificationExitTree = 11;

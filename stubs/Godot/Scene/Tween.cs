@@ -13,8 +13,8 @@ public class Tween : RefCounted
         public static readonly StringName Finished = "finished";
     }
 
-    public enum EaseType { In = 0, Out = 1, InOut = 2, OutIn = 3 }
-    public enum TransitionType { Linear = 0, Sine = 1, Quint = 2, Quart = 3, Quad = 4, Expo = 5, Elastic = 6, Cubic = 7, Circ = 8, Bounce = 9, Back = 10, Spring = 11 }
+    public enum EaseType { In = 0, Out = 1 }
+    public enum TransitionType { Linear = 0, Sine = 1, Expo = 5, Cubic = 7, Back = 10 }
 
     private readonly List<List<Tweener>> _steps = new();
     private Node _bound;

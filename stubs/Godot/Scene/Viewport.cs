@@ -72,8 +72,8 @@ public partial class Viewport : Node
 
 public partial class Window : Viewport
 {
-    public enum ContentScaleModeEnum { Disabled = 0, CanvasItems = 1, Viewport = 2 }
-    public enum ContentScaleAspectEnum { Ignore = 0, Keep = 1, KeepWidth = 2, KeepHeight = 3, Expand = 4 }
+    public enum ContentScaleModeEnum { Disabled = 0, Viewport = 2 }
+    public enum ContentScaleAspectEnum { Ignore = 0 }
 
     public float ContentScaleFactor { get; set; } = 1;
     public ContentScaleModeEnum ContentScaleMode { get; set; }

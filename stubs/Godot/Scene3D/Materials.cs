@@ -7,11 +7,11 @@ public partial class Material : Resource { }
 
 public partial class BaseMaterial3D : Material
 {
-    public enum BillboardModeEnum : long { Disabled = 0, Enabled = 1, FixedY = 2, Particles = 3 }
-    public enum BlendModeEnum : long { Mix = 0, Add = 1, Sub = 2, Mul = 3, PremultAlpha = 4 }
-    public enum CullModeEnum : long { Back = 0, Front = 1, Disabled = 2 }
-    public enum ShadingModeEnum : long { Unshaded = 0, PerPixel = 1, PerVertex = 2, Max = 3 }
-    public enum TransparencyEnum : long { Disabled = 0, Alpha = 1, AlphaScissor = 2, AlphaHash = 3, AlphaDepthPrePass = 4, Max = 5 }
+    public enum BillboardModeEnum : long { Disabled = 0, Enabled = 1, Particles = 3 }
+    public enum BlendModeEnum : long { Mix = 0, Add = 1 }
+    public enum CullModeEnum : long { Back = 0, Disabled = 2 }
+    public enum ShadingModeEnum : long { Unshaded = 0, PerPixel = 1 }
+    public enum TransparencyEnum : long { Disabled = 0, Alpha = 1 }
 
     public Color AlbedoColor { get; set; } = new Color(1, 1, 1);
     public Texture2D AlbedoTexture { get; set; }
@@ -58,7 +58,7 @@ public partial class FogMaterial : Material
 
 public partial class ParticleProcessMaterial : Material
 {
-    public enum EmissionShapeEnum : long { Point = 0, Sphere = 1, SphereSurface = 2, Box = 3, Points = 4, DirectedPoints = 5, Ring = 6, Max = 7 }
+    public enum EmissionShapeEnum : long { Point = 0, Sphere = 1, Box = 3 }
 
     public float AngularVelocityMax { get; set; }
     public float AngularVelocityMin { get; set; }

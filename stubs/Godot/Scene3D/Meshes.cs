@@ -10,10 +10,9 @@ public partial class Mesh : Resource
     public enum ArrayFormat : long { }
     public enum ArrayType : long
     {
-        Vertex = 0, Normal = 1, Tangent = 2, Color = 3, TexUV = 4, TexUV2 = 5, Custom0 = 6, Custom1 = 7, Custom2 = 8,
-        Custom3 = 9, Bones = 10, Weights = 11, Index = 12, Max = 13
+        Vertex = 0, Color = 3, TexUV = 4, Max = 13
     }
-    public enum PrimitiveType : long { Points = 0, Lines = 1, LineStrip = 2, Triangles = 3, TriangleStrip = 4 }
+    public enum PrimitiveType : long { Points = 0, Lines = 1, Triangles = 3 }
 
     public virtual int GetSurfaceCount() => 0;
     public virtual Array SurfaceGetArrays(int surfIdx) => new();

@@ -21,13 +21,9 @@ public partial class Image : Resource
 {
     public enum Format : long
     {
-        L8 = 0, La8 = 1, R8 = 2, Rg8 = 3, Rgb8 = 4, Rgba8 = 5, Rgba4444 = 6, Rgb565 = 7, Rf = 8, Rgf = 9, Rgbf = 10, Rgbaf = 11,
-        Rh = 12, Rgh = 13, Rgbh = 14, Rgbah = 15, Rgbe9995 = 16, Dxt1 = 17, Dxt3 = 18, Dxt5 = 19, RgtcR = 20, RgtcRg = 21,
-        BptcRgba = 22, BptcRgbf = 23, BptcRgbfu = 24, Etc = 25, Etc2R11 = 26, Etc2R11S = 27, Etc2Rg11 = 28, Etc2Rg11S = 29,
-        Etc2Rgb8 = 30, Etc2Rgba8 = 31, Etc2Rgb8A1 = 32, Etc2RaAsRg = 33, Dxt5RaAsRg = 34, Astc4X4 = 35, Astc4X4Hdr = 36,
-        Astc8X8 = 37, Astc8X8Hdr = 38, Max = 39
+        L8 = 0, Rgba8 = 5
     }
-    public enum Interpolation : long { Nearest = 0, Bilinear = 1, Cubic = 2, Trilinear = 3, Lanczos = 4 }
+    public enum Interpolation : long { Nearest = 0, Bilinear = 1, Lanczos = 4 }
 
     private int _width, _height;
     private Color[] _pixels = System.Array.Empty<Color>();
@@ -71,7 +67,7 @@ public partial class GradientTexture1D : Texture2D
 
 public partial class GradientTexture2D : Texture2D
 {
-    public enum FillEnum : long { Linear = 0, Radial = 1, Square = 2 }
+    public enum FillEnum : long { Linear = 0, Radial = 1 }
 
     public FillEnum Fill { get; set; }
     public Vector2 FillFrom { get; set; }
@@ -83,7 +79,7 @@ public partial class GradientTexture2D : Texture2D
 
 public partial class Curve : Resource
 {
-    public enum TangentMode : long { Free = 0, Linear = 1, Count = 2 }
+    public enum TangentMode : long { Free = 0 }
 
     private int _pointCount;
 

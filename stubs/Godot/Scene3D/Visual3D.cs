@@ -12,7 +12,7 @@ public partial class VisualInstance3D : Node3D
 
 public partial class GeometryInstance3D : VisualInstance3D
 {
-    public enum ShadowCastingSetting : long { Off = 0, On = 1, DoubleSided = 2, ShadowsOnly = 3 }
+    public enum ShadowCastingSetting : long { Off = 0, On = 1 }
 
     public ShadowCastingSetting CastShadow { get; set; } = ShadowCastingSetting.On;
     public Material MaterialOverride { get; set; }

@@ -6,8 +6,8 @@ namespace Godot;
 
 public static class DisplayServer
 {
-    public enum VSyncMode : long { Disabled = 0, Enabled = 1, Adaptive = 2, Mailbox = 3 }
-    public enum WindowMode : long { Windowed = 0, Minimized = 1, Maximized = 2, Fullscreen = 3, ExclusiveFullscreen = 4 }
+    public enum VSyncMode : long { Disabled = 0, Enabled = 1 }
+    public enum WindowMode : long { Windowed = 0, Fullscreen = 3, ExclusiveFullscreen = 4 }
 
     private static WindowMode _windowMode;
     private static VSyncMode _vsyncMode = VSyncMode.Enabled;

@@ -201,7 +201,7 @@ public partial class PanelContainer : Container
 
 public partial class ScrollContainer : Container
 {
-    public enum ScrollMode : long { Disabled = 0, Auto = 1, ShowAlways = 2, ShowNever = 3, Reserve = 4 }
+    public enum ScrollMode : long { Disabled = 0, Auto = 1 }
 
     private int _scrollV, _scrollH;
 

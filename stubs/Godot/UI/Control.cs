@@ -16,7 +16,7 @@ public partial class Control : CanvasItem
     }
     public new class MethodName : CanvasItem.MethodName { }
 
-    public enum FocusModeEnum : long { None = 0, Click = 1, All = 2 }
+    public enum FocusModeEnum : long { None = 0, All = 2 }
     public enum GrowDirection : long { Begin = 0, End = 1, Both = 2 }
     public enum LayoutPreset : long
     {
@@ -24,7 +24,7 @@ public partial class Control : CanvasItem
         CenterBottom = 7, Center = 8, LeftWide = 9, TopWide = 10, RightWide = 11, BottomWide = 12, VcenterWide = 13,
         HcenterWide = 14, FullRect = 15,
     }
-    public enum LayoutPresetMode : long { Minsize = 0, KeepWidth = 1, KeepHeight = 2, KeepSize = 3 }
+    public enum LayoutPresetMode : long { Minsize = 0, KeepWidth = 1, KeepHeight = 2 }
     public enum MouseFilterEnum : long { Stop = 0, Pass = 1, Ignore = 2 }
     [Flags]
     public enum SizeFlags : long { ShrinkBegin = 0, Fill = 1, Expand = 2, ExpandFill = 3, ShrinkCenter = 4, ShrinkEnd = 8 }

@@ -5,18 +5,18 @@ using System.Collections.Generic;
 
 namespace Godot;
 
-public enum HorizontalAlignment : long { Left = 0, Center = 1, Right = 2, Fill = 3 }
-public enum VerticalAlignment : long { Top = 0, Center = 1, Bottom = 2, Fill = 3 }
+public enum HorizontalAlignment : long { Left = 0, Center = 1 }
+public enum VerticalAlignment : long { Top = 0, Bottom = 2 }
 
 public partial class TextServer : RefCounted
 {
-    public enum AutowrapMode : long { Off = 0, Arbitrary = 1, Word = 2, WordSmart = 3 }
-    public enum OverrunBehavior : long { NoTrimming = 0, TrimChar = 1, TrimWord = 2, TrimEllipsis = 3, TrimWordEllipsis = 4 }
-    public enum VisibleCharactersBehavior : long { CharsBeforeShaping = 0, CharsAfterShaping = 1, GlyphsAuto = 2, GlyphsLtr = 3, GlyphsRtl = 4 }
+    public enum AutowrapMode : long { Off = 0, Arbitrary = 1, WordSmart = 3 }
+    public enum OverrunBehavior : long { NoTrimming = 0, TrimEllipsis = 3 }
+    public enum VisibleCharactersBehavior : long { CharsBeforeShaping = 0, CharsAfterShaping = 1 }
     [Flags]
     public enum JustificationFlag : long { None = 0, Kashida = 1, WordBound = 2 }
-    public enum Direction : long { Auto = 0, Ltr = 1, Rtl = 2, Inherited = 3 }
-    public enum Orientation : long { Horizontal = 0, Vertical = 1 }
+    public enum Direction : long { Auto = 0 }
+    public enum Orientation : long { Horizontal = 0 }
 }
 
 public partial class Font : Resource

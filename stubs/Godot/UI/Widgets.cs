@@ -187,8 +187,8 @@ public partial class ColorRect : Control
 
 public partial class TextureRect : Control
 {
-    public enum ExpandModeEnum : long { KeepSize = 0, IgnoreSize = 1, FitWidth = 2, FitWidthProportional = 3, FitHeight = 4, FitHeightProportional = 5 }
-    public enum StretchModeEnum : long { Scale = 0, Tile = 1, Keep = 2, KeepCentered = 3, KeepAspect = 4, KeepAspectCentered = 5, KeepAspectCovered = 6 }
+    public enum ExpandModeEnum : long { KeepSize = 0, IgnoreSize = 1 }
+    public enum StretchModeEnum : long { Scale = 0, KeepAspectCentered = 5, KeepAspectCovered = 6 }
 
     public TextureRect() { MouseFilter = MouseFilterEnum.Pass; }
 
