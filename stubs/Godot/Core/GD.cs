@@ -35,7 +35,7 @@ public static class Engine
     public static double TimeScale { get; set; } = 1;
     public static int MaxFps { get; set; }
     public static int PhysicsTicksPerSecond { get; set; } = 60;
-    internal static ulong ProcessFrames, PhysicsFrames;
+    internal static ulong ProcessFrames;
     internal static readonly System.Collections.Generic.List<Exception> Errors = new();
 
     public static int GetFramesDrawn() => (int)ProcessFrames;
@@ -44,7 +44,7 @@ public static class Engine
 
     internal static void Reset()
     {
-        TimeScale = 1; MaxFps = 0; PhysicsTicksPerSecond = 60; ProcessFrames = 0; PhysicsFrames = 0; Errors.Clear();
+        TimeScale = 1; MaxFps = 0; PhysicsTicksPerSecond = 60; ProcessFrames = 0; Errors.Clear();
         Time.Usec = 0;
     }
 }

@@ -89,7 +89,6 @@ public static class Host
         {
             double step = 1.0 / Math.Max(1, Engine.PhysicsTicksPerSecond);
             Engine.ProcessFrames++;
-            Engine.PhysicsFrames++;
             Time.Usec += (ulong)(step * 1_000_000);
             Tree.Iterate(step * Engine.TimeScale, step);
             _context.Drain();

@@ -9,7 +9,7 @@ public static class Input
 {
     public enum CursorShape { Arrow = 0 }
 
-    private sealed class ActionState { public bool Pressed; public float Strength; public ulong Frame; }
+    private sealed class ActionState { public bool Pressed; public float Strength; }
     private static readonly System.Collections.Generic.Dictionary<StringName, ActionState> _actions = new();
 
     public static bool IsActionPressed(StringName action, bool exactMatch = false) =>
@@ -32,7 +32,6 @@ public static class Input
     public static void ActionPress(StringName action, float strength = 1)
     {
         if (!_actions.TryGetValue(action, out var s)) _actions[action] = s = new ActionState();
-        if (!s.Pressed) s.Frame = Engine.ProcessFrames + 1; // counts as just pressed in the coming frame
         s.Pressed = true;
         s.Strength = strength;
     }

@@ -37,7 +37,6 @@ public class SceneTree : MainLoop
     private readonly List<Tween> _tweens = new();
     private Node _pendingScene;
     private bool _hasPendingScene;
-    private long _frame;
 
     public SceneTree()
     {
@@ -51,7 +50,6 @@ public class SceneTree : MainLoop
     public bool AutoAcceptQuit { get; set; } = true;
     internal bool QuitRequested { get; private set; }
     internal int ExitCode { get; private set; }
-    internal double ProcessDelta { get; private set; }
     internal double PhysicsDelta { get; private set; }
     internal bool InPhysics { get; private set; }
 
@@ -159,7 +157,6 @@ public class SceneTree : MainLoop
     /// <summary>One physics step then one idle step. delta is already scaled; unscaled is the raw step.</summary>
     internal void Iterate(double delta, double unscaled)
     {
-        _frame++;
         PhysicsDelta = delta;
         InPhysics = true;
         EmitSignal(SignalName.PhysicsFrame);
@@ -170,7 +167,6 @@ public class SceneTree : MainLoop
         FlushDeleteQueue();
         InPhysics = false;
 
-        ProcessDelta = delta;
         EmitSignal(SignalName.ProcessFrame);
         FlushDeferred();
         foreach (var n in Processing(physics: false)) Guard(() => n._Process(delta));
