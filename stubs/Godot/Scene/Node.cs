@@ -23,26 +23,16 @@ public class Node : GodotObject
     public new class PropertyName : GodotObject.PropertyName { }
 
     public enum ProcessModeEnum { Inherit = 0, Pausable = 1, WhenPaused = 2, Always = 3, Disabled = 4 }
-    public enum InternalMode { Disabled = 0, Front = 1, Back = 2 }
+    public enum InternalMode { Disabled = 0 }
 
     public const long NotificationEnterTree = 10;
     public const long NotificationExitTree = 11;
     public const long NotificationMovedInParent = 12;
     public const long NotificationReady = 13;
-    public const long NotificationPaused = 14;
-    public const long NotificationUnpaused = 15;
-    public const long NotificationPhysicsProcess = 16;
-    public const long NotificationProcess = 17;
     public const long NotificationParented = 18;
     public const long NotificationUnparented = 19;
     public const long NotificationWMCloseRequest = 1006;
-    public const long NotificationApplicationFocusIn = 2016;
     public const long NotificationApplicationFocusOut = 2017;
-
-    public event Action Ready;
-    public event Action TreeEntered;
-    public event Action TreeExiting;
-    public event Action TreeExited;
 
     private static long _serial;
     private StringName _name = "";
@@ -51,7 +41,7 @@ public class Node : GodotObject
     private SceneTree _tree;
     private bool _readyNotified, _readyFirstTime = true, _queued, _blocked;
     private readonly List<StringName> _groups = new();
-    private bool? _process, _physicsProcess, _processInput, _processUnhandledInput;
+    private bool? _process, _physicsProcess;
 
     internal IReadOnlyList<Node> Children => _children;
 
@@ -69,16 +59,6 @@ public class Node : GodotObject
     public bool UniqueNameInOwner { get; set; }
     public ProcessModeEnum ProcessMode { get; set; }
     public int ProcessPriority { get; set; }
-
-    protected override bool RaiseGodotSignal(StringName signal, Variant[] args)
-    {
-        if (signal == SignalName.Ready) Ready?.Invoke();
-        else if (signal == SignalName.TreeEntered) TreeEntered?.Invoke();
-        else if (signal == SignalName.TreeExiting) TreeExiting?.Invoke();
-        else if (signal == SignalName.TreeExited) TreeExited?.Invoke();
-        else return base.RaiseGodotSignal(signal, args);
-        return true;
-    }
 
     // ---- virtuals ----
     public virtual void _EnterTree() { }
@@ -123,12 +103,6 @@ public class Node : GodotObject
         _children.Remove(node);
         node._parent = null;
         node.Notification((int)NotificationUnparented);
-    }
-
-    public void Reparent(Node newParent, bool keepGlobalTransform = true)
-    {
-        _parent?.RemoveChild(this);
-        newParent.AddChild(this);
     }
 
     public void MoveChild(Node childNode, int toIndex)
@@ -349,12 +323,10 @@ public class Node : GodotObject
     // ---- processing ----
     public void SetProcess(bool enable) => _process = enable;
     public void SetPhysicsProcess(bool enable) => _physicsProcess = enable;
-    public void SetProcessInput(bool enable) => _processInput = enable;
-    public void SetProcessUnhandledInput(bool enable) => _processUnhandledInput = enable;
     public bool IsProcessing() => _process ?? Overrides(nameof(_Process), typeof(double));
     public bool IsPhysicsProcessing() => _physicsProcess ?? Overrides(nameof(_PhysicsProcess), typeof(double));
-    internal bool IsProcessingInput() => _processInput ?? Overrides(nameof(_Input), typeof(InputEvent));
-    internal bool IsProcessingUnhandledInput() => _processUnhandledInput ?? Overrides(nameof(_UnhandledInput), typeof(InputEvent));
+    internal bool IsProcessingInput() => Overrides(nameof(_Input), typeof(InputEvent));
+    internal bool IsProcessingUnhandledInput() => Overrides(nameof(_UnhandledInput), typeof(InputEvent));
 
     private static readonly System.Collections.Generic.Dictionary<(Type, string), bool> _overrides = new();
     private bool Overrides(string method, Type arg)
@@ -384,7 +356,6 @@ public class Node : GodotObject
         return mode != ProcessModeEnum.WhenPaused;
     }
 
-    public double GetProcessDeltaTime() => _tree?.ProcessDelta ?? 0;
     public double GetPhysicsProcessDeltaTime() => _tree?.PhysicsDelta ?? 0;
 
     // ---- freeing and calls ----
@@ -418,6 +389,5 @@ public class Node : GodotObject
         return t;
     }
 
-    public string Tr(StringName message, StringName context = null) => TranslationServer.Translate(message, context);
     public string Atr(string message, StringName context = null) => TranslationServer.Translate(message, context);
 }

@@ -10,7 +10,6 @@ public class MainLoop : GodotObject
 {
     public new class SignalName : GodotObject.SignalName { }
     public new class MethodName : GodotObject.MethodName { }
-    public new class PropertyName : GodotObject.PropertyName { }
 }
 
 public class SceneTree : MainLoop
@@ -27,8 +26,6 @@ public class SceneTree : MainLoop
     }
 
     public delegate void NodeAddedEventHandler(Node node);
-    public event Action ProcessFrame;
-    public event Action PhysicsFrame;
     public event NodeAddedEventHandler NodeAdded;
 
     /// <summary>The tree the host runs (Godot has one main loop).</summary>
@@ -40,7 +37,6 @@ public class SceneTree : MainLoop
     private readonly List<Tween> _tweens = new();
     private Node _pendingScene;
     private bool _hasPendingScene;
-    private long _frame;
 
     public SceneTree()
     {
@@ -54,16 +50,13 @@ public class SceneTree : MainLoop
     public bool AutoAcceptQuit { get; set; } = true;
     internal bool QuitRequested { get; private set; }
     internal int ExitCode { get; private set; }
-    internal double ProcessDelta { get; private set; }
     internal double PhysicsDelta { get; private set; }
     internal bool InPhysics { get; private set; }
 
     protected override bool RaiseGodotSignal(StringName signal, Variant[] args)
     {
-        if (signal == SignalName.ProcessFrame) ProcessFrame?.Invoke();
-        else if (signal == SignalName.PhysicsFrame) PhysicsFrame?.Invoke();
-        else if (signal == SignalName.NodeAdded) NodeAdded?.Invoke(args[0].As<Node>());
-        else return base.RaiseGodotSignal(signal, args);
+        if (signal != SignalName.NodeAdded) return base.RaiseGodotSignal(signal, args);
+        NodeAdded?.Invoke(args[0].As<Node>());
         return true;
     }
 
@@ -72,8 +65,6 @@ public class SceneTree : MainLoop
         QuitRequested = true;
         ExitCode = exitCode;
     }
-
-    public long GetFrame() => _frame;
 
     public SceneTreeTimer CreateTimer(double timeSec, bool processAlways = true, bool processInPhysics = false, bool ignoreTimeScale = false)
     {
@@ -98,12 +89,6 @@ public class SceneTree : MainLoop
 
     public Array<Node> GetNodesInGroup(StringName group) => new(AllNodes().Where(n => n.IsInGroup(group)));
     public Node GetFirstNodeInGroup(StringName group) => AllNodes().FirstOrDefault(n => n.IsInGroup(group));
-
-    public void CallGroup(StringName group, StringName method, params Variant[] args)
-    {
-        foreach (var n in GetNodesInGroup(group))
-            if (n.HasMethod(method)) n.Call(method, args);
-    }
 
     public Error ChangeSceneToFile(string path)
     {
@@ -172,7 +157,6 @@ public class SceneTree : MainLoop
     /// <summary>One physics step then one idle step. delta is already scaled; unscaled is the raw step.</summary>
     internal void Iterate(double delta, double unscaled)
     {
-        _frame++;
         PhysicsDelta = delta;
         InPhysics = true;
         EmitSignal(SignalName.PhysicsFrame);
@@ -183,7 +167,6 @@ public class SceneTree : MainLoop
         FlushDeleteQueue();
         InPhysics = false;
 
-        ProcessDelta = delta;
         EmitSignal(SignalName.ProcessFrame);
         FlushDeferred();
         foreach (var n in Processing(physics: false)) Guard(() => n._Process(delta));

@@ -13,22 +13,13 @@ public class Tween : RefCounted
         public static readonly StringName Finished = "finished";
     }
 
-    public enum EaseType { In = 0, Out = 1, InOut = 2, OutIn = 3 }
-    public enum TransitionType { Linear = 0, Sine = 1, Quint = 2, Quart = 3, Quad = 4, Expo = 5, Elastic = 6, Cubic = 7, Circ = 8, Bounce = 9, Back = 10, Spring = 11 }
-
-    public event Action Finished;
+    public enum EaseType { In = 0, Out = 1 }
+    public enum TransitionType { Linear = 0, Sine = 1, Expo = 5, Cubic = 7, Back = 10 }
 
     private readonly List<List<Tweener>> _steps = new();
     private Node _bound;
     private bool _bindToNode, _parallelAll, _nextParallel, _killed, _finished, _ignoreTimeScale, _started;
     private int _loops = 1, _loopsDone, _current;
-
-    protected override bool RaiseGodotSignal(StringName signal, Variant[] args)
-    {
-        if (signal != SignalName.Finished) return base.RaiseGodotSignal(signal, args);
-        Finished?.Invoke();
-        return true;
-    }
 
     internal void BindNode(Node node) { _bound = node; _bindToNode = true; }
 
@@ -50,11 +41,7 @@ public class Tween : RefCounted
     public Tween Chain() { _steps.Add(new List<Tweener>()); _nextParallel = false; return this; }
     public Tween SetLoops(int loops = 0) { _loops = loops; return this; }
     public Tween SetIgnoreTimeScale(bool ignore = true) { _ignoreTimeScale = ignore; return this; }
-    public Tween SetEase(EaseType ease) => this;
-    public Tween SetTrans(TransitionType trans) => this;
     public void Kill() => _killed = true;
-    public bool IsValid() => !_killed && !_finished;
-    public bool IsRunning() => IsValid();
 
     /// <summary>Advances the tween; false once it is finished or dead.</summary>
     internal bool Step(double delta, double unscaled)

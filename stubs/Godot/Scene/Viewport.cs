@@ -23,7 +23,6 @@ public partial class Viewport : Node
     }
 
     public World3D World3D { get => _world3D ??= new World3D(); set => _world3D = value; }
-    public World3D FindWorld3D() => World3D;
 
     /// <summary>The current camera, else the first camera inside this viewport.</summary>
     public Camera3D GetCamera3D()
@@ -73,8 +72,8 @@ public partial class Viewport : Node
 
 public partial class Window : Viewport
 {
-    public enum ContentScaleModeEnum { Disabled = 0, CanvasItems = 1, Viewport = 2 }
-    public enum ContentScaleAspectEnum { Ignore = 0, Keep = 1, KeepWidth = 2, KeepHeight = 3, Expand = 4 }
+    public enum ContentScaleModeEnum { Disabled = 0, Viewport = 2 }
+    public enum ContentScaleAspectEnum { Ignore = 0 }
 
     public float ContentScaleFactor { get; set; } = 1;
     public ContentScaleModeEnum ContentScaleMode { get; set; }

@@ -10,7 +10,6 @@ public partial class Label : Control
 {
     private string _text = "";
     private float _visibleRatio = 1;
-    private int _visibleCharacters = -1;
     [ThreadStatic] private static bool _measuring;
 
     public Label()
@@ -22,11 +21,7 @@ public partial class Label : Control
     public string Text
     {
         get => _text;
-        set
-        {
-            _text = value ?? "";
-            if (_visibleRatio < 1) _visibleCharacters = (int)(GetTotalCharacterCount() * _visibleRatio);
-        }
+        set => _text = value ?? "";
     }
 
     public TextServer.AutowrapMode AutowrapMode { get; set; }
@@ -36,28 +31,10 @@ public partial class Label : Control
     public TextServer.OverrunBehavior TextOverrunBehavior { get; set; }
     public TextServer.VisibleCharactersBehavior VisibleCharactersBehavior { get; set; }
 
-    public int GetTotalCharacterCount() => _text.Length;
-
     public float VisibleRatio
     {
         get => _visibleRatio;
-        set
-        {
-            if (value >= 1) { _visibleCharacters = -1; _visibleRatio = 1; }
-            else if (value < 0) { _visibleCharacters = 0; _visibleRatio = 0; }
-            else { _visibleCharacters = (int)(GetTotalCharacterCount() * value); _visibleRatio = value; }
-        }
-    }
-
-    public int VisibleCharacters
-    {
-        get => _visibleCharacters;
-        set
-        {
-            _visibleCharacters = value;
-            int total = GetTotalCharacterCount();
-            _visibleRatio = value < 0 || total == 0 ? 1 : Math.Min(1f, (float)value / total);
-        }
+        set => _visibleRatio = Math.Clamp(value, 0, 1);
     }
 
     private int FontSize => GetThemeFontSize("font_size");
@@ -210,8 +187,8 @@ public partial class ColorRect : Control
 
 public partial class TextureRect : Control
 {
-    public enum ExpandModeEnum : long { KeepSize = 0, IgnoreSize = 1, FitWidth = 2, FitWidthProportional = 3, FitHeight = 4, FitHeightProportional = 5 }
-    public enum StretchModeEnum : long { Scale = 0, Tile = 1, Keep = 2, KeepCentered = 3, KeepAspect = 4, KeepAspectCentered = 5, KeepAspectCovered = 6 }
+    public enum ExpandModeEnum : long { KeepSize = 0, IgnoreSize = 1 }
+    public enum StretchModeEnum : long { Scale = 0, KeepAspectCentered = 5, KeepAspectCovered = 6 }
 
     public TextureRect() { MouseFilter = MouseFilterEnum.Pass; }
 
@@ -276,9 +253,7 @@ public partial class Slider : Range
         public static readonly StringName DragEnded = "drag_ended";
     }
 
-    public delegate void DragEndedEventHandler(bool valueChanged);
     public event Action DragStarted;
-    public event DragEndedEventHandler DragEnded;
 
     private bool _dragging;
     private double _dragFrom;
@@ -287,9 +262,8 @@ public partial class Slider : Range
 
     protected override bool RaiseGodotSignal(StringName signal, Variant[] args)
     {
-        if (signal == SignalName.DragStarted) DragStarted?.Invoke();
-        else if (signal == SignalName.DragEnded) DragEnded?.Invoke(args[0].As<bool>());
-        else return base.RaiseGodotSignal(signal, args);
+        if (signal != SignalName.DragStarted) return base.RaiseGodotSignal(signal, args);
+        DragStarted?.Invoke();
         return true;
     }
 
