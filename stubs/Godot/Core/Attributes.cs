@@ -35,5 +35,5 @@ public enum PropertyHint
 public enum Error
 {
     Ok = 0, Failed = 1, Unavailable = 2, FileNotFound = 7, FileBadPath = 9, FileCantOpen = 12, FileCantWrite = 13,
-    CantOpen = 19, CantCreate = 20
+    CantOpen = 19, CantCreate = 20, ParseError = 43
 }
