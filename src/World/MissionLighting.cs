@@ -6,6 +6,9 @@ namespace CortexZero.World;
 public static class MissionLighting
 {
     private static Color _glitchingOver = Colors.White;
+    // The light is looked up once per mission: the director sets the tint every frame.
+    private static MissionController _mission;
+    private static DirectionalLight3D _moon;
 
     /// <summary>The tint reaches the mission scene's Moonlight, the key light WeatherController also finds by name.</summary>
     public static Color GlitchingOver
@@ -14,7 +17,12 @@ public static class MissionLighting
         set
         {
             _glitchingOver = value;
-            if (MissionController.Current?.FindChild("Moonlight", true, false) is DirectionalLight3D moon) moon.LightColor = value;
+            if (_mission != MissionController.Current)
+            {
+                _mission = MissionController.Current;
+                _moon = _mission?.FindChild("Moonlight", true, false) as DirectionalLight3D;
+            }
+            if (_moon != null) _moon.LightColor = value;
         }
     }
 }
