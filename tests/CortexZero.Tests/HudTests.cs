@@ -1,7 +1,6 @@
 using CortexZero.AI;
 using CortexZero.Camera;
 using CortexZero.Core;
-using CortexZero.Data;
 using CortexZero.Squad;
 using CortexZero.UI;
 using CortexZero.World;
@@ -16,13 +15,11 @@ public class HudTests
     public void Job35_HudWidgetsFollowTheMission()
     {
         using var game = GameHost.Boot();
-        var data = (MissionResource)GameManager.Instance.GetMission("act1_m04").Duplicate();
-        data.FieldOrders = new[] { "surgeon::Vance::Open the surgeon's console", "gates::Kovacs::Open the gates" };
         HackableTerminal console = null;
         GuardBrain boss = null;
         Resident resident = null;
         GameManager.SkipBriefings = true;
-        var mission = Scenes.Play(game, data, m =>
+        var mission = Scenes.Play(game, "act1_m04", m =>
         {
             m.AddChild(console = new HackableTerminal { Name = "SurgeonConsole", ObjectiveId = "surgeon", Position = new Vector3(20, 0, 10) });
             m.AddChild(boss = Scenes.Guard("Warden"));
@@ -62,6 +59,11 @@ public class HudTests
         mission.CompleteObjective("surgeon");
         game.Step();
         Assert.Equal("gates", guide.ActiveObjective);
+        hud.GetNode<Button>("%BriefButton").Press();
+        var tabs = (BriefingOrders)hud.FindChild("BriefingOrders", true, false);
+        tabs.Tabs[1].Press();
+        Assert.StartsWith("• " + guide.CurrentOrders.Single(o => o.Recipient == "Kovacs").Text, tabs.Instructions.Text);
+        hud.GetNode<Button>("%BeginButton").Press();
 
         var toaster = hud.GetNode<DialogueToaster>("%TransmissionViewport/DialogueToaster");
         EventBus.Lyra("Cameras are looping. Move.");
