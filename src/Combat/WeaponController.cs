@@ -217,9 +217,9 @@ public partial class WeaponController : Node3D
             float d = t.AimPoint.DistanceTo(center);
             if (d > Weapon.SplashRadius) continue;
             // Linear falloff: at half the splash radius a bystander takes 0.6 × 0.5 = 30% of base
-            // damage, never lethal-flagged.
+            // damage, non-lethal whenever the weapon is.
             float falloff = 1f - (d / Weapon.SplashRadius);
-            t.Health.ApplyDamage(Weapon.Damage * 0.6f * falloff, Weapon.ArmorPenetration, false, _owner.Body);
+            t.Health.ApplyDamage(Weapon.Damage * 0.6f * falloff, Weapon.ArmorPenetration, Weapon.IsNonLethal, _owner.Body);
         }
     }
 
