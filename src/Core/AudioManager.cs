@@ -31,6 +31,7 @@ public partial class AudioManager : Node
 
     private AudioStreamPlayer _musicA = null!, _musicB = null!;
     private bool _musicOnA = true;
+    private Tween? _musicTween;
     private AudioStreamPlayer _ambienceA = null!, _ambienceB = null!;
     private float _targetAmbienceDbB = -12.0f;
     private AudioStreamPlayer _voice = null!;
@@ -630,7 +631,8 @@ public partial class AudioManager : Node
         // Fades in to the ducked level while a voice is playing, so a track change does not undo
         // the ducking.
         float targetDb = _voiceDucking ? -14f : 0f;
-        Tween tween = CreateTween().SetParallel(true);
+        _musicTween?.Kill();
+        Tween tween = _musicTween = CreateTween().SetParallel(true);
         tween.TweenProperty(next, "volume_db", targetDb, FadeSeconds);
         if (prev.Playing)
         {
