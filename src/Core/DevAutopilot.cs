@@ -96,6 +96,8 @@ public partial class DevAutopilot : Node
         // The backup is engaged before the target dies, so there is still a live enemy to fire at
         // once focus is dropped.
         backup.Health.ApplyDamage(0.01f, 1f, false, agents[0]);     // begin a fresh battle
+        // The starting hit is cleared so it is not taken for a resumed shot.
+        resumed.Clear();
         // The kill has no source, so it is not credited to any Enforcer and cannot be counted as a
         // resumed shot.
         target.Health.ApplyDamage(99999f, 1f, false, null);
