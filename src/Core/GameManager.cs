@@ -195,6 +195,7 @@ public partial class GameManager : Node
         var saves = SaveSystem.Instance;
         var campaign = new CampaignState();
         if (!saves.CreateCampaign(slot, campaign, replaceExisting)) return false;
+        StoryReview = false;
         State = campaign;
         ActiveMission = null;
         LastResult = null;
@@ -206,6 +207,7 @@ public partial class GameManager : Node
         var campaign = SaveSystem.Instance.LoadSlot(slot);
         if (campaign == null) return false;
         SaveSystem.Instance.SelectSlot(slot);
+        StoryReview = false;
         State = campaign;
         ActiveMission = null;
         LastResult = null;
@@ -221,6 +223,7 @@ public partial class GameManager : Node
         {
             // After the active campaign is deleted, state reloads from whatever the save system
             // now selects, or starts fresh.
+            StoryReview = false;
             State = SaveSystem.Instance.Load() ?? new CampaignState();
             ActiveMission = null;
             LastResult = null;

@@ -80,6 +80,10 @@ public class StartTests
             Assert.Equal(outro.StoryOutro[0].Split("::")[3], game.Tree.Find<Label>("LyraText").Text);
             Assert.False(SaveSystem.Instance.Save(gm.State));
             Assert.Equal(saved, FileAccess.GetFileAsString(SaveSystem.SavePath));
+
+            // Loading the campaign afterwards leaves review, so its progress saves again.
+            Assert.True(gm.LoadCampaign(SaveSystem.Instance.ActiveSlot));
+            Assert.True(SaveSystem.Instance.Save(gm.State));
             Assert.Empty(game.Errors);
         }
         finally { EndStoryReview(); }
