@@ -154,6 +154,7 @@ namespace CortexZero.Squad
     private bool _hasFacingTarget;
     private Vector3 _desiredVelocity;
     private float _stuckTimer;
+    private bool _hopPending;
 
     private float _cwAccuracy;
     private float _cwCrit;
@@ -1087,7 +1088,8 @@ namespace CortexZero.Squad
       safeVelocity = KeepSupportedVelocity(safeVelocity, dt);
       // On the floor, a small constant downward pull keeps IsOnFloor stable. In the air, gravity
       // of 18 per second squared is added to the current fall speed.
-      float gx = IsOnFloor() ? -0.5f : Velocity.Y - 18f * dt;
+      float gx = IsOnFloor() && !_hopPending ? -0.5f : Velocity.Y - 18f * dt;
+      _hopPending = false;
       bool pushing = new Vector2(safeVelocity.X, safeVelocity.Z).LengthSquared() > 1f;
       Vector3 before = GlobalPosition;
       Velocity = new Vector3(safeVelocity.X, gx, safeVelocity.Z);
@@ -1108,6 +1110,7 @@ namespace CortexZero.Squad
         if (floor.Count > 0)
         {
           Velocity = Velocity with { Y = 5f };
+          _hopPending = true;
         }
       }
 
