@@ -193,10 +193,10 @@ public partial class TacticalRadar : Control
     {
         if(e is InputEventMouseButton b&&b.Pressed&&b.ButtonIndex==MouseButton.Left){ActivateAt(b.Position);AcceptEvent();return;}
         if(e is InputEventScreenTouch touch){if(touch.Pressed){ActivateAt(touch.Position);AcceptEvent();}return;}
-        // The hover order puts incoming contacts first, then active ones, then those within 12 px.
+        // Only contacts within 12 px count for hover; incoming ones come first, then active ones, then the nearest.
         // A height above 3 becomes a floor number, for example Y = 7 gives 1 + (int)(7 / 3.5) =
         // 3F.
-        if(e is InputEventMouseMotion motion){var c=Contacts.OrderByDescending(c=>c.Kind==RadarKind.Incoming).ThenByDescending(c=>c.Active).ThenByDescending(c=>WorldToRadar(c.Position).DistanceTo(motion.Position)<12).FirstOrDefault();TooltipText=c==null?"Click or tap to look here":c.Label+(c.Position.Y>3?$" · {1+(int)(c.Position.Y/3.5f)}F":"")+(c.Source is PaperGhostsCourier?"\n"+StatusText:"");}
+        if(e is InputEventMouseMotion motion){var c=Contacts.Where(c=>WorldToRadar(c.Position).DistanceTo(motion.Position)<12).OrderByDescending(c=>c.Kind==RadarKind.Incoming).ThenByDescending(c=>c.Active).ThenBy(c=>WorldToRadar(c.Position).DistanceSquaredTo(motion.Position)).FirstOrDefault();TooltipText=c==null?"Click or tap to look here":c.Label+(c.Position.Y>3?$" · {1+(int)(c.Position.Y/3.5f)}F":"")+(c.Source is PaperGhostsCourier?"\n"+StatusText:"");}
     }
     public override void _Draw()
     {

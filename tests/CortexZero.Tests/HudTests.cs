@@ -40,6 +40,9 @@ public class HudTests
         Assert.Contains(radar.Contacts, c => c.Kind == RadarKind.Squad && c.Label == "Kovacs");
         var amber = radar.Contacts.Single(c => c.Active);
         Assert.Same(console, amber.Source);
+        // Hover names what is under the cursor, not the active objective elsewhere.
+        radar._GuiInput(new InputEventMouseMotion { Position = radar.WorldToRadar(squad.Agents[1].GlobalPosition) });
+        Assert.Equal("Kovacs", radar.TooltipText);
         radar.ActivateAt(radar.WorldToRadar(console.GlobalPosition));
         game.Seconds(1);
         Assert.True(game.Tree.GetFirstNodeInGroup("camera_rig") is TacticalCameraRig rig && rig.FocusPoint.DistanceTo(console.GlobalPosition) < 1f);
