@@ -79,7 +79,8 @@ public partial class DirectiveOmegaDirector : Node3D, ITerminalSignalReceiver
                     pos -= Facing.Normalized() * (r * Spacing);
                     pos = NavigationServer3D.MapGetClosestPoint(nav, pos);
                     var civ = CivilianScene.Instantiate<CivilianCrowdAgent>();
-                    civ.Position = pos + Vector3.Up * 0.1f; // nudge off the floor
+                    civ.Position = (container as Node3D)?.ToLocal(pos + Vector3.Up * 0.1f)
+                                   ?? pos + Vector3.Up * 0.1f; // nudge off the floor
                     container?.AddChild(civ);
                     // The lockstep hold gets the snapped point, not the nudged spawn position.
                     civ.HoldLockstep(pos, Facing);
