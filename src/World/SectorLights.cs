@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using Godot;
 using CortexZero.AI;
@@ -23,6 +24,8 @@ public partial class SectorLights : Node3D, ITerminalSignalReceiver
     [Export] public string DarkOnObjective { get; set; } = "";
 
     public bool IsLit { get; private set; }
+
+    private readonly Dictionary<GuardBrain, float> _dimmedGuards = new();
 
     public override void _Ready()
     {
@@ -57,15 +60,24 @@ public partial class SectorLights : Node3D, ITerminalSignalReceiver
     {
         foreach (var light in GetChildren(false).OfType<Light3D>())
             light.Visible = IsLit;
-        // Sight is cut only when switching to dark and is not restored when relit, so each dark
-        // switch multiplies again: 0.55 twice gives 0.3025.
-        if (!switched || IsLit) return;
+        // Sight is cut when switching to dark and restored to its prior range when relit.
+        if (!switched) return;
+        if (IsLit)
+        {
+            foreach (var (guard, range) in _dimmedGuards)
+                if (IsInstanceValid(guard)) guard.Sensor.Range = range;
+            _dimmedGuards.Clear();
+            return;
+        }
         foreach (var node in GetTree().GetNodesInGroup("guards"))
         {
             if (node is not GuardBrain g || !g.IsAlive) continue;
             // Distance is measured from this node's origin, not from each light.
-            if (g.GlobalPosition.DistanceTo(GlobalPosition) <= Radius)
+            if (g.GlobalPosition.DistanceTo(GlobalPosition) <= Radius && !_dimmedGuards.ContainsKey(g))
+            {
+                _dimmedGuards[g] = g.Sensor.Range;
                 g.Sensor.Range *= DarkVisionMultiplier;
+            }
         }
     }
 }

@@ -57,6 +57,12 @@ public class WorldEventTests
         Assert.False(lights.IsLit);
         Assert.False(lights.GetNode<OmniLight3D>("Lamp").Visible);
         Assert.Equal(sight * lights.DarkVisionMultiplier, guard.Sensor.Range, 3);
+
+        // Relit, the guard sees as far as before; dark again, sight is cut once, not twice.
+        lights.OnTerminalSignal(terminal);
+        Assert.Equal(sight, guard.Sensor.Range, 3);
+        lights.OnTerminalSignal(terminal);
+        Assert.Equal(sight * lights.DarkVisionMultiplier, guard.Sensor.Range, 3);
         Assert.Empty(game.Errors);
     }
 
