@@ -15,23 +15,23 @@ namespace CortexZero.Core;
 
 public partial class DevAutopilot : Node
 {
-    private sealed partial class jl
+    private sealed partial class HarmonizerShadower
     {
         internal GuardBrain harmonizer;
-        internal DevAutopilot bzl;
-        internal async Task PressFireFor(double seconds, EnforcerAgent agent)
+        internal DevAutopilot owner;
+        internal async Task ShadowFor(double seconds, EnforcerAgent agent)
         {
             // Deadline in real seconds; dividing by the dev time multiplier shortens the wait when
             // play runs faster, e.g. 6 s at a multiplier of 3 gives a 2 s window.
-            double dl = Time.GetTicksMsec() / 1000.0 + seconds / TimeScaleController.DevTimeMultiplier;
+            double deadline = Time.GetTicksMsec() / 1000.0 + seconds / TimeScaleController.DevTimeMultiplier;
             // Stops as soon as any alarm has been raised, so the loop can end well before the
             // deadline.
-            while (Time.GetTicksMsec() / 1000.0 < dl && MissionController.Current.AlarmsRaised == 0)
+            while (Time.GetTicksMsec() / 1000.0 < deadline && MissionController.Current.AlarmsRaised == 0)
             {
                 // Reissues a move order every 0.4 s toward a point 3.5 units ahead along
                 // harmonizer's sensor forward vector.
                 agent.IssueMoveOrder(harmonizer.GlobalPosition + harmonizer.Sensor.Forward * 3.5f, false);
-                await bzl.Wait(0.4);
+                await owner.Wait(0.4);
             }
         }
     }
@@ -53,15 +53,15 @@ public partial class DevAutopilot : Node
             // this action.
             StopUiSounds();
             action();
-            string[] dl = PlayingUiSounds();
-            if (dl.Length != 1 || !expected.Contains(dl[0]))
+            string[] heard = PlayingUiSounds();
+            if (heard.Length != 1 || !expected.Contains(heard[0]))
             {
-                throw new Exception($"UI feedback expected one of {string.Join(", ", expected)}, heard {string.Join(", ", dl)}");
+                throw new Exception($"UI feedback expected one of {string.Join(", ", expected)}, heard {string.Join(", ", heard)}");
             }
             // A 0.09 s timer that also runs while the tree is paused, so the check keeps moving
             // under a paused briefing.
             await owner.ToSignal(owner.Tree.CreateTimer(0.09, true, false, true), SceneTreeTimer.SignalName.Timeout);
-            return dl[0];
+            return heard[0];
         }
         public void StopUiSounds()
         {

@@ -448,8 +448,8 @@ public partial class DevAutopilot : Node
     {
         var harmonizer = Find<GuardBrain>("AvenueHarmonizer2");
         var vance = Agent("Vance");
-        // Keeps the agent walking just ahead of the Harmonizer's scanner (jl.PressFireFor).
-        Task Shadow(EnforcerAgent agent, double seconds) => new jl { harmonizer = harmonizer, bzl = this }.PressFireFor(seconds, agent);
+        // Keeps the agent walking just ahead of the Harmonizer's scanner.
+        Task Shadow(EnforcerAgent agent, double seconds) => new HarmonizerShadower { harmonizer = harmonizer, owner = this }.ShadowFor(seconds, agent);
 
         // Unchipped Vance must go unflagged by the scanner for the whole 25 s; any raised alarm
         // counts as a detection.
