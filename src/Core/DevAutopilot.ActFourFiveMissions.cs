@@ -132,12 +132,12 @@ public partial class DevAutopilot : Node
         await bridgeDefense;
 
         // Six waves land thirty troops in all, five of them heavies.
-        var boardings = Tree.GetNodesInGroup("guards").OfType<GuardBrain>()
+        var allBoarders = Tree.GetNodesInGroup("guards").OfType<GuardBrain>()
             .Where(g => g.Name.ToString().StartsWith("Gunship", StringComparison.Ordinal)).ToArray();
         // Totals are counted after the hold ends, so every wave must have landed: six waves of
         // five make thirty, of which exactly five are heavies.
-        if (hold.WavesLanded != 6 || boardings.Length != 30 || boardings.Count(g => g.IsHeavy) != 5)
-            throw new Exception($"expected six boarding waves, thirty troops and five heavies; got {hold.WavesLanded}/{boardings.Length}/{boardings.Count(g => g.IsHeavy)}");
+        if (hold.WavesLanded != 6 || allBoarders.Length != 30 || allBoarders.Count(g => g.IsHeavy) != 5)
+            throw new Exception($"expected six boarding waves, thirty troops and five heavies; got {hold.WavesLanded}/{allBoarders.Length}/{allBoarders.Count(g => g.IsHeavy)}");
         Log("ok: six waves land thirty bridge attackers, including five heavies, during the seventy-five-second defense");
         await Extract(180);
         if (!Done("cast")) throw new Exception("boarding the bridge should cast off");
@@ -234,7 +234,7 @@ public partial class DevAutopilot : Node
         var bossBar = (BossBar)Tree.CurrentScene.FindChild("BossBar", true, false);
         // CaptureAlive false is what lets killing Varga pass; the bar must also point at this
         // exact instance.
-        if (!ReferenceEquals(bossBar.Boss, varga) || ((IBossTarget)varga).CaptureAlive || varga.BossName != "PREFECT VARGA")
+        if (!ReferenceEquals(bossBar.Boss, varga) || varga.CaptureAlive || varga.BossName != "PREFECT VARGA")
             throw new Exception("Varga should carry a beat-her-either-way boss bar");
 
         vesper.IssueMoveOrder(NavNear(Vector3.Zero), false);

@@ -31,7 +31,7 @@ public partial class DevAutopilot : Node
         GuardBrain warden = Find<GuardBrain>("SiegeWarden");
         // A boss that shows its bar before engaging would reveal the Warden early, so the bar must
         // start hidden.
-        if (!warden.IsBoss || !warden.IsWalker || ((IBossTarget)warden).ShowBossBar)
+        if (!warden.IsBoss || !warden.IsWalker || warden.ShowBossBar)
             throw new Exception("the gate's Siege Warden should keep its boss bar hidden until it engages");
 
         await Task.WhenAll(
@@ -72,7 +72,7 @@ public partial class DevAutopilot : Node
         DirectiveOmegaDirector omega = Find<DirectiveOmegaDirector>("DirectiveOmegaDirector");
 
         await WaitFor(() => omega.Total == 48 && omega.Held == 48, 10, "48 citizens stand in lockstep before the doors");
-        if (mc.AlarmLevel != 2)
+        if (mc.AlarmLevel != MissionController.AlarmState.Red)
             throw new Exception("Directive Omega should put the plaza on alarm from the start");
 
         await Task.WhenAll(
@@ -437,10 +437,8 @@ public partial class DevAutopilot : Node
     {
         // Position and GlobalPosition both get the same point so handlers reading either field see
         // the same spot.
-        var down = new InputEventMouseButton { ButtonIndex = button, Pressed = true, Position = at, GlobalPosition = at };
-        Push(down);
-        var up = new InputEventMouseButton { ButtonIndex = button, Pressed = false, Position = at, GlobalPosition = at };
-        Push(up);
+        Push(new InputEventMouseButton { ButtonIndex = button, Pressed = true, Position = at, GlobalPosition = at });
+        Push(new InputEventMouseButton { ButtonIndex = button, Pressed = false, Position = at, GlobalPosition = at });
     }
 
     // One half of a left click, so a test can hold the button between press and release.

@@ -68,8 +68,8 @@ public partial class DevAutopilot : Node
 
         // Three-character names such as "m14" map by mission number once the number is 12 or more;
         // lower numbers use the switch above.
-        if (Scenario.Length == 3 && Scenario[0] == 'm' && int.TryParse(Scenario[1..], out var mn) && mn >= 12)
-            missionId = MissionId(mn);
+        if (Scenario.Length == 3 && Scenario[0] == 'm' && int.TryParse(Scenario[1..], out var missionNumber) && missionNumber >= 12)
+            missionId = MissionId(missionNumber);
         foreach (var prefix in new[] { "targets", "taskspace", "ramps", "tactics", "persons" })
         {
             // Prefix plus a number, for example "ramps15", loads mission number 15; First throws
@@ -123,8 +123,8 @@ public partial class DevAutopilot : Node
                 rig._Process(delta);                        // let it find its level first
                 var planted = boots.Select(a => a.GlobalPosition).ToArray();
                 var supportedBefore = new[] { rig.IsFootSupporting(0), rig.IsFootSupporting(1) };
-                var gait = 0;
-                var worstDrop = 0f;
+                var supportedFrames = 0;
+                var highestLift = 0f;
                 for (var f = 0; f < 480; f++)
                 {
                     // The body yaws slowly as it walks, 0.15 rad per simulated second, so a foot
@@ -134,8 +134,8 @@ public partial class DevAutopilot : Node
                     // In snap mode the stride alternates between double speed on even frames and a
                     // full stop on odd ones, so the average pace matches the other cases but each
                     // moving frame jumps straight from rest.
-                    var speedNow = snap ? (f % 2 == 0 ? speed * (float)delta * 2f : 0f) : speed * (float)delta;
-                    body.GlobalPosition += Vector3.Forward.Rotated(Vector3.Up, heading + body.Rotation.Y) * speedNow;
+                    var stepDistance = snap ? (f % 2 == 0 ? speed * delta * 2f : 0f) : speed * delta;
+                    body.GlobalPosition += Vector3.Forward.Rotated(Vector3.Up, heading + body.Rotation.Y) * stepDistance;
                     body.Velocity = Vector3.Zero;
                     rig._Process(delta);
                     for (var i = 0; i < 2; i++)
@@ -145,7 +145,7 @@ public partial class DevAutopilot : Node
                         // model: at scale 1.25 a supporting boot must be within 0.002 of origin Y
                         // plus 0.1006.
                         var floorY = body.GlobalPosition.Y + 0.0805f * modelScale;
-                        worstDrop = Mathf.Max(worstDrop, pos.Y - floorY);
+                        highestLift = Mathf.Max(highestLift, pos.Y - floorY);
                         // The first 60 frames are excluded from every check so the rig can settle
                         // into a stride before its feet are judged.
                         if (f > 60 && rig.IsFootSupporting(i) && Mathf.Abs(pos.Y - floorY) > 0.002f)
@@ -155,7 +155,7 @@ public partial class DevAutopilot : Node
                         // counted as slipping.
                         if (f > 60 && supportedBefore[i] && rig.IsFootSupporting(i) && pos.DistanceTo(planted[i]) > 0.002f)
                             throw new Exception($"{body.Name}: planted boot slides at {speed}m/s (frame {f}, {pos.DistanceTo(planted[i]):0.0000}m, height {pos.Y - floorY:0.0000}m)");
-                        if (f > 60 && supportedBefore[i] && rig.IsFootSupporting(i)) gait++;
+                        if (f > 60 && supportedBefore[i] && rig.IsFootSupporting(i)) supportedFrames++;
                         var orientation = boots[i].GlobalBasis.Orthonormalized();
                         if (orientation.Y.Dot(Vector3.Up) < 0.995f)
                             throw new Exception($"{body.Name}: boots tilt through the floor");
@@ -166,8 +166,8 @@ public partial class DevAutopilot : Node
                 // Across the 420 judged frames the feet need at least 100 foot-frames of continued
                 // support, and some boot must rise at least 0.05 times the model scale above the
                 // floor line.
-                if (gait < 100 || worstDrop < 0.05f * modelScale)
-                    throw new Exception($"{body.Name}: gait needs sustained support and lifted returns ({gait} supports, {worstDrop} lift)");
+                if (supportedFrames < 100 || highestLift < 0.05f * modelScale)
+                    throw new Exception($"{body.Name}: gait needs sustained support and lifted returns ({supportedFrames} supports, {highestLift} lift)");
                 // Walking into a wall just locks the feet under the body: a velocity
                 // without any movement must not keep the feet stepping.
                 body.Velocity = Vector3.Forward * speed;
@@ -234,9 +234,8 @@ public partial class DevAutopilot : Node
             // CurrentCover is set by reflection, the way the movement machine would have set it.
             unit.GetType().GetProperty("CurrentCover").SetValue(unit, point);
         }
-        var vanceWeapons = vance.Weapons;              // keep these live while their owners are disabled
-        var guardWeapons = guard.Weapons;
-        guardWeapons.ProcessMode = vanceWeapons.ProcessMode = ProcessModeEnum.Always;
+        // Keep the weapons live while their owners are disabled.
+        guard.Weapons.ProcessMode = vance.Weapons.ProcessMode = ProcessModeEnum.Always;
         guard.Velocity = vance.Velocity = Vector3.Zero;
         if (vance.EquippedWeapon == null || guard.Weapons.Weapon == null)
             throw new Exception("duel needs both sides armed");
@@ -264,7 +263,7 @@ public partial class DevAutopilot : Node
         var vanceReduction = CoverSystem.GetHitChanceReduction(vanceCover, vance.GlobalPosition, guard.GlobalPosition);
         var guardReduction = CoverSystem.GetHitChanceReduction(guardCover, guard.GlobalPosition, vance.GlobalPosition);
         // The reduction must be positive and equal on both sides, within float tolerance.
-        if (vanceReduction <= 0 || !Mathf.IsEqualApprox((float)vanceReduction, (float)guardReduction))
+        if (vanceReduction <= 0 || !Mathf.IsEqualApprox(vanceReduction, guardReduction))
             throw new Exception($"cover penalties differ: vance {vanceReduction}, guard {guardReduction}");
         Log($"ok: Vance gets the same cover as the guard - exposed only while firing, {vanceReduction:P0} harder to hit");
     }

@@ -96,7 +96,7 @@ public partial class DevAutopilot : Godot.Node
 			await WaitFor(() => Tree.CurrentScene?.Name == "SanctuaryBase", 10, "hub");
 			await Wait(3);
 			Log($"frame-marker hub {Godot.Engine.GetFramesDrawn()}");
-			((Godot.Button)Tree.CurrentScene.GetNode<Godot.Button>("%LaunchButton")).EmitSignal(Godot.BaseButton.SignalName.Pressed);
+			Tree.CurrentScene.GetNode<Godot.Button>("%LaunchButton").EmitSignal(Godot.BaseButton.SignalName.Pressed);
 			await Wait(1.5);
 			Log($"frame-marker launch {Godot.Engine.GetFramesDrawn()}");
 			AudioManager.Instance.QuitGracefully();
@@ -115,7 +115,7 @@ public partial class DevAutopilot : Godot.Node
 			{
 				string button = stops[i];
 				Log($"frame-marker {button} {Godot.Engine.GetFramesDrawn()}");
-				((Godot.Button)Tree.CurrentScene.GetNode<Godot.Button>(button)).EmitSignal(Godot.BaseButton.SignalName.Pressed);
+				Tree.CurrentScene.GetNode<Godot.Button>(button).EmitSignal(Godot.BaseButton.SignalName.Pressed);
 				await Wait(2.0);
 			}
 			AudioManager.Instance.QuitGracefully();
@@ -418,7 +418,7 @@ public partial class DevAutopilot : Godot.Node
 	// ---------- mission 01 ----------
 	private async Task RunM01()
 	{
-		// Session 2 acceptance: Vance enters unarmed, so he must reach the sidearm terminal.
+		// Vance enters unarmed, so he must reach the sidearm terminal.
 		EnforcerAgent.GhostMode = true;
 		var vance = Agent("Vance");
 		if (vance.Loadout.Count != 0) throw new Exception("Vance should start unarmed in Mission 01");
@@ -436,7 +436,7 @@ public partial class DevAutopilot : Godot.Node
 			await Interact(vance, "EvidenceLocker", "locker");
 			MissionController.Current!.CompleteObjective("locker");
 			MissionController.Current!.CompleteObjective("missing-objective");
-			((Godot.GodotObject)EventBus.Instance).EmitSignal(EventBus.SignalName.ObjectivesChanged);
+			EventBus.Instance.EmitSignal(EventBus.SignalName.ObjectivesChanged);
 			if (completions != 1)
 				throw new Exception($"expected one locker completion cue, got {completions}");
 			var list = (Godot.VBoxContainer)Tree.CurrentScene.FindChild("ObjectiveList", true, false);
@@ -485,15 +485,15 @@ public partial class DevAutopilot : Godot.Node
 
 		var heavy = Find<GuardBrain>("LiftHeavy");
 		Action("select_agent_1");
-		var target = Squad.DescribeTargetAction(heavy);
-		if (target?.Hint?.Contains("stun") != true)
+		var heavyAction = Squad.DescribeTargetAction(heavy);
+		if (heavyAction?.Hint?.Contains("stun") != true)
 			throw new Exception("hovering the heavy should say to stun him first");
 
 		await Interact(vance, "GeneratorValves", null);
 		// Only 3 s are allowed: the steam has to blind the heavy right after the valves are used.
 		await WaitFor(() => heavy.IsBlinded, 3, "generator steam blinds the heavy");
-		target = Squad.DescribeTargetAction(heavy);
-		if (target?.Text != "SILENT TAKEDOWN")
+		heavyAction = Squad.DescribeTargetAction(heavy);
+		if (heavyAction?.Text != "SILENT TAKEDOWN")
 			throw new Exception("a blinded heavy should offer a takedown");
 
 		vance.IssueAttackOrder(heavy);

@@ -59,9 +59,9 @@ public partial class DevAutopilot
         Log("ok: another guard's shot breaks the brawl");
 
         // The other guards are freed so that nothing interrupts the second brawl attempt.
-        foreach (GuardBrain co in Tree.GetNodesInGroup("guards").OfType<GuardBrain>().Where(g => g != guard))
+        foreach (GuardBrain other in Tree.GetNodesInGroup("guards").OfType<GuardBrain>().Where(g => g != guard))
         {
-            co.QueueFree();
+            other.QueueFree();
         }
 
         await WaitFor(() => vance.GlobalPosition.DistanceTo(guard.GlobalPosition) < 6.5f, 15, "Vance is back in brawl range");
@@ -128,9 +128,9 @@ public partial class DevAutopilot
         vance.IssueInteractOrder(valves);
         // Either outcome ends the wait, so the alarm is checked first to tell a spotted approach
         // apart from a weak burst.
-        await WaitFor(() => tech1.State == GuardState.Stunned || mc.AlarmLevel == 2, 20, "steam burst");
+        await WaitFor(() => tech1.State == GuardState.Stunned || mc.AlarmLevel == MissionController.AlarmState.Red, 20, "steam burst");
         Log($"burst: alarm={mc.AlarmLevel} tech1={tech1.State} tech2={tech2.State} heavy={heavy.State}");
-        if (mc.AlarmLevel == 2) { throw new Exception("Vance was spotted reaching the steam console"); }
+        if (mc.AlarmLevel == MissionController.AlarmState.Red) { throw new Exception("Vance was spotted reaching the steam console"); }
         if (heavy.State != GuardState.Stunned || tech2.State != GuardState.Stunned)
         {
             throw new Exception("one burst should blind the whole wing");
@@ -148,17 +148,17 @@ public partial class DevAutopilot
             if (!g.CanBeTakenDown || (g.State == GuardState.Stunned && g.StunRemaining < travel))
             {
                 Log($"{g.Name} recovered ({g.State}) - re-bursting");
-                await WaitFor(() => valves.CooldownRemaining <= 0 || mc.AlarmLevel == 2, 30, "valve cooldown");
+                await WaitFor(() => valves.CooldownRemaining <= 0 || mc.AlarmLevel == MissionController.AlarmState.Red, 30, "valve cooldown");
                 vance.IssueInteractOrder(valves);
                 // Waiting for more than 9 seconds of stun confirms that a fresh burst landed, not
                 // the tail of the old one; an alarm also ends the wait so the check after the grab
                 // can fail the run.
-                await WaitFor(() => g.State == GuardState.Stunned && g.StunRemaining > 9 || mc.AlarmLevel == 2, 30, "second burst");
+                await WaitFor(() => g.State == GuardState.Stunned && g.StunRemaining > 9 || mc.AlarmLevel == MissionController.AlarmState.Red, 30, "second burst");
             }
 
             vance.IssueAttackOrder(g, false);
-            await WaitFor(() => g.Health.IsSubdued || mc.AlarmLevel == 2, 20, $"grab {g.Name}");
-            if (mc.AlarmLevel == 2) { throw new Exception($"alarm raised while grabbing {g.Name}"); }
+            await WaitFor(() => g.Health.IsSubdued || mc.AlarmLevel == MissionController.AlarmState.Red, 20, $"grab {g.Name}");
+            if (mc.AlarmLevel == MissionController.AlarmState.Red) { throw new Exception($"alarm raised while grabbing {g.Name}"); }
             // Elapsed wall-clock time is scaled by the engine time scale so the log reads in game
             // seconds at any test speed.
             Log($"ok: {g.Name} grabbed at +{(Time.GetTicksMsec() / 1000.0 - t0) * Engine.TimeScale:0.0}s game time");
@@ -224,7 +224,7 @@ public partial class DevAutopilot
 
         foreach (EnforcerAgent a in Squad!.Agents) { a.SetStance(AgentStance.CombatDrawn); }
         Action("select_all");
-        EnforcerAgent sentinel = Agent("Vance");
+        EnforcerAgent vance = Agent("Vance");
 
         // Guards are collected across ticks so that ones freed after dying still count toward the
         // neutralised total.
@@ -235,7 +235,7 @@ public partial class DevAutopilot
 
         int leg = 0, issuedLeg = -1;
         double issuedAt = 0;
-        Rid map = sentinel.GetWorld3D().NavigationMap;
+        Rid map = vance.GetWorld3D().NavigationMap;
         double t0 = Time.GetTicksMsec() / 1000.0;
         while (Squad.LivingAgents.Any() && !mc.IsFinished && (Time.GetTicksMsec() / 1000.0 - t0) * Engine.TimeScale < 240)
         {
@@ -324,7 +324,7 @@ public partial class DevAutopilot
         CoverPoint cover = Tree.GetNodesInGroup("cover_points").OfType<CoverPoint>()
             .OrderBy(c => c.GlobalPosition.DistanceTo(new Vector3(-8, 0, -5))).First();
         vance.IssueMoveOrder(cover.GlobalPosition);
-        await WaitFor(() => mc.AlarmLevel == 2 || (vance.CurrentCover != null && !vance.IsMoving), 40, "Vance gets into cover");
+        await WaitFor(() => mc.AlarmLevel == MissionController.AlarmState.Red || (vance.CurrentCover != null && !vance.IsMoving), 40, "Vance gets into cover");
         // The alarm is raised by hand once Vance is in cover, so the fight always starts from
         // cover.
         EventBus.RaiseAlarm(vance.GlobalPosition, vance);
@@ -402,11 +402,11 @@ public partial class DevAutopilot
         }
 
         vance.IssueAttackOrder(warden);
-        await WaitFor(() => warden.Health.IsSubdued || mc.AlarmLevel == 2, 20, "takedown on the warden guard");
-        if (mc.AlarmLevel == 2) { throw new Exception("alarm raised entering the warden's office"); }
+        await WaitFor(() => warden.Health.IsSubdued || mc.AlarmLevel == MissionController.AlarmState.Red, 20, "takedown on the warden guard");
+        if (mc.AlarmLevel == MissionController.AlarmState.Red) { throw new Exception("alarm raised entering the warden's office"); }
         Log("ok: warden guard taken down from behind");
 
         await Interact(vance, "WardenTerminal", "uplink");
-        if (mc.AlarmLevel == 2) { throw new Exception("alarm raised at the uplink"); }
+        if (mc.AlarmLevel == MissionController.AlarmState.Red) { throw new Exception("alarm raised at the uplink"); }
     }
 }

@@ -23,7 +23,7 @@ namespace CortexZero.Core
 			SquadManager squad = Squad;
 			TacticalCameraRig rig = (TacticalCameraRig)Tree.GetFirstNodeInGroup("camera_rig");
 
-			// 1. TAB selects the whole squad.
+			// TAB selects the whole squad.
 			await Wait(1.0);
 			Action("select_all");
 			if (squad.Selected.Count != 4)
@@ -32,7 +32,7 @@ namespace CortexZero.Core
 			}
 			Log("ok: TAB selects the whole squad");
 
-			// 2. Keys 1-4 reselect one Enforcer.
+			// Keys 1-4 reselect one Enforcer.
 			Action("select_agent_2");
 			if (squad.Selected.Count != 1 || squad.PrimaryAgent?.Callsign != "Kovacs")
 			{
@@ -40,7 +40,7 @@ namespace CortexZero.Core
 			}
 			Log("ok: hotkey 2 selects Kovacs");
 
-			// 3. Dragging a box around a cluster multi-selects exactly its members.
+			// Dragging a box around a cluster multi-selects exactly its members.
 			List<Vector2> onScreen = squad.Agents
 				.Select(a => Screen(a.GlobalPosition + Vector3.Up)).ToList();
 			// The box is padded 40 pixels past the outermost agents, so each agent's head point
@@ -62,7 +62,7 @@ namespace CortexZero.Core
 			}
 			Log("ok: mouse drag box-selects 4 Enforcers");
 
-			// 4+5. A left-click may select or reselect, but never orders movement.
+			// A left-click may select or reselect, but never orders movement.
 			Vector3 dest = new(-34, 0, 0);
 			List<Vector3> before = squad.Agents.Select(a => a.GlobalPosition).ToList();
 			Click(Screen(dest), MouseButton.Left);
@@ -78,7 +78,7 @@ namespace CortexZero.Core
 			await WaitFor(() => squad.Agents.All(a => a.GlobalPosition.DistanceTo(dest) < 4f),
 				30, "right-click ground moves the squad");
 
-			// 5b. A touch tap moves the selected Enforcer.
+			// A touch tap moves the selected Enforcer.
 			Action("select_agent_1");
 			Vector3 tapDest = new(-30, 0, -2.5f);
 			Vector2 tap = Screen(tapDest);
@@ -88,7 +88,7 @@ namespace CortexZero.Core
 			await WaitFor(() => vance.GlobalPosition.DistanceTo(tapDest) < 2f,
 				30, "iPad tap moves Vance");
 
-			// 5c. A left-click on a hackable terminal orders that Enforcer to hack it.
+			// A left-click on a hackable terminal orders that Enforcer to hack it.
 			HackableTerminal core = Find<HackableTerminal>("CoreAlley");
 			rig.SnapTo(core.GlobalPosition);
 			await Wait(0.3);
@@ -100,7 +100,7 @@ namespace CortexZero.Core
 				"clicking a terminal issues an interact order");
 			await WaitFor(() => Done("core_alley"), 60, "Vance hacks core alpha via click");
 
-			// 6. R toggles Low Profile / Combat Drawn for the selection.
+			// R toggles Low Profile / Combat Drawn for the selection.
 			Action("toggle_stance");
 			if (vance.CurrentStance != AgentStance.CombatDrawn)
 			{
@@ -109,7 +109,7 @@ namespace CortexZero.Core
 			Action("toggle_stance");
 			Log("ok: R toggles Low Profile / Combat Drawn");
 
-			// 7. SPACE overclocks time, and the button meter tracks its charge.
+			// SPACE overclocks time, and the button meter tracks its charge.
 			Action("tactical_slowmo");
 			await Wait(0.6);
 			if (!TimeScaleController.Instance.IsSlowMoActive ||
@@ -149,7 +149,7 @@ namespace CortexZero.Core
 			}
 			Log("ok: button background tracks charge depletion and recharge, and remains clickable");
 
-			// 8. Wheel and pinch zoom in place.
+			// Wheel and pinch zoom in place.
 			float d0 = rig.Camera.Position.Z;
 			Push(new InputEventMouseButton { ButtonIndex = MouseButton.WheelUp, Pressed = true,
 				Position = new Vector2(900, 500), Factor = 1f });
@@ -175,12 +175,12 @@ namespace CortexZero.Core
 			rig.Zoom(zoomedDistance / rig.MinDistance - 1f); // restore normal view for the remaining checks
 			await Wait(0.5);
 
-			// 8. Q/E orbit.
+			// Q/E orbit.
 			Action("cam_rotate_right");
 			await Wait(0.5);
 			Log($"ok: Q/E orbit (yaw {rig.RotationDegrees.Y:0}°)");
 
-			// 9. Live targeting: hovering a guard already on screen shows the
+			// Live targeting: hovering a guard already on screen shows the
 			// takedown prompt in Vance's colour, without clicking first.
 			Action("select_agent_1");
 			GuardBrain guard = Tree.GetNodesInGroup("guards").OfType<GuardBrain>()
@@ -192,11 +192,9 @@ namespace CortexZero.Core
 			Push(new InputEventMouseMotion { Position = hover, GlobalPosition = hover });
 			await Wait(0.3);
 			var router = (UnifiedInputRouter)Tree.GetFirstNodeInGroup("input_router");
-			// The cast to object forces a reference comparison between the hovered entity and this
-			// guard.
-			if ((object)router.HoveredEntity != guard)
+			if (router.HoveredEntity != guard)
 			{
-				throw new Exception($"hover picked {((Node)router.HoveredEntity)?.Name ?? "nothing"} instead of {guard.Name}");
+				throw new Exception($"hover picked {router.HoveredEntity?.Name ?? "nothing"} instead of {guard.Name}");
 			}
 			string hint = squad.DescribeTargetAction(guard)?.Text ?? "none";
 			if (hint != "SILENT TAKEDOWN")
@@ -214,12 +212,12 @@ namespace CortexZero.Core
 			Log("ok: cursor shows the takedown glyph in Vance's ring colour #" +
 				vance.AccentColor.ToHtml(false));
 
-			// 9. Clicking the guard performs the takedown.
+			// Clicking the guard performs the takedown.
 			Log($"frame-marker hover {Engine.GetFramesDrawn()}");
 			Click(Screen(guard.GlobalPosition + Vector3.Up), MouseButton.Left);
 			await WaitFor(() => !guard.IsAlive, 60, "clicking an unaware guard performs a silent takedown");
 
-			// 10. F1 opens the controls manual, and F1 closes it again.
+			// F1 opens the controls manual, and F1 closes it again.
 			var manual = (Control)Tree.CurrentScene.FindChild("ControlsDialog", true);
 			Action("show_controls");
 			await Wait(0.1);
@@ -236,7 +234,7 @@ namespace CortexZero.Core
 			}
 			Log("ok: F1 opens and closes the controls manual");
 
-			// 10b+c. Pause opens settings; Controls belongs to settings, not tactical
+			// Pause opens settings; Controls belongs to settings, not tactical
 			// pause. Escape backs out of controls, then settings, then resume.
 			Action("pause_menu");
 			var pauseMenu = (Control)Tree.CurrentScene.FindChild("PauseMenu", true);
@@ -292,7 +290,7 @@ namespace CortexZero.Core
 			}
 			Log("ok: pause settings apply audio, nest controls and return to tactical pause on Escape or Close");
 
-			// 10-13. Stims: AIM replaces RUSH; FOCUS is refused while the meter
+			// Stims: AIM replaces RUSH; FOCUS is refused while the meter
 			// is too low.
 			Action("select_agent_1");
 			float walk = vance.Ipa.MoveSpeedMultiplier;
@@ -316,7 +314,7 @@ namespace CortexZero.Core
 			}
 			Log($"ok: stims RUSH → AIM via keys, FOCUS refused at STIM {vance.Ipa.StimCharge:0}");
 
-			// 14. The stim buttons on each IPA card work too.
+			// The stim buttons on each IPA card work too.
 			EnforcerAgent kovacs = Agent("Kovacs");
 			var cards = Tree.CurrentScene.FindChild("PortraitRow", true).GetChildren()
 				.OfType<IpaPortraitWidget>();
@@ -328,13 +326,13 @@ namespace CortexZero.Core
 			}
 			Log("ok: tapping FOCUS on Kovacs's card stims him (hack x1.6)");
 
-			// 15. Left-clicking the exit moves only the selection; touching it with the
+			// Left-clicking the exit moves only the selection; touching it with the
 			// whole squad selected sends everyone into the pad without bypassing its locks.
 			ExtractionZone exit = MissionController.Current.Extraction;
 			rig.SnapTo(exit.GlobalPosition);
 			await Wait(0.3);
 			Vector2 exitPoint = Screen(exit.GlobalPosition);
-			if ((object)router.PickEntity(exitPoint) != exit)
+			if (router.PickEntity(exitPoint) != exit)
 			{
 				throw new Exception("exit pad is not selectable");
 			}

@@ -42,9 +42,9 @@ public partial class DevAutopilot : Node
 		// and can raise the alarm.
 		EnforcerAgent.GhostMode = false;
 		vance.IssueInteractOrder(console);
-		// Alarm level 2 also ends the wait, so being spotted fails at once instead of timing out.
-		await WaitFor(() => Done("vents") || mc.AlarmLevel == 2, 10.0, "steam vented");
-		if (mc.AlarmLevel == 2) throw new Exception("Vance was spotted pulling the valve");
+		// A red alarm also ends the wait, so being spotted fails at once instead of timing out.
+		await WaitFor(() => Done("vents") || mc.AlarmLevel == MissionController.AlarmState.Red, 10.0, "steam vented");
+		if (mc.AlarmLevel == MissionController.AlarmState.Red) throw new Exception("Vance was spotted pulling the valve");
 
 		// Guards immune to takedowns are left out, because an attack order on them would not grab
 		// them.
@@ -60,8 +60,8 @@ public partial class DevAutopilot : Node
 
 		var target = blinded.OrderBy(g => g.GlobalPosition.DistanceTo(vance.GlobalPosition)).First();
 		vance.IssueAttackOrder(target);
-		await WaitFor(() => target.Health.IsSubdued || mc.AlarmLevel == 2, 12.0, $"grab blinded {target.Name}");
-		if (mc.AlarmLevel == 2) throw new Exception($"alarm raised grabbing blinded {target.Name}");
+		await WaitFor(() => target.Health.IsSubdued || mc.AlarmLevel == MissionController.AlarmState.Red, 12.0, $"grab blinded {target.Name}");
+		if (mc.AlarmLevel == MissionController.AlarmState.Red) throw new Exception($"alarm raised grabbing blinded {target.Name}");
 		Log($"ok: grabbed blinded {target.Name} unseen");
 
 		// After 8 s the same line of sight must be clear again, which checks that the steam does
@@ -275,7 +275,7 @@ public partial class DevAutopilot : Node
 		var thorne = Find<CaptiveVip>("Thorne");
 		var bar = (BossBar)Tree.CurrentScene.FindChild("BossBar", true, false);
 		// The boss bar must point at Thorne and mark her as a capture-alive target.
-		if (bar.Boss != (IBossTarget)thorne || !((IBossTarget)thorne).CaptureAlive) throw new Exception("Thorne should have the capture-alive boss bar");
+		if (bar.Boss != thorne || !thorne.CaptureAlive) throw new Exception("Thorne should have the capture-alive boss bar");
 
 		// Gala mode: blend in, then lure her onto the terrace, then isolate + take alive.
 		vance.IssueMoveOrder(NavigationServer3D.MapGetClosestPoint(map, new Vector3(-30, 0, 0)));
@@ -391,7 +391,6 @@ public partial class DevAutopilot : Node
 	private async Task RunM11()
 	{
 		EnforcerAgent.GhostMode = true;
-		_ = MissionController.Current;
 		var vance = Agent("Vance");
 		var vesper = Agent("Vesper");
 		var cipher = Agent("Cipher");

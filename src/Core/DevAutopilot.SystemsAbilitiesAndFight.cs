@@ -158,9 +158,9 @@ namespace CortexZero.Core
             // Ticks are real milliseconds; dividing by 1000 gives seconds, and multiplying by
             // Engine.TimeScale turns them into game seconds, so a 0.75s wall wait at TimeScale 2
             // counts as 1.5s. The floor of 1.0 leaves slack below the ~1.5s target.
-            double tookMs = (Time.GetTicksMsec() - start) / 1000.0 * Engine.TimeScale;
-            if (tookMs < 1.0) throw new Exception($"takedown should take ~1.5s, took {tookMs:0.00}s");
-            Log($"ok: takedown took {tookMs:0.0}s");
+            double tookSeconds = (Time.GetTicksMsec() - start) / 1000.0 * Engine.TimeScale;
+            if (tookSeconds < 1.0) throw new Exception($"takedown should take ~1.5s, took {tookSeconds:0.00}s");
+            Log($"ok: takedown took {tookSeconds:0.0}s");
 
             // Dragging: order Vance somewhere and the body should come along.
             var bodyStart = g1.GlobalPosition;
@@ -408,7 +408,7 @@ namespace CortexZero.Core
             await WaitFor(() => !vance.IsMoving, 5, "Vance stands still");
             if (Squad.DescribeTargetAction(far)?.Text != "NO SHOT")
                 throw new Exception("hovering an out-of-reach guard should say NO SHOT");
-            Vector3 cover = vance.GlobalPosition;
+            Vector3 heldPosition = vance.GlobalPosition;
             // Four repeated orders, each after re-selecting; any single order that advanced him
             // would move him past 0.5m.
             for (int i = 0; i < 4; i++)
@@ -417,7 +417,7 @@ namespace CortexZero.Core
                 vance.IssueAttackOrder(far);
                 await Wait(0.3);
             }
-            if (vance.GlobalPosition.DistanceTo(cover) > 0.5f)
+            if (vance.GlobalPosition.DistanceTo(heldPosition) > 0.5f)
                 throw new Exception("attacking with no shot must not close in on the target");
             Log($"ok: attack orders on out-of-reach {far.Name} stand fast instead of advancing");
 
@@ -436,7 +436,7 @@ namespace CortexZero.Core
             ((CortexZero.Camera.TacticalCameraRig)Tree.GetFirstNodeInGroup("camera_rig")).SnapTo(far.GlobalPosition);
             await Wait(0.3);
             Squad.Select(vance, false);
-            Vector3 cover2 = vance.GlobalPosition;
+            Vector3 positionBeforeClick = vance.GlobalPosition;
             // A click offset from the aim point tests that a near miss still locks onto the guard
             // instead of issuing a move.
             Click(Screen(far.AimPoint) + new Vector2(24, 10), MouseButton.Left);
@@ -451,7 +451,7 @@ namespace CortexZero.Core
             }
             if (far.IsAlive && peak < 3) throw new Exception($"rapid clicks should build focus stacks, peaked at {peak}");
             Log($"ok: rapid clicks built focus x{peak}");
-            if (vance.CurrentOrder == AgentOrder.Move || vance.GlobalPosition.DistanceTo(cover2) > 0.5f)
+            if (vance.CurrentOrder == AgentOrder.Move || vance.GlobalPosition.DistanceTo(positionBeforeClick) > 0.5f)
                 throw new Exception("a near-miss click on a guard must not move Vance");
 
             await WaitFor(() => !far.IsAlive, 40, "aimed fire drops him");

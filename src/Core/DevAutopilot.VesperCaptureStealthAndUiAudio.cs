@@ -36,7 +36,7 @@ public partial class DevAutopilot : Node
 
         var vesper = Find<VesperBossAi>("Vesper");
         var bossBar = (BossBar)Tree.CurrentScene.FindChild("BossBar", true, false);
-        if (bossBar.Boss != vesper || !((IBossTarget)vesper).CaptureAlive)
+        if (bossBar.Boss != vesper || !vesper.CaptureAlive)
         {
             throw new Exception("M03 should show Vesper's boss bar with the capture goal");
         }
@@ -104,7 +104,7 @@ public partial class DevAutopilot : Node
 
         // The subdue meter may read below 0.99 as long as the state is Subdued, so this throws
         // only when both show the capture unfinished.
-        if (((IBossTarget)vesper).SubdueFraction < 0.99f && vesper.State != VesperState.Subdued)
+        if (vesper.SubdueFraction < 0.99f && vesper.State != VesperState.Subdued)
         {
             throw new Exception("subdue meter should be full");
         }
@@ -119,8 +119,7 @@ public partial class DevAutopilot : Node
             throw new Exception("subdued Vesper should be laid on a hover-stretcher");
         }
 
-        var vespersPos = vesper.GlobalPosition;
-        if (vespersPos.DistanceTo(stretcher.GlobalPosition) > 1.0f)
+        if (vesper.GlobalPosition.DistanceTo(stretcher.GlobalPosition) > 1.0f)
         {
             throw new Exception("Vesper's body should lie on the stretcher");
         }
@@ -163,8 +162,7 @@ public partial class DevAutopilot : Node
             prev = vance.GlobalPosition;
             return Done("evac");
         }, 120.0, "Vesper towed aboard the dropship");
-        vespersPos = vesper.GlobalPosition;
-        if (vespersPos.DistanceTo(pad.GlobalPosition) > 3.0f)
+        if (vesper.GlobalPosition.DistanceTo(pad.GlobalPosition) > 3.0f)
         {
             throw new Exception("Vesper's stretcher should rest on the pad");
         }
@@ -394,7 +392,7 @@ public partial class DevAutopilot : Node
             "posted guards converge on the last sighting");
 
         await WaitFor(
-            () => mission.AlarmLevel == 0 && guards.All(g => g.State == GuardState.Patrol),
+            () => mission.AlarmLevel == MissionController.AlarmState.Green && guards.All(g => g.State == GuardState.Patrol),
             100.0,
             "search ends and grid alert clears");
 

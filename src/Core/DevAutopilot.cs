@@ -205,7 +205,7 @@ public partial class DevAutopilot : Node
             vance.SetStance(AgentStance.CombatDrawn);
             // In Godot, -Z of the basis is forward, so Vance is placed 3 m in front of the post,
             // in the cadet's view.
-            var facing = -((Node3D)cadet).GlobalBasis.Z;
+            var facing = -cadet.GlobalBasis.Z;
             vance.GlobalPosition = NavNear(cadet.PostPosition + facing * 3f);
             vance.Velocity = Vector3.Zero;
             EnforcerAgent.GhostMode = false;
@@ -215,7 +215,7 @@ public partial class DevAutopilot : Node
             // While defending, the cadet must stay within 1.2 m of its post, refuse a takedown,
             // stay non-hostile to the player, and keep its stun pool unchanged.
             if (cadet.State != GuardState.Combat || cadet.CanBeTakenDown || cadet.IsHostileToPlayer ||
-                ((Node3D)cadet).GlobalPosition.DistanceTo(cadet.PostPosition) > 1.2f ||
+                cadet.GlobalPosition.DistanceTo(cadet.PostPosition) > 1.2f ||
                 cadet.Health.StunPool != stun)
                 throw new Exception("local defense must block silent takedowns, hold position and retain autofire protection");
 
@@ -230,12 +230,12 @@ public partial class DevAutopilot : Node
 
             // Once unseen behind the post, the defensive state must clear
             // and the rear takedown must work again.
-            facing = -((Node3D)cadet).GlobalBasis.Z;
+            facing = -cadet.GlobalBasis.Z;
             // The concealed stance and a 2 s wait give the cadet time to settle before Vance moves
             // behind it.
             vance.SetStance(AgentStance.LowProfileConcealed);
             await Wait(2.0);
-            facing = -((Node3D)cadet).GlobalBasis.Z;
+            facing = -cadet.GlobalBasis.Z;
             // The forward direction is read again so that 2.5 m behind the post matches the way
             // the cadet faces now.
             vance.GlobalPosition = NavNear(cadet.PostPosition - facing * 2.5f);
@@ -245,7 +245,7 @@ public partial class DevAutopilot : Node
             // The error message includes state, suspicion, positions and line of sight so a
             // failure here can be diagnosed without another run.
             if (cadet.State != GuardState.Unaware || !cadet.CanBeTakenDown)
-                throw new Exception($"unseen takedown: state={cadet.State}, suspicion={cadet.Sensor.Suspicion}, guard={((Node3D)cadet).GlobalPosition}, facing={-((Node3D)cadet).GlobalBasis.Z}, agent={((Node3D)vance).GlobalPosition}, seen={cadet.Sensor.CanSee(vance.AimPoint, out _)}");
+                throw new Exception($"unseen takedown: state={cadet.State}, suspicion={cadet.Sensor.Suspicion}, guard={cadet.GlobalPosition}, facing={-cadet.GlobalBasis.Z}, agent={vance.GlobalPosition}, seen={cadet.Sensor.CanSee(vance.AimPoint, out _)}");
             Log("ok: cadet fires on visible armed threats, stays at post, ignores allied autofire and allows unseen takedowns");
         }
         finally
@@ -266,7 +266,7 @@ public partial class DevAutopilot : Node
         var zone = MissionController.Current.Extraction;
         // The four probe points are: 0.55 m up must count as on board; just past the radius, and
         // 3.5 m above or below, must not.
-        if (!zone.ContainsPayload(zone.GlobalPosition + Vector3.Up * 0.55f) ||
+        if (!zone.ContainsPayload(zone.GlobalPosition + Vector3.Up * HoverStretcher.HoverHeight) ||
             zone.ContainsPayload(zone.GlobalPosition + Vector3.Right * (zone.Radius + 0.1f)) ||
             zone.ContainsPayload(zone.GlobalPosition + Vector3.Up * 3.5f) ||
             zone.ContainsPayload(zone.GlobalPosition + Vector3.Down * 3.5f))
@@ -290,7 +290,7 @@ public partial class DevAutopilot : Node
         foreach (var name in new[] { "Vance", "Kovacs", "Vesper", "Cipher" })
         {
             var agent = Agent(name);
-            var body = (Node)agent.Model.GetNode<Node3D>("BlenderCharacter");
+            var body = agent.Model.GetNode<Node3D>("BlenderCharacter");
             // Fewer than 15 mesh instances means the imported body did not load fully.
             if (body.FindChildren("*", "MeshInstance3D", true, false).Count < 15)
                 throw new Exception($"{name}: missing authored body meshes");
@@ -345,7 +345,7 @@ public partial class DevAutopilot : Node
         await Wait(0.2);
         // Weapon meshes are left out, so only body parts must reach the 0.5 transparency
         // threshold.
-        var bodyParts = ((Node)vesper.Model.GetNode("BlenderCharacter")).FindChildren("*", "MeshInstance3D", true, false)
+        var bodyParts = vesper.Model.GetNode("BlenderCharacter").FindChildren("*", "MeshInstance3D", true, false)
             .OfType<MeshInstance3D>().Where(m => !vesper.WeaponModel.IsAncestorOf(m)).ToArray();
         if (bodyParts.Any(m => m.Transparency < 0.5f))
             throw new Exception("cloak did not reach imported body parts");
