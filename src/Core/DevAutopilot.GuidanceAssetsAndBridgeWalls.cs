@@ -205,20 +205,20 @@ public partial class DevAutopilot : Node
         Node scene = Tree.CurrentScene;
         foreach (string cover in new[] { "CoverBarrier", "ArmoredCoverBarrier", "WeatheredCoverBarrier" })
         {
-            Node3D cube = GD.Load<PackedScene>($"res://scenes/environment/{cover}.tscn")
+            Node3D barrier = GD.Load<PackedScene>($"res://scenes/environment/{cover}.tscn")
                 .Instantiate<Node3D>();
-            scene.AddChild(cube);
+            scene.AddChild(barrier);
             // This far-off spot at 160,0,160 keeps the temporary instance clear of mission
             // geometry. The same spot is used for each asset checked below.
-            cube.Position = new Vector3(160, 0, 160);
-            BlockoutBox body = cube.GetNode<BlockoutBox>("Body");
+            barrier.Position = new Vector3(160, 0, 160);
+            BlockoutBox body = barrier.GetNode<BlockoutBox>("Body");
             if (body.GetNode<CollisionShape3D>("Shape").Shape is not BoxShape3D collider ||
                 !collider.Size.IsEqualApprox(new Vector3(3, 1.1f, .6f)) ||
                 body.GetNode<MeshInstance3D>("Mesh").Visible)
                 throw new Exception($"{cover}: original cover collider must remain under the authored model");
-            if (cube.GetChildren(false).OfType<Node3D>().Count(n => n.Name.ToString().StartsWith("Cover")) != 4)
+            if (barrier.GetChildren(false).OfType<Node3D>().Count(n => n.Name.ToString().StartsWith("Cover")) != 4)
                 throw new Exception($"{cover}: all four cover anchors must survive the visual replacement");
-            cube.QueueFree();
+            barrier.QueueFree();
         }
 
         PackedScene cameraScene = GD.Load<PackedScene>("res://scenes/environment/SecurityCamera.tscn");
@@ -335,7 +335,7 @@ public partial class DevAutopilot : Node
             mg.GlobalPosition = new Vector3(44, 3.55f, 0); vance.GlobalPosition = new Vector3(48, 3.55f, 0);
             // The weapon's local position is saved so it can be restored after the muzzle is
             // pushed into the wall.
-            Vector3 originalMg = mg.Weapons.Position;
+            Vector3 originalWeaponPosition = mg.Weapons.Position;
             if (mg.Weapons.HasLineOfSight(vance) || vance.Weapons.HasLineOfSight(mg))
                 throw new Exception("the bridge exterior wall must block fire in both directions");
             // At x=46.5 the muzzle sticks through the wall. Both the aim test and TryFire must
@@ -351,7 +351,7 @@ public partial class DevAutopilot : Node
                 mg.Weapons.HasLineOfSight(vance) || mg.Weapons.TryFire(vance, true))
                 throw new Exception("a ray originating inside the wall escaped its collision");
 
-            mg.Weapons.Position = originalMg;
+            mg.Weapons.Position = originalWeaponPosition;
             // Moving Vance to 42,3.55,2 puts both units on the clear interior side, so fire must
             // succeed both ways.
             vance.GlobalPosition = new Vector3(42, 3.55f, 2);

@@ -163,7 +163,7 @@ public partial class DevAutopilot : Node
         {
             // Skips disabled buttons and buttons queued for deletion, so a button left over from a
             // rebuilt list is not picked up.
-            return PhysicsUtil.Descendants<Button>(content).FirstOrDefault((Button b) => b.Text.StartsWith(prefix) && !b.Disabled && !((GodotObject)b).IsQueuedForDeletion());
+            return PhysicsUtil.Descendants<Button>(content).FirstOrDefault((Button b) => b.Text.StartsWith(prefix) && !b.Disabled && !b.IsQueuedForDeletion());
         }
     }
     private sealed class CameraSquadCheck
@@ -208,7 +208,7 @@ public partial class DevAutopilot : Node
         public GuardBrain[] LiveResponders()
         {
             return (from g in owner.Tree.GetNodesInGroup("guards").OfType<GuardBrain>()
-                where g.IsAlive && ((object)g.Name).ToString().StartsWith("CameraResponse")
+                where g.IsAlive && g.Name.ToString().StartsWith("CameraResponse")
                 select g).ToArray();
         }
         public bool FarFromGate(GuardBrain g)

@@ -164,7 +164,7 @@ public partial class DevAutopilot : Node
         vance.EquipWeapon(vance.Loadout.FindIndex(w => w.Id == "gauss_cannon"));
         vance.IssueAttackOrder(target, true);
         await WaitFor(() => !target.IsAlive, 40, "Gauss Cannon kills Harmonizer");
-        await WaitFor(() => MissionController.Current!.AlarmLevel == 2, 10, "gunfire raises the alarm");
+        await WaitFor(() => MissionController.Current!.AlarmLevel == MissionController.AlarmState.Red, 10, "gunfire raises the alarm");
         // Waits for the crossfade to land on "through" before skipping, so the skip advances the
         // combat playlist rather than the stealth one.
         await WaitFor(() => audio.CurrentTrack == "through", 5f, $"alarm crossfades to the combat playlist");
@@ -350,13 +350,13 @@ public partial class DevAutopilot : Node
         mc.CameraDispatchCooldown = 3f;
         GuardBrain[] CameraSquad() => Tree.GetNodesInGroup("guards").OfType<GuardBrain>().Where(g => g.IsAlive).ToArray();
         // A sighting of Vance by that camera's lens, as its vision cone would report it.
-        void Do(SecurityCamera lens) =>
+        void ReportSighting(SecurityCamera lens) =>
             lens.GetNode<VisionConeSensor>("Head/VisionConeSensor").EmitSignal(VisionConeSensor.SignalName.TargetSpotted, Agent("Vance"));
         // A ticket is only consumed once the squad has actually been staged: the full squad
         // walks in from the far gate after the delay.
-        Do(camera);
-        Do(cameras[1]); // a second lens's sighting is just a bearing for the same ticket
-        Do(camera);     // seen again inside the cooldown: remembered, not re-entered
+        ReportSighting(camera);
+        ReportSighting(cameras[1]); // a second lens's sighting is just a bearing for the same ticket
+        ReportSighting(camera);     // seen again inside the cooldown: remembered, not re-entered
         if (mc.CameraSquadsSent != 0) throw new Exception("camera squad must arrive after a warning delay");
         // Three sightings within the cooldown must add up to one squad, arriving only after the
         // 0.5 s delay.
@@ -368,31 +368,31 @@ public partial class DevAutopilot : Node
         // walks the authored approach instead of arriving inside the grid.
         var gate = Tree.GetNodesInGroup("reinforcement_spawn").OfType<Marker3D>()
             .OrderByDescending(m => m.GlobalPosition.DistanceSquaredTo(Squad.LivingAgents.First().GlobalPosition)).First();
-        if (incoming.Any(civ => civ.GlobalPosition.DistanceTo(gate.GlobalPosition) > 2.5f))
+        if (incoming.Any(guard => guard.GlobalPosition.DistanceTo(gate.GlobalPosition) > 2.5f))
             throw new Exception("camera squad must enter through the farthest gate");
         // Disabled, the squad stays alive and counts against the active cap while the next
         // sightings are tested.
-        foreach (var civ in incoming) civ.ProcessMode = ProcessModeEnum.Disabled;
-        Do(cameras[1]); await Wait(0.6f);
+        foreach (var guard in incoming) guard.ProcessMode = ProcessModeEnum.Disabled;
+        ReportSighting(cameras[1]); await Wait(0.6f);
         if (mc.CameraSquadsSent != 1 || mc.WavesSent != 0) throw new Exception("camera burst bypassed shared cooldown or consumed lockdown budget");
         Log("ok: camera sends a delayed squad through a gate after a map clear, with shared cooldown and separate budget");
         // 3.1 s is just past the 3 s cooldown, so the next sighting is allowed to dispatch.
         await Wait(3.1f);
-        Do(cameras[1]); // a later sighting is fresh evidence: a later squad
+        ReportSighting(cameras[1]); // a later sighting is fresh evidence: a later squad
         await WaitFor(() => mc.CameraSquadsSent == 2, 5, "later camera detection dispatches another squad");
-        foreach (var civ in CameraSquad()) civ.ProcessMode = ProcessModeEnum.Disabled;
+        foreach (var guard in CameraSquad()) guard.ProcessMode = ProcessModeEnum.Disabled;
         await Wait(3.1f);
         CameraSquad()[0].Health.ApplyDamage(999999f, 1f, false, null); // aware and investigating, not combat-primed
-        Do(cameras[1]);
+        ReportSighting(cameras[1]);
         await Wait(0.7f);
         // Two squads are alive, so a third sighting must send nothing.
         if (mc.CameraSquadsSent != 2) throw new Exception("camera dispatch exceeded two active squads");
-        foreach (var civ in CameraSquad()) civ.Health.ApplyDamage(999999f, 1f, false, null);
+        foreach (var guard in CameraSquad()) guard.Health.ApplyDamage(999999f, 1f, false, null);
         camera.Disable();
-        Do(camera);
+        ReportSighting(camera);
         await Wait(0.7f);
         if (mc.CameraSquadsSent != 2) throw new Exception("hacked camera dispatched reinforcements");
-        Do(cameras[1]);
+        ReportSighting(cameras[1]);
         await WaitFor(() => mc.CameraSquadsSent == 3, 5, "camera dispatch resumes after previous squads die");
         Log("ok: repeat detections stay consequential; active squad cap and hacked cameras respected");
         foreach (var guard in CameraSquad()) guard.Health.ApplyDamage(999999f, 1f, false, null);

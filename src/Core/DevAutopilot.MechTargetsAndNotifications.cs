@@ -10,7 +10,7 @@ using CortexZero.Data;
 using CortexZero.UI;
 using CortexZero.Vfx;
 using CortexZero.Camera;
-using InputCoordinator = CortexZero.Input.UnifiedInputRouter;
+using CortexZero.Input;
 namespace CortexZero.Core
 {
     /// <summary>
@@ -125,8 +125,8 @@ namespace CortexZero.Core
                     }
                     // The foot's up axis must stay within about 5.7 degrees of world up (dot
                     // 0.995) on every frame, whether planted or lifted.
-                    var fwd = feet[side].GlobalBasis.Orthonormalized().Y;
-                    if (fwd.Dot(Vector3.Up) < 0.995f)
+                    var up = feet[side].GlobalBasis.Orthonormalized().Y;
+                    if (up.Dot(Vector3.Up) < 0.995f)
                     {
                         throw new System.Exception("walker feet tilt through the floor during a stride");
                     }
@@ -227,7 +227,7 @@ namespace CortexZero.Core
         {
             ((TacticalCameraRig)Tree.GetFirstNodeInGroup("camera_rig")).SnapTo(target.GlobalPosition);
             await Wait(0.2);
-            InputCoordinator router = (InputCoordinator)Tree.GetFirstNodeInGroup("input_router");
+            UnifiedInputRouter router = (UnifiedInputRouter)Tree.GetFirstNodeInGroup("input_router");
             Vector3 visible = target is ITargetable blip ? blip.AimPoint : target.GlobalPosition + Vector3.Up * 0.10f;
             // For extraction the offsets stay at three quarters of the radius, inside the ring.
             float spread = target is ExtractionZone zone ? zone.Radius * 0.75f : 0.7f;
@@ -502,10 +502,10 @@ namespace CortexZero.Core
 
         private async Task Observe06(PaperGhostsDirector d)
         {
-            InputCoordinator router = (InputCoordinator)Tree.GetFirstNodeInGroup("input_router");
+            UnifiedInputRouter router = (UnifiedInputRouter)Tree.GetFirstNodeInGroup("input_router");
             await Move06(Agent("Vance"), new Vector3(-23f, 0f, 22f));
             Squad.Select(Agent("Vance"));
-            router.EmitSignal(InputCoordinator.SignalName.EntityTargeted, d.Courier);
+            router.EmitSignal(UnifiedInputRouter.SignalName.EntityTargeted, d.Courier);
             await WaitFor(() => Done("find"), 30.0, "courier identified through unified input");
         }
 
@@ -570,7 +570,7 @@ namespace CortexZero.Core
             // read.
             await ToSignal(Tree, SceneTree.SignalName.ProcessFrame);
             await ToSignal(Tree, SceneTree.SignalName.ProcessFrame);
-            ((Godot.Texture2D)GetViewport().GetTexture()).GetImage().SavePng("/tmp/cortex-m06-rebuilt-" + name + ".png");
+            GetViewport().GetTexture().GetImage().SavePng("/tmp/cortex-m06-rebuilt-" + name + ".png");
         }
     }
 }

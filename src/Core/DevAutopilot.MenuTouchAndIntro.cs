@@ -18,7 +18,7 @@ namespace CortexZero.Core
         {
             var gm = GameManager.Instance;
             // The menu's buttons (and those of its dialogs) by node name.
-            Button ud(string name) => (Button)Tree.CurrentScene.FindChild(name, true, false);
+            Button ButtonNamed(string name) => (Button)Tree.CurrentScene.FindChild(name, true, false);
             gm.NewCampaign();
             // Start from no slot files at all, so the first menu check sees the no-save state
             // regardless of earlier runs.
@@ -31,7 +31,7 @@ namespace CortexZero.Core
             await Wait(0.2);
             await CheckUiAudio();
 
-            if (ud("ContinueButton").Disabled || ud("ContinueButton").Text != "NEW CAMPAIGN")
+            if (ButtonNamed("ContinueButton").Disabled || ButtonNamed("ContinueButton").Text != "NEW CAMPAIGN")
                 throw new Exception("without a save the primary menu button must offer New Campaign");
             if (Tree.CurrentScene.FindChild("QuickDeployButton", true, false) != null ||
                 Tree.CurrentScene.FindChild("LeashButton", true, false) != null)
@@ -47,22 +47,22 @@ namespace CortexZero.Core
             // counts as a change.
             var savedBeforeOpeningSlots = FileAccess.GetFileAsString(SaveSystem.SavePath);
             var summary = (Label)Tree.CurrentScene.FindChild("SaveSummary", true, false);
-            if (ud("ContinueButton").Text != "CONTINUE CAMPAIGN" || summary.Text.Contains("M01") ||
+            if (ButtonNamed("ContinueButton").Text != "CONTINUE CAMPAIGN" || summary.Text.Contains("M01") ||
                 summary.Text.Contains("\n") || !summary.Text.Contains("SLOT 01 · Next operation:") ||
                 !summary.Text.Contains(gm.NextStoryMission().Code))
                 throw new Exception("save summary must show only the slot and next operation on one line");
             if (Tree.CurrentScene.FindChild("NewGameButton", true, false) != null)
                 throw new Exception("main menu must use a single Load Campaign entry point");
-            ud("LoadCampaignButton").EmitSignal(BaseButton.SignalName.Pressed);
+            ButtonNamed("LoadCampaignButton").EmitSignal(BaseButton.SignalName.Pressed);
             // The "?" wildcard matches CampaignSlot1..3 but not a two-digit suffix. The count must
             // be exactly three panels.
             if (Tree.CurrentScene.FindChildren("CampaignSlot?", "PanelContainer", true, false).Count != 3)
                 throw new Exception("Load Campaign must show exactly three save cards");
-            if (ud("ResumeSlot1").Disabled || ud("StartSlot2").Disabled || ud("StartSlot3").Disabled)
+            if (ButtonNamed("ResumeSlot1").Disabled || ButtonNamed("StartSlot2").Disabled || ButtonNamed("StartSlot3").Disabled)
                 throw new Exception("saved and empty slots must offer Resume and Start together");
             if (FileAccess.GetFileAsString(SaveSystem.SavePath) != savedBeforeOpeningSlots)
                 throw new Exception("opening slots modified the save");
-            ud("CloseMenuDialog").EmitSignal(BaseButton.SignalName.Pressed);
+            ButtonNamed("CloseMenuDialog").EmitSignal(BaseButton.SignalName.Pressed);
             await Wait(0.1);
             // With false, the call to an occupied slot must refuse and return false. Only the
             // confirmed path may replace a saved campaign.
@@ -74,18 +74,18 @@ namespace CortexZero.Core
                 throw new Exception("rejected replacement modified the save");
             Log("ok: unified campaign dialog offers Resume and Start while preserving existing saves");
 
-            ud("SettingsButton").EmitSignal(BaseButton.SignalName.Pressed);
+            ButtonNamed("SettingsButton").EmitSignal(BaseButton.SignalName.Pressed);
             var music = (HSlider)Tree.CurrentScene.FindChild("MusicVolume", true, false);
-            var origAudio = music.Value;
+            var originalMusicVolume = music.Value;
             music.Value = 40;
             // Expected Music bus level is the slider's linear fraction in dB on top of a -6 dB
             // base: 40 maps to -6 + LinearToDb(0.4), roughly -6 - 7.96 = -13.96 dB, with 0.1 dB of
             // tolerance for float rounding.
             if (Mathf.Abs(AudioServer.GetBusVolumeDb(AudioServer.GetBusIndex("Music")) - (-6f + Mathf.LinearToDb(0.4f))) > 0.1f)
                 throw new Exception("audio setting did not apply");
-            ud("CloseMenuDialog").EmitSignal(BaseButton.SignalName.Pressed);
+            ButtonNamed("CloseMenuDialog").EmitSignal(BaseButton.SignalName.Pressed);
             await Wait(0.1);
-            ud("SettingsButton").EmitSignal(BaseButton.SignalName.Pressed);
+            ButtonNamed("SettingsButton").EmitSignal(BaseButton.SignalName.Pressed);
             music = (HSlider)Tree.CurrentScene.FindChild("MusicVolume", true, false);
             if (music.Value != 40) throw new Exception("audio setting did not persist");
             var musicRow = music.GetParent();
@@ -105,14 +105,14 @@ namespace CortexZero.Core
             }
             Log("ok: clicking a volume's name or percentage toggles it between 0% and 100%");
             // Puts the player's volume back so the persisted setting is left as it was found.
-            music.Value = origAudio;
-            ud("ViewControlsButton").EmitSignal(BaseButton.SignalName.Pressed);
+            music.Value = originalMusicVolume;
+            ButtonNamed("ViewControlsButton").EmitSignal(BaseButton.SignalName.Pressed);
             var menuControls = (CortexZero.UI.ControlsDialog)Tree.CurrentScene.FindChild("MenuControls", true, false);
             if (!menuControls.Visible || menuControls.GetIndex() != Tree.CurrentScene.GetChildCount() - 1)
                 throw new Exception("controls must open in front of settings");
             menuControls.Close();
 
-            ud("PrivacyPolicyButton").EmitSignal(BaseButton.SignalName.Pressed);
+            ButtonNamed("PrivacyPolicyButton").EmitSignal(BaseButton.SignalName.Pressed);
             await Wait(0.1);
             var privacy = Tree.CurrentScene.FindChild("PrivacyPolicyDialog", true, false) as Control;
             if (privacy == null || !privacy.Visible ||
@@ -120,16 +120,16 @@ namespace CortexZero.Core
                     .Any(label => label.Text.Contains("does not collect or transmit personal information")))
                 throw new Exception("Settings must display the bundled privacy policy");
             Log("ok: privacy policy is accessible from Settings and contains the bundled disclosure");
-            ud("CloseMenuDialog").EmitSignal(BaseButton.SignalName.Pressed);
+            ButtonNamed("CloseMenuDialog").EmitSignal(BaseButton.SignalName.Pressed);
             await Wait(0.1);
 
-            ud("CreditsButton").EmitSignal(BaseButton.SignalName.Pressed);
+            ButtonNamed("CreditsButton").EmitSignal(BaseButton.SignalName.Pressed);
             var credits = Tree.CurrentScene.FindChild("CreditsDialog", true, false) as Control;
             if (credits == null || !credits.Visible) throw new Exception("credits did not open");
-            ud("CloseMenuDialog").EmitSignal(BaseButton.SignalName.Pressed);
+            ButtonNamed("CloseMenuDialog").EmitSignal(BaseButton.SignalName.Pressed);
             await Wait(0.1);
 
-            ud("ContinueButton").EmitSignal(BaseButton.SignalName.Pressed);
+            ButtonNamed("ContinueButton").EmitSignal(BaseButton.SignalName.Pressed);
             await WaitFor(() => Tree.CurrentScene?.Name == "SanctuaryBase", 10.0,
                 "Continue loads the saved campaign in the Sanctuary");
             if (!gm.IsMissionCompleted("act1_m01")) throw new Exception("Continue lost campaign progress");
@@ -139,8 +139,8 @@ namespace CortexZero.Core
             // campaign that we left behind rather than mistaking Slot 01 for the whole game.
             gm.GoToMainMenu();
             await Wait(0.3);
-            ud("LoadCampaignButton").EmitSignal(BaseButton.SignalName.Pressed);
-            ud("StartSlot2").EmitSignal(BaseButton.SignalName.Pressed);
+            ButtonNamed("LoadCampaignButton").EmitSignal(BaseButton.SignalName.Pressed);
+            ButtonNamed("StartSlot2").EmitSignal(BaseButton.SignalName.Pressed);
             await WaitFor(() => Tree.CurrentScene?.Name == "Intro", 10.0,
                 "empty Slot 02 starts a second campaign");
             // ActiveSlot is zero-based, so the UI's Slot 02 is index 1.
@@ -154,9 +154,9 @@ namespace CortexZero.Core
             var secondCampaign = FileAccess.GetFileAsString(SaveSystem.SlotPath(1));
             gm.GoToMainMenu();
             await Wait(0.3);
-            ud("LoadCampaignButton").EmitSignal(BaseButton.SignalName.Pressed);
-            if (ud("StartSlot3").Disabled) throw new Exception("empty slots must offer Start Campaign");
-            ud("ResumeSlot1").EmitSignal(BaseButton.SignalName.Pressed);
+            ButtonNamed("LoadCampaignButton").EmitSignal(BaseButton.SignalName.Pressed);
+            if (ButtonNamed("StartSlot3").Disabled) throw new Exception("empty slots must offer Start Campaign");
+            ButtonNamed("ResumeSlot1").EmitSignal(BaseButton.SignalName.Pressed);
             await WaitFor(() => Tree.CurrentScene?.Name == "SanctuaryBase", 10.0,
                 "Load Campaign resumes Slot 01");
             if (SaveSystem.Instance.ActiveSlot != 0 || !gm.IsMissionCompleted("act1_m01"))
@@ -174,19 +174,19 @@ namespace CortexZero.Core
             // Slot 01 campaign, leaving Slot 02 untouched and current...
             gm.GoToMainMenu();
             await Wait(0.3);
-            ud("LoadCampaignButton").EmitSignal(BaseButton.SignalName.Pressed);
+            ButtonNamed("LoadCampaignButton").EmitSignal(BaseButton.SignalName.Pressed);
             var slotBeforeDelete = FileAccess.GetFileAsString(SaveSystem.SlotPath(1));
-            ud("DeleteSlot1").EmitSignal(BaseButton.SignalName.Pressed);
+            ButtonNamed("DeleteSlot1").EmitSignal(BaseButton.SignalName.Pressed);
             var confirm = Tree.CurrentScene.FindChild("DeleteCampaignConfirm", true, false) as Control;
             if (confirm == null || !confirm.Visible) throw new Exception("deletion must require confirmation");
             // Cancel comes first, so the later confirmation proves a fresh confirm is needed each
             // time.
-            ud("CancelDeleteCampaign").EmitSignal(BaseButton.SignalName.Pressed);
+            ButtonNamed("CancelDeleteCampaign").EmitSignal(BaseButton.SignalName.Pressed);
             await Wait(0.1);
             if (FileAccess.GetFileAsString(SaveSystem.SlotPath(0)) != firstCampaign)
                 throw new Exception("cancelling deletion changed the campaign");
-            ud("DeleteSlot1").EmitSignal(BaseButton.SignalName.Pressed);
-            ud("ConfirmDeleteCampaign").EmitSignal(BaseButton.SignalName.Pressed);
+            ButtonNamed("DeleteSlot1").EmitSignal(BaseButton.SignalName.Pressed);
+            ButtonNamed("ConfirmDeleteCampaign").EmitSignal(BaseButton.SignalName.Pressed);
             await Wait(0.1);
             // Deletion must also remove the ".bak" copy beside the slot file. Otherwise the slot
             // could be restored from it.
@@ -195,7 +195,7 @@ namespace CortexZero.Core
             if (FileAccess.GetFileAsString(SaveSystem.SlotPath(1)) != slotBeforeDelete ||
                 SaveSystem.Instance.ActiveSlot != 1)
                 throw new Exception("deleting an inactive campaign changed the current campaign");
-            if (ud("StartSlot1").Disabled || Tree.CurrentScene.FindChild("DeleteSlot1", true, false) != null)
+            if (ButtonNamed("StartSlot1").Disabled || Tree.CurrentScene.FindChild("DeleteSlot1", true, false) != null)
                 throw new Exception("deleted slot should be empty with no Delete action");
 
             // ...then the active campaign: the surviving Slot 03 becomes current. Deleting the
@@ -206,20 +206,20 @@ namespace CortexZero.Core
             gm.LoadCampaign(1);
             gm.GoToMainMenu();
             await Wait(0.3);
-            ud("LoadCampaignButton").EmitSignal(BaseButton.SignalName.Pressed);
-            ud("DeleteSlot2").EmitSignal(BaseButton.SignalName.Pressed);
-            ud("ConfirmDeleteCampaign").EmitSignal(BaseButton.SignalName.Pressed);
+            ButtonNamed("LoadCampaignButton").EmitSignal(BaseButton.SignalName.Pressed);
+            ButtonNamed("DeleteSlot2").EmitSignal(BaseButton.SignalName.Pressed);
+            ButtonNamed("ConfirmDeleteCampaign").EmitSignal(BaseButton.SignalName.Pressed);
             await Wait(0.1);
             // After the active slot is deleted, the only remaining campaign, Slot 03 (index 2),
             // must become active and actually be loaded, as the 333 credits show.
             if (SaveSystem.Instance.ActiveSlot != 2 || gm.State.Credits != 333 ||
-                ud("ContinueButton").Text != "CONTINUE CAMPAIGN")
+                ButtonNamed("ContinueButton").Text != "CONTINUE CAMPAIGN")
                 throw new Exception("deleting the active campaign should select and load the remaining campaign");
 
-            ud("DeleteSlot3").EmitSignal(BaseButton.SignalName.Pressed);
-            ud("ConfirmDeleteCampaign").EmitSignal(BaseButton.SignalName.Pressed);
+            ButtonNamed("DeleteSlot3").EmitSignal(BaseButton.SignalName.Pressed);
+            ButtonNamed("ConfirmDeleteCampaign").EmitSignal(BaseButton.SignalName.Pressed);
             await Wait(0.1);
-            if (SaveSystem.Instance.HasAnySave || ud("ContinueButton").Text != "NEW CAMPAIGN" ||
+            if (SaveSystem.Instance.HasAnySave || ButtonNamed("ContinueButton").Text != "NEW CAMPAIGN" ||
                 !((Label)Tree.CurrentScene.FindChild("SaveSummary", true, false)).Text.Contains("No saved campaigns"))
                 throw new Exception("deleting the last campaign must offer New Campaign and clear the summary");
 
@@ -237,21 +237,21 @@ namespace CortexZero.Core
                 file.StoreString("{invalid json");
             // The dialog is closed and reopened so that the slot cards are rebuilt from the files
             // now on disk.
-            ud("CloseMenuDialog").EmitSignal(BaseButton.SignalName.Pressed);
+            ButtonNamed("CloseMenuDialog").EmitSignal(BaseButton.SignalName.Pressed);
             await Wait(0.1);
-            ud("LoadCampaignButton").EmitSignal(BaseButton.SignalName.Pressed);
-            if (!ud("ResumeSlot1").Disabled)
+            ButtonNamed("LoadCampaignButton").EmitSignal(BaseButton.SignalName.Pressed);
+            if (!ButtonNamed("ResumeSlot1").Disabled)
                 throw new Exception("corrupt campaign should not offer Resume");
-            ud("DeleteSlot1").EmitSignal(BaseButton.SignalName.Pressed);
-            ud("ConfirmDeleteCampaign").EmitSignal(BaseButton.SignalName.Pressed);
+            ButtonNamed("DeleteSlot1").EmitSignal(BaseButton.SignalName.Pressed);
+            ButtonNamed("ConfirmDeleteCampaign").EmitSignal(BaseButton.SignalName.Pressed);
             await Wait(0.1);
             if (SaveSystem.Instance.SlotExists(0))
                 throw new Exception("unreadable campaign could not be deleted");
             Log("ok: deletion requires confirmation, preserves other slots, handles active/last/unreadable saves and prevents legacy resurrection");
 
-            ud("CloseMenuDialog").EmitSignal(BaseButton.SignalName.Pressed);
+            ButtonNamed("CloseMenuDialog").EmitSignal(BaseButton.SignalName.Pressed);
             await Wait(0.1);
-            ud("ContinueButton").EmitSignal(BaseButton.SignalName.Pressed);
+            ButtonNamed("ContinueButton").EmitSignal(BaseButton.SignalName.Pressed);
             await WaitFor(() => Tree.CurrentScene?.Name == "Intro", 10.0, "New Campaign starts the intro");
             // With no saves left, the primary button starts at Slot 01 and writes its file right
             // away, before the intro ends.

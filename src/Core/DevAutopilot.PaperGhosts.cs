@@ -18,15 +18,15 @@ public partial class DevAutopilot : Node
         // than relying on whatever a previous scenario left.
         EnforcerAgent.GhostMode = false;
         var ghosts=Find<PaperGhostsDirector>("PaperGhosts");
-        // Every living agent has to start at stance value 0 with a weapon equipped; one agent
-        // failing this fails the whole run.
-        if(Squad.LivingAgents.Any(a=>a.CurrentStance!=0||a.EquippedWeapon==null))throw new Exception("M06 must deploy all four agents with concealable mission loadouts");
+        // Every living agent has to start in the concealed stance (LowProfileConcealed) with a
+        // weapon equipped; one agent failing this fails the whole run.
+        if(Squad.LivingAgents.Any(a=>a.CurrentStance!=AgentStance.LowProfileConcealed||a.EquippedWeapon==null))throw new Exception("M06 must deploy all four agents with concealable mission loadouts");
         if(MissionController.Current.Extraction.IsArmed)throw new Exception("extraction armed before case swap");
         if(ghosts.CanSwap)throw new Exception("case can be swapped before identification");
         await Capture06("arrival",null);
         // Only the m06noodles variant prepares the noodle vendor and tails with argument 2;
         // m06decoy and the rest use the tea vendor with 0.
-        bool second=Scenario=="m06noodles";
+        bool noodleVariant=Scenario=="m06noodles";
         if(!Find<HackableTerminal>("CaseForger").IsLocked)throw new Exception("forger must require live surveillance");
         if(Scenario=="m06")
         {
@@ -57,7 +57,7 @@ public partial class DevAutopilot : Node
         }
         else
         {
-            await Prepare06(second?"NoodleVendor":"TeaVendor");
+            await Prepare06(noodleVariant?"NoodleVendor":"TeaVendor");
             await Observe06(ghosts);
             await Move06(Agent("Vesper"),new Vector3(0,0,15));
             // Forge06 is started without awaiting because it first waits for the "tail" objective,
@@ -66,9 +66,9 @@ public partial class DevAutopilot : Node
             var forging=Forge06();
             // The arcade decoy runs alongside the tail only in the m06decoy variant; otherwise it
             // stays null and is skipped after the tail.
-            var screens=Scenario=="m06decoy"?Interact(Agent("Kovacs"),"ArcadeScreens","decoy"):null;
-            await Tail06(ghosts,second?2:0);
-            if(screens!=null)await screens;
+            var decoy=Scenario=="m06decoy"?Interact(Agent("Kovacs"),"ArcadeScreens","decoy"):null;
+            await Tail06(ghosts,noodleVariant?2:0);
+            if(decoy!=null)await decoy;
             await forging;
         }
         // The interior screenshot is taken only with a real display. Vance is reselected

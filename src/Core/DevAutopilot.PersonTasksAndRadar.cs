@@ -24,14 +24,14 @@ public partial class DevAutopilot : Node
 
 		var overlay = Find<TacticalPingOverlay>("TacticalPingOverlay");
 		// The plate the overlay shows over that person right now, or null.
-		PersonTaskHint Task(Node3D person, TacticalPingOverlay o)
+		PersonTaskHint PlateFor(Node3D person, TacticalPingOverlay o)
 		{
 			o.RefreshPersonTasks();
 			return o.PersonTasks.FirstOrDefault(h => h.Person == person);
 		}
 		void Expect(Node3D person, PersonTaskKind kind)
 		{
-			var shown = Task(person, overlay)?.Kind;
+			var shown = PlateFor(person, overlay)?.Kind;
 			if (shown != kind) throw new System.Exception($"{person.Name} should show a {kind} plate, shows {shown?.ToString() ?? "none"}");
 		}
 		foreach (var md in GameManager.Instance.Missions)
@@ -119,18 +119,18 @@ public partial class DevAutopilot : Node
 				var pod = Find<CarryablePod>("KovacsPod");
 				// A sealed pod must have no plate until its unlock objective completes. After
 				// unlock it becomes a Tow task, and delivery clears it.
-				if (Task(pod, overlay) != null) throw new System.Exception("sealed pods must not be revealed by a marker");
+				if (PlateFor(pod, overlay) != null) throw new System.Exception("sealed pods must not be revealed by a marker");
 				mc.CompleteObjective(pod.UnlockObjective);
 				await Wait(0.2);
 				Expect(pod, PersonTaskKind.Tow);
 				mc.CompleteObjective(pod.DeliverObjective);
-				if (Task(pod, overlay) != null) throw new System.Exception("delivered pod marker must clear");
+				if (PlateFor(pod, overlay) != null) throw new System.Exception("delivered pod marker must clear");
 				break;
 			case 3:
 				var boss = PhysicsUtil.Descendants<VesperBossAi>(mc).Single();
 				// The cloak check only applies while the boss is actually cloaked. The terminal
 				// signal then exposes it as a Subdue task.
-				if (boss.IsCloaked && Task(boss, overlay) != null) throw new System.Exception("cloaked Vesper must not be revealed");
+				if (boss.IsCloaked && PlateFor(boss, overlay) != null) throw new System.Exception("cloaked Vesper must not be revealed");
 				boss.OnTerminalSignal(PhysicsUtil.Descendants<HackableTerminal>(mc).First());
 				Expect(boss, PersonTaskKind.Subdue);
 				boss.Health.Subdue();
@@ -144,7 +144,7 @@ public partial class DevAutopilot : Node
 				// Completing the escort objective must drop the plate even while the override is
 				// still held. Release comes afterwards.
 				mc.CompleteObjective(mc.Mission.Number == 4 ? "gates" : "core_precinct");
-				if (Task(specialist, overlay) != null) throw new System.Exception("completed escort must remove marker");
+				if (PlateFor(specialist, overlay) != null) throw new System.Exception("completed escort must remove marker");
 				specialist.ReleaseNeuralOverride();
 				// After release the specialist must settle back into Patrol as a non-hostile post
 				// holder, not an attacker.
@@ -170,7 +170,7 @@ public partial class DevAutopilot : Node
 				courier.Director.PrepareStop(0);
 				Expect(courier, PersonTaskKind.Swap);
 				courier.Director.SecureCase();
-				if (Task(courier, overlay) != null) throw new System.Exception("secured case must clear courier marker");
+				if (PlateFor(courier, overlay) != null) throw new System.Exception("secured case must clear courier marker");
 				break;
 			case 8:
 				var vip = PhysicsUtil.Descendants<CaptiveVip>(mc).Single();
@@ -189,7 +189,7 @@ public partial class DevAutopilot : Node
 				resident.Follow(Agent("Vance"));
 				Expect(resident, PersonTaskKind.Escort);
 				mc.CompleteObjective(resident.ObjectiveId);
-				if (Task(resident, overlay) != null) throw new System.Exception("completed rescue must clear resident marker");
+				if (PlateFor(resident, overlay) != null) throw new System.Exception("completed rescue must clear resident marker");
 				break;
 			case 10:
 				if (!initial.Any(h => h.Kind == PersonTaskKind.Rescue)) throw new System.Exception("cell blocks need rescue instruction");
@@ -208,21 +208,21 @@ public partial class DevAutopilot : Node
 				var converted = Find<GuardBrain>("RiotPolice0");
 				Expect(converted, PersonTaskKind.Persuade);
 				converted.OnNeuralOverride(Agent("Cipher"));
-				if (Task(converted, overlay) != null) throw new System.Exception("converted cop marker must clear even before aggregate completes");
+				if (PlateFor(converted, overlay) != null) throw new System.Exception("converted cop marker must clear even before aggregate completes");
 				// Opposite branch: killing the other cop makes that objective
 				// impossible and must clear the marker without completing the mission.
 				var forcefulCop = Find<GuardBrain>("RiotPolice1");
 				// The damage far exceeds any health pool. The mission must finish unsuccessfully,
 				// and the dead cop's plate must clear.
 				forcefulCop.Health.ApplyDamage(99999f, 1f, false, Agent("Vance"));
-				if (Task(forcefulCop, overlay) != null || !mc.IsFinished || mc.Result?.Success != false)
+				if (PlateFor(forcefulCop, overlay) != null || !mc.IsFinished || mc.Result?.Success != false)
 					throw new System.Exception("killing an unpersuaded cop must fail and clear the marker");
 				break;
 			case 16:
 				var cadet = Find<GuardBrain>("HallOfDisciplineCadet0");
 				Expect(cadet, PersonTaskKind.Subdue);
 				cadet.Health.Subdue();
-				if (Task(cadet, overlay) != null) throw new System.Exception("subdued cadets must not retain tasks");
+				if (PlateFor(cadet, overlay) != null) throw new System.Exception("subdued cadets must not retain tasks");
 				break;
 			case 22:
 				await Wait(0.3);
@@ -243,7 +243,7 @@ public partial class DevAutopilot : Node
 			downed.Health.ApplyDamage(99999f, 1f, false, null);
 			Expect(downed, PersonTaskKind.Revive);
 			downed.Health.Revive(0.1f);
-			if (Task(downed, overlay) != null) throw new System.Exception("revived squadmate marker must clear");
+			if (PlateFor(downed, overlay) != null) throw new System.Exception("revived squadmate marker must clear");
 		}
 		Log("ok: " + mc.Mission.Code + " authored targets, future objectives, live state changes, cloak/death/completion cleanup and revive markers");
 	}

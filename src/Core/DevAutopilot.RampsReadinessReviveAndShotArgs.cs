@@ -150,9 +150,9 @@ public partial class DevAutopilot : Node
     {
         // Reinforcements and reserve waves are zeroed so that no extra guards enter and fire,
         // which would corrupt the shot count.
-        var wm = MissionController.Current; wm.ReinforcementWaves = 0;
-        foreach (var zone in wm.Descendants<EncounterZone>()) zone.ReserveWaves = 0;
-        foreach (var n in wm.Descendants<Node>().Where(n => n is GuardBrain or SpinnerPatrolAi)) n.ProcessMode = ProcessModeEnum.Disabled;
+        var mc = MissionController.Current; mc.ReinforcementWaves = 0;
+        foreach (var zone in mc.Descendants<EncounterZone>()) zone.ReserveWaves = 0;
+        foreach (var n in mc.Descendants<Node>().Where(n => n is GuardBrain or SpinnerPatrolAi)) n.ProcessMode = ProcessModeEnum.Disabled;
         foreach (var a in Squad.Agents) { a.StopOrders(); a.ProcessMode = ProcessModeEnum.Disabled; }
         var vance = Agent("Vance");
         var post = new Vector3(200, 0, 200);
@@ -161,28 +161,28 @@ public partial class DevAutopilot : Node
         vance.GlobalPosition = post + new Vector3(0, 0, 7);   // behind the wall
         vance.SetStance(AgentStance.LowProfileConcealed);
         EnforcerAgent.GhostMode = false;
-        Bpm("ReadinessFloor", post + Vector3.Down * .5f, new(60, 1, 60));
-        var wall = Bpm("ReadinessWall", post + new Vector3(0, 2, 3), new(8, 4, .5f));
+        AddBlockoutBox("ReadinessFloor", post + Vector3.Down * .5f, new(60, 1, 60));
+        var wall = AddBlockoutBox("ReadinessWall", post + new Vector3(0, 2, 3), new(8, 4, .5f));
         var prefab = GD.Load<PackedScene>("res://scenes/entities/enemies/ConcordanceGuard.tscn");
         // A solid blockout box of that size centred there: the room's floor and wall.
-        Node3D Bpm(string name, Vector3 centre, Vector3 size)
+        Node3D AddBlockoutBox(string name, Vector3 centre, Vector3 size)
         {
-            var box = new BlockoutBox { Name = name, Size = size, Position = wm.ToLocal(centre) };
-            wm.AddChild(box);
+            var box = new BlockoutBox { Name = name, Size = size, Position = mc.ToLocal(centre) };
+            mc.AddChild(box);
             return box;
         }
         // A garrison guard posted there, facing its default -Z, away from Vance.
-        GuardBrain Bpn(string name, Vector3 post)
+        GuardBrain PostGarrisonGuard(string name, Vector3 post)
         {
             var posted = prefab.Instantiate<GuardBrain>();
             posted.Name = name;
             posted.Duty = GuardDuty.Garrison;
-            posted.Position = wm.ToLocal(post);
-            wm.AddChild(posted);
+            posted.Position = mc.ToLocal(post);
+            mc.AddChild(posted);
             return posted;
         }
-        var guard = Bpn("RoomDefender", post);
-        var distant = Bpn("DistantDefender", post + Vector3.Right * 25);
+        var guard = PostGarrisonGuard("RoomDefender", post);
+        var distant = PostGarrisonGuard("DistantDefender", post + Vector3.Right * 25);
         int shots = 0;
         void Count(bool hit) => shots++;
         guard.Weapons.Fired += Count;
@@ -202,7 +202,7 @@ public partial class DevAutopilot : Node
         // Any suspicion above zero fails here, not only full combat.
         if (guard.State == GuardState.Combat || guard.Sensor.Suspicion > 0) throw new Exception("close awareness must preserve a concealed rear approach");
         var camera = new VisionConeSensor { Kind = SensorKind.BiometricCamera, ShowCone = false, Position = post + Vector3.Up * 1.6f };
-        wm.AddChild(camera);
+        mc.AddChild(camera);
         vance.SetStance(AgentStance.CombatDrawn);
         // The camera sits at the post with its default facing, so an Enforcer behind it must not
         // be perceivable.
@@ -226,9 +226,9 @@ public partial class DevAutopilot : Node
     async Task RunRevivePriority()
     {
         EnforcerAgent.GhostMode = true;
-        var wm = MissionController.Current;
-        foreach (var n in wm.Descendants<Node>().Where(n => n is GuardBrain or SpinnerPatrolAi)) n.ProcessMode = ProcessModeEnum.Disabled;
-        foreach (var zone in wm.Descendants<EncounterZone>()) zone.ReserveWaves = 0;
+        var mc = MissionController.Current;
+        foreach (var n in mc.Descendants<Node>().Where(n => n is GuardBrain or SpinnerPatrolAi)) n.ProcessMode = ProcessModeEnum.Disabled;
+        foreach (var zone in mc.Descendants<EncounterZone>()) zone.ReserveWaves = 0;
         foreach (var a in Squad.Agents) a.StopOrders();
         var vance = Agent("Vance"); var kovacs = Agent("Kovacs");
         kovacs.GlobalPosition = NavNear(vance.GlobalPosition + Vector3.Right * 2.5f);
@@ -237,7 +237,7 @@ public partial class DevAutopilot : Node
         // touch checks.
         kovacs.Health.BleedOutSeconds = 60;
         var waypoint = new MissionMoveTarget { Name = "ReviveOverlapWaypoint", DisplayName = "OVERLAPPING WAYPOINT", Radius = 5, Position = kovacs.GlobalPosition };
-        wm.AddChild(waypoint);
+        mc.AddChild(waypoint);
         ((TacticalCameraRig)Tree.GetFirstNodeInGroup("camera_rig")).SnapTo(kovacs.GlobalPosition);
         var router = (UnifiedInputRouter)Tree.GetFirstNodeInGroup("input_router");
         Squad.Select(vance);
@@ -246,10 +246,10 @@ public partial class DevAutopilot : Node
         await Wait(.3);
         // Pixel scale is relative to a 1080-line viewport, floored at 0.5 so small windows keep a
         // usable snap radius.
-        float pixels = Mathf.Max(base.GetViewport().GetVisibleRect().Size.Y / 1080f, .5f);
+        float pixelScale = Mathf.Max(base.GetViewport().GetVisibleRect().Size.Y / 1080f, .5f);
         // Probe point lies at 80% of the revive snap radius beside the body, inside the snap ring
         // but off the body itself.
-        var near = Screen(kovacs.GlobalPosition + Vector3.Up * .15f) + Vector2.Right * router.ReviveSnapPixels * pixels * .8f;
+        var near = Screen(kovacs.GlobalPosition + Vector3.Up * .15f) + Vector2.Right * router.ReviveSnapPixels * pixelScale * .8f;
         var camera = base.GetViewport().GetCamera3D();
         var ro = camera.ProjectRayOrigin(near);
         using var hit = PhysicsUtil.Ray(camera.GetWorld3D().DirectSpaceState, ro,

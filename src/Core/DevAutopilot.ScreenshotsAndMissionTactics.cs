@@ -108,10 +108,10 @@ public partial class DevAutopilot : Node
     {
         foreach (Node3D node in root.FindChildren("*", "Node3D", true, false).Cast<Node3D>())
         {
-            string name = node.GetType().Namespace;
+            string typeNamespace = node.GetType().Namespace;
             // Lists only game-namespace nodes and skips children of agents, keeping the log down
             // to mission props and actors.
-            if (name?.StartsWith("CortexZero") == true && node.GetParent() is not EnforcerAgent)
+            if (typeNamespace?.StartsWith("CortexZero") == true && node.GetParent() is not EnforcerAgent)
                 Log($"node {node.Name} {node.GetType().Name} {node.GlobalPosition:0}");
         }
     }
@@ -333,11 +333,11 @@ public partial class DevAutopilot : Node
             // Progress of 10 is used to complete the first choice console outright. This
             // permanently changes mission state, so this check runs last.
             choices[0].ProgressInteraction(root.Squad.LivingAgents.First(), 10f);
-            var remaining = choices.Skip(1).All(c => c.IsLocked);
+            var othersLocked = choices.Skip(1).All(c => c.IsLocked);
             // Completing the choice must remove exactly one landing point and lock every other
             // choice console.
             if (Tree.GetNodesInGroup(prep.LandingGroup).Count != landingPoints - 1
-                || !remaining)
+                || !othersLocked)
                 throw new Exception(mission.Code + ": choosing a defense entry must seal exactly one lane and consume the shared slot");
         }
         Log($"ok: {mission.Code}: {zones.Length} compounds, {guards} added defenders on navigable floors, {consoles.Length} approachable preparation/equipment consoles");

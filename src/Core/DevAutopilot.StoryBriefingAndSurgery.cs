@@ -11,7 +11,7 @@ namespace CortexZero.Core;
 
 public partial class DevAutopilot : Node
 {
-    // ---------------------------------------------------------------- 1. Story mode
+    // ---------------------------------------------------------------- Story mode
     private async Task RunStory()
     {
         GameManager gm = GameManager.Instance;
@@ -52,11 +52,11 @@ public partial class DevAutopilot : Node
         await WaitFor(() => Tree.CurrentScene?.Name == (StringName)"SanctuaryBase", 10, "GEAR UP opens the Sanctuary");
         await Wait(0.3);
         Control banner = (Control)Tree.CurrentScene.FindChild("ObjectiveBanner", true, false);
-        string banner2 = string.Join(" ", ((Node)banner).FindChildren("*", "Label", true, false)
+        string bannerText = string.Join(" ", banner.FindChildren("*", "Label", true, false)
             .OfType<Label>().Select(l => l.Text));
         // The banner must show the code and the uppercased title joined by " · ".
-        if (!((CanvasItem)banner).Visible || !banner2.Contains($"{expectedNext.Code} · {expectedNext.Title.ToUpperInvariant()}"))
-            throw new Exception($"objective banner should lead to {expectedNext.Code}: {banner2}");
+        if (!banner.Visible || !bannerText.Contains($"{expectedNext.Code} · {expectedNext.Title.ToUpperInvariant()}"))
+            throw new Exception($"objective banner should lead to {expectedNext.Code}: {bannerText}");
         Log($"ok: Sanctuary CURRENT OBJECTIVE banner leads to {expectedNext.Code} · {expectedNext.Title}");
 
         // --- Mission Launch is story-led: next mission highlighted, M01 listed as completed ---
@@ -79,11 +79,11 @@ public partial class DevAutopilot : Node
         gm.GoToMainMenu();
         await WaitFor(() => Tree.CurrentScene?.FindChild("ContinueButton", true, false) is Button, 10, "main menu");
         await Wait(0.2);
-        Button cont2 = (Button)Tree.CurrentScene.FindChild("ContinueButton", true, false);
+        Button menuContinue = (Button)Tree.CurrentScene.FindChild("ContinueButton", true, false);
         Label summary = (Label)Tree.CurrentScene.FindChild("SaveSummary", true, false);
         // Continue must come before Load Campaign in child order, so it is listed first.
-        if (cont2.Text != "CONTINUE CAMPAIGN" || !summary.Text.Contains(expectedNext.Code)
-            || cont2.GetIndex() > Tree.CurrentScene.FindChild("LoadCampaignButton", true, false).GetIndex())
+        if (menuContinue.Text != "CONTINUE CAMPAIGN" || !summary.Text.Contains(expectedNext.Code)
+            || menuContinue.GetIndex() > Tree.CurrentScene.FindChild("LoadCampaignButton", true, false).GetIndex())
             throw new Exception($"main menu should offer Continue Campaign with the next mission in its save summary: {summary.Text}");
         Log("ok: main menu offers Continue Campaign and a separate next-operation summary");
 
@@ -126,7 +126,7 @@ public partial class DevAutopilot : Node
         }
     }
 
-    // ------------------------------------------------------- 1c. Story review
+    // ------------------------------------------------------- Story review
     // Walks the whole story the way a player would: each debrief leads to its interlude,
     // DEPLOY launches the next mission, and the walk ends on THE END without touching the save.
     private async Task RunStoryReview()
@@ -220,7 +220,7 @@ public partial class DevAutopilot : Node
         if (missingArt.Count > 0) throw new Exception($"{missingArt.Count} interlude images still missing");
     }
 
-    // ------------------------------------------------------------- 6. Briefing
+    // ------------------------------------------------------------- Briefing
     private async Task RunBriefing()
     {
         GameManager game = GameManager.Instance;
@@ -250,7 +250,7 @@ public partial class DevAutopilot : Node
         await WaitFor(() => briefing.Visible, 5, "[B] reopens the briefing");
         ((Button)Tree.CurrentScene.FindChild("BeginButton", true, false)).EmitSignal(BaseButton.SignalName.Pressed);
 
-        // ------------------------------------------------------------- 7. Tutorial
+        // ------------------------------------------------------------- Tutorial
         var heard = new List<string>();
         // A named local function so the same delegate can be removed in the finally block even
         // when a wait times out.
@@ -267,7 +267,7 @@ public partial class DevAutopilot : Node
         Log("ok: Lyra explained the HUD (" + string.Join(", ", game.State.SeenTips) + ")");
     }
 
-    // ------------------------------------------------------------- 8. Advanced surgery
+    // ------------------------------------------------------------- Advanced surgery
     private void CheckSurgeryProgression()
     {
         GameManager game = GameManager.Instance;

@@ -66,14 +66,14 @@ public partial class DevAutopilot : Node
                 operatorIssues = operatorIssues.Append(
                     crossing["collider"].AsGodotObject() is Node n ? n.GetPath().ToString() : "blocked console-to-operator space").ToArray();
             }
-            var ignored = InstancedDecorationRawIssues(terminal, Vector3.Zero);
+            var decorationIssues = InstancedDecorationRawIssues(terminal, Vector3.Zero);
 
-            if (bodyIssues.Length != 0 || operatorIssues.Length != 0 || ignored.Length != 0) {
+            if (bodyIssues.Length != 0 || operatorIssues.Length != 0 || decorationIssues.Length != 0) {
                 Record(
                     terminal,
-                    bodyIssues.Length != 0 ? "terminal-body" : ignored.Length != 0 ? "terminal-room-boundary" : "terminal-operator",
+                    bodyIssues.Length != 0 ? "terminal-body" : decorationIssues.Length != 0 ? "terminal-room-boundary" : "terminal-operator",
                     terminal.GlobalPosition,
-                    bodyIssues.Concat(operatorIssues).Concat(ignored).Distinct().ToArray(),
+                    bodyIssues.Concat(operatorIssues).Concat(decorationIssues).Distinct().ToArray(),
                     InstancedDecorationExclusions(terminal, exclude));
             }
             var closest = NavigationServer3D.MapGetClosestPoint(mc.GetWorld3D().NavigationMap, terminal.InteractionPoint);
@@ -85,11 +85,11 @@ public partial class DevAutopilot : Node
                 // An operator point more than 1.6 units above or below the nearest navigation
                 // point counts as unreachable, even when the horizontal distance is small.
                 bool navigable = Mathf.Abs(closest.Y - terminal.InteractionPoint.Y) < 1.6f;
-                var q = closest - terminal.InteractionPoint; q.Y = 0;
+                var horizontal = closest - terminal.InteractionPoint; horizontal.Y = 0;
                 // Four conditions must all hold: horizontal distance within InteractionRange, no
                 // hit on collision layer 1 between navmesh and operator one unit up, a non-empty
                 // path, and a path end within one unit of the closest point.
-                navigable &= q.Length() <= terminal.InteractionRange && blocked.Count <= 0
+                navigable &= horizontal.Length() <= terminal.InteractionRange && blocked.Count <= 0
                     && path.Length > 0 && path[^1].DistanceTo(closest) <= 1.0f;
                 if (!navigable)
                     Record(terminal, "terminal-navigation", terminal.GlobalPosition, new[] { "no connected, unobstructed operator approach" },
@@ -102,20 +102,20 @@ public partial class DevAutopilot : Node
         var people = new HashSet<Node3D>(
             (mc.Mission?.PersonTasks ?? System.Array.Empty<string>()).Select(PersonTaskOrder.Parse).Select(PersonPositionSource)
                 .Where(n => n is not null));
-        foreach (var u in mc.Descendants<Node3D>().Where(StationarySceneTaskBody)) {
+        foreach (var taskBody in mc.Descendants<Node3D>().Where(StationarySceneTaskBody)) {
             checkedTasks++;
-            var exclude = Exclusions(u);
+            var exclude = Exclusions(taskBody);
             // Guards are checked at their post, not where they currently stand; the offset shifts
             // the body test by that difference.
-            var offset = u is GuardBrain g ? g.PostPosition - g.GlobalPosition : Vector3.Zero;
-            var body = BlockingRawIssues(u, offset, exclude);
-            if (body.Length != 0)
-                Record(u, "task-body", u.GlobalPosition + offset, body, null);
+            var offset = taskBody is GuardBrain g ? g.PostPosition - g.GlobalPosition : Vector3.Zero;
+            var bodyIssues = BlockingRawIssues(taskBody, offset, exclude);
+            if (bodyIssues.Length != 0)
+                Record(taskBody, "task-body", taskBody.GlobalPosition + offset, bodyIssues, null);
             // Guards are excluded from the operator test even though they are interactable.
-            if (u is IInteractable interact and not GuardBrain) {
+            if (taskBody is IInteractable interact and not GuardBrain) {
                 var operatorIssues = OperatorIssues(interact.InteractionPoint, exclude);
                 if (operatorIssues.Length != 0)
-                    Record(u, "task-operator", interact.InteractionPoint, operatorIssues, null);
+                    Record(taskBody, "task-operator", interact.InteractionPoint, operatorIssues, null);
             }
         }
         // Destination markers: the marker itself and samples around it must leave
@@ -134,9 +134,9 @@ public partial class DevAutopilot : Node
                 }))
                 .Distinct();
             foreach (var s in samples) {
-                var destination = OperatorIssues(s, exclude);
-                if (destination.Length != 0)
-                    Record(marker, "destination", s, destination, null);
+                var destinationIssues = OperatorIssues(s, exclude);
+                if (destinationIssues.Length != 0)
+                    Record(marker, "destination", s, destinationIssues, null);
             }
         }
         // The report is written even when empty, so a passing run overwrites a stale failure
