@@ -394,10 +394,10 @@ public partial class CivilianCrowdAgent : CharacterBody3D, ITargetable, IOverrid
         NavAgent.AvoidanceEnabled = false;
         if (_model != null)
         {
-            var body = CreateTween();
+            var tween = CreateTween();
             // The model is tipped flat and lowered over 0.4 s. The root node itself is not moved.
-            body.TweenProperty(_model, "rotation_degrees:x", -90f, 0.4);
-            body.Parallel().TweenProperty(_model, "position:y", 0.2f, 0.4);
+            tween.TweenProperty(_model, "rotation_degrees:x", -90f, 0.4);
+            tween.Parallel().TweenProperty(_model, "position:y", 0.2f, 0.4);
         }
         var umbrella = GetNodeOrNull<Node3D>("Model/Umbrella");
         if (umbrella != null) umbrella.Visible = false;

@@ -147,8 +147,8 @@ public partial class CrowdSimulationManager : Node3D
             // start.
             foreach (var anchor in _anchors.OrderBy(m => m.GlobalPosition.DistanceSquaredTo(goal)))
             {
-                var p = NavigationServer3D.MapGetPath(map, from.Value, anchor.GlobalPosition, true, 1);
-                if (p.Length > 1 && p[^1].DistanceTo(anchor.GlobalPosition) < 1.5f) return anchor.GlobalPosition;
+                var path = NavigationServer3D.MapGetPath(map, from.Value, anchor.GlobalPosition, true, 1);
+                if (path.Length > 1 && path[^1].DistanceTo(anchor.GlobalPosition) < 1.5f) return anchor.GlobalPosition;
             }
             return from.Value;
         }

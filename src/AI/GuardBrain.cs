@@ -440,11 +440,11 @@ public partial class GuardBrain : CharacterBody3D, ICombatant, ITargetable, IRel
         if (!IsAlive || Faction != Faction.Concordance || State is GuardState.Combat or GuardState.Stunned)
             return;
         // Guards that may not respond can still receive a radio warning.
-        var stopWorkMission = MissionController.Current;
+        var mission = MissionController.Current;
         // A guard outside the response rule may still be put on alert by radio, but never moves.
-        if (stopWorkMission is not null && !stopWorkMission.CanRespond(this, position))
+        if (mission is not null && !mission.CanRespond(this, position))
         {
-            if (stopWorkMission.ReceivesRadioWarning(this, position))
+            if (mission.ReceivesRadioWarning(this, position))
             {
                 Sensor.IsAlerted = true;
                 _alertDecay = 45f;
@@ -672,7 +672,7 @@ public partial class GuardBrain : CharacterBody3D, ICombatant, ITargetable, IRel
             {
                 if (DefendsPost && Sensor.Stimulus is { IsCloaked: false } stimulus &&
                     Sensor.CanSee(stimulus.AimPoint, out _))
-                    Face(((Node3D)stimulus).GlobalPosition);
+                    Face(stimulus.GlobalPosition);
                 else
                     Face(GlobalPosition + _postForward);
             }
@@ -817,7 +817,7 @@ public partial class GuardBrain : CharacterBody3D, ICombatant, ITargetable, IRel
     void UpdateSuspicious()
     {
         if (Sensor.Stimulus is { } s)
-            Face(((Node3D)s).GlobalPosition);
+            Face(s.GlobalPosition);
         if (Sensor.Suspicion <= 0.01f)
             Investigate(Sensor.LastStimulusPosition, urgent: false);
     }
@@ -826,7 +826,7 @@ public partial class GuardBrain : CharacterBody3D, ICombatant, ITargetable, IRel
     {
         if (Sensor.Suspicion > 0.2f && Sensor.Stimulus is { } contact)
         {
-            Face(((Node3D)contact).GlobalPosition);
+            Face(contact.GlobalPosition);
             return;
         }
         // _stateTimer is 1 only for urgent investigations and is never decremented in this state,
@@ -886,7 +886,6 @@ public partial class GuardBrain : CharacterBody3D, ICombatant, ITargetable, IRel
         // the guard searches the last known position.
         bool haveTarget = _target is not null && GodotObject.IsInstanceValid(_target.Body) && _target.IsAlive && !_target.IsCloaked;
         bool canSee = haveTarget && Weapons.InRange(_target!) && Weapons.HasLineOfSight(_target!);
-        bool inEngagementRange = canSee;
         // A new target restarts the reaction delay and any aimed-shot wind-up.
         if (!ReferenceEquals(_target, _reactingTo))
         {
@@ -898,7 +897,7 @@ public partial class GuardBrain : CharacterBody3D, ICombatant, ITargetable, IRel
         if (_reaction > 0f) _reaction -= dt;
         if (_tokenTime > 0f) _tokenTime -= dt;
         if (_tokenCooldown > 0f) _tokenCooldown -= dt;
-        bool canFire = inEngagementRange && _reaction <= 0f;
+        bool canFire = canSee && _reaction <= 0f;
         bool holdsFire = canFire && HoldsFireToken(_target!);
         // Aimed shots: a visible wind-up beam precedes each volley.
         if (AimedShotSeconds > 0f)
@@ -1162,8 +1161,8 @@ public partial class GuardBrain : CharacterBody3D, ICombatant, ITargetable, IRel
                 _discoveredBodies.Add(other);
                 Sensor.IsAlerted = true;
                 _alertDecay = 45f;
-                var activeEncounter = MissionController.Current?.IsIncidentActive(other.GlobalPosition) == true;
-                if (!activeEncounter)
+                var incidentActive = MissionController.Current?.IsIncidentActive(other.GlobalPosition) == true;
+                if (!incidentActive)
                     EventBus.Notify("contact",
                         "Body discovered: " + (MissionController.Current?.EncounterAt(other.GlobalPosition)?.DisplayName ?? DisplayName) +
                         ". They're on alert.", EventBus.IncidentAt(other.GlobalPosition), "body", LyraPriority.Tactical, 20f, "");
@@ -1302,7 +1301,7 @@ public partial class GuardBrain : CharacterBody3D, ICombatant, ITargetable, IRel
             return Medevac.CanInteract(agent);
         // Dragging is blocked when alarm level is 2 or the agent took damage in the last 5s.
         return !IsWalker && !IsAlive && DraggedBy is null && State is GuardState.Neutralized or GuardState.Killed &&
-               MissionController.Current?.AlarmLevel != 2 && agent.Health.SecondsSinceDamage > 5f;
+               MissionController.Current?.AlarmLevel != MissionController.AlarmState.Red && agent.Health.SecondsSinceDamage > 5f;
     }
 
     public bool ProgressInteraction(EnforcerAgent agent, float delta)

@@ -135,9 +135,9 @@ public partial class SpinnerPatrolAi : Node3D, ITargetable
             float yaw = Mathf.Atan2(-flat.X, -flat.Z);
             var r = Rotation; r.Y = Mathf.LerpAngle(Rotation.Y, yaw, Mathf.Clamp(dt * 1.5f, 0f, 1f)); Rotation = r;
         }
-        Vector3 lv = GlobalBasis.Inverse() * _velocity;
+        Vector3 localVelocity = GlobalBasis.Inverse() * _velocity;
         // Pitch and roll follow the local velocity for banking, limited to 0.25 and 0.35 rad.
-        _model.Rotation = new Vector3(Mathf.Clamp(lv.Z * 0.03f, -0.25f, 0.25f), 0f, Mathf.Clamp(-lv.X * 0.05f, -0.35f, 0.35f));
+        _model.Rotation = new Vector3(Mathf.Clamp(localVelocity.Z * 0.03f, -0.25f, 0.25f), 0f, Mathf.Clamp(-localVelocity.X * 0.05f, -0.35f, 0.35f));
     }
 
     private void UpdatePatrol(float dt)
@@ -184,8 +184,8 @@ public partial class SpinnerPatrolAi : Node3D, ITargetable
     private bool InBeam(EnforcerAgent a)
     {
         if (a.IsCloaked) return false;
-        Vector2 g = new Vector2(a.GlobalPosition.X - BeamGroundPoint.X, a.GlobalPosition.Z - BeamGroundPoint.Z);
-        if (g.Length() > SearchRadius) return false;
+        Vector2 offset = new Vector2(a.GlobalPosition.X - BeamGroundPoint.X, a.GlobalPosition.Z - BeamGroundPoint.Z);
+        if (offset.Length() > SearchRadius) return false;
         // Cover check: the line from the light to chest height (1.2 units up) must be clear on
         // layer 1.
         return PhysicsUtil.Clear(GetWorld3D().DirectSpaceState, _light.GlobalPosition,

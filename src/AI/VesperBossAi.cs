@@ -140,12 +140,12 @@ public partial class VesperBossAi : CharacterBody3D, ITargetable, ITakedownable,
     /// <summary>The nearest perch that can be reached from the extraction pad, snapped onto the nav map.</summary>
     private Vector3? NearestReachablePerch()
     {
-        Vector3? best = null; float bd = float.MaxValue;
+        Vector3? best = null; float bestDist = float.MaxValue;
         foreach (var p in _perches)
         {
             var q = NavigationServer3D.MapGetClosestPoint(GetWorld3D().NavigationMap, p);
             float d = q.DistanceTo(GlobalPosition);
-            if (d < bd && ReachableFromPad(q)) { bd = d; best = q; }
+            if (d < bestDist && ReachableFromPad(q)) { bestDist = d; best = q; }
         }
         return best;
     }
@@ -153,18 +153,18 @@ public partial class VesperBossAi : CharacterBody3D, ITargetable, ITakedownable,
     private void UpdateEvac()
     {
         if (_stretcher == null || IsEvacuated) return;
-        var c = _stretcher.Carrier;
+        var carrier = _stretcher.Carrier;
         // The second an agent releases her, that agent drops back to full speed.
-        if (_lastCarrier != null && c != _lastCarrier && GodotObject.IsInstanceValid(_lastCarrier)) _lastCarrier.CarrySpeedMultiplier = 1f;
-        _lastCarrier = c;
-        if (c == null) return;
+        if (_lastCarrier != null && carrier != _lastCarrier && GodotObject.IsInstanceValid(_lastCarrier)) _lastCarrier.CarrySpeedMultiplier = 1f;
+        _lastCarrier = carrier;
+        if (carrier == null) return;
         var ext = MissionController.Current?.Extraction;
         // Arrival is tested at the stretcher's position, not hers. While outside the zone, the
         // carrier can still change hands.
         if (ext == null || !ext.ContainsPayload(_stretcher.GlobalPosition)) return; // still snatchable
         // Inside the extraction zone counts.
         IsEvacuated = true;
-        c.CarrySpeedMultiplier = 1f;
+        carrier.CarrySpeedMultiplier = 1f;
         _stretcher.Carrier = null;
         // The stretcher snaps to the zone centre so it stays inside the zone after the carrier
         // lets go.
@@ -304,8 +304,7 @@ public partial class VesperBossAi : CharacterBody3D, ITargetable, ITakedownable,
         {
             // If no perch is reachable either, she stays where she fell, and only the announcement
             // differs.
-            var perch = NearestReachablePerch();
-            if (perch is { } p)
+            if (NearestReachablePerch() is { } p)
             {
                 _stretcher.GlobalPosition = p;
                 VfxFactory.NeuralPulse(GetTree().CurrentScene, p + Vector3.Up * 0.6f, new Color("#00F0FF"), 2.5f, 0.8f);

@@ -77,9 +77,8 @@ public static class CoverSystem
             || cover.GlobalPosition.DistanceTo(defenderPos) > (OccupyRadius + 0.45f))
             return 0f;
 
-        Vector3 flat = attackerPos - defenderPos;
-        flat.Y = 0f;
-        Vector3 toAttacker = flat;
+        Vector3 toAttacker = attackerPos - defenderPos;
+        toAttacker.Y = 0f;
         // An attacker directly above or below the defender gets no reduction.
         if (toAttacker.LengthSquared() < 0.01f)
             return 0f;

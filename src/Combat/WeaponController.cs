@@ -31,7 +31,7 @@ public partial class WeaponController : Node3D
     public float Range => Weapon?.EffectiveRange ?? 0;
     public bool IsReady => _cooldown <= 0;
     /// <summary>The operative is raising to fire — pose the chest piece forward while this holds.</summary>
-    public bool IsRaisedToFire => _sinceShot < 0.8f;
+    public bool IsRaisedToFire => _sinceShot < CoverSystem.PeekSeconds;
 
     private ICombatant _owner;
     private float _cooldown;
@@ -55,7 +55,7 @@ public partial class WeaponController : Node3D
     public override void _PhysicsProcess(double delta)
     {
         if (_cooldown > 0) _cooldown -= (float)delta;
-        if (_sinceShot < 0.8f) _sinceShot += (float)delta;
+        if (_sinceShot < CoverSystem.PeekSeconds) _sinceShot += (float)delta;
     }
 
     public Vector3 MuzzlePosition => GlobalPosition;
@@ -149,7 +149,7 @@ public partial class WeaponController : Node3D
         if (_owner.IsMoving) acc *= 0.8f;
         // Cover is measured from the owner's body, not the muzzle. A focused shot halves the cover
         // term, so a 0.4 reduction becomes 0.2.
-        if (target.Body is ICoverUser inCover) acc *= 1f - CoverSystem.GetHitChanceReduction(inCover.CurrentCover, target.Body.GlobalPosition, _owner.Body.GlobalPosition)
+        if (target.Body is ICoverUser coverUser) acc *= 1f - CoverSystem.GetHitChanceReduction(coverUser.CurrentCover, target.Body.GlobalPosition, _owner.Body.GlobalPosition)
             * (focused ? (1f - FocusCoverPierce) : 1f);
         if (target.IsCloaked) acc *= 0.4f;
         // The clamp keeps every shot between a 5% floor and a 97% ceiling, so stacked penalties

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Text.Json;
 using Godot;
+using CortexZero.World;
 
 namespace CortexZero.Core;
 
@@ -689,14 +690,14 @@ public partial class AudioManager : Node
     private void OnAlarmLevel(int level)
     {
         // Suspicion plays only on a rise from 0 to 1, and at most once every 2 s.
-        if (level == 1 && _alarmLevel == 0) Play("alert_suspicion", -6f, 0.02f, 2f);
+        if (level == MissionController.AlarmState.Amber && _alarmLevel == MissionController.AlarmState.Green) Play("alert_suspicion", -6f, 0.02f, 2f);
         // The clear sound plays only when dropping from exactly level 2.
-        if (level < 2 && _alarmLevel == 2) Play("alarm_clear", -3f, 0.03f, 0.05f);
+        if (level < MissionController.AlarmState.Red && _alarmLevel == MissionController.AlarmState.Red) Play("alarm_clear", -3f, 0.03f, 0.05f);
         _alarmLevel = level;
         // Checked before SetCombat flips _combat, so the siren plays only when combat starts, at
         // most once every 8 s.
-        if (level >= 2 && !_combat) Play("alarm", -10f, 0f, 8f);
-        SetCombat(level >= 2);
+        if (level >= MissionController.AlarmState.Red && !_combat) Play("alarm", -10f, 0f, 8f);
+        SetCombat(level >= MissionController.AlarmState.Red);
     }
 
     private int _alarmLevel;

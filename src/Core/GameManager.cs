@@ -37,7 +37,7 @@ public partial class GameManager : Node
         Engine.MaxFps = 120;
         TouchUiTranslation.Install();
         if (TouchUiTranslation.IsTouch)
-            GetTree().Root.ContentScaleFactor = 1.30f;
+            GetTree().Root.ContentScaleFactor = TouchUiTranslation.UiScale;
         SettingsDialog.ApplyPreferences();
 
         foreach (var w in LoadAll<WeaponResource>("res://resources/weapons")) _weapons[w.Id] = w;
@@ -125,7 +125,7 @@ public partial class GameManager : Node
 
     public List<CyberwareResource> GetInstalledCyberware(string callsign) =>
         State.Cyberware.TryGetValue(callsign, out var ids)
-            ? ids.Select(GetCyberware).Where(c => c != null).Cast<CyberwareResource>().ToList()
+            ? ids.Select(GetCyberware).Where(c => c != null).ToList()
             : new List<CyberwareResource>();
 
     public CyberwareResource GetInstalledInSlot(string callsign, CyberwareSlot slot) =>
@@ -276,7 +276,7 @@ public partial class GameManager : Node
                 if (!State.UnlockedMissions.Contains(unlock))
                     State.UnlockedMissions.Add(unlock);
 
-            // Post-mission intel note (CR 05).
+            // Post-mission intel note.
             if (!string.IsNullOrWhiteSpace(mission.PostMissionIntel)
                 && !State.IntelLog.Contains(mission.PostMissionIntel))
                 State.IntelLog.Add(mission.PostMissionIntel);
@@ -285,7 +285,7 @@ public partial class GameManager : Node
         SaveSystem.Instance.Save(State);
     }
 
-    // --- Story sequence (CR 02) ---
+    // --- Story sequence ---
 
     public MissionResource PendingOutro { get; private set; }
 
