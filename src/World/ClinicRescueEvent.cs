@@ -141,7 +141,7 @@ public partial class ClinicRescueEvent : Node3D
 
         // Falls back to this node when the pod path does not resolve, so every later position read
         // still has a node; only a real pod is hidden.
-        var pod = GetNodeOrNull<Node3D>(CipherPodPath) ?? (Node3D)this;
+        var pod = GetNodeOrNull<Node3D>(CipherPodPath) ?? this;
         if (Lines.Length > 2) EventBus.Lyra(Lines[2]);
         AudioManager.Instance?.PlayAt("terminal_boot", pod.GlobalPosition, 0.0f, 0.06f, 0.04f);
 

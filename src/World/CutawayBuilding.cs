@@ -106,9 +106,8 @@ public partial class CutawayBuilding : Node3D
         // ramp foot and 2 behind its top. With the defaults that is 6.87 + 0.6 + 3.6 ≈ 11.07,
         // which fits a width of 12.
         bool roomForRamp = HasStairs && Floors > 1 && w >= rampRun + wt * 2f + 1.6f + 2f;
-        // Despite the name, this is the X of the ramp foot: 1.6 inside the left wall's inner face
-        // (-4.1 for width 12).
-        float stairCenter = -w * 0.5f + wt + 1.6f;
+        // The X of the ramp foot: 1.6 inside the left wall's inner face (-4.1 for width 12).
+        float rampFootX = -w * 0.5f + wt + 1.6f;
         for (int floor = 0; floor < Floors; floor++)
         {
             float y0 = floor * fh;
@@ -150,10 +149,10 @@ public partial class CutawayBuilding : Node3D
                 // Inside the wing, slab is laid only beyond the ramp top and behind its foot. The
                 // gap between them is the opening above the ramp. With the defaults the landing
                 // spans 2.77..6 in X.
-                float landingX = stairCenter + rampRun;
+                float landingX = rampFootX + rampRun;
                 AddSlab(surfaceFloor, new Vector3((landingX + w * 0.5f) * 0.5f, slabY, (edgeMin + edgeMax) * 0.5f), new Vector3(w * 0.5f - landingX, 0.25f, RampWidth));
-                AddSlab(surfaceFloor, new Vector3((-w * 0.5f + stairCenter) * 0.5f, slabY, (edgeMin + edgeMax) * 0.5f), new Vector3(stairCenter + w * 0.5f, 0.25f, RampWidth));
-                AddRamp(floor, y0, stairCenter, rampRun, (edgeMin + edgeMax) * 0.5f, runsAlongFront ? 1f : -1f);
+                AddSlab(surfaceFloor, new Vector3((-w * 0.5f + rampFootX) * 0.5f, slabY, (edgeMin + edgeMax) * 0.5f), new Vector3(rampFootX + w * 0.5f, 0.25f, RampWidth));
+                AddRamp(floor, y0, rampFootX, rampRun, (edgeMin + edgeMax) * 0.5f, runsAlongFront ? 1f : -1f);
             }
             else
             {
@@ -193,7 +192,7 @@ public partial class CutawayBuilding : Node3D
         }
     }
 
-    private void pw(string asset, Vector3 position, Vector3 scale, int floor, float yaw)
+    private void PlaceArchitecture(string asset, Vector3 position, Vector3 scale, int floor, float yaw)
     {
         var node = CortexZero.Vfx.BlenderAssets.Add(_generated, "architecture/" + asset, position, scale);
         node.RotationDegrees = new Vector3(0f, yaw, 0f);
@@ -201,7 +200,7 @@ public partial class CutawayBuilding : Node3D
         CortexZero.Vfx.BlenderAssets.ApplyCutaway(node, this, floor);
     }
 
-    private void pz(string asset, Vector3 position, int floor, float yaw = 0f)
+    private void PlaceFacade(string asset, Vector3 position, int floor, float yaw = 0f)
     {
         var node = CortexZero.Vfx.BlenderAssets.Add(_generated, "facades/" + asset, position);
         node.RotationDegrees = new Vector3(0f, yaw, 0f);
@@ -222,17 +221,17 @@ public partial class CutawayBuilding : Node3D
                 float panel = door ? (length - gap) * 0.5f : length;
                 float[] offsets = door ? new[] { -(length + gap) * 0.25f, (length + gap) * 0.25f } : new[] { 0f };
                 foreach (float offset in offsets)
-                    pw("plinth_panel", centre + new Vector3(offset,0,0).Rotated(Vector3.Up, Mathf.DegToRad(yaw)), new Vector3(panel / 2f,1,1), floor, yaw);
+                    PlaceArchitecture("plinth_panel", centre + new Vector3(offset,0,0).Rotated(Vector3.Up, Mathf.DegToRad(yaw)), new Vector3(panel / 2f,1,1), floor, yaw);
             }
             for (int floor = 0; floor < Floors; floor++)
             {
                 float y = floor * FloorHeight;
                 // At the default FloorHeight of 3.5, the piers keep scale 1.
                 var pierScale = new Vector3(1f,FloorHeight / 3.5f,1f);
-                pw("corner_pier", new Vector3(-halfX,y,-halfZ), pierScale, floor, 0f);
-                pw("corner_pier", new Vector3(halfX,y,-halfZ), pierScale, floor, -90f);
-                pw("corner_pier", new Vector3(halfX,y,halfZ), pierScale, floor, 180f);
-                pw("corner_pier", new Vector3(-halfX,y,halfZ), pierScale, floor, 90f);
+                PlaceArchitecture("corner_pier", new Vector3(-halfX,y,-halfZ), pierScale, floor, 0f);
+                PlaceArchitecture("corner_pier", new Vector3(halfX,y,-halfZ), pierScale, floor, -90f);
+                PlaceArchitecture("corner_pier", new Vector3(halfX,y,halfZ), pierScale, floor, 180f);
+                PlaceArchitecture("corner_pier", new Vector3(-halfX,y,halfZ), pierScale, floor, 90f);
                 Edge(Footprint.X,new Vector3(0,y,-halfZ),0, floor == 0 && Doors.HasFlag(BuildingDoors.Back), floor);
                 Edge(Footprint.X,new Vector3(0,y,halfZ),180, floor == 0 && Doors.HasFlag(BuildingDoors.Front), floor);
                 Edge(Footprint.Y,new Vector3(-halfX,y,0),90, floor == 0 && Doors.HasFlag(BuildingDoors.Left), floor);
@@ -240,10 +239,10 @@ public partial class CutawayBuilding : Node3D
             }
             float top = Floors * FloorHeight;
             // Parapets use index Floors so they hide and show together with the roof slab.
-            pw("parapet", new Vector3(0,top,-halfZ), new Vector3(Footprint.X / 2f,1,1), Floors, 0);
-            pw("parapet", new Vector3(0,top,halfZ), new Vector3(Footprint.X / 2f,1,1), Floors, 180);
-            pw("parapet", new Vector3(-halfX,top,0), new Vector3(Footprint.Y / 2f,1,1), Floors, 90);
-            pw("parapet", new Vector3(halfX,top,0), new Vector3(Footprint.Y / 2f,1,1), Floors, -90);
+            PlaceArchitecture("parapet", new Vector3(0,top,-halfZ), new Vector3(Footprint.X / 2f,1,1), Floors, 0);
+            PlaceArchitecture("parapet", new Vector3(0,top,halfZ), new Vector3(Footprint.X / 2f,1,1), Floors, 180);
+            PlaceArchitecture("parapet", new Vector3(-halfX,top,0), new Vector3(Footprint.Y / 2f,1,1), Floors, 90);
+            PlaceArchitecture("parapet", new Vector3(halfX,top,0), new Vector3(Footprint.Y / 2f,1,1), Floors, -90);
         }
 
         private void AddBlenderEntrances()
@@ -278,15 +277,15 @@ public partial class CutawayBuilding : Node3D
                     float y = floor * FloorHeight + 0.9f;
                     foreach (float x in new[]{-halfX * 0.6f, halfX * 0.6f})
                     {
-                        pz("window_module",new Vector3(x,y,-halfZ - 0.04f),floor,0);
-                        pz("window_module",new Vector3(x,y,halfZ + 0.04f),floor,180);
+                        PlaceFacade("window_module",new Vector3(x,y,-halfZ - 0.04f),floor,0);
+                        PlaceFacade("window_module",new Vector3(x,y,halfZ + 0.04f),floor,180);
                     }
-                    if (floor > 0) pz("air_conditioner",new Vector3(-halfX * 0.6f,floor * FloorHeight + 0.12f,halfZ + 0.32f),floor,180);
+                    if (floor > 0) PlaceFacade("air_conditioner",new Vector3(-halfX * 0.6f,floor * FloorHeight + 0.12f,halfZ + 0.32f),floor,180);
                 }
-                if (Floors > 1 && Footprint.X >= 10) pz("balcony",new Vector3(halfX * 0.35f,FloorHeight,halfZ + 0.05f),1,180);
+                if (Floors > 1 && Footprint.X >= 10) PlaceFacade("balcony",new Vector3(halfX * 0.35f,FloorHeight,halfZ + 0.05f),1,180);
             }
-            pz("service_duct",new Vector3(halfX - 0.45f,0.2f,-halfZ - 0.1f),0,0);
-            if (Footprint.X >= 7 && Footprint.Y >= 7) pz("rooftop_plant",new Vector3(halfX - 2f,Floors * FloorHeight,0),Floors,0);
+            PlaceFacade("service_duct",new Vector3(halfX - 0.45f,0.2f,-halfZ - 0.1f),0,0);
+            if (Footprint.X >= 7 && Footprint.Y >= 7) PlaceFacade("rooftop_plant",new Vector3(halfX - 2f,Floors * FloorHeight,0),Floors,0);
         }
 
     private BlockoutBox AddBox(int floor, Vector3 pos, Vector3 size, Color color, float windows = 0f, float emission = 0f, Color? emissionColor = null, bool collide = true)

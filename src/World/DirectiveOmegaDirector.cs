@@ -90,8 +90,7 @@ public partial class DirectiveOmegaDirector : Node3D, ITerminalSignalReceiver
         }
 
         // Raise the alarm at the first living squad agent, or at the director when there is none.
-        var centreMarker = MissionController.Current?.Squad?.LivingAgents.FirstOrDefault()?.GlobalPosition;
-        EventBus.RaiseAlarm(centreMarker ?? GlobalPosition);
+        EventBus.RaiseAlarm(MissionController.Current?.Squad?.LivingAgents.FirstOrDefault()?.GlobalPosition ?? GlobalPosition);
     }
 
     public void OnTerminalSignal(HackableTerminal terminal)
@@ -99,8 +98,7 @@ public partial class DirectiveOmegaDirector : Node3D, ITerminalSignalReceiver
         // Every held civilian within BeaconRadius of the hacked terminal is released towards the
         // refuge marker nearest to it; everyone else stays held.
         var refuge = GetTree().GetNodesInGroup(RefugeGroup).OfType<Marker3D>().ToList();
-        // Throws if the terminal is not a Node3D.
-        var tpos = ((Node3D)terminal).GlobalPosition;
+        var tpos = terminal.GlobalPosition;
         int freed = 0;
         foreach (var c in _crowd.Where(c => Godot.GodotObject.IsInstanceValid(c)
                                              && c.State == CivilianState.Held

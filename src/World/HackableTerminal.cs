@@ -40,7 +40,7 @@ public partial class HackableTerminal : StaticBody3D, IInteractable
     public float Progress { get; private set; }
     public float CooldownRemaining { get; private set; }
     /// <summary>An operator worked it within the last quarter second, even if progress stalled.</summary>
-    public bool IsChannelling => _idle > 0f;
+    public bool IsChannelling => _channelGrace > 0f;
     public bool IsLocked =>
         RequiresObjectives.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
             .Any(id => MissionController.Current?.IsObjectiveComplete(id) != true)
@@ -56,7 +56,7 @@ public partial class HackableTerminal : StaticBody3D, IInteractable
         $"SYNC {Group(SyncGroup).Count(t => t.IsChannelling || t.IsUsed)}/{Group(SyncGroup).Count()} · " +
         (IsChannelling || IsUsed ? "HOLDING" : "NEEDS OPERATOR");
 
-    private float _idle;
+    private float _channelGrace;
     private Label3D _label = null!;
 
     public override void _Ready()
@@ -72,7 +72,7 @@ public partial class HackableTerminal : StaticBody3D, IInteractable
 
     public override void _Process(double delta)
     {
-        _idle -= (float)delta;
+        _channelGrace -= (float)delta;
         CooldownRemaining = Mathf.Max(0f, CooldownRemaining - (float)delta);
     }
 
@@ -83,7 +83,7 @@ public partial class HackableTerminal : StaticBody3D, IInteractable
     public bool ProgressInteraction(EnforcerAgent agent, float delta)
     {
         if (!CanInteract(agent)) return true;
-        _idle = 0.25f;
+        _channelGrace = 0.25f;
         // A used console counts as staffed, so the set can finish after the first one completes.
         if (!string.IsNullOrEmpty(SyncGroup) && Group(SyncGroup).Any(t => !t.IsChannelling && !t.IsUsed)) return false;
         Progress += delta * agent.HackSpeedMultiplier / HackSeconds;

@@ -16,7 +16,7 @@ public partial class PaperGhostsContact : StaticBody3D, IInteractable, IOverrida
     public string Prompt => "PERSUADE " + ContactName + " · CIPHER / 1 BANDWIDTH";
     public Vector3 InteractionPoint => GlobalPosition + Vector3.Right * 1.5f + Vector3.Back * 3f;
     public float InteractionRange => 2f;
-    private float _idle;
+    private float _channelGrace;
     private Label3D _label;
     private NeuralOverrideTarget _neural;
 
@@ -43,7 +43,7 @@ public partial class PaperGhostsContact : StaticBody3D, IInteractable, IOverrida
         if (!PhysicsUtil.Clear(GetWorld3D().DirectSpaceState, agent.AimPoint, GlobalPosition + Vector3.Up, 1u)) return false;
         // Each successful tick refreshes a 0.25 s grace window; if no tick arrives within it,
         // _Process resets Progress, so persuasion must be continuous.
-        _idle = .25f;
+        _channelGrace = .25f;
         // At a HackSpeedMultiplier of 1, Progress reaches 1 after 4 seconds; at 2, after 2
         // seconds.
         Progress += delta * agent.HackSpeedMultiplier / 4f;
@@ -64,7 +64,7 @@ public partial class PaperGhostsContact : StaticBody3D, IInteractable, IOverrida
     public void ApplyMemoryFlash(float seconds) { }
     public override void _Process(double delta)
     {
-        _idle -= (float)delta;
-        if (_idle <= 0) Progress = 0;
+        _channelGrace -= (float)delta;
+        if (_channelGrace <= 0) Progress = 0;
     }
 }

@@ -25,7 +25,7 @@ public partial class PaperGhostsDirector : Node3D, ITerminalSignalReceiver, Cort
     public float StopRemaining { get; private set; }
     public int RouteIndex { get; private set; }
     private bool _arrived, _window, _warned, _lostWarned;
-    private readonly bool[] _prepared = new bool[5];
+    private readonly bool[] _prepared = new bool[Route.Length];
     /// <summary>
     /// Swapping needs the courier identified and stopped in an open window, suspicion below 80, and
     /// both the tail and forge objectives complete.
@@ -242,7 +242,7 @@ public partial class PaperGhostsDirector : Node3D, ITerminalSignalReceiver, Cort
 
     private void UpdateSurveillance(Squad.EnforcerAgent[] agents, float dt)
     {
-        bool saw = false, armed = false; int close = 0; float r = 0;
+        bool saw = false, armed = false; int close = 0; float suspicionRate = 0;
         foreach (var a in agents)
         {
             float d = a.GlobalPosition.DistanceTo(Courier!.GlobalPosition);
@@ -256,15 +256,15 @@ public partial class PaperGhostsDirector : Node3D, ITerminalSignalReceiver, Cort
             if (d < 7) close++;
             // Inside 3.5 m the proximity penalty is waived only for an agent behind the courier
             // while a swap is possible, so the final approach does not spook him.
-            if (d < 3.5f) { if (!CanSwap || !IsBehind(a)) r += 22; }
-            else if (ahead && d < 11) r += 14;
+            if (d < 3.5f) { if (!CanSwap || !IsBehind(a)) suspicionRate += 22; }
+            else if (ahead && d < 11) suspicionRate += 14;
         }
         // Crowding penalty: the first agent within 7 m is free and each extra one adds 12 per
         // second, so three close agents add 24.
-        if (close > 1) r += (close - 1) * 12;
+        if (close > 1) suspicionRate += (close - 1) * 12;
         // Per-second rates scaled by dt, so with no pressure suspicion drains 9 per second;
         // clamped to 0..100, where 100 makes the courier bolt.
-        Suspicion = Mathf.Clamp(Suspicion + (r > 0 ? r : -9) * dt, 0, 100);
+        Suspicion = Mathf.Clamp(Suspicion + (suspicionRate > 0 ? suspicionRate : -9) * dt, 0, 100);
         // Seeing the courier bleeds lost-contact time at three times real time, but the signature
         // scan only advances while some agent watches from between 7 and 23 m; closer agents keep
         // contact without progressing the tail.

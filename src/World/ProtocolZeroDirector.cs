@@ -164,5 +164,5 @@ public partial class ProtocolZeroDirector : Node3D
     }
 
     private void ApplyLight()
-        => MissionLighting.GlitchingOver = (Color.Color8(255, 255, 255) * (1f - _shift) + LyraCyan * _shift);
+        => MissionLighting.GlitchingOver = (Colors.White * (1f - _shift) + LyraCyan * _shift);
 }

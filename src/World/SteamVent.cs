@@ -6,10 +6,10 @@ using System.Collections.Generic;
 namespace CortexZero.World;
 
 /// <summary>
-/// Sensory hazard (SRD §7.3): a periodic steam burst that stuns nearby guards and erases
+/// Sensory hazard: a periodic steam burst that stuns nearby guards and erases
 /// them from the light-based sensory layers (VisionCone + IlluminationMeter) by blocking
-/// line of sight while persistent clouds linger. The cycle is deterministic (Ticket 01
-/// returns the same mission-start gameplay every time). Tunables match the CSV: radius ≈
+/// line of sight while persistent clouds linger. The cycle is deterministic: every mission
+/// start plays out the same. Tunables match the CSV: radius ≈
 /// 4–6 m, blind ≈ 6–8 s.
 /// </summary>
 public partial class SteamVent : Node3D, ITerminalSignalReceiver
@@ -157,14 +157,14 @@ public partial class SteamVent : Node3D, ITerminalSignalReceiver
         // One shared clock for every vent (the same breather as the firewall's): the
         // first _Process of a frame advances it. Wall time would desync the cycle
         // whenever the intro dialog froze the tree — and gameplay must be identical
-        // every run (Ticket 01).
+        // every run.
         if (_clockFrame != Engine.GetProcessFrames())
         {
             _clockFrame = Engine.GetProcessFrames();
             _clock += delta;
         }
 
-        // Deterministic cycle (SRD §9.1): same mission plays identically every run.
+        // Deterministic cycle: same mission plays identically every run.
         if (CycleSeconds > 0f && MissionController.IsNavigationReady)
         {
             _cycle += (float)delta;

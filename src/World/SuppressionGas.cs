@@ -36,7 +36,7 @@ public partial class SuppressionGas : Node3D, ITerminalSignalReceiver
     {
         if (MC.Current is not { } mc) return;
         float dt = (float)delta;
-        bool alarming = mc.AlarmLevel == 2 && !mc.IsFinished && !Ventilated;
+        bool alarming = mc.AlarmLevel == MC.AlarmState.Red && !mc.IsFinished && !Ventilated;
         // The timer restarts from zero whenever the alarm drops, is vented or the mission ends, so
         // the full warning is owed again.
         _alarmTime = alarming ? _alarmTime + dt : 0f;

@@ -16,12 +16,12 @@ public partial class TacticalPreparation : Node, ITerminalSignalReceiver
     {
         // With 3 entries and a minimum of 1, sealing is allowed; at 1 open entry it is refused.
         if (GetTree().GetNodesInGroup(LandingGroup).Count <= MinimumOpenEntries) return;
-        Node3D? exit = GetNodeOrNull<Node3D>(LandingPath);
+        Node3D? entry = GetNodeOrNull<Node3D>(LandingPath);
         // An entry already removed from the group is skipped, so repeat signals never seal or
         // label it twice.
-        if (exit is null || !exit.IsInGroup(LandingGroup)) return;
-        exit.RemoveFromGroup(LandingGroup);
-        VfxFactory.NeuralPulse(GetTree().CurrentScene, exit.GlobalPosition, new Color("#00F0FF"), 4f, 1f);
-        exit.AddChild(new Label3D { Text = "ENTRY SEALED", Position = Vector3.Up*2, FontSize=36, PixelSize=0.01f, Billboard=BaseMaterial3D.BillboardModeEnum.Enabled, Modulate=new Color("#00F0FF") });
+        if (entry is null || !entry.IsInGroup(LandingGroup)) return;
+        entry.RemoveFromGroup(LandingGroup);
+        VfxFactory.NeuralPulse(GetTree().CurrentScene, entry.GlobalPosition, new Color("#00F0FF"), 4f, 1f);
+        entry.AddChild(new Label3D { Text = "ENTRY SEALED", Position = Vector3.Up*2, FontSize=36, PixelSize=0.01f, Billboard=BaseMaterial3D.BillboardModeEnum.Enabled, Modulate=new Color("#00F0FF") });
     }
 }
