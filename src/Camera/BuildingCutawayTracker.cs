@@ -5,7 +5,7 @@ using CortexZero.World;
 namespace CortexZero.Camera;
 
 /// <summary>
-/// SPEC-03: Per-frame injection of the active floor cutoff + primary agent
+/// Per-frame injection of the active floor cutoff + primary agent
 /// position into the shader globals.
 /// Fail-closed: if no building overlaps the primary agent, cutoff stays at
 /// NoCutoff (all floors visible).

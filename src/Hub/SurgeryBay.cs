@@ -43,9 +43,9 @@ public static class SurgeryBay
                 bool owned = installed is not null && installed.Tier >= cw.Tier;
                 // The reason text is shown under the label only for unowned, unavailable tiers,
                 // and always becomes the button tooltip.
-                bool canAfford = gm.CanInstallCyberware(callsign, cw, out string reason);
+                bool canInstall = gm.CanInstallCyberware(callsign, cw, out string reason);
 
-                var label = HubUi.Body($"V{cw.Tier} {cw.DisplayName} — {cw.Description}" + (!owned && !canAfford ? $"\n{reason}" : ""));
+                var label = HubUi.Body($"V{cw.Tier} {cw.DisplayName} — {cw.Description}" + (!owned && !canInstall ? $"\n{reason}" : ""));
                 label.SizeFlagsHorizontal = Control.SizeFlags.ExpandFill;
                 label.AddThemeColorOverride("font_color", owned ? new Color("#5C7085") : new Color("#E8F1F5"));
                 row.AddChild(label, false, Node.InternalMode.Disabled);
@@ -62,7 +62,7 @@ public static class SurgeryBay
                         onMessage(msg); refresh();
                     }, UiImportance.Normal);
                     AudioManager.SetUiImportance(install, UiImportance.High);
-                    install.Disabled = !canAfford;
+                    install.Disabled = !canInstall;
                     install.TooltipText = reason;
                     row.AddChild(install, false, Node.InternalMode.Disabled);
                 }

@@ -155,8 +155,8 @@ public partial class UnifiedInputRouter : Node
 		if (!_releaseGesture) return;
 		// A left drag past the threshold disarms the hold, but the gesture stays live so the
 		// release is still routed here.
-		if (@event is InputEventMouseMotion held && _leftDown &&
-			held.Position.DistanceTo(_leftStart) > DragThresholdPixels)
+		if (@event is InputEventMouseMotion motion && _leftDown &&
+			motion.Position.DistanceTo(_leftStart) > DragThresholdPixels)
 			_releaseTarget = null;
 
 		// Mouse release belongs at the earliest input point. Control nodes
@@ -190,8 +190,8 @@ public partial class UnifiedInputRouter : Node
 				GetViewport().SetInputAsHandled();
 			}
 		}
-		else if (@event is InputEventScreenDrag held2 && held2.Index == _tapIndex &&
-			held2.Position.DistanceTo(_tapStart) > DragThresholdPixels)
+		else if (@event is InputEventScreenDrag drag && drag.Index == _tapIndex &&
+			drag.Position.DistanceTo(_tapStart) > DragThresholdPixels)
 		{
 			_releaseTarget = null;
 			_tapMoved = true;
@@ -208,7 +208,7 @@ public partial class UnifiedInputRouter : Node
 			return;
 		}
 		if (GetTree().Paused) return; // end-of-run summary: no new orders
-		// P11: a pressed button-action means the input came FROM the Controls
+		// A pressed button-action means the input came FROM the Controls
 		// panel - consume it so the mouse cannot steer/scope behind the grid.
 		if (HandleActions(@event))
 		{
@@ -272,8 +272,8 @@ public partial class UnifiedInputRouter : Node
 		if (GetTree().Paused) { ResetGesture(); return; }   // end-of-run summary is final
 		// no longer gated on this router's own per-frame _Input having fired
 		// since the press: _Input's early hands (the HUD Ability button, camera
-		// preset chips) set_input_as_handled, and touch (unlike MouseMotion -
-		// DEV-258) has no hover path backing up the button's own events, so a
+		// preset chips) set_input_as_handled, and touch (unlike MouseMotion)
+		// has no hover path backing up the button's own events, so a
 		// strict "only before the press frame" gate wedged the panner stuck on
 		// a press that lost the race.
 		var target = _releaseTarget;
@@ -424,7 +424,7 @@ public partial class UnifiedInputRouter : Node
 				EmitSignal(SignalName.BoxSelectionUpdated, rect, false);
 				EmitSignal(SignalName.BoxSelectionCompleted, rect);
 			}
-			else if (!_releaseConsumed && !_tapMoved && Now - _tapStartTime <= TapMaxSeconds + LongPressSeconds) // HOLD-TAP-02: NO MAX-HOLD RELEASE - a long press runs on into the neural-hold, so the cap must sit above it or a held touch releases as a tap mid-gesture
+			else if (!_releaseConsumed && !_tapMoved && Now - _tapStartTime <= TapMaxSeconds + LongPressSeconds) // No max-hold release: a long press runs on into the neural-hold, so the cap must sit above it or a held touch releases as a tap mid-gesture
 				PerformWorldRaycast(touch.Position, ClickIntent.Tap);
 			CancelTap();
 		}
@@ -571,8 +571,8 @@ public partial class UnifiedInputRouter : Node
 					// Second ray against layer 64 only (1 << 6); a mission move target replaces
 					// the hit entity only when the two sit within 0.5 vertically.
 					using var ground = PhysicsUtil.Ray(MainCamera.GetWorld3D().DirectSpaceState, from, to, 64, null, true, false);
-					if (ground.Count > 0 && ground["collider"].AsGodotObject() is MissionMoveTarget wot &&
-						GodotObject.IsInstanceValid(wot) && Mathf.Abs(wot.GlobalPosition.Y - entity.GlobalPosition.Y) < 0.5f) return wot;
+					if (ground.Count > 0 && ground["collider"].AsGodotObject() is MissionMoveTarget missionTarget &&
+						GodotObject.IsInstanceValid(missionTarget) && Mathf.Abs(missionTarget.GlobalPosition.Y - entity.GlobalPosition.Y) < 0.5f) return missionTarget;
 				}
 				return entity;
 			}
@@ -707,7 +707,7 @@ public partial class UnifiedInputRouter : Node
 				return true;
 		}
 		// WALL: a blockout box that is cut away between the camera and the hit.
-		if (co is BlockoutBox && CutawayMath.IsCutAway(hitPos, cameraPos, 4.5f)) return true;
+		if (co is BlockoutBox && CutawayMath.IsCutAway(hitPos, cameraPos, CutawayMath.CutoutRadius)) return true;
 		return false;
 	}
 }

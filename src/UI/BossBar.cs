@@ -122,7 +122,7 @@ public static class BriefingContent
     public readonly record struct ObjectiveLine(string Text, bool Optional, bool Completed);
 
     public static BriefingOrders Populate(Node scope, Data.MissionResource m, IEnumerable<ObjectiveLine> objectives,
-        IEnumerable<(string name, Color pose)> squad, bool introduceOrders = false, Func<string, bool> complete = null,
+        IEnumerable<(string name, Color color)> squad, bool introduceOrders = false, Func<string, bool> complete = null,
         IEnumerable<FieldOrder> current = null)
     {
         scope.GetNode<Label>("%BriefTitle").Text = m.Code + " · " + m.Title.ToUpperInvariant();

@@ -66,7 +66,7 @@ public partial class BriefingOrders : VBoxContainer
         Func<string, bool>? complete = null, IEnumerable<FieldOrder>? current = null)
     {
         // Captured before _names is cleared so the same member stays selected after reconfiguring.
-        // IndexOf returns -1 for an unknown name, and line 114 turns that into the first tab.
+        // IndexOf returns -1 for an unknown name, and the Mathf.Max(0, ...) in the SelectTab call below turns that into the first tab.
         string preferred = ActiveRecipient;
         Introducing = false;
         // RemoveChild detaches the old cards at once. QueueFree alone would leave them in the row

@@ -37,7 +37,7 @@ public partial class BriefingPreviewController : Control
         AudioManager.SetUiImportance(start, UiImportance.High);
         start.Text = "COMPLETE MISSION  ▸";
         start.Pressed += Complete;
-        AudioManager.Instance.PlayMusic("tb_the_story_continues,tb_dark_atmosphere_to_synth,tb_mystery_unsolved,tb_dystopian,tb_empty_streets,tb_surveillance,tb_the_nightclub");
+        AudioManager.Instance.PlayMusic(AudioManager.StoryPlaylist);
         AudioManager.Instance.SetAmbience("rain_urban", null, -6f);
         AudioManager.Instance.Play("lyra_incoming", -6f);
         AudioManager.Instance.Play("ui_open", -3f);

@@ -41,12 +41,12 @@ namespace CortexZero.UI
 			{
 				// If the player rotates or resizes a tablet under the reference, keep the
 				// centered panel comfortably inside the viewport edges on every axis.
-				float marginX = Mathf.Min(860f, Size.X / 2f - 24f);
-				float marginY = Mathf.Min(480f, Size.Y / 2f - 24f);
-				panel.OffsetLeft = -marginX;
-				panel.OffsetRight = marginX;
-				panel.OffsetTop = -marginY;
-				panel.OffsetBottom = marginY;
+				float halfWidth = Mathf.Min(860f, Size.X / 2f - 24f);
+				float halfHeight = Mathf.Min(480f, Size.Y / 2f - 24f);
+				panel.OffsetLeft = -halfWidth;
+				panel.OffsetRight = halfWidth;
+				panel.OffsetTop = -halfHeight;
+				panel.OffsetBottom = halfHeight;
 			}
 			// This control fills the viewport, so it resizes whenever the screen does, and the
 			// panel is refitted each time.

@@ -108,8 +108,8 @@ namespace CortexZero.UI
 
             // Hotspots are authored in 64-pixel source space and scaled to the 48-pixel output,
             // e.g. Move (32, 44) becomes (24, 33).
-            var asset = Hotspots[kind] * Size / 64f;
-            Godot.Input.SetCustomMouseCursor(texture, Godot.Input.CursorShape.Arrow, asset);
+            var hotspot = Hotspots[kind] * Size / 64f;
+            Godot.Input.SetCustomMouseCursor(texture, Godot.Input.CursorShape.Arrow, hotspot);
         }
 
         /// <summary>

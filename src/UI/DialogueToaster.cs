@@ -197,9 +197,9 @@ public partial class DialogueToaster : VBoxContainer
             var entry = _entries[i];
             entry.Age += unscaled;
             // A minimum of 1 avoids dividing by zero on an empty message.
-            int visibleCharacters = Mathf.Max(entry.Text.Text.Length, 1);
+            int textLength = Mathf.Max(entry.Text.Text.Length, 1);
             // At 55 chars per second, a 110-character message finishes revealing in 2 seconds.
-            entry.Reveal = Mathf.Min(1f, entry.Reveal + unscaled * CharsPerSecond / visibleCharacters);
+            entry.Reveal = Mathf.Min(1f, entry.Reveal + unscaled * CharsPerSecond / textLength);
             entry.Text.VisibleRatio = entry.Reveal;
             float requiredHeight = entry.Text.GetLineCount() * entry.Text.GetLineHeight();
             // Height only grows while typing, which keeps the panel from jumping as wrapped lines
@@ -208,7 +208,7 @@ public partial class DialogueToaster : VBoxContainer
                 entry.Text.CustomMinimumSize = new Vector2(entry.Text.CustomMinimumSize.X, requiredHeight);
             // Longer text stays up longer. With 60 characters and LineSeconds 8, the entry lives
             // 10 s and then fades over 0.8 s.
-            float life = LineSeconds + visibleCharacters / 30f;
+            float life = LineSeconds + textLength / 30f;
             if (entry.Pinned || entry.Age <= life) continue;
             float alpha = 1f - (entry.Age - life) / 0.8f;
             entry.Panel.Modulate = new Color(1f, 1f, 1f, Mathf.Max(alpha, 0f));

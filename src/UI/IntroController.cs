@@ -113,7 +113,7 @@ public partial class IntroController : Control
         _captionPanel.Modulate = new Color(1, 1, 1, 0);
         _purposePanel.Visible = false;
 
-        AudioManager.Instance.PlayMusic("tb_the_story_continues,tb_dark_atmosphere_to_synth,tb_mystery_unsolved,tb_dystopian,tb_empty_streets,tb_surveillance,tb_the_nightclub");
+        AudioManager.Instance.PlayMusic(AudioManager.StoryPlaylist);
         AudioManager.Instance.SetAmbience("rain_urban", "deep_space", -12f);
         Advance();
     }
@@ -175,20 +175,20 @@ public partial class IntroController : Control
         bool openingTransmission = beat.Lyra && (_index == 0 || !_beats[_index - 1].Lyra);
         // Narration beats also carry Speaker "Lyra" by default, so the Lyra flag must be checked
         // as well.
-        bool characterVoice = beat.Lyra && beat.Speaker == "Lyra";
+        bool lyraVoice = beat.Lyra && beat.Speaker == "Lyra";
         bool anyVoice = beat.Lyra && !string.IsNullOrEmpty(beat.Speaker);
         a.StopVoice(false);
         _voiceActiveThisBeat = false;
         _voiceDuration = 0f;
         _postVoiceTimer = 0f;
-        if (openingTransmission && characterVoice)
+        if (openingTransmission && lyraVoice)
         {
             a.Play("lyra_incoming", -10f, 0.03f, 0.05f);
             a.Play("glitch_short", -16f, 0.03f, 0.05f);
             _voiceActiveThisBeat = a.PlayCharacterVoice(beat.Speaker, beat.Text);
             _voiceDuration = _voiceActiveThisBeat ? a.CharacterVoiceDuration(beat.Speaker, beat.Text) : 0f;
         }
-        else if (characterVoice) // continuing the same speaker
+        else if (lyraVoice) // continuing the same speaker
         {
             a.Play("glitch_short", -16f, 0.08f, 0.05f);
             _voiceActiveThisBeat = a.PlayCharacterVoice(beat.Speaker, beat.Text);

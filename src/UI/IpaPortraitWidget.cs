@@ -36,10 +36,9 @@ public partial class IpaPortraitWidget : PanelContainer
     private StyleBoxFlat _frame, _healthFill;
     private Color _accent = new("#00F0FF");
     /// <summary>
-    /// One button per entry in Stims; the array is sized by hand, so adding a stim to Stims without
-    /// growing this overflows in _Ready.
+    /// One button per entry in Stims.
     /// </summary>
-    private readonly Button[] _stimButtons = new Button[3];
+    private readonly Button[] _stimButtons = new Button[Stims.Length];
 
     public override void _Ready()
     {
@@ -143,9 +142,9 @@ public partial class IpaPortraitWidget : PanelContainer
         statsRow.AddChild(_health);
 
         // Weapon readout
-        var meter = new HBoxContainer { MouseFilter = MouseFilterEnum.Ignore };
-        meter.AddThemeConstantOverride("separation", 6);
-        root.AddChild(meter);
+        var weaponRow = new HBoxContainer { MouseFilter = MouseFilterEnum.Ignore };
+        weaponRow.AddThemeConstantOverride("separation", 6);
+        root.AddChild(weaponRow);
         _weapon = Text("", 14, "MonoLabel");
         _weapon.SizeFlagsHorizontal = SizeFlags.ExpandFill;
         // A zero minimum width with clipping lets a long weapon name be trimmed with an ellipsis
@@ -153,14 +152,14 @@ public partial class IpaPortraitWidget : PanelContainer
         _weapon.CustomMinimumSize = Vector2.Zero;
         _weapon.ClipText = true;
         _weapon.TextOverrunBehavior = TextServer.OverrunBehavior.TrimEllipsis;
-        meter.AddChild(_weapon);
+        weaponRow.AddChild(_weapon);
         ControlIndicator = Text("", 11, "MonoLabel", "#00F0FF");
         ControlIndicator.Visible = false;
         // Stop, unlike the Ignore on other labels, lets this label receive hover so its tooltip
         // can show.
         ControlIndicator.MouseFilter = MouseFilterEnum.Stop;
         ControlIndicator.TooltipText = "Persuadertron bandwidth used / capacity. Civilians cost 1, guards 2, heavies 4. FOCUS temporarily doubles capacity.";
-        meter.AddChild(ControlIndicator);
+        weaponRow.AddChild(ControlIndicator);
 
         // Stim tray
         var tray = new HBoxContainer { MouseFilter = MouseFilterEnum.Ignore };
@@ -197,7 +196,7 @@ public partial class IpaPortraitWidget : PanelContainer
         _stim = Bar(6, new Color("#16262C"), new StyleBoxFlat { BgColor = new Color("#00F0FF"), CornerRadiusTopLeft = 2, CornerRadiusTopRight = 2, CornerRadiusBottomLeft = 2, CornerRadiusBottomRight = 2 });
         _stim.SizeFlagsHorizontal = SizeFlags.ExpandFill;
         _stim.SizeFlagsVertical = SizeFlags.ShrinkCenter;
-        _stim.MaxValue = 100;
+        _stim.MaxValue = IpaStimulantComponent.MaxStim;
         meterRow.AddChild(_stim);
     }
 

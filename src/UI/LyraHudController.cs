@@ -393,27 +393,25 @@ public partial class LyraHudController : CanvasLayer
 		var mode = DisplayServer.WindowGetMode();
 		bool cornerProne = mode == DisplayServer.WindowMode.Fullscreen || mode == DisplayServer.WindowMode.ExclusiveFullscreen
 			|| OS.HasFeature("mobile");
-		float margin = 18f, topMargin = 14f, bottomMargin = 18f, menuTelemetryMargin = 14f;
+		float margin = 18f, topMargin = 14f, rightMargin = 18f, bottomMargin = 14f;
 		// safe.Size.X > 0 guards against displays that report no safe area. On those, and on
 		// windowed desktop, only the fixed minimum margins apply.
 		if (cornerProne && safe.Size.X > 0)
 		{
 			margin = Mathf.Max(margin, safe.Position.X * scaleX);
 			topMargin = Mathf.Max(topMargin, safe.Position.Y * scaleY);
-			// The right inset is taken from the window's X extent and stored in bottomMargin. That
-			// value is the one used for the horizontal right-hand margin below.
-			bottomMargin = Mathf.Max(bottomMargin, (windowSize.X - safe.End.X) * scaleX);
-			// The bottom inset is stored in menuTelemetryMargin, and the vertical size below
-			// subtracts it.
-			menuTelemetryMargin = Mathf.Max(menuTelemetryMargin, (windowSize.Y - safe.End.Y) * scaleY);
+			// Right inset.
+			rightMargin = Mathf.Max(rightMargin, (windowSize.X - safe.End.X) * scaleX);
+			// Bottom inset.
+			bottomMargin = Mathf.Max(bottomMargin, (windowSize.Y - safe.End.Y) * scaleY);
 		}
 		// Scale the authored layout down on windows narrower than its design width.
-		float layoutScale = Mathf.Min(1f, (viewportSize.X - margin - bottomMargin) / 1564f);
+		float layoutScale = Mathf.Min(1f, (viewportSize.X - margin - rightMargin) / 1564f);
 		_safeArea.SetAnchorsPreset(Control.LayoutPreset.TopLeft, false);
 		_safeArea.Position = new Vector2(margin, topMargin);
 		// The size is divided by the scale so that after Scale is applied the box fills exactly
 		// the margined viewport. Dividing keeps its unscaled layout at full design size.
-		_safeArea.Size = (viewportSize - new Vector2(margin + bottomMargin, topMargin + menuTelemetryMargin)) / layoutScale;
+		_safeArea.Size = (viewportSize - new Vector2(margin + rightMargin, topMargin + bottomMargin)) / layoutScale;
 		_safeArea.Scale = Vector2.One * layoutScale;
 	}
 
@@ -476,13 +474,13 @@ public partial class LyraHudController : CanvasLayer
 
 	private void UpdateAlarm()
 	{
-		int level = _mission?.AlarmLevel ?? 0;
+		int level = _mission?.AlarmLevel ?? MissionController.AlarmState.Green;
 		// Any level other than 1 or 2, including the 0 used when there is no mission, shows the
 		// low-profile state.
 		var (text, color) = level switch
 		{
-			2 => ("▲ ALARM · CONCORDANCE MOBILISING", new Color("#FF1E42")),
-			1 => ("◆ SUSPICION DETECTED", new Color("#FF9E00")),
+			MissionController.AlarmState.Red => ("▲ ALARM · CONCORDANCE MOBILISING", new Color("#FF1E42")),
+			MissionController.AlarmState.Amber => ("◆ SUSPICION DETECTED", new Color("#FF9E00")),
 			_ => ("▽ LOW PROFILE", new Color("#00F0FF")),
 		};
 		_alarm.Text = text;
@@ -580,20 +578,19 @@ public partial class LyraHudController : CanvasLayer
 	{
 		// Let the transmission feed sit directly under the radar and telemetry cards and end
 		// just above the action column.
-		var headerRect = GetNodeOrNull<Control>("%TacticalRadar");
+		var radar = GetNodeOrNull<Control>("%TacticalRadar");
 		var transmission = GetNodeOrNull<ScrollContainer>("%TransmissionViewport");
-		if (headerRect != null && transmission != null)
+		if (radar != null && transmission != null)
 		{
 			var telemetry = GetNode<Control>("SafeArea/MissionPanel");
 			var actionColumn = GetNode<Control>("SafeArea/ActionColumn");
 			// The safe area is scaled, so convert global positions into its local space.
-			var safeGlobal = _safeArea.GetGlobalTransform();
-			var toBrief = safeGlobal.AffineInverse();
+			var toSafeArea = _safeArea.GetGlobalTransform().AffineInverse();
 			// The feed starts 12 px below whichever of the radar or the telemetry card reaches
 			// lower, and ends 10 px above the action column.
-			transmission.OffsetTop = Mathf.Max((toBrief * headerRect.GetGlobalRect().End).Y,
-				(toBrief * telemetry.GetGlobalRect().End).Y) + 12f;
-			transmission.OffsetBottom = (toBrief * actionColumn.GlobalPosition).Y - 10f;
+			transmission.OffsetTop = Mathf.Max((toSafeArea * radar.GetGlobalRect().End).Y,
+				(toSafeArea * telemetry.GetGlobalRect().End).Y) + 12f;
+			transmission.OffsetBottom = (toSafeArea * actionColumn.GlobalPosition).Y - 10f;
 		}
 		// The briefing is refitted every frame it is open, so a resize while it is showing still
 		// keeps it centred and within 18 px of each edge.
@@ -613,12 +610,12 @@ public partial class LyraHudController : CanvasLayer
 		AudioManager.Instance.SetUiLoop("data_stream", _briefing.Visible && (_briefReveal < 1f || _briefOrders?.IsTyping == true), -12f);
 
 		// Mission timer (reinforcements urgency).
-		if (_mission is { IsFinished: false, TimeRemaining: { } urgency })
+		if (_mission is { IsFinished: false, TimeRemaining: { } secondsLeft })
 		{
 			// Picks the tightest threshold reached: 45 s left gives 60, 25 s gives 30, 8 s gives
 			// 10. The warning fires only when this value changes, so each threshold sounds once,
 			// and more than 60 s gives 0 and stays silent.
-			int warn = urgency <= 10f ? 10 : urgency <= 30f ? 30 : urgency <= 60f ? 60 : 0;
+			int warn = secondsLeft <= 10f ? 10 : secondsLeft <= 30f ? 30 : secondsLeft <= 60f ? 60 : 0;
 			if (warn != 0 && warn != _lastTimeWarning)
 			{
 				_lastTimeWarning = warn;

@@ -33,9 +33,9 @@ public partial class LyraTutorial : Node
 	{
 		ProcessMode = ProcessModeEnum.Pausable;
 		Queue("stims", "Each card has three combat stims [5 · 6 · 7]. FOCUS speeds hacking, AIM steadies the shot, RUSH makes them fast and hard to kill.",
-			() => Hud.PortraitWidgets.Select(w => (Control)w.StimArea));
+			() => Hud.PortraitWidgets.Select(w => w.StimArea));
 		Queue("stim_meter", "A stim lasts twelve seconds and burns 40 of that Enforcer's STIM meter. The meter refills while they're clean - spend it when it counts.",
-			() => Hud.PortraitWidgets.Select(w => (Control)w.StimMeterArea));
+			() => Hud.PortraitWidgets.Select(w => w.StimMeterArea));
 		Queue("overclock", "CHRONO-OVERCLOCK [SPACE] lets me slow time to 15% so you can plan. The button background is my charge: it drains while on, refills when off.",
 			() => new Control[] { Hud.ChronoButton });
 		Queue("force", "FORCE [CTRL] makes clicks shoot - no sneaking up, no persuading. Careful, it'll fire on civilians too.",
@@ -126,7 +126,7 @@ public partial class LyraTutorial : Node
 			Say(new Tip("stim_low",
 				$"{spent.Callsign} is out of stims for now. The meter refills while they're clean.",
 				() => Hud.PortraitWidgets.Where(w => w.Agent == spent)
-					.Select(w => (Control)w.StimMeterArea)));
+					.Select(w => w.StimMeterArea)));
 		}
 
 		// Once the overclock has been used and its charge is down to half, say it recharges.
@@ -141,8 +141,8 @@ public partial class LyraTutorial : Node
 		// Skip tips already seen; show the next only once the cooldown has run out and
 		// the alarm is still low - one tip at a time.
 		while (_intro.Count > 0 && Seen.Contains(_intro.Peek().Id)) _intro.Dequeue();
-		// An alarm level of 2 or more holds queued tips back without dropping them.
-		if (_cooldown <= 0f && _intro.Count > 0 && mission.AlarmLevel < 2)
+		// A red alarm holds queued tips back without dropping them.
+		if (_cooldown <= 0f && _intro.Count > 0 && mission.AlarmLevel < MissionController.AlarmState.Red)
 			Say(_intro.Dequeue());
 	}
 

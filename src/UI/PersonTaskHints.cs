@@ -65,9 +65,9 @@ public static class PersonTaskHints
             }
             // Carrier is null until someone is towing. The text then switches from a click prompt
             // to the carrier's callsign.
-            EnforcerAgent? carrierV = boss.Stretcher?.Carrier;
+            EnforcerAgent? carrier = boss.Stretcher?.Carrier;
             return new PersonTaskHint(boss, PersonTaskKind.Tow, boss.BossName,
-                carrierV != null ? $"{carrierV.Callsign} → dropship pad" : "Click to tow to dropship pad", true);
+                carrier != null ? $"{carrier.Callsign} → dropship pad" : "Click to tow to dropship pad", true);
         }
 
         if (person is CaptiveVip vip)
@@ -102,19 +102,19 @@ public static class PersonTaskHints
                     "Click to calm; then escort to drain", true);
         }
 
-        if (person is PaperGhostsCourier couriers)
+        if (person is PaperGhostsCourier courier)
         {
-            if (couriers.Director.CaseSecured)
+            if (courier.Director.CaseSecured)
                 return null;
             // The courier steps in order: Identify, then Follow, then Follow again while preparing
             // the distraction, then Swap once CanSwap is true.
-            return couriers.Director.Identified
-                ? (couriers.Director.SignatureRead
-                    ? (couriers.Director.CanSwap
-                        ? new PersonTaskHint(couriers, PersonTaskKind.Swap, "AMBER-CASE COURIER", "Click from behind, concealed", true)
-                        : new PersonTaskHint(couriers, PersonTaskKind.Follow, "AMBER-CASE COURIER", "Keep distance; prepare the distraction", true))
-                    : new PersonTaskHint(couriers, PersonTaskKind.Follow, "AMBER-CASE COURIER", "Click to follow at a safe distance", true))
-                : new PersonTaskHint(couriers, PersonTaskKind.Identify, "AMBER-CASE COURIER", "Click concealed to observe and follow", true);
+            return courier.Director.Identified
+                ? (courier.Director.SignatureRead
+                    ? (courier.Director.CanSwap
+                        ? new PersonTaskHint(courier, PersonTaskKind.Swap, "AMBER-CASE COURIER", "Click from behind, concealed", true)
+                        : new PersonTaskHint(courier, PersonTaskKind.Follow, "AMBER-CASE COURIER", "Keep distance; prepare the distraction", true))
+                    : new PersonTaskHint(courier, PersonTaskKind.Follow, "AMBER-CASE COURIER", "Click to follow at a safe distance", true))
+                : new PersonTaskHint(courier, PersonTaskKind.Identify, "AMBER-CASE COURIER", "Click concealed to observe and follow", true);
         }
 
         if (person is PaperGhostsContact handler)

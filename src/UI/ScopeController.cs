@@ -101,9 +101,9 @@ public partial class ScopeController : Control
         };
         // Aliveness is captured before firing so the label can tell a kill from a head hit that
         // left the target standing.
-        bool lethalAtAim = target != null && target.IsAlive;
+        bool wasAlive = target != null && target.IsAlive;
         if (!Shooter.FireScopedShot(target, head, aim)) { EventBus.CommandRejected(); return; }
-        _hitText = target == null ? "MISS" : head && lethalAtAim && !target.IsAlive ? "HEADSHOT" : head ? "HEADSHOT · ARMOURED" : "BODY SHOT"; _hitFlash = 1.2f;
+        _hitText = target == null ? "MISS" : head && wasAlive && !target.IsAlive ? "HEADSHOT" : head ? "HEADSHOT · ARMOURED" : "BODY SHOT"; _hitFlash = 1.2f;
     }
 
     public override void _Draw()

@@ -159,21 +159,21 @@ namespace CortexZero.UI
             // --- Spinner patrol cars: a cone of interest closing on the player ---
             foreach (var node in GetTree().GetNodesInGroup("spinners"))
             {
-                if (node is not SpinnerPatrolAi sp2 || !sp2.IsAlive) continue;
+                if (node is not SpinnerPatrolAi spinner || !spinner.IsAlive) continue;
                 // Patrol cars with almost no suspicion get no arc at all.
-                if (sp2.Suspicion < 0.02f) continue;
-                if (!Project(cam, sp2.BeamGroundPoint + Vector3.Up * 0.2f, out var sp)) continue;
-                DrawArc(sp, 18f, -Mathf.Pi / 2, -Mathf.Pi / 2 + Mathf.Tau * sp2.Suspicion, 32, Crimson, 3f);
+                if (spinner.Suspicion < 0.02f) continue;
+                if (!Project(cam, spinner.BeamGroundPoint + Vector3.Up * 0.2f, out var sp)) continue;
+                DrawArc(sp, 18f, -Mathf.Pi / 2, -Mathf.Pi / 2 + Mathf.Tau * spinner.Suspicion, 32, Crimson, 3f);
             }
 
             // --- Enforcers: marker color = squad member color ---
-            int letter = 0;
+            int number = 0;
             foreach (var node in GetTree().GetNodesInGroup("enforcers"))
             {
                 if (node is not EnforcerAgent m) continue;
                 // The number increments before the alive check, so dead enforcers still use up
                 // their number and the survivors keep their labels.
-                letter++;
+                number++;
                 if (!m.IsAlive) continue;
                 if (!Project(cam, m.GlobalPosition + Vector3.Up * 2.4f, out var sp)) continue;
                 var color = m.AccentColor;
@@ -181,10 +181,10 @@ namespace CortexZero.UI
                 var p = new[] { sp + new Vector2(-7, -6), sp + new Vector2(7, -6), sp + new Vector2(0, 3) };
                 if (m.IsSelected) DrawColoredPolygon(p, color);
                 else DrawPolyline(new[] { p[0], p[1], p[2], p[0] }, color, 1.5f);
-                DrawString(_font, sp + new Vector2(10, 0), letter.ToString(), HorizontalAlignment.Left, -1, 13, color);
+                DrawString(_font, sp + new Vector2(10, 0), number.ToString(), HorizontalAlignment.Left, -1, 13, color);
                 if (m.Health.HealthFraction < 0.999f) DrawBar(sp + new Vector2(-14, 7), 28, m.Health.HealthFraction, color);
                 if (m.InteractTarget != null && m.InteractTarget.Progress > 0f)
-                    DrawBar(sp + new Vector2(-20, -16), 40, (float)m.InteractTarget.Progress, Cyan);
+                    DrawBar(sp + new Vector2(-20, -16), 40, m.InteractTarget.Progress, Cyan);
             }
 
             // --- Override target: cyan diamond ---
@@ -324,15 +324,15 @@ namespace CortexZero.UI
             if (_router?.HoveredEntity is not { } body || !GodotObject.IsInstanceValid(body) || _squad == null || _font == null) return;
             // A releasable entity always shows the release prompt, even if the squad could
             // describe another action for it.
-            var target = _router.CanReleaseEntity(body)
+            var action = _router.CanReleaseEntity(body)
                 ? new TargetAction("RELEASE OVERRIDE", Cyan,
                     "hold 0.8s to release · click to regroup",
                     TargetCursor.Persuade)
                 : _squad.DescribeTargetAction(body);
             // A null result means the hovered body offers no action, so neither brackets nor a
             // plate are drawn.
-            if (target == null) return;
-            var (title, color, instruction, _) = target.Value;
+            if (action == null) return;
+            var (title, color, instruction, _) = action.Value;
 
             if (Project(cam, body.GlobalPosition + Vector3.Up * 1f, out var mid))
                 foreach (var (dx, dy) in new[] { (-1, -1), (1, -1), (1, 1), (-1, 1) })

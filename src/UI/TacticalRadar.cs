@@ -23,7 +23,7 @@ public partial class TacticalRadar : Control
     private EncounterZone[] _encounters = Array.Empty<EncounterZone>();
     private HoldOutDirector[] _holds = Array.Empty<HoldOutDirector>();
     private readonly Dictionary<Node3D, float> _incoming = new();
-    private PaperGhostsDirector? _courier;
+    private PaperGhostsDirector? _courierDirector;
     private RedParadeDirector? _parade;
     private LyraMissionGuide? _guide;
     private bool _initialized;
@@ -66,7 +66,7 @@ public partial class TacticalRadar : Control
             _holds=_mission.Descendants<HoldOutDirector>().ToArray();
             _landmarks=_mission.Descendants<Node3D>().Where(n=>n is HackableTerminal or ObjectiveZone or CarryablePod or Resident or CaptiveVip or PaperGhostsContact or PaperGhostsCourier or DestructibleWall or ExtractionZone or SecurityGate or VesperBossAi or CoreDefenseZone or GuardMedevac).ToArray();
             _buildings=GetTree().GetNodesInGroup("cutaway_buildings").OfType<CutawayBuilding>().ToArray();
-            _courier=_landmarks.OfType<PaperGhostsCourier>().FirstOrDefault()?.Director;
+            _courierDirector=_landmarks.OfType<PaperGhostsCourier>().FirstOrDefault()?.Director;
             _parade=_mission.FindChild("RedParadeDirector",true,false) as RedParadeDirector;
             _guide=_mission.FindChild("LyraMissionGuide",true,false) as LyraMissionGuide;if(_guide!=null)_guide.SensorTarget=this;
             var pois=_landmarks.Select(n=>new Vector2(n.GlobalPosition.X,n.GlobalPosition.Z))
@@ -107,7 +107,7 @@ public partial class TacticalRadar : Control
             else if(n is CarryablePod pod){if(pod.IsDelivered)continue;label=pod.DisplayName;obj=pod.DeliverObjective;if(pod.Carrier!=null&&pod.GetNodeOrNull<Node3D>(pod.DeliveryPath) is {} drop){Add(drop,"DELIVERY · "+label,obj,kind,current);}}
             else if(n is Resident r){if(r.State==ResidentState.Safe)continue;label=r.DisplayName;obj=r.State==ResidentState.Escorting&&current==r.CalmObjectiveId?current:r.ObjectiveId;
                 if(r.State==ResidentState.Following&&r.GetNodeOrNull<Node3D>(r.DrainPath) is {} d){Add(d,"FLOOD DRAIN",r.ObjectiveId,kind,current);}}
-            else if(n is VesperBossAi boss){if(boss.IsEvacuated||(boss.IsCloaked&&boss.State!=VesperState.Subdued))continue;label=boss.BossName;obj=boss.State==VesperState.Subdued?"evac":boss.DefeatObjectiveId;}
+            else if(n is VesperBossAi boss){if(boss.IsEvacuated||(boss.IsCloaked&&boss.State!=VesperState.Subdued))continue;label=boss.BossName;obj=boss.State==VesperState.Subdued?VesperBossAi.EvacObjectiveId:boss.DefeatObjectiveId;}
             else if(n is CaptiveVip vip){if(vip.IsEvacuated)continue;if(!vip.IsLured&&current==vip.IsolateObjectiveId&&vip.GetNodeOrNull<Node3D>(vip.WaiterPath) is {} waiter)Add(waiter,"GALA WAITER",current,kind,current);label=vip.DisplayName;obj=vip.IsIsolated||!vip.IsLured?vip.EvacObjectiveId:vip.IsolateObjectiveId;}
             else if(n is CoreDefenseZone){if(_mission.IsObjectiveComplete(((CoreDefenseZone)n).ObjectiveId))continue;label="LYRA'S CORE CHAMBER";obj=((CoreDefenseZone)n).ObjectiveId;}
             else if(n is DestructibleWall w){if(w.IsDestroyed)continue;if(string.IsNullOrEmpty(w.ObjectiveId)&&(_parade is not {ConvoyRevealed:false}||!n.Name.ToString().StartsWith("DecoyCar",StringComparison.Ordinal)))continue;
@@ -124,28 +124,28 @@ public partial class TacticalRadar : Control
         {
             // Guards already listed as landmarks keep that entry.
             if(_contacts.Any(c=>c.Source==g))continue;
-            string? cap=current==g.ObjectiveOnOverride&&!g.IsOverridden?g.ObjectiveOnOverride:g.ObjectiveOnNeutralized;
-            if(string.IsNullOrEmpty(cap)&&!g.IsOverridden&&Named(g,g.DisplayName))cap=current;
-            bool car=cap==current&&!string.IsNullOrEmpty(cap);
+            string? objective=current==g.ObjectiveOnOverride&&!g.IsOverridden?g.ObjectiveOnOverride:g.ObjectiveOnNeutralized;
+            if(string.IsNullOrEmpty(objective)&&!g.IsOverridden&&Named(g,g.DisplayName))objective=current;
+            bool isCurrent=objective==current&&!string.IsNullOrEmpty(objective);
             // A guard counts as seen only within 30 units of a living agent and with a clear line
             // between aim points.
-            bool civ=(_mission.Squad?.LivingAgents??Array.Empty<EnforcerAgent>()).Any(a=>a.GlobalPosition.DistanceTo(g.GlobalPosition)<30&&PhysicsUtil.Clear(a.GetWorld3D().DirectSpaceState,a.AimPoint,g.AimPoint,1));
+            bool seen=(_mission.Squad?.LivingAgents??Array.Empty<EnforcerAgent>()).Any(a=>a.GlobalPosition.DistanceTo(g.GlobalPosition)<30&&PhysicsUtil.Clear(a.GetWorld3D().DirectSpaceState,a.AimPoint,g.AimPoint,1));
             // Allied guards always show. Others show only when tied to the current objective or
             // when seen.
-            if(g.Faction==Faction.Player||car||civ)_contacts.Add(new RadarContact(g,g.DisplayName,cap,car?RadarKind.Vip:g.Faction==Faction.Concordance?RadarKind.Hostile:RadarKind.PointOfInterest,car));
+            if(g.Faction==Faction.Player||isCurrent||seen)_contacts.Add(new RadarContact(g,g.DisplayName,objective,isCurrent?RadarKind.Vip:g.Faction==Faction.Concordance?RadarKind.Hostile:RadarKind.PointOfInterest,isCurrent));
         }
         foreach(var s in GetTree().GetNodesInGroup("spinners").OfType<SpinnerPatrolAi>().Where(s=>s.IsAlive))
-        {bool obj=s.ObjectiveId==current&&!string.IsNullOrEmpty(current);
+        {bool isCurrent=s.ObjectiveId==current&&!string.IsNullOrEmpty(current);
             // Spinners use a longer 40-unit sight range than guards.
             bool seenBy=(_mission.Squad?.LivingAgents??Array.Empty<EnforcerAgent>()).Any(a=>a.GlobalPosition.DistanceTo(s.GlobalPosition)<40&&PhysicsUtil.Clear(a.GetWorld3D().DirectSpaceState,a.AimPoint,s.AimPoint,1));
-            if(obj||seenBy)_contacts.Add(new RadarContact(s,"HARMONIZER SPINNER",s.ObjectiveId,RadarKind.Hostile,obj));}
+            if(isCurrent||seenBy)_contacts.Add(new RadarContact(s,"HARMONIZER SPINNER",s.ObjectiveId,RadarKind.Hostile,isCurrent));}
         _incoming.Clear();
         foreach(var z in _encounters.Where(z=>GodotObject.IsInstanceValid(z)&&z.Pending))if(z.ResponseEntry is {} entry)AddIncoming(entry,z.DisplayName+" RESPONSE",z.ResponseSeconds);
         foreach(var h in _holds.Where(GodotObject.IsInstanceValid))if(h.PendingEntry is {} entry)AddIncoming(entry,"BOARDERS",h.ArrivalSeconds);
         if(_mission.CameraResponseEntry is {} cameraEntry)AddIncoming(cameraEntry,"CAMERA RESPONSE",_mission.CameraResponseSeconds);
         // Tail progress is capped at 14 to match the displayed 14 s target.
-        StatusText=_courier==null?"AMBER: OBJECTIVES  ·  CYAN: SQUAD  ·  RED: CONTACTS":
-            _courier.CaseSecured?"CLEARANCE SECURED · REGROUP AT THE CANAL LIFT":_courier.Fleeing?(_courier.StopRemaining>0?$"JAMMED · {_courier.StopRemaining:0}s REMAINING":"COURIER FLEEING · USE SPINNER JAMMER"):$"TAIL {Mathf.Min(_courier.TailProgress,14):0}/14s · SUSPICION {_courier.Suspicion:0}%"+(_courier.LostContact>0?$" · LOST {_courier.LostContact:0}/35s":_courier.CanSwap?$" · SWAP {_courier.StopRemaining:0}s":"");
+        StatusText=_courierDirector==null?"AMBER: OBJECTIVES  ·  CYAN: SQUAD  ·  RED: CONTACTS":
+            _courierDirector.CaseSecured?"CLEARANCE SECURED · REGROUP AT THE CANAL LIFT":_courierDirector.Fleeing?(_courierDirector.StopRemaining>0?$"JAMMED · {_courierDirector.StopRemaining:0}s REMAINING":"COURIER FLEEING · USE SPINNER JAMMER"):$"TAIL {Mathf.Min(_courierDirector.TailProgress,14):0}/14s · SUSPICION {_courierDirector.Suspicion:0}%"+(_courierDirector.LostContact>0?$" · LOST {_courierDirector.LostContact:0}/35s":_courierDirector.CanSwap?$" · SWAP {_courierDirector.StopRemaining:0}s":"");
     }
     private void AddIncoming(Node3D entry,string label,float seconds)
     {
@@ -206,8 +206,8 @@ public partial class TacticalRadar : Control
             DrawLine(Plot.Position+new Vector2(0,Plot.Size.Y*i/8),Plot.Position+new Vector2(Plot.Size.X,Plot.Size.Y*i/8),new Color(0,.8f,1,.08f));}
         foreach(var item in _buildings.Where(GodotObject.IsInstanceValid))
         {var b=item.WorldBoundsXZ;var p=WorldToRadar(new Vector3(b.X,0,b.Y));var s=WorldToRadar(new Vector3(b.Z,0,b.W));var r=new Rect2(p,s-p).Intersection(Plot);DrawRect(r,new Color("#1A2B36"));DrawRect(r,new Color("#2D4854"),false,1);}
-        var c2=Plot.GetCenter();float radius=Plot.Size.Y*.45f;DrawArc(c2,radius,0,Mathf.Tau,48,new Color(0,.8f,1,.12f),1,true);
-        var end=(c2+Vector2.FromAngle(_sweep)*radius).Clamp(Plot.Position,Plot.End);DrawLine(c2,end,new Color(0,.9f,1,.15f),1,true);
+        var plotCenter=Plot.GetCenter();float radius=Plot.Size.Y*.45f;DrawArc(plotCenter,radius,0,Mathf.Tau,48,new Color(0,.8f,1,.12f),1,true);
+        var end=(plotCenter+Vector2.FromAngle(_sweep)*radius).Clamp(Plot.Position,Plot.End);DrawLine(plotCenter,end,new Color(0,.9f,1,.15f),1,true);
         // Ordering on a bool draws false first, so active and squad markers are painted last, on
         // top.
         foreach(var c in _contacts.OrderBy(c=>c.Active||c.Kind==RadarKind.Squad))
