@@ -610,7 +610,7 @@ namespace CortexZero.Squad
     private void BeginMove(Vector3 target)
     {
       ReleaseCover();
-      if (CoverSystem.FindNearestFree(GetTree(), target, ScopeRangeMultiplier, this, null) is { } cover)
+      if (CoverSystem.FindNearestFree(GetTree(), target, 1.4f, this, null) is { } cover)
       {
         target = cover.GlobalPosition;
         cover.Occupant = this;
@@ -739,10 +739,10 @@ namespace CortexZero.Squad
         // never leaves the walkable area.
         var dir = -GlobalBasis.Z;
         dir.Y = 0f;
-        var raw = NavigationServer3D.MapGetClosestPoint(GetWorld3D().NavigationMap, GlobalPosition + dir.Normalized() * _cwBlink);
-        VfxFactory.Beam(GetTree().CurrentScene, AimPoint, raw + Vector3.Up * 1.3f, AccentColor, 0.15f, 0.30f);
+        var landing = NavigationServer3D.MapGetClosestPoint(GetWorld3D().NavigationMap, GlobalPosition + dir.Normalized() * _cwBlink);
+        VfxFactory.Beam(GetTree().CurrentScene, AimPoint, landing + Vector3.Up * 1.3f, AccentColor, 0.15f, 0.30f);
         AudioManager.Instance?.PlayAt("blink", GlobalPosition, 0f, 0.06f, 0.04f);
-        GlobalPosition = raw;
+        GlobalPosition = landing;
         AbilityCooldown = 8f;
         StopOrders();
       }
@@ -884,7 +884,7 @@ namespace CortexZero.Squad
             // final frame.
             _brawling = !grappleable.CanBeTakenDown;
             _takedownTimer = _brawling ? BrawlSeconds : TakedownSeconds;
-            if (grappleable is GuardBrain wl) wl.ApplyStun(_takedownTimer + FocusTriggerPull);
+            if (grappleable is GuardBrain guard) guard.ApplyStun(_takedownTimer + 0.3f);
             AudioManager.Instance?.PlayAt("attack_ack", GlobalPosition, -6f, 0.06f, 0.04f);
           }
           Face(t.Body.GlobalPosition);
@@ -966,8 +966,8 @@ namespace CortexZero.Squad
     private void UpdatePersuadertron(ITargetable target, float dist, float dt)
     {
       var ps = GetTree().GetFirstNodeInGroup("persuadertron") as PersuadertronSystem;
-      var key = target.Body.GetNodeOrNull<NeuralOverrideTarget>("NeuralOverrideTarget");
-      if (ps == null || key == null || key.IsConverted)
+      var overrideTarget = target.Body.GetNodeOrNull<NeuralOverrideTarget>("NeuralOverrideTarget");
+      if (ps == null || overrideTarget == null || overrideTarget.IsConverted)
       {
         Reject(OrderFeedback.InvalidTarget);
         _attackTarget = null; CurrentOrder = AgentOrder.Idle; return;
@@ -982,7 +982,7 @@ namespace CortexZero.Squad
         VfxFactory.Link(GetTree().CurrentScene, Weapons.MuzzlePosition, target.AimPoint, AccentColor);
         if (_overrideChannel >= ps.ChannelSeconds)
         {
-          ps.TryOverrideTarget(key, this, out _);
+          ps.TryOverrideTarget(overrideTarget, this, out _);
           _attackTarget = null; CurrentOrder = AgentOrder.Idle;
         }
       }
@@ -1088,11 +1088,11 @@ namespace CortexZero.Squad
       safeVelocity = KeepSupportedVelocity(safeVelocity, dt);
       // On the floor, a small constant downward pull keeps IsOnFloor stable. In the air, gravity
       // of 18 per second squared is added to the current fall speed.
-      float gx = IsOnFloor() && !_hopPending ? -0.5f : Velocity.Y - 18f * dt;
+      float verticalSpeed = IsOnFloor() && !_hopPending ? -0.5f : Velocity.Y - 18f * dt;
       _hopPending = false;
       bool pushing = new Vector2(safeVelocity.X, safeVelocity.Z).LengthSquared() > 1f;
       Vector3 before = GlobalPosition;
-      Velocity = new Vector3(safeVelocity.X, gx, safeVelocity.Z);
+      Velocity = new Vector3(safeVelocity.X, verticalSpeed, safeVelocity.Z);
       MoveAndSlide();
 
       float moved = new Vector2(GlobalPosition.X - before.X, GlobalPosition.Z - before.Z).Length();
@@ -1105,8 +1105,8 @@ namespace CortexZero.Squad
       if (_stuckTimer > 0.8f && IsOnFloor())
       {
         _stuckTimer = 0f;
-        var boost = GlobalPosition + new Vector3(safeVelocity.X, 0f, safeVelocity.Z).Normalized() * 0.9f;
-        using var floor = Ray(GetWorld3D().DirectSpaceState, boost + Vector3.Up * 1.2f, boost + Vector3.Down * 1.5f);
+        var ahead = GlobalPosition + new Vector3(safeVelocity.X, 0f, safeVelocity.Z).Normalized() * 0.9f;
+        using var floor = Ray(GetWorld3D().DirectSpaceState, ahead + Vector3.Up * 1.2f, ahead + Vector3.Down * 1.5f);
         if (floor.Count > 0)
         {
           Velocity = Velocity with { Y = 5f };
@@ -1135,7 +1135,7 @@ namespace CortexZero.Squad
     private void OnDamaged(float amount, Node3D source)
     {
       EventBus.EmitNoise(GlobalPosition, 6f, Faction.Player, false);
-      if (IsAlive && !_lowHealthWarned && Health.HealthFraction < FocusTriggerPull)
+      if (IsAlive && !_lowHealthWarned && Health.HealthFraction < 0.3f)
       {
         _lowHealthWarned = true;
         AudioManager.Instance?.Play("ui_warning", -2f, 0.03f, 0.05f);
@@ -1201,7 +1201,7 @@ namespace CortexZero.Squad
     public Vector3 InteractionPoint => GlobalPosition;
     public float InteractionRange => 1.6f;
     public float Progress { get; private set; }
-    public bool CanInteract(EnforcerAgent agent) => IsDowned && agent != (EnforcerAgent)this && agent.IsAlive;
+    public bool CanInteract(EnforcerAgent agent) => IsDowned && agent != this && agent.IsAlive;
 
     /// <summary>
     /// Returns true to end the interaction, either when revival is no longer possible or when it
@@ -1210,7 +1210,7 @@ namespace CortexZero.Squad
     public bool ProgressInteraction(EnforcerAgent agent, float delta)
     {
       if (!CanInteract(agent)) return true;
-      Progress += delta / (agent.IsMedic ? TakedownSeconds : 3f);
+      Progress += delta / (agent.IsMedic ? 1.5f : 3f);
       if (Progress < 1f) return false;
       Progress = 0f;
       Health.Revive(0.1f);

@@ -156,9 +156,9 @@ public partial class GuardReveal : Node3D
         _wedgeMesh.SurfaceEnd();
 
         // Fade out over the last second.
-        float a2 = Mathf.Clamp(_remaining, 0f, 1f);
+        float opacity = Mathf.Clamp(_remaining, 0f, 1f);
         // Only the ring and wedge fade; with 0.4 s left the transparency is 0.6, and above 1 s it
         // stays 0.
-        _ring.Transparency = _wedge.Transparency = 1f - a2;
+        _ring.Transparency = _wedge.Transparency = 1f - opacity;
     }
 }

@@ -92,7 +92,7 @@ public static class SignatureAbilities
             guard.Health.ApplyDamage(12f, 0.5f, source: GodotObject.IsInstanceValid(kovacs) ? kovacs : null);
             guard.ApplyStun(BreachStunSeconds);
         }
-        EventBus.EmitNoise(at, TriageCooldown, Faction.Player, isGunfire: true);  // a loud bang that draws nearby patrols in
+        EventBus.EmitNoise(at, 35f, Faction.Player, isGunfire: true);  // a loud bang that draws nearby patrols in
     }
 
     /// <summary>Cipher's E: revives downed allies and heals and re-shields living allies within range.</summary>

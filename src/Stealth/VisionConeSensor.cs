@@ -223,13 +223,13 @@ public partial class VisionConeSensor : Node3D
 		float floorY = floorHit.Count > 0 ? floorHit["position"].AsVector3().Y : origin.Y - 1.6f;
 		// Wall rays are cast 0.9 m above the floor, so low obstacles below that height do not clip
 		// the cone.
-		var vertical = new Vector3(origin.X, floorY + 0.9f, origin.Z);
+		var rayOrigin = new Vector3(origin.X, floorY + 0.9f, origin.Z);
 		var verts = new List<Vector3>(RayCount * 3 + 3);
 		var uvs = new List<Vector2>(RayCount * 3 + 3);
 		var center = Forward;
 		var half = Mathf.DegToRad(HalfAngleDegrees);
 		var previous = Vector3.Zero;
-		float previousAlong = 0.0f, previousAcross = 0.0f;
+		float previousU = 0.0f, previousV = 0.0f;
 		// The fan is drawn 0.05 m above the floor so it does not z-fight with the floor.
 		float y = floorY + 0.05f;
 		// RayCount + 1 rays produce RayCount triangles. U runs across the fan and V is the
@@ -238,18 +238,18 @@ public partial class VisionConeSensor : Node3D
 		{
 			float amount = i / (float)RayCount;
 			var direction = center.Rotated(Vector3.Up, Mathf.Lerp(-half, half, amount));
-			using var hit = PhysicsUtil.Ray(space, vertical, vertical + direction * Range);
-			float distance = hit.Count > 0 ? vertical.DistanceTo(hit["position"].AsVector3()) : Range;
+			using var hit = PhysicsUtil.Ray(space, rayOrigin, rayOrigin + direction * Range);
+			float distance = hit.Count > 0 ? rayOrigin.DistanceTo(hit["position"].AsVector3()) : Range;
 			var current = new Vector3(origin.X + direction.X * distance, y, origin.Z + direction.Z * distance);
 			if (i > 0)
 			{
 				verts.Add(new Vector3(origin.X, y, origin.Z)); uvs.Add(new Vector2(amount, 0.0f));
-				verts.Add(previous); uvs.Add(new Vector2(previousAlong, previousAcross));
+				verts.Add(previous); uvs.Add(new Vector2(previousU, previousV));
 				verts.Add(current); uvs.Add(new Vector2(amount, distance / Range));
 			}
 			previous = current;
-			previousAlong = amount;
-			previousAcross = distance / Range;
+			previousU = amount;
+			previousV = distance / Range;
 		}
 		var arrays = new Godot.Collections.Array();
 		arrays.Resize((int)Mesh.ArrayType.Max);
