@@ -137,11 +137,11 @@ public partial class DevAutopilot : Godot.Node
 			return;
 		}
 
-		// The mission starts before the try, so a failure to start escapes Begin uncaught, and
-		// QuitGracefully at the end is skipped.
-		GameManager.Instance.StartMissionById(missionId);
 		try
 		{
+			// The mission starts inside the try, so a failure to start is logged as a FAIL and
+			// QuitGracefully at the end still runs.
+			GameManager.Instance.StartMissionById(missionId);
 			// Orders given before the navmesh is baked would plan against an empty map, so every
 			// mission test waits on IsNavigationReady first.
 			await WaitFor(() => MissionController.Current != null && MissionController.IsNavigationReady, 20, "navmesh bake");
